@@ -1,0 +1,38 @@
+namespace ManKind.Sim.Simulation;
+
+public enum HullKind : byte
+{
+    Plumbline,
+    Tender,
+    Dray,
+    Gig,
+    Quiver,
+}
+
+public enum HullSize : byte
+{
+    /// <summary>
+    /// Values start at 1, so a zero HullSize matches no named size.
+    /// </summary>
+    Light = 1,
+    Medium = 2,
+    Heavy = 3,
+}
+
+public enum Relation : byte
+{
+    /// <summary>
+    /// Zero value, so an unset relation reads as neutral.
+    /// </summary>
+    Neutral,
+    Friend,
+    Enemy,
+}
+
+public enum SpacePlaceKind : byte
+{
+    Docked,
+    Holding,
+    Planet,
+    Gate,
+}

@@ -1,0 +1,15 @@
+namespace ManKind.Sim.Space;
+
+public enum StationPart { None, RingSpawnZone, RingTop, RingBottom, Core }
+public enum LaneKind { None, InterStation, InterPart }
+
+/// <summary>
+/// Stable handle: LaneId for InterStation; (part,index) for InterPart/Spawn.
+/// </summary>
+public readonly record struct LaneRef(LaneKind Kind, StationPart Part, int Index)
+{
+    /// <summary>
+    /// default(LaneRef) has Index 0, so it never equals None, whose Index is -1.
+    /// </summary>
+    public static readonly LaneRef None = new(LaneKind.None, StationPart.None, -1);
+}

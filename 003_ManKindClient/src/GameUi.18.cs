@@ -1,0 +1,7 @@
+using Godot;
+
+namespace ManKind.Client;
+
+public partial class GameUi : CanvasLayer
+{
+}
