@@ -23,7 +23,7 @@ public static class CameraCodec
     {
         // The writer is reset, so each call produces one whole packet.
         writer.Reset();
-        writer.Put((byte)ClientType.CameraTo);
+        writer.Put((byte)MsgType.CameraTo);
         writer.Put(request);
         writer.Put(environment);
     }
@@ -34,7 +34,7 @@ public static class CameraCodec
         try
         {
             NetDataReader reader = new(bytes.ToArray());
-            if (reader.GetByte() != (byte)ClientType.CameraTo) return false;
+            if (reader.GetByte() != (byte)MsgType.CameraTo) return false;
             int request = reader.GetInt();
             // Environment names longer than 128 characters are rejected by the reader.
             string environment = reader.GetString(128);
@@ -49,7 +49,7 @@ public static class CameraCodec
     public static void WriteAt(NetDataWriter writer, CameraPlace place)
     {
         writer.Reset();
-        writer.Put((byte)ClientType.CameraAt);
+        writer.Put((byte)MsgType.CameraAt);
         WritePlace(writer, place);
     }
 
@@ -59,7 +59,7 @@ public static class CameraCodec
         try
         {
             NetDataReader reader = new(bytes.ToArray());
-            if (reader.GetByte() != (byte)ClientType.CameraAt) return false;
+            if (reader.GetByte() != (byte)MsgType.CameraAt) return false;
             place = ReadPlace(reader);
             // The pose must use up the packet exactly; any leftover bytes fail even after a
             // successful decode.
@@ -149,7 +149,7 @@ public static class CameraCodec
             };
             // The space result is clamped again by the layout, and its radius is zeroed because
             // radius applies only to planet cells.
-            return place with { Space = layout.ClampCamera(clamped), Radius = 0f };
+            return place with { Space = layout.Camera(clamped.Target, clamped.Distance, clamped.Pitch, clamped.Yaw), Radius = 0f };
         }
         if (place.PlanetCell is { } cell)
         {

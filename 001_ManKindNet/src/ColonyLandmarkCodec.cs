@@ -9,6 +9,10 @@ using ManKind.Sim.Terrain;
 public sealed record ColonyLandmarkBatch(int Request, string PlanetId, long Revision, int Offset, int Total,
     System.Collections.Generic.IReadOnlyList<ColonyLandmark> Buildings);
 
+/// <summary>One planet's landmarks once every batch of a request is in.</summary>
+public sealed record ColonyLandmarkSnapshot(string PlanetId, long Revision,
+    System.Collections.Generic.IReadOnlyList<ColonyLandmark> Buildings);
+
 public static class ColonyLandmarkCodec
 {
     public const int MaxBuildings = 256;

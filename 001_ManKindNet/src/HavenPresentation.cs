@@ -34,17 +34,17 @@ public static class HavenPresentation
     /// from the view, and the Cinder closure while test closures are open off a live server.</summary>
     public static GateState GateState(PlayerView view, StarSystemDef system, SystemBody gate)
     {
-        // Cinder is closed only when test closures are open and the server is not live, including
-        // when the view carries no Haven state.
+        // Closures are ignored only when test closures are open and the server is not live,
+        // including when the view carries no Haven state.
         var cinder = view.GatePolicy is { TestClosuresOpen: true } && view.Haven is not { Live: true };
         var h = view.Haven;
-        if (h == null) return GateRules.StateOf(view.Techs, system, gate, cinderClosed: cinder);
+        if (h == null) return GateRules.StateOf(view.Techs, system, gate, ignoreClosures: cinder);
         // The record is rebuilt from the view's flags alone: LeftAt and ReopenedAt carry only
         // whether they are set, not when.
         var record = new HavenRecord { LeftAt = h.Graduated ? 1 : 0 };
         var state = new HavenGateRecord { LiveFrom = h.Live ? 1 : 0, ReopenedAt = h.GateReopened ? 1 : 0 };
         return GateRules.StateOf(view.Techs, system, gate, record, state,
-            cinderClosed: cinder || (h.Live && h.GateReopened));
+            ignoreClosures: cinder || (h.Live && h.GateReopened));
     }
 
     /// <summary>Whether this gate keeps travellers out (SPEC.md §4.4): on a live server a haven exit
@@ -248,7 +248,7 @@ public static class HavenPresentation
     /// colonies, the refund and the gift limit.</summary>
     public static string GraduationNotice(HavenView h, long now)
     {
-        var how = h.Graduation == GraduationKind.GateReopened ? "The Haven regional gates are open, and you have graduated." : "You have graduated.";
+        var how = h.Graduation == GraduationKind.Reopening ? "The Haven regional gates are open, and you have graduated." : "You have graduated.";
         var colonies = Colonies(h, now);
         // long.MaxValue cover is excluded because its destruction instant would be a placeholder,
         // not a date that has passed.
@@ -346,7 +346,7 @@ public sealed class HavenView
     public int StructureCount;               // buildings: the permit price's escalation input
     public long PricePerDay;                 // what a permit day costs for these buildings
     public GraduationKind Graduation;
-    public bool Graduated => Graduation != GraduationKind.Never;
+    public bool Graduated => Graduation != GraduationKind.New;
     public long RefundCredits;               // permit days unused at graduation, paid back
     public bool StorageOpen;                 // TL1: station storage open
     public long[] StorageGrams = new long[ResourceTypes.Count];
@@ -453,10 +453,10 @@ public sealed class HavenView
             EndOfCoverUnixMs = r.GetLong(), StructureCount = r.GetInt(), PricePerDay = r.GetLong(),
             Graduation = (GraduationKind)r.GetByte(), RefundCredits = r.GetLong(), StorageOpen = r.GetBool(),
         };
-        // The kind is cast from a raw byte, so any value above GateReopened is rejected here. This
-        // relies on GateReopened being the highest listed kind; adding a kind after it means
+        // The kind is cast from a raw byte, so any value above Reopening is rejected here. This
+        // relies on Reopening being the highest listed kind; adding a kind after it means
         // changing this bound.
-        if (view.Graduation > GraduationKind.GateReopened) throw new System.IO.InvalidDataException("Unknown Haven graduation kind.");
+        if (view.Graduation > GraduationKind.Reopening) throw new System.IO.InvalidDataException("Unknown Haven graduation kind.");
         var held = r.GetByte();
         if (held > ResourceTypes.Count) throw new System.IO.InvalidDataException("Too many Haven storage entries.");
         // The 50 is the fixed tail after the storage entries: Live and GateReopened (1 byte each)

@@ -151,15 +151,15 @@ public static class CombatCodec
             w.Put((byte)e.Op);
             switch (e.Op)
             {
-                case CombatEventOp.BoltHit or CombatEventOp.Missile:
+                case CombatEventOp.Aim or CombatEventOp.Hit:
                     PutRef(w, e.Shooter); PutRef(w, e.Target); break;
-                case CombatEventOp.Defended:
+                case CombatEventOp.Shell:
                     PutRef(w, e.Shooter); Codec.PutDirection(w, e.Point); w.Put(e.Extra); break;
-                case CombatEventOp.EmpBurst:
+                case CombatEventOp.Impact:
                     Codec.PutDirection(w, e.Point); w.Put(e.Extra); break;
-                // Every op not listed above, Proximity included, is written with this layout, so a
+                // Every op not listed above, Destroyed included, is written with this layout, so a
                 // new op needs a case here and in TryReadEvents.
-                default: // Proximity: the target and the direction
+                default: // Destroyed: the target and the direction
                     PutRef(w, e.Target); Codec.PutDirection(w, e.Point); break;
             }
         }
@@ -177,23 +177,23 @@ public static class CombatCodec
                 var op = (CombatEventOp)r.GetByte();
                 switch (op)
                 {
-                    case CombatEventOp.BoltHit or CombatEventOp.Missile:
+                    case CombatEventOp.Aim or CombatEventOp.Hit:
                         // The two GetRef calls run left to right, so shooter is read before
                         // target, matching the write order.
                         events.Add(new CombatEventRecord(op, GetRef(r), GetRef(r), Vec3d.Zero)); break;
-                    case CombatEventOp.Defended:
+                    case CombatEventOp.Shell:
                         {
                             var shooter = GetRef(r); var p = Codec.GetDirection(r);
                             events.Add(new CombatEventRecord(op, shooter, default, p, r.GetByte()));
                             break;
                         }
-                    case CombatEventOp.EmpBurst:
+                    case CombatEventOp.Impact:
                         {
                             var p = Codec.GetDirection(r);
                             events.Add(new CombatEventRecord(op, default, default, p, r.GetByte()));
                             break;
                         }
-                    case CombatEventOp.Proximity:
+                    case CombatEventOp.Destroyed:
                         {
                             var tgt = GetRef(r); var p = Codec.GetDirection(r);
                             events.Add(new CombatEventRecord(op, default, tgt, p));

@@ -57,14 +57,14 @@ public sealed class PlacementPreview
         _validator = validator;
         var grid = _grid = terrain.Grid;
         _structures = structures.ToArray();
-        // Husk cores stay in this list so a city's burnt core yields CoreBurnt rather than
-        // OutOfCoreRange.
+        // Husk cores stay in this list so a city's burnt core yields NotRunning rather than
+        // OutOfRange.
         _cores = _structures.Where(s => s.Owner == playerId && StructureCatalog.IsCore(s.Kind))
             .Select(s => (grid.CellCenter(s.Anchor), s.Id)).ToArray();
         _huskCores = _structures.Where(s => s.Owner == playerId && s.Husk && StructureCatalog.IsCore(s.Kind))
             .Select(s => s.Id).ToHashSet();
         var snapshot = units.ToArray();
-        _builders = snapshot.Where(u => u.Owner == playerId && u.Kind == UnitKind.Builder).Select(u => u.At).ToArray();
+        _builders = snapshot.Where(u => u.Owner == playerId && u.Kind == UnitKind.GroundBuilder).Select(u => u.At).ToArray();
 
         // Cells held by units on the ground: a footprint must not bury or wall them in
         _vehicleCells = snapshot.Where(u => u.Walks).Select(u => grid.CellOf(u.At)).ToHashSet();
@@ -107,7 +107,7 @@ public sealed class PlacementPreview
     /// <summary>0 when the order would succeed now; otherwise the same error the host would return.</summary>
     public CommandResult Check(StructureKind kind, Sim.Grid.CellId anchor, int rotation, PlacementResult ground)
     {
-        if (!StructureCatalog.IsValid(kind) || StructureCatalog.Get(kind).Retired) return CommandResult.NoRecipe;
+        if (!StructureCatalog.IsValid(kind) || StructureCatalog.Get(kind).Retired) return CommandResult.InvalidArgument;
         // Keeps only the low two bits, so any rotation, negative ones included, maps to a quarter
         // turn 0 to 3.
         rotation &= 3;
@@ -115,20 +115,20 @@ public sealed class PlacementPreview
         var view = _view;
 
         if (!TechCatalog.Knows(view.Techs, spec.Tech) || _system?.Allows(spec.Tech) == false) return CommandResult.TechLocked;
-        // Civilian buildings are not allowed in the frontier zone
-        if (_system is { Zone: GalaxyZone.Frontier } && StructureCatalog.IsCivilian(kind)) return CommandResult.WrongZone;
+        // Civilian buildings are not allowed in the faction ward
+        if (_system is { Zone: GalaxyZone.FactionStart } && StructureCatalog.IsCivilian(kind)) return CommandResult.CityWarded;
         if (_system?.Id == StarSystems.Haven.Id && view.Haven is { } cover && cover.Live)
         {
-            if (cover.Graduated) return CommandResult.TheyAreHere;
+            if (cover.Graduated) return CommandResult.Graduated;
             // Zero end time means no cover deadline is set.
-            if (cover.EndOfCoverUnixMs > 0 && cover.NowUnixMs >= cover.EndOfCoverUnixMs) return CommandResult.NotHome;
+            if (cover.EndOfCoverUnixMs > 0 && cover.NowUnixMs >= cover.EndOfCoverUnixMs) return CommandResult.NoPermit;
         }
 
         if (view.Credits < spec.CostCredits) return CommandResult.NotEnoughCredits;
         // An early settlers test that counts ship cargo wherever the ship is landed; the
         // distance-aware test after the builder check is the stricter one.
         if (view.Settlers + (_ship.HasValue ? view.Cargo.Settlers : 0) < spec.CrewSettlers) return CommandResult.NotEnoughSettlers;
-        if (ground != PlacementResult.Ok) return CommandResult.BadGround;
+        if (ground != PlacementResult.Ok) return CommandResult.InvalidPlacement;
 
         // One footprint computation feeds every footprint question below
         List<Sim.Grid.CellId> footprint = null;
@@ -137,17 +137,17 @@ public sealed class PlacementPreview
         // A unit may neither stand in the footprint nor be walled in by it
         if (_vehicleCells.Count > 0)
         {
-            if (Footprint().Any(_vehicleCells.Contains)) return CommandResult.WalledIn;
+            if (Footprint().Any(_vehicleCells.Contains)) return CommandResult.InvalidPlacement;
             // Only free walkable cells count as open ground; the wall budget bounds the flood
             // search, and a null split means no enclosure was found.
             var split = GroundSplit.Of(_grid, c => _terrain.IsWalkable(c) && _validator.IsFree(c), Footprint(), _wallBudget);
-            if (split is not null && _vehicleCells.Any(split.WalledIn)) return CommandResult.WalledIn;
+            if (split is not null && _vehicleCells.Any(split.WalledIn)) return CommandResult.InvalidPlacement;
         }
-        if (_resourceKnowledge is not null && !_resourceKnowledge.IsSurveyed(Footprint())) return CommandResult.NotSurveyed;
+        if (_resourceKnowledge is not null && !_resourceKnowledge.IsSurveyed(Footprint())) return CommandResult.Unsurveyed;
         if (spec.ExtractionGramsPerSecondAtFullIncidence > 0
             && (_resourceKnowledge is not null
                 ? _resourceKnowledge.Survey(Footprint(), kind).Count == 0
-                : !MiningFootprint.HasDeposit(_terrain, Footprint()))) return CommandResult.NothingHere;
+                : !MiningFootprint.HasDeposit(_terrain, Footprint()))) return CommandResult.NoDeposit;
         // A scarce deposit takes only a limited number of the player's structures
         if (_scarce.Length > 0 && !WithinScarceShare(Footprint())) return CommandResult.DepositShareFull;
         // On Haven, an extractor over titanium is refused once the player already has the shared
@@ -163,7 +163,7 @@ public sealed class PlacementPreview
         // The landed ship builds only for kinds it is allowed to build, within 150 m of the
         // anchor's centre; otherwise a builder must be within 60 m.
         if (!(spec.ShipCanBuild && _ship is { } sv && Meters(sv, at) <= 150)
-            && !_builders.Any(b => Meters(b, at) <= 60)) return CommandResult.NoBuilder;
+            && !_builders.Any(b => Meters(b, at) <= 60)) return CommandResult.NoBuilderInRange;
         // Settlers aboard count only when the landed ship is within 150 m, matching the ship's
         // build range.
         var aboard = _ship is { } near && Meters(near, at) <= 150 ? view.Cargo.Settlers : 0;
@@ -191,10 +191,10 @@ public sealed class PlacementPreview
         if (StructureCatalog.IsCivilian(kind) && (city = view.City) is not null)
         {
             var link = _cores.FirstOrDefault(c => c.Id == city.Id);
-            if (_huskCores.Contains(city.Id)) return CommandResult.CoreBurnt;
+            if (_huskCores.Contains(city.Id)) return CommandResult.NotRunning;
             // An Id of 0 means the city's core was not among the player's cores, so FirstOrDefault
             // returned the default entry.
-            if (link.Id == 0 || Meters(link.At, at) > 120) return CommandResult.OutOfCoreRange;
+            if (link.Id == 0 || Meters(link.At, at) > 120) return CommandResult.OutOfRange;
             core = link.Id;
         }
         else
@@ -204,10 +204,10 @@ public sealed class PlacementPreview
             core = _cores.Where(c => !_huskCores.Contains(c.Id) && Meters(c.At, at) <= 120)
                 .OrderBy(c => Meters(c.At, at)).ThenBy(c => c.Id).Select(c => c.Id).FirstOrDefault();
         }
-        if (core == 0) return CommandResult.NoCore;
+        if (core == 0) return CommandResult.NoCoreInRange;
         // Counts structures of this kind linked to the chosen core from any owner, up to the
         // per-core cap.
-        if (spec.MaxPerCore > 0 && _structures.Count(s => s.Kind == kind && s.StockLink == core) >= spec.MaxPerCore) return CommandResult.CoreLimit;
+        if (spec.MaxPerCore > 0 && _structures.Count(s => s.Kind == kind && s.StockLink == core) >= spec.MaxPerCore) return CommandResult.LinkFull;
         // The building is paid from its core's stock
         if (spec.CostResources.Length > 0)
         {

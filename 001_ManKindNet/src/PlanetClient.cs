@@ -297,9 +297,9 @@ public sealed partial class PlanetClient : IDisposable
                 }
                 foreach (var x in removed)
                 {
-                    // Expired or salvaged removals refer to wrecks; any other reason removes a
-                    // hostile. The event fires only if something was actually removed.
-                    bool was = x.Why is HostileRemoval.Expired or HostileRemoval.Salvaged
+                    // Wreck removals refer to wrecks; any other reason removes a hostile. The event
+                    // fires only if something was actually removed.
+                    bool was = x.Why is HostileRemoval.WreckDespawned or HostileRemoval.WreckOutOfView
                         ? Wrecks.Remove(x.Id) : Hostiles.Remove(x.Id);
                     if (was) Raise(HostileRemoved, x.Id, x.Why);
                 }

@@ -35,6 +35,36 @@ public static class SpaceRosterCodec
             writer.Put(SpaceCodec.ClipName(c.Name), 0);
         }
     }
+
+    /// <summary>Reads one roster piece as Write lays it out; false for anything else.</summary>
+    public static bool TryRead(ReadOnlySpan<byte> bytes, out SpaceRosterInfo roster)
+    {
+        roster = null;
+        try
+        {
+            var reader = new NetDataReader(bytes.ToArray());
+            if (reader.GetByte() != PlanetCodec.SpaceRoster) return false;
+            var epoch = reader.GetString(); var version = reader.GetUInt(); var flags = reader.GetByte();
+            if (epoch.Length != 32 || flags > 3) return false;
+            var ships = new RestingShipView[reader.GetUShort()];
+            for (var i = 0; i < ships.Length; i++)
+            {
+                var owner = (int)Codec.GetVarUInt(reader); var hull = (int)Codec.GetVarUInt(reader);
+                if (owner <= 0 || hull <= 0) return false;
+                if (reader.GetBool()) { ships[i] = new RestingShipView(owner, hull, default, default, 0, 0, 0, 0, Removed: true); continue; }
+                var kind = (HullKind)reader.GetByte(); var end = (PlanEnd)reader.GetByte();
+                float x = reader.GetFloat(), y = reader.GetFloat(), z = reader.GetFloat();
+                var planVersion = reader.GetUShort();
+                byte lane = reader.GetByte(), slot = reader.GetByte(), target = reader.GetByte(), yaw = reader.GetByte();
+                ships[i] = new RestingShipView(owner, hull, kind, end, x, y, z, planVersion, reader.GetString(), lane, slot, target, yaw);
+            }
+            // Trailing bytes make the piece invalid.
+            if (reader.AvailableBytes != 0) return false;
+            roster = new SpaceRosterInfo(epoch, version, (flags & 1) != 0, (flags & 2) != 0, ships);
+            return true;
+        }
+        catch (Exception e) when (e is ArgumentException or IndexOutOfRangeException or InvalidOperationException) { return false; }
+    }
 }
 
 /// <summary>The shared per-player station account: resource amounts, colonists,

@@ -1,5 +1,6 @@
 using System.Linq;
 using ManKind.Sim.Space;
+using ManKind.Sim.Simulation;
 
 namespace ManKind.Net;
 

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Linq; using LiteNetLib.Utils; using ManKind.Sim.Faction; using ManKind.Sim.Numerics; using ManKind.Sim.Registry; using ManKind.Sim.Simulation;
+using System; using System.Collections.Generic; using System.Linq; using LiteNetLib.Utils; using ManKind.Sim.Numerics; using ManKind.Sim.Simulation;
 namespace ManKind.Net;
 public static class SurfaceTransitionCodec
 {

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Linq; using System.Buffers.Binary; using LiteNetLib.Utils; using ManKind.Sim.Faction; using ManKind.Sim.Grid; using ManKind.Sim.Registry; using ManKind.Sim.Subjects; using ManKind.Sim.Simulation;
+using System; using System.Collections.Generic; using System.Linq; using System.Buffers.Binary; using LiteNetLib.Utils; using ManKind.Sim.Grid; using ManKind.Sim.Simulation;
 namespace ManKind.Net;
 public readonly record struct SurveyCellRecord(CellId Cell, byte[] Incidences);
 public sealed record SurveyBatch(string PlanetId, string LayoutId, long Revision, bool Reset, IReadOnlyList<SurveyCellRecord> Cells);

@@ -29,7 +29,7 @@ public sealed record PlanRecord(
 public static class UnitPlanCodec
 {
     /// <summary>The last <see cref="PlanOp"/> a decoder accepts, named here so a new operation is one constant rather than a hunt.</summary>
-    public const PlanOp LastOp = PlanOp.Fight;
+    public const PlanOp LastOp = PlanOp.Attack;
 
     /// <summary>Bytes an order writes for <paramref name="n"/> subjects and <paramref name="m"/> points.</summary>
     public static int OrderBytes(int n, int m) => 15 + 4 * n + 5 * m;
@@ -46,7 +46,7 @@ public static class UnitPlanCodec
         // Readers accept only 1 to 64 subjects.
         w.Put((byte)order.Units.Length);
         foreach (var c in order.Units) w.Put(c);
-        if (order.Op == PlanOp.Fight)
+        if (order.Op == PlanOp.Attack)
         {
             w.Put((byte)order.TargetKind);
             w.Put(order.Target);
@@ -76,7 +76,7 @@ public static class UnitPlanCodec
         // point count or the attack kind sits. With n = 2, the subjects fill bytes 11 to 18 and
         // byte 19 holds that field.
         if (op > (byte)LastOp || n == 0 || n > 64 || tail < 11 + 4 * n) return false;
-        if (op == (byte)PlanOp.Fight) return TryReadAttack(message, n, out order);
+        if (op == (byte)PlanOp.Attack) return TryReadAttack(message, n, out order);
         var m = message[11 + 4 * n];
         // This compares the point count with the rule, so the total length must match exactly. For
         // example, n = 2 and m = 3 need 15 + 8 + 15 = 38 bytes after the opcode.
@@ -106,7 +106,7 @@ public static class UnitPlanCodec
         if (message.Length - 1 != AttackBytes(n)) return false;
         var kind = message[11 + 4 * n];
         var confirmed = message[16 + 4 * n];
-        if (kind > (byte)CombatRefKind.Surface || confirmed > 1) return false;
+        if (kind > (byte)CombatRefKind.Stray || confirmed > 1) return false;
         var r = new NetDataReader(message);
         r.GetByte();
         r.GetInt();
@@ -117,8 +117,8 @@ public static class UnitPlanCodec
         for (var i = 0; i < n; i++) units[i] = r.GetInt();
         r.GetByte();
         var target = r.GetInt();
-        // Fight orders carry no points.
-        order = new UnitOrderMessage(PlanOp.Fight, plan, units, [], target, (CombatRefKind)kind, confirmed == 1);
+        // Attack orders carry no points.
+        order = new UnitOrderMessage(PlanOp.Attack, plan, units, [], target, (CombatRefKind)kind, confirmed == 1);
         return true;
     }
 

@@ -65,7 +65,7 @@ public partial class BatteryBand : MeshInstance3D
         _radarKey = key;
 
         var radius = _surface.Grid.Radius;
-        var range = StructureCatalog.Get(StructureKind.Lasercom).Weapon.MaxMeters;
+        var range = StructureCatalog.Get(StructureKind.FieldBattery).Weapon.MaxMeters;
 
         // Only the radar whose circle can reach into the weapon's range, measured from the battery.
         var anywhere = new List<(Vec3d, double)>();
@@ -104,7 +104,7 @@ public partial class BatteryBand : MeshInstance3D
     {
         // The band, cell by cell: ground between the weapon's minimum and maximum range. A cell the radar
         // covers needs no mark; a cell it doesn't is where a strike lands unseen, and that one is red.
-        var weapon = StructureCatalog.Get(StructureKind.Lasercom).Weapon;
+        var weapon = StructureCatalog.Get(StructureKind.FieldBattery).Weapon;
         _mesh.ClearSurfaces();
         _mesh.SurfaceBegin(Mesh.PrimitiveType.Triangles);
         UnseenCells = 0;

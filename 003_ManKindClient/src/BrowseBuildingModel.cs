@@ -58,7 +58,7 @@ public static class BrowseBuildingModel
         foreach(var cell in cells)centroid+=Conv.ToGd(grid.CellCenter(cell));
         var normal=centroid.Normalized();
         var north=Conv.ToGd(grid.CellCenter(structure.Anchor));
-        var neighbor=Conv.ToGd(grid.CellCenter(grid.Neighbor(structure.Anchor,GridDir.E)))-north;
+        var neighbor=Conv.ToGd(grid.CellCenter(grid.Neighbor(structure.Anchor,GridDir.PlusI)))-north;
         // The anchor-to-east direction, with its component along the centroid normal removed, is
         // the model's local X axis.
         var tangent=(neighbor-normal*neighbor.Dot(normal)).Normalized();
@@ -116,7 +116,7 @@ public sealed record BuildingSelectionStatus(bool Green,string Caption,IReadOnly
         {
             if((ownerStatus&flag)!=0)warnings.Add(new BuildingWarning(kind,text,critical));
         }
-        Add(StructureStatus.Husk,BuildingWarningKind.Disabled,"Husk - buy it back or it explodes");
+        Add(StructureStatus.Disabled,BuildingWarningKind.Disabled,"Husk - buy it back or it explodes");
         // Without a free-worker count this check is skipped.
         if((ownerStatus&StructureStatus.Standby)!=0&&StructureCatalog.CanStandby(structure.Kind)&&freeWorkers.HasValue)
         {
@@ -125,11 +125,11 @@ public sealed record BuildingSelectionStatus(bool Green,string Caption,IReadOnly
             if(free<spec.CrewSettlers)warnings.Add(new BuildingWarning(BuildingWarningKind.Workers,
                 $"Insufficient workers ({spec.CrewSettlers} needed / {free:N0} free)",true));
         }
-        Add(StructureStatus.PowerLink,BuildingWarningKind.PowerLink,"Power link lost");
-        Add(StructureStatus.NotPowered,BuildingWarningKind.Power,"Insufficient power");
+        Add(StructureStatus.PowerUnlinked,BuildingWarningKind.PowerLink,"Power link lost");
+        Add(StructureStatus.Unpowered,BuildingWarningKind.Power,"Insufficient power");
         Add(StructureStatus.CoreUnfinished,BuildingWarningKind.Core,"Core unfinished");
         Add(StructureStatus.StorageFull,BuildingWarningKind.Storage,"Storage full",false);
-        Add(StructureStatus.InputShort,BuildingWarningKind.Inputs,
+        Add(StructureStatus.InputsMissing,BuildingWarningKind.Inputs,
             StructureCatalog.IsValid(structure.Kind)&&StructureCatalog.IsCore(structure.Kind)?"Not all fed":"Inputs missing",false);
         Add(StructureStatus.GrowthPaused,BuildingWarningKind.Growth,"Growth paused",false);
         Add(StructureStatus.Standby,BuildingWarningKind.Standby,"Off",false);

@@ -39,4 +39,36 @@ public static class CommandTheme
 		ContentMarginTop = 8,
 		ContentMarginBottom = 8,
 	};
+	/// <summary>The console theme: framed buttons, white labels and inked panels.</summary>
+	public static Theme Create()
+	{
+		var theme = new Theme { DefaultFontSize = 14 };
+		theme.SetStylebox("normal", "Button", ButtonBox(Surface, Line));
+		theme.SetStylebox("hover", "Button", ButtonBox(Surface.Lerp(Cyan, 0.12f), Cyan));
+		theme.SetStylebox("pressed", "Button", ButtonBox(Cyan.Darkened(0.55f), Cyan));
+		theme.SetStylebox("disabled", "Button", ButtonBox(Ink, Line.Darkened(0.3f)));
+		theme.SetStylebox("focus", "Button", new StyleBoxEmpty());
+		theme.SetColor("font_color", "Button", White);
+		theme.SetColor("font_hover_color", "Button", Cyan);
+		theme.SetColor("font_pressed_color", "Button", White);
+		theme.SetColor("font_disabled_color", "Button", Muted.Darkened(0.35f));
+		theme.SetColor("font_color", "Label", White);
+		theme.SetStylebox("panel", "PanelContainer", Panel(false));
+		theme.SetStylebox("panel", "Panel", Panel(false));
+		return theme;
+	}
+
+	/// <summary>A framed panel; an elevated one is darker, bordered in cyan and casts a shadow.</summary>
+	public static StyleBoxFlat Panel(bool elevated, int margin = 12)
+	{
+		var box = ButtonBox(elevated ? Ink : Surface, elevated ? Cyan.Darkened(0.45f) : Line);
+		box.SetContentMarginAll(margin);
+		box.SetCornerRadiusAll(4);
+		if (elevated)
+		{
+			box.ShadowColor = new Color(0, 0, 0, 0.45f);
+			box.ShadowSize = 6;
+		}
+		return box;
+	}
 }

@@ -1,5 +1,4 @@
 using Godot;
-using ManKind.Sim.Core;
 
 namespace ManKind.Client;
 

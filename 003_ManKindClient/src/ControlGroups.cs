@@ -6,7 +6,6 @@
 // type name could not say that.
 //
 // No Godot here: the gather, the dedup, and the reading can be tested on their own.
-using ManKind.Sim.Core;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -7,6 +7,7 @@ public enum AnchorholdPart
     Garage,
 }
 
+#if UNUSED_DUPLICATE
 /// <summary>
 /// Backed by a byte; members take 0 to 5 in declared order, so inserting or reordering one changes
 /// what any stored value means.
@@ -20,6 +21,7 @@ public enum ChainState : byte
     Done,
     Failed,
 }
+#endif
 
 public enum StepKind : byte
 {
@@ -33,6 +35,8 @@ public enum StepKind : byte
     UnitOrder,
     Waypoint,
     Attack,
+    SetPolicy,
+    BuildStructure,
 }
 
 /// <summary>

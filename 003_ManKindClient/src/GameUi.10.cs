@@ -20,11 +20,11 @@ namespace ManKind.Client
             var parts = new List<string>();
             // Each set flag adds one phrase, so several can show at once. No flags gives an empty
             // string.
-            if (s.HasFlag(StructureStatus.Destroyed)) parts.Add("a husk at 0 HP: it runs nothing, and explodes 24 hours after it fell unless bought back");
-            if (s.HasFlag(StructureStatus.CoreMissing)) parts.Add("its core isn't built");
-            if (s.HasFlag(StructureStatus.Unlinked)) parts.Add("no power link");
+            if (s.HasFlag(StructureStatus.Disabled)) parts.Add("a husk at 0 HP: it runs nothing, and explodes 24 hours after it fell unless bought back");
+            if (s.HasFlag(StructureStatus.CoreUnfinished)) parts.Add("its core isn't built");
+            if (s.HasFlag(StructureStatus.PowerUnlinked)) parts.Add("no power link");
             if (s.HasFlag(StructureStatus.Unpowered)) parts.Add("unpowered");
-            if (s.HasFlag(StructureStatus.Idle)) parts.Add("Off");
+            if (s.HasFlag(StructureStatus.Standby)) parts.Add("Off");
             if (s.HasFlag(StructureStatus.StorageFull)) parts.Add("storage full");
             if (s.HasFlag(StructureStatus.InputsMissing)) parts.Add("inputs missing");
             if (s.HasFlag(StructureStatus.GrowthPaused)) parts.Add("growth paused (housing full, or no Food 2 t and Water 2 t in reach)");
@@ -88,19 +88,19 @@ namespace ManKind.Client
 
         void BuildStructureList(VBoxContainer box, int? selectedId = null)
         {
-            var all = _client.Structures.Values.Where(st => !Terrain.Grid.SameSlab(st.Anchor, _client.ActiveAnchor)).OrderBy(st => st.Id).ToList();
+            var all = _client.Structures.Values.Where(st => st.Owner == PlayerId).OrderBy(st => st.Id).ToList();
             if (all.Count == 0 || Terrain == null) return;
             var view = _client.View;
             Heading(box, "Structures");
             Text(box, "Dismantling refunds 50% of the credits (all of it if unfinished; nothing for a husk) and frees the crew. A core goes last, and its stock is lost. " +
                       "A consumer draws from a core or a generator within 120 m; a generator pools into a core or stands alone. K shows your links.", 0.6f);
-            foreach (var st in all.Where(st => !StructureCatalog.IsVehicle(st.Kind)))
+            foreach (var st in all.Where(st => StructureCatalog.IsValid(st.Kind)))
             {
                 // The id is copied so each button's lambda targets its own structure.
                 int id = st.Id;
                 var status = view.Statuses.GetValueOrDefault(id);
                 string link = StructureCatalog.IsConsumer(st.Kind)
-                    ? st.PowerLink > 0 ? $" · power from #{st.PowerLink}" : status.HasFlag(StructureStatus.Unlinked) ? "" : " · no power link"
+                    ? st.PowerLink > 0 ? $" · power from #{st.PowerLink}" : status.HasFlag(StructureStatus.PowerUnlinked) ? "" : " · no power link"
                     : StructureCatalog.IsProducer(st.Kind) ? st.PowerLink > 0 ? $" · pools into #{st.PowerLink}" : " · standalone" : "";
                 string stockLink = StructureCatalog.IsCore(st.Kind) ? "" : _client.Structures.ContainsKey(st.StockLink) ? $" · core #{st.StockLink}" : " · no core: its core is gone, relink it";
                 var head = Text(box, $"#{id} {StructureName(st.Kind)}" + (st.Finished ? "" : " (building)") + stockLink + link + (status == 0 ? "" : " · " + StatusText(status)), 0.85f);
@@ -109,7 +109,7 @@ namespace ManKind.Client
                 head.Modulate = status != 0 ? LinkView.Glyph(status).Item2.Lightened(0.3f) : Colors.White;
                 var actions = new HFlowContainer();
                 box.AddChild(actions);
-                Btn(actions, "Dismantle", () => Log(_client.SendCommand(new Command { Kind = CommandKind.DismantleStructure, StructureId = id })), true);
+                Btn(actions, "Dismantle", () => Act($"#{id} dismantled", () => _client.Dismantle(id)), true);
                 if (view.Damage.TryGetValue(id, out var h))
                 {
                     Live(box, () => HealthText(id));
@@ -121,9 +121,9 @@ namespace ManKind.Client
                     // An unpaid husk can only be bought back. Otherwise Repair is offered only
                     // while some damage is unpaid.
                     if (h.IsHusk && !h.HuskRepair)
-                        Btn(repair, "Buy back (" + HuskPrice(st.Kind, h) + ")", () => Act("Buying the husk back", () => _client.SetHuskRepair(id)), true);
+                        Btn(repair, "Buy back (" + HuskPrice(st.Kind, h) + ")", () => Act("Buying the husk back", () => _client.RepairStructure(id)), true);
                     else if (free > 0)
-                        Btn(repair, "Repair (" + HuskPrice(st.Kind, h) + ")", () => Act("Repairing", () => _client.Repair(id, free)), true);
+                        Btn(repair, "Repair (" + HuskPrice(st.Kind, h) + ")", () => Act("Repairing", () => _client.RepairStructure(id)), true);
                 }
                 // Cores get no link row: they neither draw power from a link nor use another
                 // core's stock.
@@ -133,26 +133,26 @@ namespace ManKind.Client
                 var label = new Label { Text = $"#{id} links", CustomMinimumSize = new Vector2(70, 0) };
                 label.Modulate = new Color(1, 1, 1, 0.55f);
                 linkRow.AddChild(label);
-                if (selectedId == null) BuildOperatingToggle(linkRow, st, () => CanControlStructures);
+                if (selectedId == null) BuildOperatingToggle(linkRow, st);
                 if (StructureCatalog.HasPowerLink(st.Kind))
                 {
                     bool producer = StructureCatalog.IsProducer(st.Kind);
                     // A producer is offered consumers and a consumer is offered generators, all
                     // within 120 m. At most the four nearest are shown, with ties broken by id so
                     // the order stays stable.
-                    foreach (var t in all.Where(t => t.Id != id && StructureCatalog.GeneratesPower(t.Kind) != producer && Terrain.Grid.Distance(t.Anchor, st.Anchor) <= 120)
+                    foreach (var t in all.Where(t => t.Id != id && StructureCatalog.IsSource(t.Kind) != producer && Terrain.Grid.Distance(t.Anchor, st.Anchor) <= 120)
                                          .OrderBy(t => Terrain.Grid.Distance(t.Anchor, st.Anchor)).ThenBy(t => t.Id).Take(4))
                     {
                         int to = t.Id;
-                        Btn(linkRow, (producer ? "pool" : "power") + $"→#{to}", () => Log(_client.SendCommand(new Command { Kind = CommandKind.LinkPower, StructureId = id, TargetStructureId = to })), true);
+                        Btn(linkRow, (producer ? "pool" : "power") + $"→#{to}", () => Act($"#{id} power linked to #{to}", () => _client.Relink(id, LinkKind.Power, to)), true);
                     }
                     if (st.PowerLink > 0)
-                        Btn(linkRow, producer ? "Stand alone" : "Unlink", () => Log(_client.SendCommand(new Command { Kind = CommandKind.LinkPower, StructureId = id, TargetStructureId = 0 })), true);
+                        Btn(linkRow, producer ? "Stand alone" : "Unlink", () => Act($"#{id} power unlinked", () => _client.Relink(id, LinkKind.Power, 0)), true);
                 }
                 foreach (var c in all.Where(c => StructureCatalog.IsCore(c.Kind) && c.Id != id && Terrain.Grid.Distance(c.Anchor, st.Anchor) <= 120))
                 {
                     int coreId = c.Id;
-                    Btn(linkRow, $"core→#{coreId}", () => Log(_client.SendCommand(new Command { Kind = CommandKind.UseCoreStock, StructureId = id, TargetStructureId = coreId })), true);
+                    Btn(linkRow, $"core→#{coreId}", () => Act($"#{id} uses core #{coreId}", () => _client.Relink(id, LinkKind.Stock, coreId)), true);
                 }
                 // The only child is the label, so the row has nothing to act on and is removed.
                 if (linkRow.GetChildCount() == 1) linkRow.QueueFree();
@@ -208,45 +208,45 @@ namespace ManKind.Client
         /// </summary>
         public static string Describe(CommandResult r) => r switch
         {
-            CommandResult.HavenPermitExpired => "your Haven permit has ended: extend it at Haven Station",
-            CommandResult.HavenPermitsDisabled => "graduates cannot build in Haven or buy its permits",
-            CommandResult.HavenGraduationConfirmationRequired => "confirm early graduation before leaving Haven",
-            CommandResult.TradeRequiresGraduation => "player trading requires both players to have graduated",
-            CommandResult.HavenAllowanceExhausted => "your initial graduate gift allowance is exhausted; check Social for its end date and credits left",
-            CommandResult.InsufficientResources => "not enough credits",
-            CommandResult.InsufficientPopulation => "not enough settlers (idle ones here, or aboard the hovering ship within 150 m)",
+            CommandResult.NoPermit => "your Haven permit has ended: extend it at Haven Station",
+            CommandResult.Graduated => "graduates cannot build in Haven or buy its permits",
+            CommandResult.GraduationRequired => "confirm early graduation before leaving Haven",
+            CommandResult.TradeRestricted => "player trading requires both players to have graduated",
+            CommandResult.GiftLimit => "your initial graduate gift allowance is exhausted; check Social for its end date and credits left",
+            CommandResult.NotEnoughCredits => "not enough credits",
+            CommandResult.NotEnoughSettlers => "not enough settlers (idle ones here, or aboard the hovering ship within 150 m)",
             CommandResult.InvalidPlacement => "can't build or move there",
-            CommandResult.CorePlacementRestricted => "no core of yours within 120 m",
-            CommandResult.NoBuildDrone => "no builder in range (the hovering ship for the starter kit, a Ground Builder for everything)",
-            CommandResult.InsufficientInputs => "not enough resources (in the core it links to; for a Command Core, in the hovering ship's hold within 150 m and your cores within 120 m together)",
-            CommandResult.Locked => "not researched yet",
-            CommandResult.AlreadyUnlocked => "already researched",
-            CommandResult.NoDestination => "the ship has no surface destination yet",
-            CommandResult.AlreadyGrounded => "the ship is already on the surface",
-            CommandResult.NoRoomForUnits => "no room (hold, settlers, vehicle slots or storage)",
+            CommandResult.NoCoreInRange => "no core of yours within 120 m",
+            CommandResult.NoBuilderInRange => "no builder in range (the hovering ship for the starter kit, a Ground Builder for everything)",
+            CommandResult.NotEnoughResources => "not enough resources (in the core it links to; for a Command Core, in the hovering ship's hold within 150 m and your cores within 120 m together)",
+            CommandResult.TechLocked => "not researched yet",
+            CommandResult.AlreadyKnown => "already researched",
+            CommandResult.ShipNotLanded => "the ship has no surface destination yet",
+            CommandResult.ShipAlreadyLanded => "the ship is already on the surface",
+            CommandResult.CargoFull => "no room (hold, settlers, vehicle slots or storage)",
             CommandResult.QueueFull => $"the queue is full",
-            CommandResult.ContractFulfilled => "contract already delivered",
-            CommandResult.ContractExpired => "that contract has expired",
-            CommandResult.StationRefuses => "can't go there",
+            CommandResult.ContractDone => "contract already delivered",
+            CommandResult.NoSuchContract => "that contract has expired",
+            CommandResult.NoPath => "can't go there",
             CommandResult.NotTraded => "not traded here",
-            CommandResult.ClaimFull => "deposit share full: at most 4 Extractors on titanium in Haven, or 3 structures on one Runnel deposit; others need room too",
+            CommandResult.DepositShareFull => "deposit share full: at most 4 Extractors on titanium in Haven, or 3 structures on one Runnel deposit; others need room too",
             CommandResult.NotDocked => "dock at the station first",
-            CommandResult.NotOnShip => "go to the ship’s environment to use this command",
-            CommandResult.SystemNotSurveyed => "uncharted: send a ship into this system first",
-            CommandResult.WormholesBusy => "already committed (moving between environments or jumping)",
-            CommandResult.HangarsFull => "no room: the station's hangars hold 8 of your hulls",
-            CommandResult.VehicleTooLarge => "too large: a Vehicle Workshop builds and an Outpost Core parks small vehicles only; Landers are built at an Assembly Plant and park in a Vehicle Bay or a Command Core",
-            CommandResult.VehicleInside => "vehicles are parked in it: undock them first",
-            CommandResult.StructureNotOperational => "it isn't running (unpowered, unlinked, on Standby, a husk at 0 HP, or its core unbuilt); nothing new links to a husk, and undocking still works",
-            CommandResult.NoDepositUnder => "no deposit under it: an extractor must stand over one",
-            CommandResult.SurveyIncomplete => "survey the whole footprint first: move your construction ship or scout into range",
+            CommandResult.NotHere => "go to the ship’s environment to use this command",
+            CommandResult.NotCharted => "uncharted: send a ship into this system first",
+            CommandResult.Busy => "already committed (moving between environments or jumping)",
+            CommandResult.HangarFull => "no room: the station's hangars hold 8 of your hulls",
+            CommandResult.ClassTooLarge => "too large: a Vehicle Workshop builds and an Outpost Core parks small vehicles only; Landers are built at an Assembly Plant and park in a Vehicle Bay or a Command Core",
+            CommandResult.BayOccupied => "vehicles are parked in it: undock them first",
+            CommandResult.NotRunning => "it isn't running (unpowered, unlinked, on Standby, a husk at 0 HP, or its core unbuilt); nothing new links to a husk, and undocking still works",
+            CommandResult.NoDeposit => "no deposit under it: an extractor must stand over one",
+            CommandResult.Unsurveyed => "survey the whole footprint first: move your construction ship or scout into range",
             CommandResult.OutOfRange => "out of range: a link reaches 120 m",
-            CommandResult.NotEnoughHousing => "not enough free housing: build a Habitat, or keep them aboard to crew buildings near the ship",
-            CommandResult.CoreDepotCapReached => $"Depot cap: a core takes {StructureCatalog.Get(StructureKind.Depot).MaxPerCore} Depots (a Large Depot or another core adds room)",
-            CommandResult.Throttled => "skipped: you're sending orders very fast",
-            CommandResult.PlanetWardRestricted => "civilian buildings stand outside the faction wards",
-            CommandResult.SettlementCoreRequired => "your city on this planet is at another core: build within 120 m of it",
-            CommandResult.FootprintBlocked => $"a vehicle is in the way, under it or walled in by it: move it, or build a little further on (a vehicle left idle for {IdleMinutes} minutes is moved aside)",
+            CommandResult.HousingFull => "not enough free housing: build a Habitat, or keep them aboard to crew buildings near the ship",
+            CommandResult.LinkFull => $"Depot cap: a core takes {StructureCatalog.Get(StructureKind.Depot).MaxPerCore} Depots (a Large Depot or another core adds room)",
+            CommandResult.RateLimited => "skipped: you're sending orders very fast",
+            CommandResult.CityWarded => "civilian buildings stand outside the faction wards",
+            CommandResult.CityLimit => "your city on this planet is at another core: build within 120 m of it",
+            CommandResult.VehicleInTheWay => $"a vehicle is in the way, under it or walled in by it: move it, or build a little further on (a vehicle left idle for {IdleMinutes} minutes is moved aside)",
             _ => r.ToString()
         };
 
@@ -293,7 +293,7 @@ namespace ManKind.Client
 
         /// <summary>Landers ordered by mode, then idle ones first, then by running time left, then by id.</summary>
         static List<PlayerView.LanderView> LandersSoonestFirst(PlayerView v) =>
-            v.Landers.OrderBy(l => l.Mode == LanderMode.Parked ? 0 : 1).ThenBy(l => l.Idle ? 0 : 1).ThenBy(l => l.RunsLeft).ThenBy(l => l.Id).ToList();
+            v.Landers.OrderBy(l => l.Mode == LanderMode.Ship ? 0 : 1).ThenBy(l => l.Idle ? 0 : 1).ThenBy(l => l.RunsLeft).ThenBy(l => l.Id).ToList();
 
         /// <summary>The parked Lander whose unit this is. Null for a Lander that is flying, or a unit that isn't one.</summary>
         PlayerView.LanderView WaitingRouteOf(int unitId) =>

@@ -40,11 +40,11 @@ namespace ManKind.Client
             Act(
                 $"export route #{routeId} reset",
                 () => _client.ResetExportRoute(routeId),
-                result: (result) => result switch
+                completed: null, explain: (result) => result switch
                 {
                     CommandResult.NotDocked => "out of reach: drive its Lander within 60 m of its core",
-                    CommandResult.Invalid => "its Lander is loaded or damaged",
-                    CommandResult.NoTrade => "the station no longer buys that resource",
+                    CommandResult.InvalidArgument => "its Lander is loaded or damaged",
+                    CommandResult.NotTraded => "the station no longer buys that resource",
                     _ => null
                 });
         }
@@ -123,7 +123,7 @@ namespace ManKind.Client
             foreach (var ship in _client.Fleet.OrderBy(s => s.Hull))
             {
                 VBoxContainer card = StationCard(box, $"{ship.Kind} · hull #{ship.Hull}");
-                Text(card, EnvironmentName(ship.Environment) + (ship.State == (byte)ShipState.InTransit ? " · arriving" : ""), 0.85f);
+                Text(card, EnvironmentName(ship.Environment) + (ship.State == (byte)ShipState.Arriving ? " · arriving" : ""), 0.85f);
                 if (ship.StationId.Length > 0)
                     Text(card, "Station · " + ship.StationId, 0.85f);
                 // Comparing against the planet the client was welcomed to: the camera is already
@@ -327,7 +327,7 @@ namespace ManKind.Client
             Act(
                 $"food reserve {percent} %",
                 () => _client.SetFoodReserve(coreId, percent),
-                result: (result) => result == CommandResult.Invalid ? "a reserve is a whole percent from 0 to 100" : null);
+                completed: null, explain: (result) => result == CommandResult.InvalidArgument ? "a reserve is a whole percent from 0 to 100" : null);
         }
 
         /// <summary>
@@ -481,6 +481,54 @@ namespace ManKind.Client
             _liveButtons.Add((button, () => PermitCaption(seven), () => PermitRefused(seven)));
         }
 
+        /// <summary>Permit days one button buys: seven, or every day that still fits (at most 28).</summary>
+        private int PermitDays(bool seven) =>
+            _client.View.Haven is { } h ? Math.Min(seven ? 7 : 28, HavenPresentation.ExtendDays(h, h.NowUnixMs)) : 0;
+
+        private string PermitCaption(bool seven)
+        {
+            int days = PermitDays(seven);
+            return days <= 0 ? "No permit days to add"
+                : $"Extend {days} day{(days == 1 ? "" : "s")} · {days * _client.View.Haven.PricePerDay:N0} cr";
+        }
+
+        /// <summary>Refused without days to add, away from the station, or short of credits.</summary>
+        private bool PermitRefused(bool seven)
+        {
+            int days = PermitDays(seven);
+            return days <= 0 || !Docked || _client.View.Credits < days * _client.View.Haven.PricePerDay;
+        }
+
+        private void BuyPermit(bool seven)
+        {
+            int days = PermitDays(seven);
+            if (days > 0)
+                ActTransaction($"settlement permit extended by {days} days",
+                    () => _client.StationTrade(StationOp.BuyPermit, (byte)days));
+        }
+
+        private static bool GiftContact(Contact contact, int player) => contact.PlayerId == player;
+
+        /// <summary>A gift needs a live, graduated Haven, the amount in hand and within the allowance.</summary>
+        private string GiftRefused(int player, long amount)
+        {
+            var haven = _client.View.Haven;
+            long now = haven?.NowUnixMs ?? 0;
+            int index = _client.View.Contacts.FindIndex(contact => GiftContact(contact, player));
+            if (HavenPresentation.GiftRowNote(haven, index, now) is { } note) return note;
+            if (_client.View.Credits < amount) return "not enough credits";
+            long left = haven?.EffectiveGiftAllowance(now) ?? -1;
+            return left >= 0 && amount > left ? HavenPresentation.GiftLimitRefusal(haven, now) : null;
+        }
+
+        private bool GiftEnabled(int player, long amount) => GiftRefused(player, amount) is null;
+
+        private string GiftCaption(int player, long amount) =>
+            GiftRefused(player, amount) is { } why ? $"Give {amount:N0} cr · {why}" : $"Give {amount:N0} cr";
+
+        private void GiveHaven(int player, string name, long amount) =>
+            Act($"gave {amount:N0} cr to {name}", () => _client.GiveCredits(player, amount));
+
         private void BuildHavenGiftButtons(Control row, int player, string name)
         {
             PlayerView view = _client.View;
@@ -501,7 +549,7 @@ namespace ManKind.Client
             foreach (long amount in HavenPresentation.GiftAmounts(haven, now))
             {
                 Button give = Btn(row, $"Give {amount:N0} cr", () => GiveHaven(player, name, amount), GiftEnabled(player, amount));
-                _liveButtons.Add((give, () => GiftCaption(player, amount), () => GiftRefused(player, amount)));
+                _liveButtons.Add((give, () => GiftCaption(player, amount), () => !GiftEnabled(player, amount)));
             }
         }
     }

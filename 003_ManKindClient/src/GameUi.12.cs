@@ -26,6 +26,8 @@ public partial class GameUi : CanvasLayer
         };
     }
 
+    private void Research(TechSpec tech) => Act("researching " + tech.Name, () => _client.StartResearch(tech.Id));
+
     private void BeginResearch(TechSpec tech)
     {
         var view = _client.View;
@@ -195,11 +197,11 @@ public partial class GameUi : CanvasLayer
         var plan = SelectedPlan();
         if (plan is null) return null;
         string progress = plan.Next < plan.Points.Length ? $" · point {plan.Next + 1} of {plan.Points.Length}" : "";
-        if (plan.State == PlanState.Paused) return "Guarding · sheltering from the raid";
-        if (plan.State == PlanState.AwaitingPickup && plan.Op == PlanOp.Board) return "Waiting: board when you return";
+        if (plan.State == PlanState.Sheltering) return "Guarding · sheltering from the raid";
+        if (plan.State == PlanState.ActPending && plan.Op == PlanOp.Board) return "Waiting: board when you return";
         return plan.Op switch
         {
-            PlanOp.Move => "Route" + progress,
+            PlanOp.Waypoints => "Route" + progress,
             PlanOp.Patrol => $"Patrol · {plan.Points.Length} points",
             PlanOp.Follow => "Following " + Unit(plan.Target) + progress,
             PlanOp.Escort => "Escorting " + Unit(plan.Target) + progress,
@@ -298,7 +300,7 @@ public partial class GameUi : CanvasLayer
         // A saved Permits choice from another system falls back to Hangar here, where permits are
         // not offered.
         if (StationSection == "Permits" && !NpcStationServices.HasPermits(System)) StationSection = "Hangar";
-        var facility = StationCard(box, System.StationRole == NpcStationRole.PirateStation ? "Blackwake pirate station" : "Station services");
+        var facility = StationCard(box, System.StationRole == NpcStationRole.PirateHub ? "Blackwake pirate station" : "Station services");
         StationText(facility, System.StationBlurb);
         var status = StationLive(facility, () => ServicesOpen ? "DOCKED · SERVICES ONLINE" :
             Docked ? Leaving ? "DEPARTING · SERVICES CLOSED" : "DOCKING · AWAITING SERVER CONFIRMATION" : "BROWSING · DOCK TO USE SERVICES");
@@ -313,7 +315,7 @@ public partial class GameUi : CanvasLayer
         if (ServicesOpen)
         {
             // Graduated players get no Undock button here.
-            if (_client.View.Introduction != StarterIntroduction.Graduated)
+            if (!_client.View.Haven.Graduated)
                 OrderBtn(facility, () => "Undock" + Eta(ShipOrder.Undock), ShipOrder.Undock, "undocking");
         }
         else if (!Docked)
@@ -355,8 +357,8 @@ public partial class GameUi : CanvasLayer
             if (!UnitCatalog.IsBuildable(kind) || StationUnits(kind) == 0 && _client.View.Cargo.Vehicles.Count(v => v == kind) == 0) continue;
             Heading(hangar, spec.Name);
             StationLive(hangar, () => $"Station {StationUnits(kind):N0} · aboard {_client.View.Cargo.Vehicles.Count(v => v == kind):N0}");
-            StationButton(hangar, $"StationLoad{kind}", () => System.StationName == null ? "Load aboard Plumbline" : $"Load 1 at {System.StationName}", () => StationUnits(kind) == 0 || _client.View.Cargo.Vehicles.Count >= ConstructionVehicleCapacity || !StationCanTransact, () => StationTransaction($"Loading 1 {spec.Name}", StationOp.Load, (byte)kind, 1));
-            StationButton(hangar, $"StationUnload{kind}", () => CargoHubDef.Find(Kernel, System) is { } hub && CargoHubDef.AdmitsKind(hub, kind, FactionId) ? $"Transfer to {hub.Name}" : $"Unload at {System.StationName}", () => !_client.View.Cargo.Vehicles.Contains(kind) || !StationCanTransact, () => StationTransaction($"Unloading 1 {spec.Name}", StationOp.Unload, (byte)kind, 1));
+            StationButton(hangar, $"StationLoad{kind}", () => System.StationName == null ? "Load aboard Plumbline" : $"Load 1 at {System.StationName}", () => StationUnits(kind) == 0 || _client.View.Cargo.Vehicles.Count >= ShipCargo.VehicleSlots || !StationCanTransact, () => StationTransaction($"Loading 1 {spec.Name}", StationOp.LoadVehicle, (byte)kind, 1));
+            StationButton(hangar, $"StationUnload{kind}", () => $"Unload at {System.StationName}", () => !_client.View.Cargo.Vehicles.Contains(kind) || !StationCanTransact, () => StationTransaction($"Unloading 1 {spec.Name}", StationOp.UnloadVehicle, (byte)kind, 1));
         }
         // While a starter builder is waiting, the "no vehicles" note is left out even though the
         // counts are zero.

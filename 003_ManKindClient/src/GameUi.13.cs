@@ -17,7 +17,7 @@ public partial class GameUi : CanvasLayer
         var movement = StationCard(box, "Resource transfer");
         // Falls back to a 3,000 t station capacity when there is no account; the 200 t hold figure
         // is fixed display text.
-        StationLive(movement, () => $"STATION  {Tons(CurrentStationAccount?.Grams.Sum() ?? 0)} / {Tons((long)(CurrentStationAccount?.CapacityGrams ?? 3_000_000_000UL))}\nSHIP HOLD  {Tons(_client.View.Cargo.TotalGrams)} / {Tons(200_000_000L)}");
+        StationLive(movement, () => $"STATION  {Tons(CurrentStationAccount?.Grams.Sum() ?? 0)} / {Tons(CurrentStationAccount?.CapacityGrams ?? 3_000_000_000L)}\nSHIP HOLD  {Tons(_client.View.Cargo.TotalGrams)} / {Tons(200_000_000L)}");
         StationText(movement, "Trade uses this station's inventory. Load goods into the ship here before travelling; unload goods here before selling them.", .8f);
         var resources = Enum.GetValues<ResourceType>(); var options = new OptionButton { Name = "CargoResource", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill }; foreach (var r in resources) options.AddItem(Res(r), (int)r);
         options.Select(Array.IndexOf(resources, _stationCargoResource)); options.ItemSelected += index => _stationCargoResource = resources[(int)index]; movement.AddChild(options);
@@ -33,8 +33,8 @@ public partial class GameUi : CanvasLayer
         ColonistQuantity(settlers, "CargoColonistQuantity", value => _stationColonists = value);
         // Disabled when the station has fewer colonists than requested or loading would push the
         // ship past 60 aboard.
-        StationButton(settlers, "StationLoadColonists", () => $"Load {_stationColonists} colonist(s)", () => (CurrentStationAccount?.Colonists ?? 0) < _stationColonists || _client.View.Cargo.Settlers + _stationColonists > 60, () => StationTransaction($"loaded {_stationColonists} colonist(s)", StationOp.LoadSettlers, 0, _stationColonists));
-        StationButton(settlers, "StationUnloadColonists", () => $"Unload {_stationColonists} colonist(s)", () => _client.View.Cargo.Settlers < _stationColonists, () => StationTransaction($"unloaded {_stationColonists} colonist(s) to the station", StationOp.UnloadSettlers, 0, _stationColonists));
+        StationButton(settlers, "StationLoadColonists", () => $"Load {_stationColonists} colonist(s)", () => (CurrentStationAccount?.Colonists ?? 0) < _stationColonists || _client.View.Cargo.Settlers + _stationColonists > 60, () => StationTransaction($"loaded {_stationColonists} colonist(s)", StationOp.LoadColonists, 0, _stationColonists));
+        StationButton(settlers, "StationUnloadColonists", () => $"Unload {_stationColonists} colonist(s)", () => _client.View.Cargo.Settlers < _stationColonists, () => StationTransaction($"unloaded {_stationColonists} colonist(s) to the station", StationOp.UnloadColonists, 0, _stationColonists));
         StationText(settlers, "Minimum one colonist. Buy colonists into this station account in Trade, then load them here.", .65f);
     }
     /// <summary>
@@ -47,7 +47,7 @@ public partial class GameUi : CanvasLayer
     /// Both the Transfer and Maximum buttons send the full available amount, computed again at
     /// click time. The amount is whole tonnes times T, in grams.
     /// </summary>
-    void CargoButton(Control parent, bool load, bool all) => StationButton(parent, "StationCargo" + (load ? "Load" : "Unload") + (all ? "All" : ""), () => (all ? "Maximum " : "Transfer ") + Tons(StationCargoAvailable(load) * T), () => StationCargoAvailable(load) <= 0, () => { var amount = StationCargoAvailable(load) * T; StationTransaction((load ? "loaded " : "unloaded ") + Tons(amount) + " " + _stationCargoResource, load ? StationOp.LoadCargo : StationOp.UnloadCargo, (byte)_stationCargoResource, amount); });
+    void CargoButton(Control parent, bool load, bool all) => StationButton(parent, "StationCargo" + (load ? "Load" : "Unload") + (all ? "All" : ""), () => (all ? "Maximum " : "Transfer ") + Tons(StationCargoAvailable(load) * T), () => StationCargoAvailable(load) <= 0, () => { var amount = StationCargoAvailable(load) * T; StationTransaction((load ? "loaded " : "unloaded ") + Tons(amount) + " " + _stationCargoResource, load ? StationOp.TakeGoods : StationOp.StoreGoods, (byte)_stationCargoResource, amount); });
     SpinBox ColonistQuantity(Control parent, string name, Action<int> changed)
     {
         var row = Row(parent); row.AddChild(new Label { Text = "Colonists", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
@@ -60,7 +60,7 @@ public partial class GameUi : CanvasLayer
     {
         var market = StationCard(box, "Commodity exchange");
         StationText(market, "Buy into this station account. Sell from this station account. Your ship's hold is changed only in Cargo.", .8f);
-        StationLive(market, () => "Station stock " + Tons(CurrentStationAccount?.Grams.Sum() ?? 0) + " / " + Tons((long)(CurrentStationAccount?.CapacityGrams ?? 3_000_000_000UL)));
+        StationLive(market, () => "Station stock " + Tons(CurrentStationAccount?.Grams.Sum() ?? 0) + " / " + Tons(CurrentStationAccount?.CapacityGrams ?? 3_000_000_000L));
         var resources = Enum.GetValues<ResourceType>().Where(System.Trades).ToArray();
         if (resources.Length == 0) StationText(market, "This station does not trade commodities.", .8f);
         else
@@ -97,7 +97,7 @@ public partial class GameUi : CanvasLayer
             var hangar = StationCard(box, "Ground vehicle purchases");
             StationText(hangar, "Purchased vehicles remain in this station's hangar until you load them. Existing research requirements still apply.", .8f);
             foreach (var unit in UnitCatalog.All.Where(unit => unit.ShipyardPrice > 0 && System.Allows(unit.Tech)))
-                StationButton(hangar, $"StationBuy{unit.Kind}", () => $"Buy {unit.Name} · {unit.ShipyardPrice:N0} cr" + (TechCatalog.Knows(_client.View.Techs, unit.Tech) ? "" : " [needs " + TechCatalog.Get(unit.Tech).Name + "]"), () => !TechCatalog.Knows(_client.View.Techs, unit.Tech) || _client.View.Credits < unit.ShipyardPrice, () => StationTransaction($"bought a {unit.Name} into the station hangar", StationOp.BuyHangarVehicle, (byte)unit.Kind, 0));
+                StationButton(hangar, $"StationBuy{unit.Kind}", () => $"Buy {unit.Name} · {unit.ShipyardPrice:N0} cr" + (TechCatalog.Knows(_client.View.Techs, unit.Tech) ? "" : " [needs " + TechCatalog.Get(unit.Tech).Name + "]"), () => !TechCatalog.Knows(_client.View.Techs, unit.Tech) || _client.View.Credits < unit.ShipyardPrice, () => StationTransaction($"bought a {unit.Name} into the station hangar", StationOp.BuyVehicle, (byte)unit.Kind, 0));
             Btn(hangar, "Owned vehicles · Hangar", () => SelectStationSection("Hangar"));
         }
         BuildStationSkimmers(box);
@@ -112,7 +112,7 @@ public partial class GameUi : CanvasLayer
         var skim = StationCard(box, "Gas skimmers · " + giant); StationLive(skim, () => _client.View.Skimmers == 0 ? "Each skimmer collects 7.2 t of hydrogen an hour into a 100 t tank, even while you are away. Requires Gas Skimming research." : $"{_client.View.Skimmers} skimmer(s) · {Tons(_client.View.SkimmedGrams)} hydrogen ready");
         StationButton(skim, "StationBuySkimmer", () => $"Buy a skimmer · {2500L:N0} cr", () => !TechCatalog.Knows(_client.View.Techs, TechId.GasSkimming) || _client.View.Credits < 2500L, () => StationTransaction("skimmer parked at " + giant, StationOp.BuySkimmer));
         // Collecting requires a skimmer, hydrogen waiting and some free hold space.
-        StationButton(skim, "StationCollectHydrogen", () => "Collect hydrogen into ship hold", () => _client.View.Skimmers <= 0 || _client.View.SkimmedGrams <= 0 || _client.View.Cargo.FreeGrams <= 0, () => StationTransaction("hydrogen collected", StationOp.CollectSkims));
+        StationButton(skim, "StationCollectHydrogen", () => "Collect hydrogen into ship hold", () => _client.View.Skimmers <= 0 || _client.View.SkimmedGrams <= 0 || _client.View.Cargo.FreeGrams <= 0, () => StationTransaction("hydrogen collected", StationOp.CollectHydrogen));
     }
     public KnownResourceMap ResourceKnowledge { get; set; }
     public PlacementTool SurveyPlacement { get; set; }
@@ -146,7 +146,7 @@ public partial class GameUi : CanvasLayer
         if (inspector == null || !GodotObject.IsInstanceValid(inspector) || inspector.IsQueuedForDeletion()) return;
         // Live labels inside the inspector are unregistered before its children are freed, so
         // later updates never write to freed labels.
-        _live.RemoveAll(item => !GodotObject.IsInstanceValid(item.Label) || inspector.IsAncestorOf(item.Label));
+        _live.RemoveAll(item => !GodotObject.IsInstanceValid(item.Item1) || inspector.IsAncestorOf(item.Item1));
         foreach (var child in inspector.GetChildren()) { inspector.RemoveChild(child); child.QueueFree(); }
         BuildSurveySite(inspector, ResourceKnowledge, Terrain.Grid);
     }
@@ -155,7 +155,7 @@ public partial class GameUi : CanvasLayer
         var known = ResourceKnowledge;
         // Without resource knowledge the key depends only on radar positions and ranges, rounded
         // to three decimals, so tiny drifts do not trigger rebuilds.
-        if (known == null) return "offline|" + string.Join(";", Radar.Select(r => $"{r.Pos.X:0.000},{r.Pos.Y:0.000},{r.Range}"));
+        if (known == null) return "offline|" + string.Join(";", Radar.Select(r => $"{r.At.X:0.000},{r.At.Y:0.000},{r.Size}"));
         var s = known.CaptureState();
         // Called here so that reading the signature also revokes outdated recommendations and
         // moves the generation into the returned key.
@@ -196,7 +196,7 @@ public partial class GameUi : CanvasLayer
         // Sorting before Take(10) keeps the chosen buggies stable between refreshes; only the
         // player's own buggies count as observers, and at most ten selected units are examined.
         foreach (var id in _selectedUnits.OrderBy(id => id).Take(10))
-            if (_client.Units.TryGetValue(id, out var unit) && unit.Owner == PlayerId && unit.Kind == ManKind.Sim.Simulation.UnitKind.Buggy)
+            if (_client.Units.TryGetValue(id, out var unit) && unit.Owner == PlayerId && unit.Kind == ManKind.Sim.Simulation.UnitKind.RoverScout)
                 observers.Add(terrain.Grid.CellOf(_client.PositionOf(unit)));
         var vehicles = _client.Units.Values.Where(_client.Counts).Select(unit => terrain.Grid.CellOf(_client.PositionOf(unit))).ToHashSet();
         _recommendations = SurveySiteRecommendations.Search(terrain, placement.Validator, known, ObservedResources(known), observers, vehicles);

@@ -6,8 +6,6 @@ using ManKind.Net;
 using ManKind.Sim.Grid;
 using ManKind.Sim.Numerics;
 using ManKind.Sim.Placement;
-using ManKind.Sim.Research;
-using ManKind.Sim.Settlement;
 using ManKind.Sim.Simulation;
 using ManKind.Sim.Space;
 using ManKind.Sim.Systems;
@@ -202,7 +200,7 @@ public partial class GameUi : CanvasLayer
         // Only selected units that still exist, belong to this player and are Ground Constructors
         // count; anything else in the selection is skipped.
         var constructors = _selectedUnits.Where(id => _client.Units.TryGetValue(id, out var units) && units.Owner == PlayerId
-            && units.Kind == UnitKind.GroundConstructor).Select(id => _client.Units[id]).ToArray();
+            && units.Kind == UnitKind.GroundBuilder).Select(id => _client.Units[id]).ToArray();
         if (constructors.Length > 0)
         {
             // With several builders selected, only the closest one decides whether the site is
@@ -220,7 +218,7 @@ public partial class GameUi : CanvasLayer
     /// <summary>Only a system whose station has the exporter role has the scripted
     /// first-colony guide. Every other system exposes no tutorial UI or checklist.</summary>
     private StarterTutorialView? Tutorial =>
-        System.StationRole == NpcStationRole.Exporter ? _client?.View.Tutorial : null;
+        System.StationRole == NpcStationRole.StartingHub ? _client?.View.Tutorial : null;
 
     /// <summary>
     /// Builds the floating tutorial card once, hidden; visibility and text are set later in
@@ -268,7 +266,7 @@ public partial class GameUi : CanvasLayer
         if (Tutorial is null) return;
         _tutorialHidden = false;
         Rebuild("Tutorial", TutorialSignature(), BuildTutorial);
-        SelectTab("Tutorial", openTray: false);
+        SelectTab("Tutorial");
     }
 
     private void RefreshTutorial()
@@ -276,7 +274,7 @@ public partial class GameUi : CanvasLayer
         var tutorial = Tutorial;
         // The card and tab stay hidden when there is no tutorial for this system or the tutorial
         // is completed.
-        var visible = tutorial is { Stage: not StarterTutorialStage.Completed };
+        var visible = tutorial is { Stage: not StarterTutorialStage.Complete };
         if (tutorial is not null)
         {
             // The chime plays only when the stage moves past the last recorded one while the layer
@@ -325,19 +323,19 @@ public partial class GameUi : CanvasLayer
 
     private string TutorialHeading(StarterTutorialStage stage) => stage switch
     {
-        StarterTutorialStage.BuilderUnavailable => "First flight · dock and load your builder",
-        StarterTutorialStage.SelectDestination => "First flight · undock",
-        StarterTutorialStage.SurveyPlanet => $"1 / 10 · Survey a {HomeName} planet",
-        StarterTutorialStage.FindMineableResource => "2 / 10 · Find a useful site",
+        StarterTutorialStage.CollectBuilder => "First flight · dock and load your builder",
+        StarterTutorialStage.Undock => "First flight · undock",
+        StarterTutorialStage.Survey => $"1 / 10 · Survey a {HomeName} planet",
+        StarterTutorialStage.FindSite => "2 / 10 · Find a useful site",
         StarterTutorialStage.BuildCore => "3 / 10 · Build your first Core",
-        StarterTutorialStage.BuildExtractor => "4 / 10 · Power an Extractor",
+        StarterTutorialStage.PoweredMining => "4 / 10 · Power an Extractor",
         StarterTutorialStage.BuildLab => "5 / 10 · Build a Research Lab",
-        StarterTutorialStage.SelectResearch => "6 / 10 · Start your first research",
-        StarterTutorialStage.CompleteResearch => "7 / 10 · Finish a technology",
+        StarterTutorialStage.FirstResearch => "6 / 10 · Start your first research",
+        StarterTutorialStage.FinishResearch => "7 / 10 · Finish a technology",
         StarterTutorialStage.BuildWorkshop => "8 / 10 · Build a Vehicle Workshop",
-        StarterTutorialStage.QueueHauler => "9 / 10 · Produce a Ground Hauler",
-        StarterTutorialStage.DeliverCargo => "10 / 10 · Make a cargo delivery",
-        StarterTutorialStage.Completed => "First colony tutorial complete",
+        StarterTutorialStage.ProduceHauler => "9 / 10 · Produce a Ground Hauler",
+        StarterTutorialStage.FirstDelivery => "10 / 10 · Make a cargo delivery",
+        StarterTutorialStage.Complete => "First colony tutorial complete",
         _ => "First colony guide"
     };
     /// <summary>
@@ -346,43 +344,43 @@ public partial class GameUi : CanvasLayer
     /// </summary>
     private string CompactTutorialBlocker(StarterTutorialView tutorial)
     {
-        if (tutorial.Stage == StarterTutorialStage.BuilderUnavailable)
+        if (tutorial.Stage == StarterTutorialStage.CollectBuilder)
             return "Dock and load your waiting Ground Builder.";
-        if (tutorial.Stage == StarterTutorialStage.SelectDestination)
+        if (tutorial.Stage == StarterTutorialStage.Undock)
             return $"Leave the station, then choose any {HomeName} planet.";
-        if (tutorial.Stage == StarterTutorialStage.Completed) return "Progress saved · continue at your own pace.";
-        if (tutorial.Stage == StarterTutorialStage.CompleteResearch
-            && tutorial.Blocker == StarterTutorialBlocker.PowerLabForResearch)
+        if (tutorial.Stage == StarterTutorialStage.Complete) return "Progress saved · continue at your own pace.";
+        if (tutorial.Stage == StarterTutorialStage.FinishResearch
+            && tutorial.Blocker == StarterTutorialBlocker.ResearchInProgress)
             return "Keep a Research Lab powered until the technology finishes.";
         return tutorial.Blocker switch
         {
-            StarterTutorialBlocker.PlanetSelectionUnavailable => $"Choose any {HomeName} planet and surface destination.",
-            StarterTutorialBlocker.BuilderUnavailable => "The Builder stays aboard. Survey, then let the ship build your first Core.",
-            StarterTutorialBlocker.SurveyRequired => "Compare known deposits and choose a suitable footprint.",
-            StarterTutorialBlocker.CoreUnavailable => "Place an Outpost Core near your chosen deposit.",
-            StarterTutorialBlocker.CoreUnderConstruction => "Wait for your Core's construction to finish.",
-            StarterTutorialBlocker.ExtractorUnavailable => "Build an Extractor on a deposit and provide power.",
-            StarterTutorialBlocker.ExtractorUnderConstruction => "Wait for your Extractor's construction to finish.",
-            StarterTutorialBlocker.ExtractorPowerLink => "Power link missing · select the Extractor to connect it.",
-            StarterTutorialBlocker.ExtractorPowerOutage => "Insufficient power · check your generator and links.",
-            StarterTutorialBlocker.ExtractorStorageFull => "Storage full · free Core stock room or add storage.",
-            StarterTutorialBlocker.ExtractorResourceSelection => "Select a usable resource in the Extractor's controls.",
-            StarterTutorialBlocker.LabUnavailable => "Build a Research Lab with enough power available.",
-            StarterTutorialBlocker.LabUnderConstruction => "Wait for your lab's construction to finish.",
-            StarterTutorialBlocker.LabPowerLink => "Power link missing · select the lab to connect it.",
-            StarterTutorialBlocker.LabPowerUnavailable => "Insufficient power · check the lab's source and links.",
-            StarterTutorialBlocker.ResearchSelection => "Choose an available technology in Research.",
-            StarterTutorialBlocker.PowerLabForResearch => "Waiting for your powered lab's first research progress.",
-            StarterTutorialBlocker.WorkshopUnavailable => "Build a Vehicle Workshop near stocked Core storage.",
-            StarterTutorialBlocker.WorkshopUnderConstruction => "Wait for your Vehicle Workshop to finish.",
-            StarterTutorialBlocker.WorkshopPowerLink => "Power link missing · connect your workshop.",
-            StarterTutorialBlocker.WorkshopOffline => "Check the workshop's power source and Standby state.",
-            StarterTutorialBlocker.HaulerQueueEmpty => "Queue a Ground Hauler at your Vehicle Workshop.",
-            StarterTutorialBlocker.HaulerProductionStalled => "Supply workshop materials, credits and available crew.",
-            StarterTutorialBlocker.HaulerBlocked => "Clear the factory exit or free compatible Core/Bay parking.",
-            StarterTutorialBlocker.HaulerInProgress => "Wait for the Ground Hauler to finish production.",
-            StarterTutorialBlocker.HaulerUnavailable => $"Deliver cargo by hauler, or unload at {HomeStationName}.",
-            StarterTutorialBlocker.DeliveryUnavailable => "A real cargo handover completes this step.",
+            StarterTutorialBlocker.ChoosePlanet => $"Choose any {HomeName} planet and surface destination.",
+            StarterTutorialBlocker.SurveyGround => "The Builder stays aboard. Survey, then let the ship build your first Core.",
+            StarterTutorialBlocker.FindDeposit => "Compare known deposits and choose a suitable footprint.",
+            StarterTutorialBlocker.PlaceCore => "Place an Outpost Core near your chosen deposit.",
+            StarterTutorialBlocker.CoreConstruction => "Wait for your Core's construction to finish.",
+            StarterTutorialBlocker.PlaceMine => "Build an Extractor on a deposit and provide power.",
+            StarterTutorialBlocker.MineConstruction => "Wait for your Extractor's construction to finish.",
+            StarterTutorialBlocker.MineUnlinked => "Power link missing · select the Extractor to connect it.",
+            StarterTutorialBlocker.MineUnpowered => "Insufficient power · check your generator and links.",
+            StarterTutorialBlocker.MineStorageFull => "Storage full · free Core stock room or add storage.",
+            StarterTutorialBlocker.MineNoResource => "Select a usable resource in the Extractor's controls.",
+            StarterTutorialBlocker.PlaceLab => "Build a Research Lab with enough power available.",
+            StarterTutorialBlocker.LabConstruction => "Wait for your lab's construction to finish.",
+            StarterTutorialBlocker.LabUnlinked => "Power link missing · select the lab to connect it.",
+            StarterTutorialBlocker.LabUnpowered => "Insufficient power · check the lab's source and links.",
+            StarterTutorialBlocker.SelectResearch => "Choose an available technology in Research.",
+            StarterTutorialBlocker.ResearchInProgress => "Waiting for your powered lab's first research progress.",
+            StarterTutorialBlocker.PlaceWorkshop => "Build a Vehicle Workshop near stocked Core storage.",
+            StarterTutorialBlocker.WorkshopConstruction => "Wait for your Vehicle Workshop to finish.",
+            StarterTutorialBlocker.WorkshopUnlinked => "Power link missing · connect your workshop.",
+            StarterTutorialBlocker.WorkshopUnpowered => "Check the workshop's power source and Standby state.",
+            StarterTutorialBlocker.QueueHauler => "Queue a Ground Hauler at your Vehicle Workshop.",
+            StarterTutorialBlocker.FactoryResources => "Supply workshop materials, credits and available crew.",
+            StarterTutorialBlocker.FactoryPadFull => "Clear the factory exit or free compatible Core/Bay parking.",
+            StarterTutorialBlocker.HaulerInProduction => "Wait for the Ground Hauler to finish production.",
+            StarterTutorialBlocker.ConfigureDelivery => $"Deliver cargo by hauler, or unload at {HomeStationName}.",
+            StarterTutorialBlocker.DeliveryInProgress => "A real cargo handover completes this step.",
             _ => "Open Guide for the next step and colony controls."
         };
     }

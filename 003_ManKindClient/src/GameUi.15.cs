@@ -16,66 +16,66 @@ public partial class GameUi : CanvasLayer
     /// </summary>
     string TutorialBlocker(StarterTutorialView tutorial) => tutorial.Stage switch
     {
-        StarterTutorialStage.DockedStation => $"Dock at {HomeStationName} to collect the Ground Builder waiting for you.",
-        StarterTutorialStage.ShipDocked => $"Your builder is aboard. Leave the station, then choose any {HomeName} planet.",
-        StarterTutorialStage.FirstResearchComplete => "Your colony has mined resources, finished a technology, produced a Ground Hauler and delivered cargo. Continue at your own pace.",
-        StarterTutorialStage.FirstResearchStarted when tutorial.Blocker == StarterTutorialBlocker.ResearchProgress =>
+        StarterTutorialStage.CollectBuilder => $"Dock at {HomeStationName} to collect the Ground Builder waiting for you.",
+        StarterTutorialStage.Undock => $"Your builder is aboard. Leave the station, then choose any {HomeName} planet.",
+        StarterTutorialStage.Complete => "Your colony has mined resources, finished a technology, produced a Ground Hauler and delivered cargo. Continue at your own pace.",
+        StarterTutorialStage.FinishResearch when tutorial.Blocker == StarterTutorialBlocker.ResearchInProgress =>
             "Let a powered Research Lab finish a technology. Starting research or making partial progress does not finish this step. Research keeps running while you are away; Standby pauses it.",
         _ => tutorial.Blocker switch
         {
-            StarterTutorialBlocker.StageSite =>
+            StarterTutorialBlocker.ChoosePlanet =>
                 $"Choose any {HomeName} planet and surface destination. Your progress stays saved.",
-            StarterTutorialBlocker.StationBuilder =>
+            StarterTutorialBlocker.SurveyGround =>
                 "Move the ship to discover resources within 200 m. Your Ground Builder stays aboard while the stationary ship builds the first Outpost Core within 150 m. Once the Core is finished, transfer the Builder into it, then Undock from the Core.",
-            StarterTutorialBlocker.Survey =>
+            StarterTutorialBlocker.FindDeposit =>
                 "Keep surveying for a dry Extractor footprint with useful resources. Compare complete 4×4 coverage and output: a tiny overlap produces slowly. Keep the richest known footprints free for Extractors. You choose the site.",
-            StarterTutorialBlocker.Siting =>
+            StarterTutorialBlocker.PlaceCore =>
                  "Select a constructor and place an Outpost Core beside your chosen deposit, keeping rich 4×4 mining footprints clear. Stock and power links reach 120 m; reserve nearby room for your lab and factory.",
             StarterTutorialBlocker.CoreConstruction =>
                  "Your Core is under construction. This step counts when construction finishes.",
-            StarterTutorialBlocker.MineNeedsBuild =>
+            StarterTutorialBlocker.PlaceMine =>
                 "Place an Extractor on known resource ground near your Core; provide a generator and power link.",
             StarterTutorialBlocker.MineConstruction =>
                 "Your Extractor is under construction. It must finish and produce resources to count.",
-            StarterTutorialBlocker.MinePowerLink =>
+            StarterTutorialBlocker.MineUnlinked =>
                 "The Extractor has no power link. Select it and connect an own Core or generator within 120 m.",
-            StarterTutorialBlocker.MinePower =>
+            StarterTutorialBlocker.MineUnpowered =>
                 "The Extractor has insufficient power. Add a generator and check its power links or Standby state.",
-            StarterTutorialBlocker.MineOutputBlocked =>
+            StarterTutorialBlocker.MineStorageFull =>
                 "The Extractor's storage is full. Free room in its connected Core or add storage.",
-            StarterTutorialBlocker.MineSelection =>
+            StarterTutorialBlocker.MineNoResource =>
                 "The Extractor has no usable resource selected. Inspect its footprint and extraction choices.",
-            StarterTutorialBlocker.ResearchBuildable =>
+            StarterTutorialBlocker.PlaceLab =>
                 "Build a Research Lab near your Core, with enough power for the lab and Extractor.",
-            StarterTutorialBlocker.ResearchConstruction =>
+            StarterTutorialBlocker.LabConstruction =>
                 "Your Research Lab is under construction. Wait for it to finish.",
-            StarterTutorialBlocker.FirstResearchPowerLink =>
+            StarterTutorialBlocker.LabUnlinked =>
                 "The Research Lab has no power link. Connect it to an own Core or generator within 120 m.",
-            StarterTutorialBlocker.ResearchPower =>
+            StarterTutorialBlocker.LabUnpowered =>
                 "The Research Lab has insufficient power. Check its power source and Standby state.",
-            StarterTutorialBlocker.ResearchSelection =>
+            StarterTutorialBlocker.SelectResearch =>
                 "Choose an available technology in Research. Its costs come from this planet's Core stock.",
-            StarterTutorialBlocker.ResearchProgress =>
+            StarterTutorialBlocker.ResearchInProgress =>
                 "Research is selected. The step counts once a powered lab makes progress.",
-            StarterTutorialBlocker.FactoryNeedsBuild =>
+            StarterTutorialBlocker.PlaceWorkshop =>
                 "Select your construction ship or Ground Builder and build a Vehicle Workshop near an owned Core. Keep construction materials, credits and crew available in the colony.",
-            StarterTutorialBlocker.FactoryConstruction =>
+            StarterTutorialBlocker.WorkshopConstruction =>
                 "Your Vehicle Workshop is under construction. Finishing the building counts; placing its footprint does not.",
-            StarterTutorialBlocker.FactoryPowerLink =>
+            StarterTutorialBlocker.WorkshopUnlinked =>
                 "The Vehicle Workshop has no power link. Select it and connect an owned Core or generator within 120 m. Its Core stock link supplies production materials.",
-            StarterTutorialBlocker.FactoryPower =>
+            StarterTutorialBlocker.WorkshopUnpowered =>
                 "The Vehicle Workshop needs power to produce vehicles. Check its power link, generator capacity and Standby state, then supply its connected Core with the required materials.",
-            StarterTutorialBlocker.FactoryOrder =>
+            StarterTutorialBlocker.QueueHauler =>
                 "Select your Vehicle Workshop and queue a Ground Hauler. Production uses colony credits, materials and available crew. Buying a hauler at a station does not count as producing one.",
-            StarterTutorialBlocker.FactoryInput =>
+            StarterTutorialBlocker.FactoryResources =>
                 "The workshop is missing production inputs. Inspect its queue and connected Core stock, then provide the required credits, materials and available crew.",
-            StarterTutorialBlocker.FactoryOutput =>
+            StarterTutorialBlocker.FactoryPadFull =>
                 "Factory output is blocked. Move vehicles away from the workshop exit, or free a compatible slot in its linked Core or Vehicle Bay for overflow parking. Queuing a vehicle alone does not complete this step.",
-                StarterTutorialBlocker.FactoryProduction =>
+                StarterTutorialBlocker.HaulerInProduction =>
                  "Your Ground Hauler is in production. Keep the workshop powered and its exit clear. If it enters Core or Vehicle Bay overflow parking, select that building and Undock it before giving ground orders.",
-            StarterTutorialBlocker.HaulerNeedsRoute =>
+            StarterTutorialBlocker.ConfigureDelivery =>
                 $"Select your Ground Hauler; if parked in a Core or Vehicle Bay, Undock it first. To move resources between two owned Cores, bring it within 60 m of the source and configure a Haul route in Colony. Alternatively, load colony goods into your ship, dock at {HomeStationName}, then unload at least 1 t in Cargo. Selling goods already stored at {HomeStationName} does not count.",
-            StarterTutorialBlocker.HaulerRoute =>
+            StarterTutorialBlocker.DeliveryInProgress =>
                  "Wait until cargo actually reaches the destination Core or " + HomeStationName + ". Starting a route, ordering travel or loading your ship does not complete this step. The first positive handover is saved by the server.",
             _ => "Follow the next step when you're ready. Planet and site choices remain yours.",
         },
@@ -91,9 +91,9 @@ public partial class GameUi : CanvasLayer
         // below.
         bool hullNeedsOrbit =
             !_client.ShipHere(_client.SelectedHull) &&
-            tutorial.Stage is StarterTutorialStage.DockedStation or
-                StarterTutorialStage.ShipDocked or StarterTutorialStage.AtSite or
-                StarterTutorialStage.Surveyed;
+            tutorial.Stage is StarterTutorialStage.CollectBuilder or
+                StarterTutorialStage.Undock or StarterTutorialStage.Survey or
+                StarterTutorialStage.FindSite;
         if (hullNeedsOrbit)
             return ("Go to your ship · Fleet", () => SelectTab("Fleet"), true);
         // A transfer between orbit and surface is still in progress. The button stays disabled so
@@ -102,9 +102,9 @@ public partial class GameUi : CanvasLayer
             return ("Orbit transfer in progress", () => { }, false);
         // Station guidance is only actionable from space. On a surface the button shows but stays
         // disabled.
-        if (tutorial.Stage is StarterTutorialStage.DockedStation or StarterTutorialStage.ShipDocked)
+        if (tutorial.Stage is StarterTutorialStage.CollectBuilder or StarterTutorialStage.Undock)
             return ("Open Station guide", () => SelectTab("Station"), InSpace);
-        if (tutorial.Stage == StarterTutorialStage.FirstResearchComplete)
+        if (tutorial.Stage == StarterTutorialStage.Complete)
         {
             return tutorial.Advanced is null
                 ? ("View completed checklist", ShowTutorial, true)
@@ -112,15 +112,15 @@ public partial class GameUi : CanvasLayer
         }
         // This must come before the generic InSpace branch below. Otherwise a player in space at
         // FactoryDone would be sent to Travel instead of to station Cargo unloading.
-        if (tutorial.Stage == StarterTutorialStage.FactoryDone && InSpace)
+        if (tutorial.Stage == StarterTutorialStage.FirstDelivery && InSpace)
             return ($"{HomeStationName} Cargo · unload", () => SelectStationSection("Cargo"), true);
         // Every other stage reached while in space points to planet selection. A StageSite blocker
         // on the surface shows the same label, but disabled.
-        if (InSpace || tutorial.Blocker == StarterTutorialBlocker.StageSite)
+        if (InSpace || tutorial.Blocker == StarterTutorialBlocker.ChoosePlanet)
             return ($"Choose a {HomeName} planet", () => SelectTab("Travel"), InSpace);
         // The label and the click handler test landed/moving separately. The handler re-reads the
         // view when clicked, so it follows the current state even if the label is stale.
-        if (tutorial.Stage is StarterTutorialStage.AtSite or StarterTutorialStage.Surveyed)
+        if (tutorial.Stage is StarterTutorialStage.Survey or StarterTutorialStage.FindSite)
             return (_client.View.ShipLanded is null && !_client.View.ShipMoving
                 ? "Move ship to surface…"
                 : "Open ship Survey", () =>
@@ -131,42 +131,42 @@ public partial class GameUi : CanvasLayer
                         ShowResourceSurvey();
                 }, true);
         // Blockers that need a new building all share the construction entry point.
-        if (tutorial.Blocker is StarterTutorialBlocker.Siting
-            or StarterTutorialBlocker.MineNeedsBuild
-            or StarterTutorialBlocker.ResearchBuildable
-            or StarterTutorialBlocker.FactoryNeedsBuild)
+        if (tutorial.Blocker is StarterTutorialBlocker.PlaceCore
+            or StarterTutorialBlocker.PlaceMine
+            or StarterTutorialBlocker.PlaceLab
+            or StarterTutorialBlocker.PlaceWorkshop)
             return TutorialConstructionAction();
         // An id of 0 means no Core is known yet. The button is enabled only while the player still
         // owns that structure.
         if (tutorial.Blocker == StarterTutorialBlocker.CoreConstruction && tutorial.CoreId > 0)
             return ("Inspect Core construction", () => OpenTutorialBuilding(tutorial.CoreId),
                 OwnTutorialBuilding(tutorial.CoreId));
-        if (tutorial.Stage == StarterTutorialStage.MinePlaced && tutorial.MineId > 0)
+        if (tutorial.Stage == StarterTutorialStage.PoweredMining && tutorial.MineId > 0)
             return ("Select Extractor · power & resources", () => OpenTutorialBuilding(tutorial.MineId),
                 OwnTutorialBuilding(tutorial.MineId));
         // The "is A or B or C" pattern binds as a single pattern, so the LabId > 0 guard applies
         // to all three blockers.
-        if (tutorial.LabId > 0 && tutorial.Blocker is StarterTutorialBlocker.ResearchConstruction
-            or StarterTutorialBlocker.FirstResearchPowerLink or StarterTutorialBlocker.ResearchPower)
+        if (tutorial.LabId > 0 && tutorial.Blocker is StarterTutorialBlocker.LabConstruction
+            or StarterTutorialBlocker.LabUnlinked or StarterTutorialBlocker.LabUnpowered)
             return ("Select Research Lab · power", () => OpenTutorialBuilding(tutorial.LabId),
                 OwnTutorialBuilding(tutorial.LabId));
-        if (tutorial.Stage is StarterTutorialStage.LabFinished or StarterTutorialStage.FirstResearchStarted)
+        if (tutorial.Stage is StarterTutorialStage.FirstResearch or StarterTutorialStage.FinishResearch)
             return ("Open Research", () => SelectTab("Research"), true);
         // As with the lab, WorkshopId > 0 guards every listed factory blocker, and ownership
         // decides whether the button is enabled.
-        if (tutorial.WorkshopId > 0 && tutorial.Blocker is StarterTutorialBlocker.FactoryConstruction
-            or StarterTutorialBlocker.FactoryPowerLink or StarterTutorialBlocker.FactoryPower
-            or StarterTutorialBlocker.FactoryOrder or StarterTutorialBlocker.FactoryInput
-            or StarterTutorialBlocker.FactoryOutput or StarterTutorialBlocker.FactoryProduction)
+        if (tutorial.WorkshopId > 0 && tutorial.Blocker is StarterTutorialBlocker.WorkshopConstruction
+            or StarterTutorialBlocker.WorkshopUnlinked or StarterTutorialBlocker.WorkshopUnpowered
+            or StarterTutorialBlocker.QueueHauler or StarterTutorialBlocker.FactoryResources
+            or StarterTutorialBlocker.FactoryPadFull or StarterTutorialBlocker.HaulerInProduction)
             return ("Select Workshop · production & power", () => OpenTutorialBuilding(tutorial.WorkshopId),
                 OwnTutorialBuilding(tutorial.WorkshopId));
-        if (tutorial.Stage == StarterTutorialStage.ResearchDone)
+        if (tutorial.Stage == StarterTutorialStage.ProduceHauler)
             return ("Open vehicle production", () => SelectTab("Workshops"), true);
-        if (tutorial.Stage == StarterTutorialStage.FactoryDone)
+        if (tutorial.Stage == StarterTutorialStage.FirstDelivery)
         {
             // Once a route is running, only its progress remains to watch, so the player is sent
             // to Colony rather than to the hauler.
-            if (tutorial.Blocker == StarterTutorialBlocker.HaulerRoute)
+            if (tutorial.Blocker == StarterTutorialBlocker.DeliveryInProgress)
                 return ("View cargo routes", () => SelectTab("Colony"), true);
             if (OwnTutorialHauler(tutorial.HaulerId))
                 return ("Ground Hauler · set a route", () => OpenTutorialHauler(tutorial.HaulerId), true);
@@ -213,18 +213,18 @@ public partial class GameUi : CanvasLayer
 
     bool OwnTutorialHauler(int id) =>
         _client.Units.TryGetValue(id, out var hauler) &&
-        hauler.Owner == PlayerId && hauler.Kind == UnitKind.Hauler;
+        hauler.Owner == PlayerId && hauler.Kind == UnitKind.GroundHauler;
 
     int TutorialHaulerParkingId()
     {
         // Parking is only relevant on the surface during FactoryDone. Elsewhere this returns 0,
         // and 0 also means none found.
-        if (Tutorial?.Stage != StarterTutorialStage.FactoryDone || InSpace) return 0;
+        if (Tutorial?.Stage != StarterTutorialStage.FirstDelivery || InSpace) return 0;
         // The lowest id wins, so the button and the click target pick the same building every
         // time. FirstOrDefault yields 0 when nothing matches.
         return _client.Structures.Values
             .Where(b => b.Owner == PlayerId && b.Finished &&
-                (b.Docked?.Contains(UnitKind.Hauler) ?? false))
+                (b.Docked?.Contains(UnitKind.GroundHauler) ?? false))
             .OrderBy(b => b.Id)
             .Select(b => b.Id)
             .FirstOrDefault();
@@ -310,21 +310,21 @@ public partial class GameUi : CanvasLayer
 
         Heading(box, "Saved checklist");
         // First flight comes from the introduction state, not from the tutorial achievement set.
-        Achievement("Complete your first flight", _client.View.Introduction == StarterIntroduction.Done);
+        Achievement("Complete your first flight", _client.View.Introduction == StarterIntroduction.Complete);
         Achievement("Survey the surface", HasAchievement(StarterTutorialAchievement.Surveyed));
-        Achievement("Discover a useful Extractor site", HasAchievement(StarterTutorialAchievement.SitePlanned));
-        Achievement("Finish a Core", HasAchievement(StarterTutorialAchievement.CoreFinished));
-        Achievement("Produce resources with a powered Extractor", HasAchievement(StarterTutorialAchievement.ProductionStarted));
-        Achievement("Finish a Research Lab", HasAchievement(StarterTutorialAchievement.LabFinished));
+        Achievement("Discover a useful Extractor site", HasAchievement(StarterTutorialAchievement.SiteFound));
+        Achievement("Finish a Core", HasAchievement(StarterTutorialAchievement.CoreBuilt));
+        Achievement("Produce resources with a powered Extractor", HasAchievement(StarterTutorialAchievement.MiningProduced));
+        Achievement("Finish a Research Lab", HasAchievement(StarterTutorialAchievement.LabBuilt));
         Achievement("Make your first research progress", HasAchievement(StarterTutorialAchievement.ResearchStarted));
-        Achievement("Finish a technology", HasAchievement(StarterTutorialAchievement.ResearchCompleted));
-        Achievement("Finish a Vehicle Workshop", HasAchievement(StarterTutorialAchievement.WorkshopFinished));
-        Achievement("Produce a Ground Hauler in your factory", HasAchievement(StarterTutorialAchievement.FirstVehicleProduced));
+        Achievement("Finish a technology", HasAchievement(StarterTutorialAchievement.TechCompleted));
+        Achievement("Finish a Vehicle Workshop", HasAchievement(StarterTutorialAchievement.WorkshopBuilt));
+        Achievement("Produce a Ground Hauler in your factory", HasAchievement(StarterTutorialAchievement.HaulerProduced));
         Achievement("Deliver cargo to another Core or " + HomeStationName,
-            HasAchievement(StarterTutorialAchievement.MaterialsDelivered));
+            HasAchievement(StarterTutorialAchievement.DeliveryCompleted));
         // The continue button appears only after the checklist is finished and the server has sent
         // advanced data.
-        if (tutorial.Stage == StarterTutorialStage.FirstResearchComplete &&
+        if (tutorial.Stage == StarterTutorialStage.Complete &&
             tutorial.Advanced is not null)
         {
             Heading(box, "Continue when you're ready");
@@ -332,7 +332,7 @@ public partial class GameUi : CanvasLayer
             var continueButton = Btn(box, "Start advanced colony (optional)", ShowAdvancedTutorial);
             continueButton.Name = "TutorialAdvancedContinue";
         }
-        if (tutorial.Stage == StarterTutorialStage.FactoryDone)
+        if (tutorial.Stage == StarterTutorialStage.FirstDelivery)
         {
             Heading(box, "Delivery options");
             if (InSpace)
@@ -375,6 +375,8 @@ public partial class GameUi : CanvasLayer
         }
         var hide = Btn(box, "Hide tutorial guide", () => SelectTab("Travel"));
         hide.Name = "TutorialPageHide";
+        bool HasAchievement(StarterTutorialAchievement a) => (tutorial.Achievements & a) == a;
+        void Achievement(string text, bool done) => Text(box, (done ? "✓  " : "○  ") + text, 0.8f);
     }
 
     /// <summary>
@@ -385,7 +387,7 @@ public partial class GameUi : CanvasLayer
     string ShipVehiclesSignature() =>
         string.Join(',', _client.View.Cargo.Vehicles) + "|" +
         string.Join(',', _client.Units.Values
-            .Where(u => u.Owner == PlayerId && u.Kind == UnitKind.Ground)
+            .Where(u => u.Owner == PlayerId && u.Kind == UnitKind.GroundBuilder)
             .Select(u => u.Id)
             .OrderBy(id => id)) + "|" +
         string.Join(',', _client.Structures.Values
@@ -403,9 +405,9 @@ public partial class GameUi : CanvasLayer
         if (!_client.Structures.TryGetValue(building, out var garage))
             return Array.Empty<UnitKind>();
         return _client.View.Cargo.Vehicles
-            .Where(kind => kind is UnitKind.Ground or UnitKind.Hauler)
+            .Where(kind => kind is UnitKind.GroundBuilder or UnitKind.GroundHauler)
             .Distinct()
-            .OrderBy(kind => kind is UnitKind.Hauler ? 0 : 1)
+            .OrderBy(kind => kind is UnitKind.GroundHauler ? 0 : 1)
             .ThenBy(kind => kind)
             .ToArray();
     }
@@ -414,10 +416,10 @@ public partial class GameUi : CanvasLayer
     {
         var kinds = ShipVehicleTransferKinds(building);
         // With no saved choice, Ground is requested by default.
-        var requested = _shipTransferKinds.GetValueOrDefault(building, UnitKind.Ground);
+        var requested = _shipTransferKinds.GetValueOrDefault(building, UnitKind.GroundBuilder);
         // A saved choice no longer in cargo falls back to the first available kind, or to Ground
         // when nothing is transferable.
-        return kinds.Contains(requested) ? requested : kinds.FirstOrDefault(UnitKind.Ground);
+        return kinds.Contains(requested) ? requested : kinds.FirstOrDefault(UnitKind.GroundBuilder);
     }
 
     /// <summary>

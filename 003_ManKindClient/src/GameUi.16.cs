@@ -48,16 +48,24 @@ public partial class GameUi {
 			selector.Select(Array.IndexOf(kinds, ShipVehicleTransferKind(building))); selector.Disabled = kinds.Length == 1;
 			// The handler updates the captured local, so the transfer button's closure sends the
 			// kind chosen in this list, not the default read when the row was built.
-			selector.ItemSelected += item => { selectedKind = (UnitKind)(int)selector.GetItemId((int)item); Refresh(); };
+			selector.ItemSelected += item => { selectedKind = (UnitKind)(int)selector.GetItemId((int)item); _shipTransferKinds[building] = selectedKind; };
 			box.AddChild(selector);
 		}
 		// canAct is checked again at click time because the button may stay enabled between live
 		// refreshes.
-		var transfer = Btn(box, ShipVehicleTransferLabel(building), () => { if (canAct is not null && !canAct()) return; _client.TransferShipVehicle(building, selectedKind); Status = "One vehicle begins transfer into the selected parking building's shed."; Refresh(); }, ShipVehicleTransferEnabled(building));
+		var transfer = Btn(box, ShipVehicleTransferLabel(building), () => { if (canAct is not null && !canAct()) return; Act("One vehicle begins transfer into the selected parking building's shed", () => _client.TransferShipVehicles(building, selectedKind)); }, ShipVehicleTransferEnabled(building));
 		transfer.Name = name;
 		// Registered so the label and disabled state follow later changes to cargo and parking.
 		_liveButtons.Add((transfer, () => ShipVehicleTransferLabel(building), () => !ShipVehicleTransferEnabled(building)));
 	}
+	string ShipVehicleTransferLabel(int building) =>
+		ShipVehicleTransferKinds(building).Length == 0 ? "No vehicle aboard to transfer"
+			: $"Transfer a {UnitCatalog.Get(ShipVehicleTransferKind(building)).Name} into #{building}";
+	/// <summary>A transfer needs a vehicle aboard and an own, finished building with a free slot.</summary>
+	bool ShipVehicleTransferEnabled(int building) =>
+		ShipVehicleTransferKinds(building).Length > 0 && _client.Structures.TryGetValue(building, out var garage)
+		&& garage.Owner == PlayerId && garage.Finished
+		&& StructureCatalog.Get(garage.Kind).ParkingSlots > (garage.Docked?.Length ?? 0);
 	void BuildShipVehicleTransfers(Control box) {
 		// Sorted by id so the garage rows keep a stable order between rebuilds.
 		var garages = _client.Structures.Values.Where(s => s.Owner == PlayerId && StructureCatalog.Parks(s.Kind)).OrderBy(s => s.Id).ToArray();
@@ -76,19 +84,19 @@ public partial class GameUi {
 		Sim.Numerics.Vec3d? anchor = Terrain is null ? null : _client.ShipPositionOf(PlayerId, Terrain.Grid) ?? (_client.View.ShipLanded is { } cell ? Terrain.Grid.CellCenter(cell) : null);
 		// Without an anchor every distance is 0, so the lowest-id engineer is chosen; ties are
 		// also broken by id.
-		var engineer = _client.Units.Values.Where(u => u.Owner == PlayerId && u.Kind == UnitKind.Engineer).OrderBy(u => anchor is null ? 0 : (_client.PositionOf(u) - anchor.Value).Length).ThenBy(u => u.Id).FirstOrDefault();
+		var engineer = _client.Units.Values.Where(u => u.Owner == PlayerId && u.Kind == UnitKind.GroundBuilder).OrderBy(u => anchor is null ? 0 : (_client.PositionOf(u) - anchor.Value).Length).ThenBy(u => u.Id).FirstOrDefault();
 		if (engineer is not null) SelectOwnedUnitRequested?.Invoke(engineer.Id);
 	}
 	void ShipVehicleOrders(Control box, string name, bool transferLink = true) {
 		if (transferLink && _client.View.Cargo.Vehicles.Count > 0) Btn(box, "Transfer vehicles…", () => SelectTab("Ship", false)).Name = name + "TransferVehicles";
-		if (_client.Units.Values.Any(u => u.Owner == PlayerId && u.Kind == UnitKind.Engineer)) Btn(box, "Select Ground Builder", SelectGroundBuilder).Name = name + "SelectBuilder";
+		if (_client.Units.Values.Any(u => u.Owner == PlayerId && u.Kind == UnitKind.GroundBuilder)) Btn(box, "Select Ground Builder", SelectGroundBuilder).Name = name + "SelectBuilder";
 	}
 	string SurfaceWorkforceSummary() => $"{_client.View.Settlers:N0} free workers · {_client.View.Crews:N0} assigned";
 	string StructureWorkforceSummary(RemoteStructure structure) {
 		int required = StructureCatalog.Get(structure.Kind).CrewSettlers;
 		// Off takes precedence over the finished state, since a standby building has released its
 		// crew.
-		string state = _client.View.Statuses.GetValueOrDefault(structure.Id).HasFlag(StructureStatus.StandbyLocked)
+		string state = _client.View.Statuses.GetValueOrDefault(structure.Id).HasFlag(StructureStatus.Standby)
 			? $"Off · 0/{required} workers assigned"
 			: structure.Finished
 				? $"{required}/{required} workers assigned"
@@ -99,7 +107,7 @@ public partial class GameUi {
 		if (!structure.Finished) return "Finish construction before turning this building on or off.";
 		if (!StructureCatalog.CanStandby(structure.Kind)) return "This building keeps its assigned crew.";
 		int required = StructureCatalog.Get(structure.Kind).CrewSettlers;
-		bool off = _client.View.Statuses.GetValueOrDefault(structure.Id).HasFlag(StructureStatus.StandbyLocked);
+		bool off = _client.View.Statuses.GetValueOrDefault(structure.Id).HasFlag(StructureStatus.Standby);
 		if (!off) return "Turn off to return its operating workers to the planet's free pool.";
 		// Restarting needs the full crew free on the planet; colonists aboard the ship are not
 		// counted.
@@ -110,19 +118,19 @@ public partial class GameUi {
 	void BuildOperatingToggle(Control row, RemoteStructure structure, Func<bool>? canAct = null) {
 		if (!StructureCatalog.CanStandby(structure.Kind)) return;
 		int id = structure.Id;
-		bool off = _client.View.Statuses.GetValueOrDefault(id).HasFlag(StructureStatus.StandbyLocked);
+		bool off = _client.View.Statuses.GetValueOrDefault(id).HasFlag(StructureStatus.Standby);
 		var button = Btn(row, off ? "Turn on" : "Turn off", () => {
 			// The structure is looked up again at click time because the one captured when the row
 			// was built may be stale, lost or handed to another owner.
 			if (canAct?.Invoke() == false || !_client.Structures.TryGetValue(id, out var current) || current.Owner != PlayerId || !current.Finished) return;
 			// The status is read anew rather than reusing the off flag from build time, so a click
 			// after another toggle sends the opposite state.
-			bool currentlyOff = _client.View.Statuses.GetValueOrDefault(id).HasFlag(StructureStatus.StandbyLocked);
+			bool currentlyOff = _client.View.Statuses.GetValueOrDefault(id).HasFlag(StructureStatus.Standby);
 			int needed = StructureCatalog.Get(current.Kind).CrewSettlers;
 			// The pending entry is keyed by the command id. Only InsufficientResources gets a
 			// custom message, and the worker count in it is read when the result arrives, not when
 			// the click happened.
-			_pending[_client.SetStandby(id, !currentlyOff)] = new Pending($"#{id} turned {(currentlyOff ? "on" : "off")}", false, result => result == CommandResult.InsufficientResources ? $"Insufficient workers: {needed} needed / {_client.View.Settlers:N0} free on planet. Building stays Off. Unload colonists into housing or turn off another staffed building first." : null);
+			_pending[_client.SetStandby(id, !currentlyOff)] = new Pending($"#{id} turned {(currentlyOff ? "on" : "off")}", false, result => result == CommandResult.NotEnoughSettlers ? $"Insufficient workers: {needed} needed / {_client.View.Settlers:N0} free on planet. Building stays Off. Unload colonists into housing or turn off another staffed building first." : null);
 		}, structure.Finished);
 		button.Name = $"OperatingToggle{id}";
 		button.TooltipText = StructureWorkforceReadiness(structure);
@@ -132,7 +140,7 @@ public partial class GameUi {
 			// The tooltip is updated here as a side effect of the label refresh, so it follows the
 			// live state without its own registration.
 			button.TooltipText = StructureWorkforceReadiness(current);
-			return _client.View.Statuses.GetValueOrDefault(id).HasFlag(StructureStatus.StandbyLocked) ? "Turn on" : "Turn off";
+			return _client.View.Statuses.GetValueOrDefault(id).HasFlag(StructureStatus.Standby) ? "Turn on" : "Turn off";
 		}, () => canAct?.Invoke() == false || !_client.Structures.TryGetValue(id, out var current) || current.Owner != PlayerId || !current.Finished));
 	}
 	void BuildWorkforceDetails(VBoxContainer box, RemoteStructure structure) {

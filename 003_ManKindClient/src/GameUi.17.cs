@@ -95,9 +95,9 @@ public partial class GameUi : CanvasLayer
 
     void RequestMove() => MoveSelectionRequested?.Invoke();
     void RequestPatrol() => PlanSelectionRequested?.Invoke(PlanOp.Patrol);
-    void RequestIntercept() => PlanSelectionRequested?.Invoke(PlanOp.Intercept);
-    void RequestJoin() => PlanSelectionRequested?.Invoke(PlanOp.Join);
-    void RequestHold() => PlanSelectionRequested?.Invoke(PlanOp.Hold);
+    void RequestIntercept() => PlanSelectionRequested?.Invoke(PlanOp.Attack);
+    void RequestJoin() => PlanSelectionRequested?.Invoke(PlanOp.Follow);
+    void RequestHold() => PlanSelectionRequested?.Invoke(PlanOp.Guard);
     void RequestStop() => PlanSelectionRequested?.Invoke(PlanOp.Stop);
 
     void OpenBuildTab() => SelectTab("Build", false);
@@ -144,6 +144,6 @@ public partial class GameUi : CanvasLayer
     {
         if (building.Owner != PlayerId || !building.Finished) return false;
         var docked = building.Docked;
-        return docked != null && docked.Contains(UnitKind.Hauler);
+        return docked != null && docked.Contains(UnitKind.GroundHauler);
     }
 }

@@ -19,7 +19,7 @@ public partial class GameUi : CanvasLayer
         var advanced = this.AdvancedTutorial;
         // A parking id only exists during the Assemble stage on the ground. 0 means there is none,
         // and callers test for id > 0.
-        if (advanced is null || advanced.Stage != AdvancedColonyStage.Assemble || this.InSpace) return 0;
+        if (advanced is null || advanced.Stage != AdvancedColonyStage.ProduceLander || this.InSpace) return 0;
         // The lowest id is taken so that the same owned, finished structure with a docked lander
         // is picked every time.
         return this._client.Structures.Values
@@ -55,7 +55,7 @@ public partial class GameUi : CanvasLayer
         Btn(box, action.Label, this.InvokeNextTutorialAction, action.Enabled).Name = "AdvancedTutorialPageAction";
         // The live progress line is only added for the three stages that report progress. Any
         // other stage yields an empty string.
-        if (tutorial.Stage is AdvancedColonyStage.Concrete or AdvancedColonyStage.Polymer or AdvancedColonyStage.Assemble)
+        if (tutorial.Stage is AdvancedColonyStage.Concrete or AdvancedColonyStage.Polymer or AdvancedColonyStage.ProduceLander)
             Live(box, () =>
             {
                 var t = this.AdvancedTutorial;
@@ -63,22 +63,22 @@ public partial class GameUi : CanvasLayer
                 // falls to the empty case.
                 return t?.Stage switch
                 {
-                    AdvancedColonyStage.Concrete => $"Concrete {(t.HasConcrete ? "produced" : "waiting")} · Habitat Food consumed {(t.FoodConsumedGrams / 1e6):0.###}/{(t.FoodRequiredGrams / 1e6):0.###} t",
-                    AdvancedColonyStage.Polymer => $"Polymer {(t.HasPolymer ? "produced" : "waiting")} · population {t.CurrentPopulation:N0}/{t.RequiredPopulation:N0}",
-                    AdvancedColonyStage.Assemble => $"Lander {(t.HasLander ? "manufactured" : "waiting")} · placed {(t.LanderPlaced ? "yes" : "no")} · batch open {(t.MatchingBatchInspected ? "yes" : "no")} · post {(t.LanderQueue?.Posted == true ? "yes" : "no")}",
+                    AdvancedColonyStage.Concrete => $"Concrete {(t.Achievements.HasFlag(StarterTutorialAchievement.ConcreteProduced) ? "produced" : "waiting")}",
+                    AdvancedColonyStage.Polymer => $"Polymer {(t.Achievements.HasFlag(StarterTutorialAchievement.PolymerProduced) ? "produced" : "waiting")}",
+                    AdvancedColonyStage.ProduceLander => $"Lander {(t.Achievements.HasFlag(StarterTutorialAchievement.LanderProduced) ? "manufactured" : "waiting")}",
                     _ => "",
                 };
             });
         if (tutorial.Stage is AdvancedColonyStage.Concrete or AdvancedColonyStage.Polymer)
             Text(box, string.Join("\n", Recipes.All.Select(r => $"{r.Name}: {string.Join(" + ", r.Inputs.Select(i => Tons(i.Grams) + " " + string.Join(" or ", i.AnyOf.Select(Res))))} → {Tons(r.OutputGrams)} {Res(r.Output)} per completed batch.")), 0.7f);
         Heading(box, "Saved colony milestones");
-        Achievement("Produce Concrete in a Processing Plant", StarterTutorialAchievement.AdvancedConcreteProduced);
-        Achievement("Produce Polymer in a Processing Plant", StarterTutorialAchievement.AdvancedPolymerProduced);
-        Achievement("Grow a settler in a Habitat", StarterTutorialAchievement.AdvancedSettlerGrown);
-        Achievement("Manufacture a Lander in an Assembly Plant", StarterTutorialAchievement.AdvancedLanderManufactured);
-        Achievement("Complete a real Lander cargo delivery", StarterTutorialAchievement.AdvancedLanderDelivered);
-        Achievement($"Finish every TL1 technology ({tutorial.CompletedTl1Techs}/{tutorial.RequiredTl1Techs} currently known)", StarterTutorialAchievement.AdvancedTl1ResearchComplete);
-        Text(box, (tutorial.Stage == AdvancedColonyStage.Departure ? "✓  " : "○  ") + "Departure readiness · checked live, not a saved achievement", 0.8f);
+        Achievement("Produce Concrete in a Processing Plant", StarterTutorialAchievement.ConcreteProduced);
+        Achievement("Produce Polymer in a Processing Plant", StarterTutorialAchievement.PolymerProduced);
+        Achievement("Grow a settler in a Habitat", StarterTutorialAchievement.SettlerGrown);
+        Achievement("Manufacture a Lander in an Assembly Plant", StarterTutorialAchievement.LanderProduced);
+        Achievement("Complete a real Lander cargo delivery", StarterTutorialAchievement.LanderDelivered);
+        Achievement($"Finish every TL1 technology ({tutorial.CompletedTl1Techs}/{tutorial.RequiredTl1Techs} currently known)", StarterTutorialAchievement.Tl1Completed);
+        Text(box, (tutorial.Stage == AdvancedColonyStage.Ready ? "✓  " : "○  ") + "Departure readiness · checked live, not a saved achievement", 0.8f);
         Heading(box, "Gate fuel and settlement cover");
         // This falls back to a generic phrase when the exit system id matches no known system.
         var exit = StarSystems.ById(tutorial.ExitSystemId)?.Name ?? "an eligible regional exit";
@@ -103,9 +103,9 @@ public partial class GameUi : CanvasLayer
         if (!this.InSpace)
         {
             Btn(tools, "Ground Builder · Build", () => SelectTab("Build"), true);
-            if (OwnTutorialBuilding(tutorial.PlantId)) Btn(tools, "Plant recipes", () => this.OpenBuilding(tutorial.PlantId), true);
-            if (OwnTutorialBuilding(tutorial.HabitatId)) Btn(tools, "Habitat", () => this.OpenBuilding(tutorial.HabitatId), true);
-            if (OwnTutorialBuilding(tutorial.AssemblyId)) Btn(tools, "Assembly production", () => this.OpenBuilding(tutorial.AssemblyId), true);
+            if (OwnTutorialBuilding(tutorial.PlantId)) Btn(tools, "Plant recipes", () => this.OpenTutorialBuilding(tutorial.PlantId), true);
+            if (OwnTutorialBuilding(tutorial.HabitatId)) Btn(tools, "Habitat", () => this.OpenTutorialBuilding(tutorial.HabitatId), true);
+            if (OwnTutorialBuilding(tutorial.AssemblyId)) Btn(tools, "Assembly production", () => this.OpenTutorialBuilding(tutorial.AssemblyId), true);
             if (OwnTutorialLander(tutorial.LanderId)) Btn(tools, "Lander route", () => OpenTutorialLander(tutorial.LanderId), true);
             Btn(tools, "Research", () => SelectTab("Colony"), true);
             Btn(tools, "Colony stock & routes", () => SelectTab("Colony"), true);
@@ -116,11 +116,12 @@ public partial class GameUi : CanvasLayer
             Btn(tools, "Navigation", () => this.SelectTab("System"), true);
             if (this.System.HasStation)
             {
-                Btn(tools, "Station Trade · buy supplies", () => OpenHubStore(systemView.StorePresets()), true);
-                Btn(tools, "Station Cargo · load ship", () => this.OpenHubTransfer(), true);
+                Btn(tools, "Station Trade · buy supplies", () => this.SelectStationSection("Trade"), true);
+                Btn(tools, "Station Cargo · load ship", () => this.SelectStationSection("Cargo"), true);
             }
         }
-        Btn(box, "Hide tutorial guide", () => this.HidePage(TutorialPage.AdvancedColony), true).Name = "TutorialPageHide";
+        Btn(box, "Hide tutorial guide", () => this.SelectTab("Travel"), true).Name = "TutorialPageHide";
+        void Achievement(string text, StarterTutorialAchievement a) => Text(box, ((tutorial.Achievements & a) == a ? "✓  " : "○  ") + text, 0.8f);
     }
 
     private void BuildCity(VBoxContainer box, int id)
@@ -165,7 +166,7 @@ public partial class GameUi : CanvasLayer
 
     /// <summary>People living in one Housing.</summary>
     private static int HousingSpace =>
-        StructureCatalog.ResidentSpace(StructureKind.Housing);
+        StructureCatalog.ResidentSpace(StructureKind.CityHousing);
 
     private bool Withheld(TechId tech) =>
         CityRules.Withholds(this._client.Welcome is { } welcome ? StarSystems.ByPlanet(welcome.PlanetId) : null, tech);
@@ -255,7 +256,7 @@ public partial class GameUi : CanvasLayer
     private double? PoolFullHours(int id)
     {
         var core = this._client.View.Cores.FirstOrDefault(c => c.Id == id);
-        return core is null ? null : this.PoolFullHours(core, this.ReservePercentOf(core.Id));
+        return core is null ? null : PoolFullHours(core, this.ReservePercentOf(core.Id));
     }
 
     private string CityReserveWarning(int id)
@@ -311,10 +312,10 @@ public partial class GameUi : CanvasLayer
         // passed on to the server.
         this.Act(count > 0 ? $"{count:N0} settled in the city" : $"{-count:N0} drafted out of the city",
             () => this._client.CitySettlers(id, count),
-            failure: result => result switch
+            completed: null, explain: result => result switch
             {
-                CommandResult.InsufficientResources => "not enough idle settlers here, or aboard the hovering ship within 150 m",
-                CommandResult.InvalidAmount when count < 0 => "the city has fewer residents than that",
+                CommandResult.NotEnoughSettlers => "not enough idle settlers here, or aboard the hovering ship within 150 m",
+                CommandResult.InvalidArgument when count < 0 => "the city has fewer residents than that",
                 CommandResult.HousingFull when count > 0 => this.CityOf(id) is { } city
                     ? $"the city is at its cap, {city.Cap:N0}: Housing gives room ({HousingSpace} each), City Services raise its size limit"
                     : "the city is at its cap",
@@ -349,7 +350,7 @@ public partial class GameUi : CanvasLayer
         }
         var text = this.Describe(n, client);
         this.Log(text);
-        if (n.Code is CombatNoticeCode.UnitSighted or CombatNoticeCode.RaidArrived)
+        if (n.Code is CombatNoticeCode.ColonySpotted or CombatNoticeCode.RaidInbound)
             ShowRaidBanner(text);
     }
 
@@ -395,17 +396,17 @@ public partial class GameUi : CanvasLayer
         var where = client is null ? "" : Compass(client, n.Where, n.Bearing);
         var text = n.Code switch
         {
-            CombatNoticeCode.UnitSighted => $"Spotted: a Stray scout fixed your colony{where} and got away. A raid will follow.",
-            CombatNoticeCode.RaidArrived => $"Raid: {n.B} Strays{where}.",
+            CombatNoticeCode.ColonySpotted => $"Spotted: a Stray scout fixed your colony{where} and got away. A raid will follow.",
+            CombatNoticeCode.RaidInbound => $"Raid: {n.B} Strays{where}.",
             CombatNoticeCode.RaidDefeated => "The raid was defeated.",
-            CombatNoticeCode.RaidEnded => (RaidEnd)n.B switch
+            CombatNoticeCode.RaidWithdrew => (RaidEnd)n.B switch
             {
                 RaidEnd.Spent => "The raid withdrew, its strength spent.",
-                RaidEnd.Nothing => "The raid withdrew: nothing left for it to hit.",
+                RaidEnd.NothingLeft => "The raid withdrew: nothing left for it to hit.",
                 _ => "The raid withdrew.",
             },
-            CombatNoticeCode.StructureDestroyed => $"{KindName(n.B, structure: true)} is a husk at 0 HP: buy it back before it explodes (80 % of its price and materials).",
-            CombatNoticeCode.UnitDestroyed => $"{KindName(n.B, structure: false)} destroyed: its crew and cargo are lost.",
+            CombatNoticeCode.StructureHusked => $"{KindName(n.B, structure: true)} is a husk at 0 HP: buy it back before it explodes (80 % of its price and materials).",
+            CombatNoticeCode.VehicleDestroyed => $"{KindName(n.B, structure: false)} destroyed: its crew and cargo are lost.",
             _ => $"Combat notice {(int)n.Code}.",
         };
         return text;

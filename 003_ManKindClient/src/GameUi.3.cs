@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ManKind.Net;
-using ManKind.Sim.Core;
 using ManKind.Sim.Station;
 using ManKind.Sim.Units;
 using Godot;
@@ -70,7 +69,7 @@ public partial class GameUi : CanvasLayer
         _panelTitle.AddThemeFontSizeOverride("font_size", 20);
         _panelTitle.AddThemeColorOverride("font_color", CommandTheme.Cyan);
         title.AddChild(_panelTitle);
-        var close = Btn(title, "Close", ClosePanel, active: true);
+        var close = Btn(title, "Close", ClosePanel, enabled: true);
         close.TooltipText = "Close this panel · Esc";
         panel.AddChild(title);
         // Tabs are hidden. Pages are switched only through the navigation buttons.
@@ -160,7 +159,7 @@ public partial class GameUi : CanvasLayer
                 // The page buttons act as toggles: pressing the page already shown closes the
                 // panel.
                 if (CurrentTab == target) ClosePanel(); else SelectTab(target, false);
-            }, active: !InSpace || page != "Research");
+            }, enabled: !InSpace || page != "Research");
             open.Name = "Open" + page;
             // Galaxy and System open browse views rather than panel pages, so they never stay
             // pressed.
@@ -264,16 +263,16 @@ public partial class GameUi : CanvasLayer
         foreach (var child in _selectionOrders.GetChildren(false).ToArray()) { _selectionOrders.RemoveChild(child); child.QueueFree(); }
         // The old buttons are freed above, so _buildOrder cannot keep pointing at one of them.
         _buildOrder = null;
-        var move = Btn(_selectionOrders, "Move", () => MoveSelectionRequested?.Invoke(), active: !Leaving);
+        var move = Btn(_selectionOrders, "Move", () => MoveSelectionRequested?.Invoke(), enabled: !Leaving);
         move.Name = "SelectedSpaceShipMove";
         if (System.HasStation)
         {
-            var station = Btn(_selectionOrders, "Station", () => SelectTab("Station", false), active: true);
+            var station = Btn(_selectionOrders, "Station", () => SelectTab("Station", false), enabled: true);
             station.Name = "SelectedSpaceShipStation";
         }
         // Tell listeners first, then clear the local ship selection, which also disarms any
         // pending move.
-        var clear = Btn(_selectionOrders, "Clear selection", () => { ClearSelectionRequested?.Invoke(); SetSpaceShipSelection(false, false); }, active: true);
+        var clear = Btn(_selectionOrders, "Clear selection", () => { ClearSelectionRequested?.Invoke(); SetSpaceShipSelection(false, false); }, enabled: true);
         clear.Name = "SelectedSpaceShipClear";
     }
 }

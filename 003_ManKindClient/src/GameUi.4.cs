@@ -119,7 +119,7 @@ public partial class GameUi : CanvasLayer
 				var id = _selectedUnits.First();
 				var unitSpec = UnitCatalog.Get(_client.Units[id].Kind);
 				var carrying = _client.View.UnitCargo.TryGetValue(id, out var basket)
-					? $" / {Tons(basket.Grams)} {basket.Resource}" : "";
+					? $" / {Tons(basket.Item2)} {basket.Item1}" : "";
 				_selectionStatus.Text = $"{Math.Max(0, unitSpec.Hp - _client.View.UnitDamage.GetValueOrDefault(id)):N0} / {unitSpec.Hp:N0} HP / {unitSpec.SpeedMetersPerSecond} m/s{carrying}"
 					+ (HasGroundBuilder ? "\nConstruction and repair within 60 m" : "")
 					+ (WaitingRouteOf(id) is { } waiting ? $"\n{WaitingLine(waiting)}" : "");
@@ -172,7 +172,7 @@ public partial class GameUi : CanvasLayer
 		if (_selectedUnits.Count == 1 && _client.Units.TryGetValue(_selectedUnits.First(), out var orderedUnit))
 		{
 			var selectedId = orderedUnit.Id;
-			if (orderedUnit.Kind == UnitKind.FreightTruck)
+			if (orderedUnit.Kind == UnitKind.GroundHauler)
 				Btn(_selectionOrders, "Haul route", () => OpenLogistics(selectedId), true)
 					.Name = "SelectedHaulRoute";
 			else if (UnitCatalog.IsLander(orderedUnit.Kind))
@@ -207,7 +207,7 @@ public partial class GameUi : CanvasLayer
 		{
 			if (building.Kind == StructureKind.ResearchLab)
 				Btn(_selectionOrders, "Research", () => SelectTab("Research", false), true);
-			if (building.Kind is StructureKind.GarageTruck or StructureKind.GarageRocket)
+			if (building.Kind is StructureKind.VehicleWorkshop or StructureKind.AssemblyPlant)
 				Btn(_selectionOrders, "Produce vehicles", () => SelectTab("Selection", false), true);
 			else if (StructureCatalog.Get(building.Kind).ParkingSlots > 0)
 				Btn(_selectionOrders, "Cargo & vehicles", () => SelectTab("Selection", false), true);
@@ -274,9 +274,9 @@ public partial class GameUi : CanvasLayer
 			BuildCity(box, id);
 		if (building.Finished)
 			BuildFoodReserve(box, building);
-		if (building.Kind is StructureKind.GarageTruck or StructureKind.GarageRocket)
+		if (building.Kind is StructureKind.VehicleWorkshop or StructureKind.AssemblyPlant)
 			BuildWorkshops(box, id);
-		if (building.Kind == StructureKind.Plant)
+		if (building.Kind == StructureKind.ProcessingPlant)
 			BuildPlants(box, id);
 		if (building.Kind == StructureKind.ResearchLab)
 			Btn(box, "Open research", () => SelectTab("Research", false), true);

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ManKind.Net;
-using ManKind.Sim.Buildings;
 using ManKind.Sim.Grid;
-using ManKind.Sim.Sessions;
 using ManKind.Sim.Simulation;
 using ManKind.Sim.Station;
-using ManKind.Sim.Stats;
 using ManKind.Sim.Terrain;
 using Godot;
 
@@ -124,7 +121,7 @@ public partial class GameUi : CanvasLayer
     /// the player asked for, to the command log.</summary>
     private void CompleteCommand(int req, CommandResult result, int id)
     {
-        if (result == CommandResult.Ratelimit)
+        if (result == CommandResult.RateLimited)
         {
             if (_pending.Remove(req, out var refused)) refused.Completed?.Invoke(result);
             _acknowledged.Remove(req);                  // a refusal is an answer too
@@ -235,15 +232,15 @@ public partial class GameUi : CanvasLayer
     public void RunStationDemoPurchases()
     {
         var orders = new Queue<(StationOp Op, byte Catalog, long Amount, string What)>();
-        if (_client.View.Introduction == StarterIntroduction.Exercise)
-            orders.Enqueue((StationOp.LoadGroundBuilder, 0, 0, "Ground Builder loaded"));
-        orders.Enqueue((StationOp.BuyHull, (byte)HullClass.Scout, 0,
+        if (_client.View.Introduction == StarterIntroduction.CollectBuilder)
+            orders.Enqueue((StationOp.LoadStarterBuilder, 0, 0, "Ground Builder loaded"));
+        orders.Enqueue((StationOp.BuyVehicle, (byte)UnitKind.RoverScout, 0,
             "Rover Scout bought into station hangar"));
-        orders.Enqueue((StationOp.LoadHull, (byte)HullClass.Scout, 0, "Rover Scout loaded"));
+        orders.Enqueue((StationOp.LoadVehicle, (byte)UnitKind.RoverScout, 0, "Rover Scout loaded"));
         // 20_000_000 is the amount passed for "20 t" in this order's units.
-        orders.Enqueue((StationOp.BuyOre, (byte)ResourceClass.Iron, 20_000_000L,
+        orders.Enqueue((StationOp.Buy, (byte)ResourceType.Iron, 20_000_000L,
             "20 t Iron bought into station storage"));
-        orders.Enqueue((StationOp.LoadOre, (byte)ResourceClass.Iron, 20_000_000L,
+        orders.Enqueue((StationOp.TakeGoods, (byte)ResourceType.Iron, 20_000_000L,
             "20 t Iron loaded"));
 
         // Each order is sent only after the previous one is answered, whatever the result, so a
@@ -252,7 +249,7 @@ public partial class GameUi : CanvasLayer
         {
             if (orders.Count == 0) return;
             var order = orders.Dequeue();
-            Act(order.What, () => _client.SendStationOrder(order.Op, order.Catalog, order.Amount),
+            Act(order.What, () => _client.StationTrade(order.Op, order.Catalog, order.Amount),
                 _ => SendNext(), quiet: _ => true);
         }
         SendNext();
@@ -404,7 +401,7 @@ public partial class GameUi : CanvasLayer
 
     /// <summary>Finds a panel control by its text, for automatic GUI walks. With <paramref name="row"/>,
     /// only the row of that name.</summary>
-    public Button? FindButton(string text, string? row = null) => Find(_root, row, text);
+    public Button? FindButton(string text, string? row = null) => FindButton(_root, row, text);
 
     /// <summary>Rebuilds the section pages for space or the planet surface. Called when travel changes
     /// the mode.</summary>

@@ -127,7 +127,7 @@ public partial class GameUi : CanvasLayer
             string.Join(",", view.Extractors.Select(e => $"{e.Id}{e.Resource}")) + "|" +
             string.Join(",", view.Routes.Select(r => r.Id)) + "|" +
             string.Join(",", _client.Structures.Keys.OrderBy(k => k)) + "|" +
-            _client.Units.Values.Count(u => u.Owner == PlayerId && u.Kind == UnitKind.Scout) + "|" + LanderRoutesSignature() + "|" +
+            _client.Units.Values.Count(u => u.Owner == PlayerId && u.Kind == UnitKind.RoverScout) + "|" + LanderRoutesSignature() + "|" +
             _client.Units.Values.Count(u => u.Owner == PlayerId && UnitCatalog.IsLander(u.Kind)) + "|" +
             string.Join(",", _client.Structures.Values.Where(s => s.Owner == PlayerId)
                 .OrderBy(s => s.Id).Select(s => $"{s.StockLink}:{s.PowerLink}:{s.Finished}")) + "|" +
@@ -299,8 +299,8 @@ public partial class GameUi : CanvasLayer
                     return " · " + ShipStatus.Clock(estimate.Ticks, TickRate?.Invoke() ?? 10);
                 case CommandResult.Busy:
                     return " · busy";
-                case CommandResult.NoFuel:
-                    return " · " + Describe(CommandResult.NoFuel);
+                case CommandResult.NotEnoughResources:
+                    return " · " + Describe(CommandResult.NotEnoughResources);
             }
         }
         return "";
@@ -342,7 +342,7 @@ public partial class GameUi : CanvasLayer
     {
         switch (_client.View.Introduction)
         {
-            case StarterIntroduction.LoadBuilder:
+            case StarterIntroduction.CollectBuilder:
                 Text(box, "Your Plumbline is an unarmed construction ship.");
                 Heading(box, ServicesOpen ? "First flight · 2 of 3: load your builder" : "First flight · 1 of 3: dock");
                 Text(box, "Your Ground Builder is waiting at " + HomeStationName + ". It already belongs to you and costs nothing to load.");

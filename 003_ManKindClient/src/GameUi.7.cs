@@ -44,7 +44,7 @@ public partial class GameUi : CanvasLayer
             // visible.
             Btn(row, "Deliver", () => ActTransaction(
                 $"delivered {Tons(c.Grams)} {c.Resource} for {c.Reward:N0} credits",
-                () => _client.StationTrade(StationOp.DeliverContract, 0, c.Id)), inService);
+                () => _client.StationTrade(StationOp.Fulfill, 0, c.Id)), inService);
         }
     }
 
@@ -62,13 +62,13 @@ public partial class GameUi : CanvasLayer
         if (InHomeSystem && !NoCollar)
         {
             var stage = _client.View.Introduction;
-            if (stage == StarterIntroduction.AwaitingFirstDock || stage == StarterIntroduction.AwaitingBuilderUndock)
+            if (stage == StarterIntroduction.CollectBuilder || stage == StarterIntroduction.Undock)
             {
                 Text(box, "Select the station to start your first flight: dock, load your Ground Builder, then undock.", 0.85f);
                 // A persistent route back into the guided demo, even out of the purchase view.
                 Btn(box, "Open the Station guide", () => SelectTab("Station", false));
             }
-            else if (_client.View.Introduction == StarterIntroduction.AwaitingFirstCore && techs == 0ul)
+            else if (_client.View.Introduction == StarterIntroduction.Complete && techs == 0ul)
             {
                 Text(box, "View a surface to look around. Send your ship to that planet from Navigation, then use Fleet’s Go to when it arrives. Choose a surface destination, select the hovering ship, and build your first Outpost Core within 150 m.", 0.85f);
                 if (Tutorial != null) Btn(box, "Open first-colony checklist", ShowTutorial);
@@ -125,13 +125,13 @@ public partial class GameUi : CanvasLayer
                 var wake = gate.WakeTech == 0 ? "" : TechCatalog.Get(gate.WakeTech).Name;
                 // Its wake technology is complete, so do not present the generic
                 // "awaiting" case as though the player has not unlocked it.
-                Text(box, w == GateState.Frontier
+                Text(box, w == GateState.Awake
                     ? gate.Name + ": awake. Your " + wake + " is complete and it answers your ship, but nothing answers from the other side yet: Tech Level 4 is the next part of the game."
                     : gate.Name + ": dormant." + (wake == "" ? "" : " It stirs once you know " + wake + "."), 0.7f);
                 continue;
             }
             var to = StarSystems.ById(gate.GateTo);
-            if (w == GateState.OpenToPlayer)
+            if (w == GateState.Open)
             {
                 // GateRules.FuelNeeded is compared in grams (T per tonne) against the fixed 5 t
                 // per transit. The extra "carry" hint only appears when the trip needs more than
@@ -226,7 +226,7 @@ public partial class GameUi : CanvasLayer
     private void BuildResearch(VBoxContainer box)
     {
         var v = _client.View;
-        Heading(box, "Research"); Live(box, () => $"Studying: {(v.ResearchTarget == 0 ? "idle" : TechCatalog.Get(v.ResearchTarget).Name)} / {(v.LabPowered ? $"powered, {Math.Min(v.LabSecondsStored, v.LabSecondsNeeded):N0} / {v.LabSecondsNeeded:N0} lab s"
+        Heading(box, "Research"); Live(box, () => $"Studying: {(v.ResearchTarget == 0 ? "idle" : TechCatalog.Get(v.ResearchTarget).Name)} / {(v.ResearchLabs > 0 ? $"powered, {Math.Min(v.ResearchProgress[(int)v.ResearchTarget], TechCatalog.Get(v.ResearchTarget).LabSeconds):N0} / {TechCatalog.Get(v.ResearchTarget).LabSeconds:N0} lab s"
             : $"need {StructureCatalog.Get(StructureKind.ResearchLab).PowerUsed} power")}");
         Text(box, "Research needs a powered lab and keeps running while you're away. Several labs work together. Resource costs come from one of your cores on this planet, and payment and progress stay with this planet.", 0.6f);
         foreach (var level in TechCatalog.Levels)
@@ -235,11 +235,11 @@ public partial class GameUi : CanvasLayer
             // and the player isn't held behind a closed gate. Every system of a lower tech level
             // must also already be opened.
             var beyondGate = level > System.TechLevel && !HavenPresentation.BeyondClosedGate(v, System)
-                && StarSystems.All.Where(s => s.TechLevel < level).All(HavenPresentation.Opened);
+                && StarSystems.All.Where(s => s.TechLevel < level).All(s => _client.IsCharted(s.Id));
             var awaitingGate = level > System.TechLevel;
             // Outside the PvP region the reason shown is the region. Inside it, the reason is a
             // system of the needed tech level.
-            var why = System.Region != SystemRegion.Pvp ? "requires PvP" : $"requires a TL{level} system";
+            var why = System.Region != SystemRegion.PvP ? "requires PvP" : $"requires a TL{level} system";
             Heading(box, (level == 1 ? "Tech Level 1" : level == 2 ? "Tech Level 2 (frontier)" : level == 3 ? "Tech Level 3 (deep space)" : $"Tech Level {level}")
                 + (beyondGate ? " · beyond the gate" : awaitingGate ? " · " + why : ""));
             // Skip(1) drops the first catalog entry, so the list starts from the second tech.
@@ -265,7 +265,7 @@ public partial class GameUi : CanvasLayer
                 name.AutowrapMode = TextServer.AutowrapMode.WordSmart;
                 row.AddChild(name);
                 if (note != "") { var l = new Label { Text = note }; l.Modulate = known ? new Color(0.6f, 1f, 0.6f, 1f) : new Color(1, 1, 1, 0.6f); row.AddChild(l); }
-                else Btn(row, "Research", () => ActualiseTech(t.Id), true);
+                else Btn(row, "Research", () => BeginResearch(t), true);
             }
         }
         // The closing banner depends on the highest fully completed level. Level 0 shows the
@@ -274,7 +274,7 @@ public partial class GameUi : CanvasLayer
         // Math.Max clamps an expired permit at zero so the countdown never goes negative.
         if (v.Haven != null && tl == 0)
             HavenLive(box, h => "The home permit runs out: "
-                + HavenPresentation.Duration(Math.Max(0, v.HavenPermitExpiresUnixMs - h.NowUnixMs)));
+                + HavenPresentation.Remaining(Math.Max(h.NowUnixMs, h.EndOfCoverUnixMs), h.NowUnixMs));
         if (v.Haven != null && tl == 1)
         {
             HavenLive(box, h => HavenPresentation.GateNotice(h, h.NowUnixMs)).Modulate = new Color(0.75f, 0.75f, 1f, 1f);

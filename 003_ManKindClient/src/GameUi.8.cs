@@ -123,7 +123,7 @@ public partial class GameUi : CanvasLayer
                 () => TravelRequested?.Invoke(System.SpaceEnvironmentId), true);
             return;
         }
-        if (view.Cores.Count == 0 && view.Introduction is StarterIntroduction.Entrance or StarterIntroduction.ConstructionComplete)
+        if (view.Cores.Count == 0 && view.Introduction is StarterIntroduction.None or StarterIntroduction.Complete)
             Text(box, "Select the ship, choose Build and finish an Outpost Core nearby. Transfer your Ground Builder into its garage, then Undock it to start independent ground construction.", 0.85f);
         Live(box, () => $"{(_client.View.ShipMoving ? "Flying · 20 m/s" : "Hovering")}. Aboard: "
             + $"{_client.View.Cargo.Settlers} settlers, {string.Join(", ", _client.View.Cargo.Vehicles.Select(k => UnitCatalog.Get(k).Name + (System.Allows(UnitCatalog.Get(k).Tech) ? "" : " (cannot transfer in " + System.Name + ")")).DefaultIfEmpty("no vehicles"))}");
@@ -167,7 +167,7 @@ public partial class GameUi : CanvasLayer
             if (_client.View.ShipLanded is not { } ship || Terrain is null) return;
             var here = Terrain.Grid.CellCenter(ship);
             var near = _client.Units.Values
-                .Where(u => u.Owner == PlayerId && u.Kind != UnitKind.Settler
+                .Where(u => u.Owner == PlayerId && u.Kind != UnitKind.Generic
                     && (_client.PositionOf(u) - here).Length * Terrain.Grid.Radius <= 40).ToList();
             // Vehicles that are refused are reported one by one and then left out. At most four of
             // the rest board in one transaction.
@@ -235,7 +235,7 @@ public partial class GameUi : CanvasLayer
             var state = _client.View;
             var core = ShipCargoCore();
             if (core is null) return load ? "Load" : "Unload";
-            return load ? $"Load {state.ShipCargoGrams[(int)resource] / T} t"
+            return load ? $"Load {core.StockGrams[(int)resource] / T} t"
                 : all ? $"Unload all {state.Cargo.Grams[(int)resource] / T} t"
                 : $"Unload {_shipCargoTonnes} t";
         }
@@ -248,18 +248,18 @@ public partial class GameUi : CanvasLayer
             // whose amount may differ.
             return load
                 ? state.Cargo.Grams[(int)resource] > 0 && core.StockGrams[(int)resource] >= T
-                : state.ShipCargoGrams[(int)resource] > 0
+                : state.Cargo.Grams[(int)resource] > 0
                     && core.CapacityGrams - core.ReservedGrams >= _shipCargoTonnes * T;
         }
         void Act()
         {
-            ActTransaction(load ? $"{Tons(State().ShipCargoGrams[(int)resource])} {resource} boarded"
-                : $"{Tons(State().Cargo.Grams[(int)resource])} {resource} delivered to core",
+            ActTransaction(load ? $"{Tons((long)ShipCargoCore()!.StockGrams[(int)resource])} {resource} boarded"
+                : $"{Tons(_client.View.Cargo.Grams[(int)resource])} {resource} delivered to core",
                 () => load
                     ? _client.LoadShip(0, resource,
                         (long)ShipCargoCore()!.StockGrams[(int)resource], null, 0)
                     : _client.UnloadShip(0, resource,
-                        all ? (long)State().Cargo.Grams[(int)resource] : _shipCargoTonnes * T, 0));
+                        all ? (long)_client.View.Cargo.Grams[(int)resource] : _shipCargoTonnes * T, 0));
         }
     }
 

@@ -86,11 +86,11 @@ public partial class GameUi : CanvasLayer {
 				_client.View.Cores.FirstOrDefault(c => c.Id == pool) is { } stock ? StorageSummary(stock) : "");
 			HFlowContainer flow = new();
 			box.AddChild(flow);
-			Btn(flow, "Dock vehicles within 30 m", () => _client.ParkingDock(id), area.Slots.Count < spec.ParkingSlots);
+			Btn(flow, "Dock vehicles within 30 m", () => _client.DockUnit(0, id), area.Slots.Count < spec.ParkingSlots);
 			if (view.Cargo.Vehicles.Count > 0)
 				ShipVehicleTransferButton(flow, id, $"ParkingTransferVehicles{id}", () => !selectedId.HasValue || SelectedStructureId == selectedId);
 			long cost = area.Slots.Sum(d => Repair.VehicleCost(d.Kind, d.Unpaid));
-			if (cost > 0) Btn(flow, $"Repair ({cost:N0} cr)", () => _client.ParkingRepair(id));
+			if (cost > 0) Btn(flow, $"Repair ({cost:N0} cr)", () => _client.RepairDocked(id));
 			if (StructureCatalog.IsCore(seen.Kind) && view.ReceivingCore != id)
 				Btn(flow, "Receive shipments here", () => _client.SetReceivingCore(id));
 			for (int slotIndex = 0; slotIndex < area.Slots.Count; slotIndex++) {
@@ -101,16 +101,16 @@ public partial class GameUi : CanvasLayer {
 					: d.Grams > 0 ? $" · {Tons(d.Grams)} {d.Resource} of {Tons(capacity)}"
 					: " · empty, carries " + Tons(capacity);
 				// Integrity is capped at the maximum for display only.
-				Live(box, () => $"{UnitCatalog.Get(d.Kind).Name} #{d.ParkedUnit}, {Math.Min(d.Integrity, d.MaximumIntegrity)}% of {d.MaximumIntegrity}% integrity{cargo}");
+				Live(box, () => $"{UnitCatalog.Get(d.Kind).Name} in slot {slot + 1}, {Math.Max(0, UnitCatalog.Get(d.Kind).Hp - d.Damage)} / {UnitCatalog.Get(d.Kind).Hp} HP{cargo}");
 				HFlowContainer transfers = new();
 				box.AddChild(transfers);
-				Btn(transfers, "Undock", () => _client.ParkingUndock(id, slot));
+				Btn(transfers, "Undock", () => _client.UndockUnit(id, slot));
 				if (d.Grams > 0) {
 					string ParkingUnloadText() => $"Unload {Tons(d.Grams)} {d.Resource}";
 					// Unloading is blocked when the pool core is missing from the latest view or
 					// has no usable space left.
 					bool ParkingUnloadBlocked() => _client.View.Cores.FirstOrDefault(c => c.Id == pool) is not { } stock || stock.FreeGrams <= 0;
-					Button button = Btn(transfers, ParkingUnloadText(), () => _client.ParkingUnload(id, slot), !ParkingUnloadBlocked());
+					Button button = Btn(transfers, ParkingUnloadText(), () => _client.UnloadDocked(id, slot), !ParkingUnloadBlocked());
 					button.Name = $"ParkedUnload{id}_{slot}";
 					_liveButtons.Add((button, ParkingUnloadText, ParkingUnloadBlocked));
 				}
@@ -142,7 +142,7 @@ public partial class GameUi : CanvasLayer {
 								_parkedResources[key] = selected;
 								if (load is { } button) button.Name = $"ParkedLoad{id}_{slot}_{selected}";
 							}).Disabled = resources.Length == 1;
-							load = Btn(box, ParkingLoadText(), () => _client.ParkingLoad(id, slot, chosen, Qty(parkedQuantity)), !ParkingLoadBlocked());
+							load = Btn(box, ParkingLoadText(), () => _client.LoadDocked(id, slot, chosen, Qty(parkedQuantity)), !ParkingLoadBlocked());
 							load.Name = $"ParkedLoad{id}_{slot}_{chosen}";
 							_liveButtons.Add((load, ParkingLoadText, ParkingLoadBlocked));
 						}
@@ -176,7 +176,7 @@ public partial class GameUi : CanvasLayer {
 		source = null;
 		if (InSpace || Terrain is null || !_client.HasView ||
 			!_client.Units.TryGetValue(unitId, out RemoteUnit unit) || unit.Owner != PlayerId ||
-			(lander ? !UnitCatalog.IsLander(unit.Kind) : unit.Kind != UnitKind.HeavyHauler) || Refused(unitId) is not null) return false;
+			(lander ? !UnitCatalog.IsLander(unit.Kind) : unit.Kind != UnitKind.GroundHauler) || Refused(unitId) is not null) return false;
 		var nearest = NearestRouteCore(unitId);
 		// The source core must be within 60 m. A null nearest value also fails this pattern.
 		if (nearest is not { metres: <= 60d }) return false;
@@ -197,7 +197,7 @@ public partial class GameUi : CanvasLayer {
 	/// each resource reaches T, since that alone decides which resources can be picked.
 	/// </summary>
 	string LogisticsSignature() => $"{_routeHaulerId}:{_routeLanderId}|" +
-		string.Join(";", _client.Units.Values.Where(u => u.Owner == PlayerId && (u.Kind == UnitKind.HeavyHauler || UnitCatalog.IsLander(u.Kind))).OrderBy(u => u.Id)
+		string.Join(";", _client.Units.Values.Where(u => u.Owner == PlayerId && (u.Kind == UnitKind.GroundHauler || UnitCatalog.IsLander(u.Kind))).OrderBy(u => u.Id)
 			.Select(u => NearestRouteCore(u.Id) is not { } n ? $"{u.Id}:{u.Kind}:none" : $"{u.Id}:{u.Kind}:{n.core.Id}:{n.metres <= 60d}")) + "|" +
 		string.Join(";", _client.View.Cores.OrderBy(c => c.Id).Select(c => $"{c.Id}:{c.CapacityGrams}:{c.ReservedGrams}:{string.Join(',', c.StockGrams.Select(g => g >= T))}"));
 
@@ -235,7 +235,7 @@ public partial class GameUi : CanvasLayer {
 		if (!_client.Units.TryGetValue(unitId, out RemoteUnit unit) || unit.Owner != PlayerId) return;
 		// Haulers and landers keep separate route slots. Any other unit kind leaves the panel
 		// unchanged.
-		if (unit.Kind == UnitKind.HeavyHauler) _routeHaulerId = unitId;
+		if (unit.Kind == UnitKind.GroundHauler) _routeHaulerId = unitId;
 		else if (UnitCatalog.IsLander(unit.Kind)) _routeLanderId = unitId;
 		else return;
 		_logisticsFocusUnit = unitId;
@@ -276,5 +276,7 @@ public partial class GameUi : CanvasLayer {
 		ResourcePicker(box, name, resources, selected, value => _routeResources[unitId] = value);
 		return selected;
 	}
+	/// <summary>The grams a tonne spinner asks for; nothing without a spinner.</summary>
+	static long Qty(SpinBox box) => box is null ? 0 : (long)box.Value * T;
 }
 }

@@ -110,7 +110,7 @@ public partial class GameUi
             // arguments.
             Btn(row, "Recall", () => Act("hauler recalled", () => _client.HaulRoute(id, 0, 0, 0)));
         }
-        var idle = _client.Units.Values.Where(u => u.Owner == PlayerId && u.Kind == UnitKind.Hauler).ToList();
+        var idle = _client.Units.Values.Where(u => u.Owner == PlayerId && u.Kind == UnitKind.GroundHauler).ToList();
         if (Terrain == null || v.Cores.Count < 2) { Text(box, $"With two cores (either kind) and a Ground Hauler (workshop or {HomeStationName} shipyard), a hauler can shuttle 20 t loads between them, also while you're away.", 0.6f); return; }
         if (idle.Count == 0) { Text(box, $"No idle Ground Hauler. Build one at a Vehicle Workshop or an Assembly Plant, or buy one at {HomeStationName}.", 0.6f); return; }
         idle = idle.OrderBy(u => u.Id).ToList();
@@ -124,14 +124,19 @@ public partial class GameUi
         FocusLogistics(controls, _routeHaulerId);
     }
 
+    /// <summary>The start button's words: restart when the vehicle already runs a route.</summary>
+    private string RouteStartText(int unitId, string what) =>
+        !_client.Units.ContainsKey(unitId) ? $"The {what} is gone"
+        : RouteSource(unitId, what == "lander", out _) ? $"Start {what} route" : $"Start {what} route (drive within 60 m of a core)";
+
     private void BuildHaulerRouteEditor(VBoxContainer box, int unitId)
     {
         RouteSourceLine(box, unitId);
         var near = NearestRouteCore(unitId);
-        if (!RouteResourcePicker(box, unitId, near?.Core, "HaulerResource").HasValue) return;
+        if (!RouteResourcePicker(box, unitId, near?.core, "HaulerResource").HasValue) return;
         // The source core is left out of the destinations; with no core nearby, near is null and
         // every core stays eligible.
-        var destinations = _client.View.Cores.Where(c => c.Id != near?.Core.Id).OrderBy(c => c.Id).ToArray();
+        var destinations = _client.View.Cores.Where(c => c.Id != near?.core.Id).OrderBy(c => c.Id).ToArray();
         if (destinations.Length == 0) { Text(box, "Build another core to receive this hauler's cargo.", 0.65f); return; }
         // A remembered destination that has since vanished falls back to the first remaining core,
         // and the corrected value is stored so the start button acts on what the picker shows.
@@ -139,7 +144,7 @@ public partial class GameUi
         if (destinations.All(c => c.Id != destination)) destination = destinations[0].Id;
         _haulDestinations[unitId] = destination;
         Text(box, "Destination core", 0.65f);
-        var destinationSelect = new OptionButton { Name = "HaulerDestination", SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var destinationSelect = new OptionButton { Name = "HaulerDestination", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         for (int i = 0; i < destinations.Length; i++)
         {
             destinationSelect.AddItem($"Core #{destinations[i].Id}", destinations[i].Id);
@@ -149,11 +154,11 @@ public partial class GameUi
         // id here.
         destinationSelect.ItemSelected += value => _haulDestinations[unitId] = (int)destinationSelect.GetItemId((int)value);
         box.AddChild(destinationSelect);
-        string StartText() => ConfigureHaulerRouteText(unitId);
+        string StartText() => RouteStartText(unitId, "hauler");
         // Checked again on each refresh, so the start button disables itself if the vehicle or the
         // destination core disappears after the panel was built.
         bool Blocked() => !_client.Units.ContainsKey(unitId) || _client.View.Cores.All(c => c.Id != destination);
-        void Start() => Act("hauler route started", () => _client.ConfigureHaulerRoute(unitId, destination));
+        void Start() => Act("hauler route started", () => _client.HaulRoute(unitId, NearestRouteCore(unitId)?.core.Id ?? 0, destination, _routeResources.GetValueOrDefault(unitId)));
         var start = Btn(box, StartText(), Start, !Blocked());
         start.Name = "StartHaulerRoute";
         _liveButtons.Add((start, StartText, Blocked));
@@ -163,12 +168,12 @@ public partial class GameUi
     {
         RouteSourceLine(box, unitId);
         var near = NearestRouteCore(unitId);
-        if (!RouteResourcePicker(box, unitId, near?.Core, "LanderResource").HasValue || Terrain == null) return;
+        if (!RouteResourcePicker(box, unitId, near?.core, "LanderResource").HasValue || Terrain == null) return;
         var destinations = new List<(string Text, LanderMode Mode, string Destination, int Core)>();
         if (this.System.HasStation)
             destinations.Add(($"Export to {this.System.StationName}", LanderMode.Export, "", 0));
-        destinations.AddRange(this.System.PlanetIds.Where(p => p != near?.Core.World).Select(p => ("Ship to " + (Worlds.ById(p)?.DisplayName ?? p), LanderMode.Planet, p, 0)));
-        destinations.AddRange(_client.View.Cores.Where(c => c.Id != near?.Core.Id).OrderBy(c => c.Id).Select(c => ("Ship to Core #" + c.Id, LanderMode.Core, "", c.Id)));
+        destinations.AddRange(this.System.PlanetIds.Where(p => p != Terrain.Definition.Id).Select(p => ("Ship to " + (Worlds.ById(p)?.DisplayName ?? p), LanderMode.Ship, p, 0)));
+        destinations.AddRange(_client.View.Cores.Where(c => c.Id != near?.core.Id).OrderBy(c => c.Id).Select(c => ("Ship to Core #" + c.Id, LanderMode.Ship, "", c.Id)));
         if (destinations.Count == 0) { Text(box, "No other colony destination is available in this system.", 0.65f); return; }
         // Lander destinations are remembered as (mode, planet, core) rather than by index, because
         // the list order changes as cores and the station come and go.
@@ -178,7 +183,7 @@ public partial class GameUi
         selected = (destinations[selectedIndex].Mode, destinations[selectedIndex].Destination, destinations[selectedIndex].Core);
         _landerDestinations[unitId] = selected;
         Text(box, "Destination", 0.65f);
-        var select = new OptionButton { Name = "LanderDestination", SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var select = new OptionButton { Name = "LanderDestination", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         // Here the item id is the list index, so the handler below can read the entry straight
         // from destinations.
         for (int i = 0; i < destinations.Count; i++) select.AddItem(destinations[i].Text, i);
@@ -193,11 +198,11 @@ public partial class GameUi
         };
         box.AddChild(select);
         Live(box, () => $"Each trip lifts 30 t to {destinations.Find(x => x.Mode == selected.Item1 && x.Destination == selected.Item2 && x.Core == selected.Item3).Text}.");
-        string StartText() => ConfigureLanderRouteText(unitId);
+        string StartText() => RouteStartText(unitId, "lander");
         // Each mode is checked against what it needs: export needs a station, core mode needs the
         // core to still exist, planet mode needs the planet to still be in this system.
-        bool Blocked() => !_client.Units.ContainsKey(unitId) || !(selected.Item1 == LanderMode.Export ? this.System.HasStation : selected.Item1 == LanderMode.Core ? _client.View.Cores.Any(c => c.Id == selected.Item3) : this.System.PlanetIds.Contains(selected.Item2));
-        void Start() => Act("lander route started", () => _client.ConfigureLanderRoute(unitId, selected.Item1, selected.Item2, selected.Item3));
+        bool Blocked() => !_client.Units.ContainsKey(unitId) || !(selected.Item1 == LanderMode.Export ? this.System.HasStation : selected.Item3 != 0 ? _client.View.Cores.Any(c => c.Id == selected.Item3) : this.System.PlanetIds.Contains(selected.Item2));
+        void Start() => Act("lander route started", () => _client.LanderRoute(unitId, NearestRouteCore(unitId)?.core.Id ?? 0, selected.Item1, _routeResources.GetValueOrDefault(unitId), selected.Item2, selected.Item3));
         var start = Btn(box, StartText(), Start, !Blocked());
         start.Name = "StartLanderRoute";
         _liveButtons.Add((start, StartText, Blocked));
@@ -220,7 +225,7 @@ public partial class GameUi
         Vec3d at = Terrain.Grid.CellCenter(structure.Anchor);
         // Only non-ship vehicles within 30 m of the anchor cell centre are counted, giving a local
         // message before any request goes out.
-        if (_client.Units.Values.Count(u => u.Owner == PlayerId && u.Kind != UnitKind.Ship && (_client.PositionOf(u) - at).Length * Terrain.Grid.Radius <= 30) == 0)
+        if (_client.Units.Values.Count(u => u.Owner == PlayerId && u.Kind != UnitKind.Generic && (_client.PositionOf(u) - at).Length * Terrain.Grid.Radius <= 30) == 0)
         {
             Log($"No vehicle of yours within 30 m of #{structureId}: drive one there first.");
             return;
@@ -248,7 +253,7 @@ public partial class GameUi
                 // same time left.
                 string held = x.Batch is { } batch ? $"{Tons(Recipes.Get(batch).OutputGrams)} {Recipes.Get(batch).Name} due in {left / 60}:{left % 60:00}" : "nothing held";
                 var status = _client.View.Statuses.GetValueOrDefault(id);
-                return $"#{id} · {held} · next: {Recipes.Get(x.Recipe).Name}" + (status == StructureStatus.Ok ? "" : " · " + StatusText(status));
+                return $"#{id} · {held} · next: {Recipes.Get(x.Recipe).Name}" + (status == StructureStatus.None ? "" : " · " + StatusText(status));
             });
             var row = Row(box);
             var lab = new Label { Text = $"#{id} next batch" };

@@ -125,14 +125,14 @@ namespace ManKind.Client
         /// </summary>
         private static string AdvancedTutorialHeading(AdvancedColonyStage stage) => stage switch
         {
-            AdvancedColonyStage.Materials => "1 / 7 · Produce Concrete",
-            AdvancedColonyStage.Consumables => "2 / 7 · Produce Polymer",
-            AdvancedColonyStage.Habitat => "3 / 7 · Grow your colony",
-            AdvancedColonyStage.Factory => "4 / 7 · Manufacture a Lander",
-            AdvancedColonyStage.Distribution => "5 / 7 · Complete a Lander delivery",
-            AdvancedColonyStage.Research => "6 / 7 · Finish Tech Level 1",
-            AdvancedColonyStage.Preparation => "7 / 7 · Prepare for gate travel",
-            AdvancedColonyStage.Complete => "Advanced colony · ready to depart",
+            AdvancedColonyStage.Concrete => "1 / 7 · Produce Concrete",
+            AdvancedColonyStage.Polymer => "2 / 7 · Produce Polymer",
+            AdvancedColonyStage.HabitatGrowth => "3 / 7 · Grow your colony",
+            AdvancedColonyStage.ProduceLander => "4 / 7 · Manufacture a Lander",
+            AdvancedColonyStage.LanderDelivery => "5 / 7 · Complete a Lander delivery",
+            AdvancedColonyStage.FinishTl1 => "6 / 7 · Finish Tech Level 1",
+            AdvancedColonyStage.PrepareDeparture => "7 / 7 · Prepare for gate travel",
+            AdvancedColonyStage.Ready => "Advanced colony · ready to depart",
             _ => "Advanced colony (optional)"
         };
 
@@ -143,43 +143,43 @@ namespace ManKind.Client
         /// </summary>
         private string CompactAdvancedTutorialBlocker(AdvancedColonyTutorialView t) => t.Blocker switch
         {
-            AdvancedColonyBlocker.OwnedPlanet => "View a colony planet to continue production and logistics.",
-            AdvancedColonyBlocker.ConcreteBuilding => "Build a Processing Plant with a Ground Builder.",
-            AdvancedColonyBlocker.ConcreteFinish => "Wait for your Processing Plant to finish.",
-            AdvancedColonyBlocker.ConcreteCore => "Check the plant's stock Core link and its separate power link.",
-            AdvancedColonyBlocker.ConcretePower => "Restore power to the Processing Plant.",
-            AdvancedColonyBlocker.ConcreteSelect => "Select Concrete in the plant's recipe controls.",
-            AdvancedColonyBlocker.ConcreteSelectAfterPolymer => "Select Polymer in the plant's recipe controls.",
-            AdvancedColonyBlocker.ConcreteInputs => "Supply the recipe's inputs to Core storage in reach.",
-            AdvancedColonyBlocker.ConcreteStorageSpace => "Free Core storage room for the finished batch.",
-            AdvancedColonyBlocker.ConcreteDelivery => "Keep the plant working until its output reaches storage.",
-            AdvancedColonyBlocker.HabitatBuilding => "Research Habitat, then build housing with room to grow.",
-            AdvancedColonyBlocker.HabitatPopulation => "Build a Habitat and supply Food and Water.",
-            AdvancedColonyBlocker.HabitatFinish => "Wait for the Habitat to finish.",
-            AdvancedColonyBlocker.HabitatCore => "Check the Habitat's stock Core link and its separate power link.",
-            AdvancedColonyBlocker.HabitatPower => "Restore power to the Habitat.",
-            AdvancedColonyBlocker.HabitatCapacity => "Free housing capacity so a new settler can be born.",
-            AdvancedColonyBlocker.HabitatSupplies => "Supply 2 t Food and 2 t Water in Core storage in reach.",
-            AdvancedColonyBlocker.HabitatGrowth => "Keep housing and supplies ready for the next shift.",
-            AdvancedColonyBlocker.FactoryBuilding => "Research Assembly Plant for Lander production.",
-            AdvancedColonyBlocker.FactoryCreation => "Build an Assembly Plant with a Ground Builder.",
-            AdvancedColonyBlocker.FactoryFinish => "Wait for the Assembly Plant to finish.",
-            AdvancedColonyBlocker.FactoryCore => "Check the Assembly Plant's stock Core link and its separate power link.",
-            AdvancedColonyBlocker.FactoryPower => "Restore power to the Assembly Plant.",
-            AdvancedColonyBlocker.FactoryQueue => "Queue a Lander in your Assembly Plant.",
-            AdvancedColonyBlocker.FactorySupplies => "Supply the factory's materials, credits and crew.",
-            AdvancedColonyBlocker.FactoryExit => "Clear the factory exit or compatible overflow parking.",
-            AdvancedColonyBlocker.LanderProduction => "Wait for the factory to finish your Lander.",
-            AdvancedColonyBlocker.LandingRoute =>
+            AdvancedColonyBlocker.ChoosePlanet => "View a colony planet to continue production and logistics.",
+            AdvancedColonyBlocker.PlacePlant => "Build a Processing Plant with a Ground Builder.",
+            AdvancedColonyBlocker.PlantConstruction => "Wait for your Processing Plant to finish.",
+            AdvancedColonyBlocker.PlantUnlinked => "Check the plant's stock Core link and its separate power link.",
+            AdvancedColonyBlocker.PlantUnpowered => "Restore power to the Processing Plant.",
+            AdvancedColonyBlocker.SelectConcreteRecipe => "Select Concrete in the plant's recipe controls.",
+            AdvancedColonyBlocker.SelectPolymerRecipe => "Select Polymer in the plant's recipe controls.",
+            AdvancedColonyBlocker.ProcessingInputs => "Supply the recipe's inputs to Core storage in reach.",
+            AdvancedColonyBlocker.ProcessingStorageFull => "Free Core storage room for the finished batch.",
+            AdvancedColonyBlocker.ProcessingInProgress => "Keep the plant working until its output reaches storage.",
+            AdvancedColonyBlocker.ResearchHabitat => "Research Habitat, then build housing with room to grow.",
+            AdvancedColonyBlocker.PlaceHabitat => "Build a Habitat and supply Food and Water.",
+            AdvancedColonyBlocker.HabitatConstruction => "Wait for the Habitat to finish.",
+            AdvancedColonyBlocker.HabitatUnlinked => "Check the Habitat's stock Core link and its separate power link.",
+            AdvancedColonyBlocker.HabitatUnpowered => "Restore power to the Habitat.",
+            AdvancedColonyBlocker.HabitatHousingFull => "Free housing capacity so a new settler can be born.",
+            AdvancedColonyBlocker.HabitatFoodWater => "Supply 2 t Food and 2 t Water in Core storage in reach.",
+            AdvancedColonyBlocker.GrowthInProgress => "Keep housing and supplies ready for the next shift.",
+            AdvancedColonyBlocker.ResearchAssemblyPlant => "Research Assembly Plant for Lander production.",
+            AdvancedColonyBlocker.PlaceAssemblyPlant => "Build an Assembly Plant with a Ground Builder.",
+            AdvancedColonyBlocker.AssemblyConstruction => "Wait for the Assembly Plant to finish.",
+            AdvancedColonyBlocker.AssemblyUnlinked => "Check the Assembly Plant's stock Core link and its separate power link.",
+            AdvancedColonyBlocker.AssemblyUnpowered => "Restore power to the Assembly Plant.",
+            AdvancedColonyBlocker.QueueLander => "Queue a Lander in your Assembly Plant.",
+            AdvancedColonyBlocker.FactoryResources => "Supply the factory's materials, credits and crew.",
+            AdvancedColonyBlocker.FactoryPadFull => "Clear the factory exit or compatible overflow parking.",
+            AdvancedColonyBlocker.LanderInProduction => "Wait for the factory to finish your Lander.",
+            AdvancedColonyBlocker.ConfigureLanderDelivery =>
                 "Configure or repair a Lander route: check source goods, destination and storage.",
-            AdvancedColonyBlocker.LandingCompletion => "Wait until a Lander hands cargo to its destination.",
-            AdvancedColonyBlocker.ResearchCatalogueUnavailable => "Finish all TL1 technologies · " +
+            AdvancedColonyBlocker.LanderDeliveryInProgress => "Wait until a Lander hands cargo to its destination.",
+            AdvancedColonyBlocker.CompleteTl1 => "Finish all TL1 technologies · " +
                                                                $"{t.CompletedTl1Techs}/{t.RequiredTl1Techs} complete.",
-            AdvancedColonyBlocker.DepartureReturn => $"Return to {HomeName} to prepare a gate departure.",
-            AdvancedColonyBlocker.DepartureFuel => $"Load {Tons(t.FuelRequiredGrams)} {Res(t.Fuel)} into your ship, including the return reserve.",
-            AdvancedColonyBlocker.GateClosed => "The regional gates are currently closed by the server.",
-            AdvancedColonyBlocker.GraduationReview => "Complete the current home-zone graduation requirements.",
-            _ => t.Stage == AdvancedColonyStage.Complete
+            AdvancedColonyBlocker.ReturnToHome => $"Return to {HomeName} to prepare a gate departure.",
+            AdvancedColonyBlocker.LoadGateFuel => $"Load {Tons(t.FuelRequiredGrams)} {Res(t.Fuel)} into your ship, including the return reserve.",
+            AdvancedColonyBlocker.GatesClosed => "The regional gates are currently closed by the server.",
+            AdvancedColonyBlocker.GraduationRequired => "Complete the current home-zone graduation requirements.",
+            _ => t.Stage == AdvancedColonyStage.Ready
                 ? "Current gate and fuel checks pass. Your next destination is yours to choose."
                 : "Open the chapter for colony controls and the next step."
         };
@@ -193,54 +193,54 @@ namespace ManKind.Client
             var compact = CompactAdvancedTutorialBlocker(t);
             var detail = t.Blocker switch
             {
-                AdvancedColonyBlocker.OwnedPlanet => $"Choose one of your colony planets in {HomeName}. Completed milestones stay saved when you visit " +
+                AdvancedColonyBlocker.ChoosePlanet => $"Choose one of your colony planets in {HomeName}. Completed milestones stay saved when you visit " +
                        "another planet; the controls here describe your current location.",
-                AdvancedColonyBlocker.ConcreteBuilding or AdvancedColonyBlocker.HabitatPopulation or AdvancedColonyBlocker.FactoryCreation =>
+                AdvancedColonyBlocker.PlacePlant or AdvancedColonyBlocker.PlaceHabitat or AdvancedColonyBlocker.PlaceAssemblyPlant =>
                     "Select your Ground Builder and use its Build order beside a finished owned Core with the required materials. On an empty planet, establish a Core first or return to your existing colony. Transfer a builder from the ship into an owned Core or compatible garage first, then Undock it; the construction ship builds the starter structures only.",
-                AdvancedColonyBlocker.ConcreteCore or AdvancedColonyBlocker.HabitatCore or AdvancedColonyBlocker.FactoryCore =>
+                AdvancedColonyBlocker.PlantUnlinked or AdvancedColonyBlocker.HabitatUnlinked or AdvancedColonyBlocker.AssemblyUnlinked =>
                     "Link this building's stock to a finished owned Core within 120 m. Separately connect its power " +
                     "link to an owned Core or generator within 120 m. Check both links: the stock Core must be finished, " +
                     "and its inventory link is separate from the power source.",
-                AdvancedColonyBlocker.ConcretePower or AdvancedColonyBlocker.HabitatPower or AdvancedColonyBlocker.FactoryPower =>
+                AdvancedColonyBlocker.PlantUnpowered or AdvancedColonyBlocker.HabitatUnpowered or AdvancedColonyBlocker.AssemblyUnpowered =>
                     "Check power capacity, links and Standby. A completed building needs working power before it can " +
                     "produce, grow settlers or manufacture vehicles.",
-                AdvancedColonyBlocker.ConcreteSelect or AdvancedColonyBlocker.ConcreteSelectAfterPolymer =>
+                AdvancedColonyBlocker.SelectConcreteRecipe or AdvancedColonyBlocker.SelectPolymerRecipe =>
                     "Select the Processing Plant to change its next-batch recipe. Changing the recipe does not replace " +
                     "a batch already being processed. Buying Concrete or Polymer does not count as producing it.",
-                AdvancedColonyBlocker.ConcreteInputs =>
+                AdvancedColonyBlocker.ProcessingInputs =>
                     $"Select the plant for its exact recipe inputs. Mine local Soil/Rock for Concrete and Oil/Gas for Polymer; " +
                     $"keep good mining footprints free and haul any missing inputs. Stock the linked Core or your other Cores " +
                     $"within 120 m before each shift. The guide never buys or grants inputs.",
-                AdvancedColonyBlocker.ConcreteStorageSpace =>
+                AdvancedColonyBlocker.ProcessingStorageFull =>
                     "Output must reach the plant's linked Core to count. Ship stock out, free space or increase storage. " +
                     "A queued or held batch alone does not complete this step.",
-                AdvancedColonyBlocker.ConcreteDelivery =>
+                AdvancedColonyBlocker.ProcessingInProgress =>
                     "Processing Plants share a 10-minute shift. This step " +
                     "counts when finished output is delivered to Core storage, rather than when you select a recipe " +
                     "or commit its inputs.",
-                AdvancedColonyBlocker.HabitatBuilding =>
+                AdvancedColonyBlocker.ResearchHabitat =>
                     "Open Research on your colony planet. A powered Research Lab completes the technology; buying " +
                     "colonists does not count as Habitat growth.",
-                AdvancedColonyBlocker.HabitatCapacity or AdvancedColonyBlocker.HabitatSupplies or AdvancedColonyBlocker.HabitatGrowth =>
+                AdvancedColonyBlocker.HabitatHousingFull or AdvancedColonyBlocker.HabitatFoodWater or AdvancedColonyBlocker.GrowthInProgress =>
                     "A powered Habitat grows one settler on a 10" +
                     "-minute shift when housing is available and it can consume 2 t Food and 2 t Water from your " +
                     "Cores in reach. Keep local Food and Water production supplied to Core storage for repeated growth. " +
                     "Buying or unloading colonists does not count as a birth.",
-                AdvancedColonyBlocker.FactoryBuilding =>
+                AdvancedColonyBlocker.ResearchAssemblyPlant =>
                     "Open Research on your colony planet. The Assembly Plant is the factory that manufactures Landers; " +
                     "the Vehicle Workshop builds ground vehicles.",
-                AdvancedColonyBlocker.FactoryQueue =>
+                AdvancedColonyBlocker.QueueLander =>
                     "Select your Assembly Plant and queue a Lander. Manufacturing consumes colony materials, credits and " +
                     "available crew. A purchased Lander does not satisfy this production step.",
-                AdvancedColonyBlocker.FactorySupplies =>
+                AdvancedColonyBlocker.FactoryResources =>
                     "Inspect the Assembly Plant's queue and stock link. Materials are taken from colony storage; keep credits and available crew ready too.",
-                AdvancedColonyBlocker.FactoryExit =>
+                AdvancedColonyBlocker.FactoryPadFull =>
                     "Move vehicles away from the factory exit. Vehicle Bays and Command Cores accept Landers in " +
                     "overflow parking; an Outpost Core's small vehicle slots do not.",
-                AdvancedColonyBlocker.LanderProduction =>
+                AdvancedColonyBlocker.LanderInProduction =>
                     "Keep the Assembly Plant powered and its exit clear. If your Lander enters overflow parking, select " +
                     "its Vehicle Bay or Command Core and Undock it before creating a route.",
-                AdvancedColonyBlocker.LandingRoute or AdvancedColonyBlocker.LandingCompletion =>
+                AdvancedColonyBlocker.ConfigureLanderDelivery or AdvancedColonyBlocker.LanderDeliveryInProgress =>
                     "Select an owned Lander near its source Core and open Orbital route. Stock the source with at least 1 t " +
                     "of the chosen resource. Export a resource traded at " + HomeStationName + ", or choose another " +
                     "owned Core with free storage. Inspect stalled routes for missing source goods, an invalid destination " +
@@ -248,23 +248,23 @@ namespace ManKind.Client
                     "For interplanetary shipments, inspect storage on the destination planet too; goods already in flight " +
                     "still need room there. A positive cargo handover must finish; merely setting a route, launching " +
                     "or selling stock already at the station does not count.",
-                AdvancedColonyBlocker.ResearchCatalogueUnavailable =>
+                AdvancedColonyBlocker.CompleteTl1 =>
                     "Open Research and finish every TL1 technology. Several powered labs can work together; " +
                     "research and colony production continue while you are away.",
-                AdvancedColonyBlocker.DepartureReturn =>
+                AdvancedColonyBlocker.ReturnToHome =>
                     $"Visit {HomeName}'s system space before the guide can verify an actual outbound gate. Inspect the " +
                     "galaxy map to compare routes; the guide does not move your ship.",
-                AdvancedColonyBlocker.DepartureFuel =>
+                AdvancedColonyBlocker.LoadGateFuel =>
                     "Buy fuel into personal station storage, then use Cargo to load it into the ship. Station or " +
                     "colony stock is not carried fuel. Keep the return reserve aboard; leaving enough fuel is checked " +
                     "again when you order a jump.",
-                AdvancedColonyBlocker.GateClosed =>
+                AdvancedColonyBlocker.GatesClosed =>
                     "Your colony achievements remain saved. Gate reopening is an authoritative server rule; " +
                     "the tutorial cannot open a closed gate.",
-                AdvancedColonyBlocker.GraduationReview =>
+                AdvancedColonyBlocker.GraduationRequired =>
                     "Check Research and the Permit office for the current live graduation rules. Completing this guide does not " +
                     "extend settlement cover or postpone colony removal.",
-                _ => t.Stage == AdvancedColonyStage.Complete
+                _ => t.Stage == AdvancedColonyStage.Ready
                     ? "This is a live readiness check, not a jump or a permanent reward. Unloading fuel or a gate-policy change " +
                       "can make it pending again. Open Navigation to choose a route and issue your own order."
                     : "Wait for the building or production to finish. The server records real results and saves them across travel and reconnects."
@@ -278,7 +278,7 @@ namespace ManKind.Client
         /// Chooses the card button as label, click action and enabled flag. The checks run in
         /// priority order, and the first match wins.
         /// </summary>
-        private (string Text, Action Open, bool CanUse) NextAdvancedTutorialAction()
+        private (string Label, Action Invoke, bool Enabled) NextAdvancedTutorialAction()
         {
             var t = AdvancedTutorial;
             // No advanced view or an orbit transfer gives a no-op action with CanUse false, so the
@@ -289,26 +289,26 @@ namespace ManKind.Client
             if (ShipOrbitTransition && !InSpace) return ("Orbit transfer in progress", () => { }, false);
             // DepartureReturn is checked before the departure group below. Even in the Preparation
             // stage it opens the galaxy map, never the system view or Travel tab.
-            if (t.Blocker == AdvancedColonyBlocker.DepartureReturn)
+            if (t.Blocker == AdvancedColonyBlocker.ReturnToHome)
                 return ("Open galaxy map", () => BrowseGalaxyRequested?.Invoke(), true);
             // Any departure-related blocker, or the Preparation and Complete stages, routes to
             // space and station screens. This runs before the planet checks, so those stages never
             // open building controls.
-            if (t.Blocker is AdvancedColonyBlocker.DepartureFuel or AdvancedColonyBlocker.GateClosed
-                or AdvancedColonyBlocker.GraduationReview ||
-                t.Stage is AdvancedColonyStage.Preparation or AdvancedColonyStage.Complete)
+            if (t.Blocker is AdvancedColonyBlocker.LoadGateFuel or AdvancedColonyBlocker.GatesClosed
+                or AdvancedColonyBlocker.GraduationRequired ||
+                t.Stage is AdvancedColonyStage.PrepareDeparture or AdvancedColonyStage.Ready)
             {
                 // On a planet the first step is always to view the home system; station actions
                 // are only offered from space.
                 if (!InSpace) return ("View home system", () => BrowseSystemRequested?.Invoke(), true);
                 // Fuel loading needs the home system's station. Elsewhere the button is shown but
                 // disabled.
-                if (t.Blocker == AdvancedColonyBlocker.DepartureFuel)
+                if (t.Blocker == AdvancedColonyBlocker.LoadGateFuel)
                     return ("Station Cargo · load gate fuel", () => SelectStationSection("Cargo"),
                         InHomeSystem && System.HasStation);
                 // The Permits section is only usable where the current system's station offers
                 // permits.
-                if (t.Blocker == AdvancedColonyBlocker.GraduationReview)
+                if (t.Blocker == AdvancedColonyBlocker.GraduationRequired)
                     return ("Permit office · graduation and cover",
                         () => SelectStationSection("Permits"), NpcStationServices.HasPermits(System));
                 return ("Navigation · gates and fuel", () => SelectTab("Travel"), true);
@@ -316,33 +316,33 @@ namespace ManKind.Client
             // In space, colony steps cannot be acted on directly, so this points to Travel. The
             // button is enabled only in space; on a planet with the OwnedPlanet blocker it stays
             // disabled, because the player must pick another planet themselves.
-            if (InSpace || t.Blocker == AdvancedColonyBlocker.OwnedPlanet)
+            if (InSpace || t.Blocker == AdvancedColonyBlocker.ChoosePlanet)
                 return ("View a " + HomeName + " colony planet", () => SelectTab("Travel"), InSpace);
             // These three blockers all mean a building still has to be placed, so they share the
             // builder flow.
-            if (t.Blocker is AdvancedColonyBlocker.ConcreteBuilding or AdvancedColonyBlocker.HabitatPopulation or AdvancedColonyBlocker.FactoryCreation)
+            if (t.Blocker is AdvancedColonyBlocker.PlacePlant or AdvancedColonyBlocker.PlaceHabitat or AdvancedColonyBlocker.PlaceAssemblyPlant)
                 return AdvancedConstructionAction();
-            if (t.Blocker is AdvancedColonyBlocker.HabitatBuilding or AdvancedColonyBlocker.FactoryBuilding or AdvancedColonyBlocker.ResearchCatalogueUnavailable)
+            if (t.Blocker is AdvancedColonyBlocker.ResearchHabitat or AdvancedColonyBlocker.ResearchAssemblyPlant or AdvancedColonyBlocker.CompleteTl1)
                 return ("Open Research", () => SelectTab("Research"), true);
             // Concrete and Polymer both run on the same Processing Plant. If it is not owned here,
             // construction is offered instead of selection.
-            if (t.Stage is AdvancedColonyStage.Materials or AdvancedColonyStage.Consumables)
+            if (t.Stage is AdvancedColonyStage.Concrete or AdvancedColonyStage.Polymer)
             {
                 if (!OwnTutorialBuilding(t.PlantId)) return AdvancedConstructionAction();
                 // Reached only after OwnTutorialBuilding accepted this id.
                 return ("Select Processing Plant · recipes and power", () => OpenTutorialBuilding(t.PlantId!), true);
             }
-            if (t.Stage == AdvancedColonyStage.Habitat)
+            if (t.Stage == AdvancedColonyStage.HabitatGrowth)
             {
                 if (!OwnTutorialBuilding(t.HabitatId)) return AdvancedConstructionAction();
                 return ("Select Habitat · growth and power", () => OpenTutorialBuilding(t.HabitatId!), true);
             }
-            if (t.Stage == AdvancedColonyStage.Factory)
+            if (t.Stage == AdvancedColonyStage.ProduceLander)
             {
                 if (!OwnTutorialBuilding(t.AssemblyId)) return AdvancedConstructionAction();
                 return ("Select Assembly Plant · Lander production", () => OpenTutorialBuilding(t.AssemblyId!), true);
             }
-            if (t.Stage == AdvancedColonyStage.Distribution)
+            if (t.Stage == AdvancedColonyStage.LanderDelivery)
             {
                 if (OwnTutorialLander(t.LanderId))
                     return ("Select Lander · orbital route", () => OpenTutorialLander(t.LanderId!), true);

@@ -16,7 +16,7 @@ public static class GarageApron
     public const double RoofHeight = 0.20;
 
     /// <summary>One authored body by hull class.</summary>
-    public static Vec3d Body(UnitKind kind) => UnitCatalog.Get(kind).Size <= UnitSize.Robot
+    public static Vec3d Body(UnitKind kind) => UnitCatalog.Get(kind).Size <= VehicleSize.Ground
         ? new(2.4, Width, Pitch) : new(3.2, 1.8, 2.2);
     /// <summary>Centres three bays: the middle one and one pitch to either side.</summary>
     public static double Offset(int slot) => slot switch { 0 => 0, 1 => Pitch, 2 => -Pitch, _ => double.NaN };

@@ -82,7 +82,7 @@ public partial class HostileView : Node3D
             // Height is measured from the planet centre: radius plus local ground plus the kind's
             // height, and 0.4 more for raiders and heavies.
             node.Transform = Frame(up, heading, _surface.Radius + _surface.GroundHeight(at) + lift
-                + (h.Kind == HostileKind.Raider || h.Kind == HostileKind.Heavy ? 0.4f : 0f));
+                + (h.Kind == HostileKind.Hound || h.Kind == HostileKind.Crawler ? 0.4f : 0f));
             // Hp is read as a 0..255 byte; the fill never shrinks below 2% so the bar stays
             // visible at zero health.
             if (node.GetNodeOrNull<Node3D>("Bar/Fill") is { } fill) fill.Scale = new Vector3(Mathf.Max(0.02f, h.Hp / 255f), 1, 1);
@@ -120,19 +120,19 @@ public partial class HostileView : Node3D
         Node3D body, fill;
         switch (kind)
         {
-            case HostileKind.Drone: // an arrow head (point forward) + fin + ion tail
+            case HostileKind.Kite: // an arrow head (point forward) + fin + ion tail
                 // Root faces -Z (the look convention). Cone tip up (-90° X) = full body length.
                 Add(n, new CylinderMesh { TopRadius = 0.02f, BottomRadius = 0.28f, Height = 3f, RadialSegments = 6, Rings = 1 }, new Vector3(0, 0, 0), Hostile, new Vector3(-Mathf.Pi / 2, 0, 0));
                 Add(n, new BoxMesh { Size = new Vector3(1.6f, 0.06f, 0.6f) }, new Vector3(0, 0, 0.7f), Hostile); // fin, trailing
                 Add(n, new SphereMesh { Radius = 0.22f, Height = 0.44f, RadialSegments = 8, Rings = 4 }, new Vector3(0, 0, 1.6f), Tail);
                 break;
-            case HostileKind.Stray: // hovering ore-pod: a squat lens, belly struts and a weak ion glow underneath
+            case HostileKind.Spotter: // hovering ore-pod: a squat lens, belly struts and a weak ion glow underneath
                 // Flattening the sphere to 35% height turns it into the squat lens.
                 Add(n, new SphereMesh { Radius = 1.2f, Height = 2.4f, RadialSegments = 4, Rings = 2 }, Vector3.Zero, Hostile).Scale = new Vector3(1, 0.35f, 1);
                 Add(n, new CylinderMesh { TopRadius = 0.08f, BottomRadius = 0.08f, Height = 1f, RadialSegments = 6, Rings = 1 }, new Vector3(0, -0.8f, 0), Hostile);
                 Add(n, new SphereMesh { Radius = 0.14f, Height = 0.28f, RadialSegments = 6, Rings = 3 }, new Vector3(0, -1.35f, 0), Tail);
                 break;
-            case HostileKind.Heavy: // a dome and armour ring
+            case HostileKind.Crawler: // a dome and armour ring
                 Add(n, new SphereMesh { Radius = 2.2f, Height = 2.2f, IsHemisphere = true, RadialSegments = 14, Rings = 4 }, new Vector3(0, 0.6f, 0), Hostile);
                 for (int i = 0; i < 6; i++)
                 {
@@ -152,7 +152,7 @@ public partial class HostileView : Node3D
                 break;
         }
         // Health bar (always-on billboard).
-        float height = kind switch { HostileKind.Raider => 1.6f, HostileKind.Heavy => 3.6f, _ => 2.2f };
+        float height = kind switch { HostileKind.Hound => 1.6f, HostileKind.Crawler => 3.6f, _ => 2.2f };
         // The "Bar/Fill" path is looked up by name in Advance; renaming either node stops health
         // updates.
         body = new Node3D { Name = "Bar", Position = new Vector3(0, height, 0) };

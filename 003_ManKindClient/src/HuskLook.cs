@@ -111,6 +111,25 @@ public sealed partial class HuskLook
         SetCountdown(null);
     }
 
+    /// <summary>Shows the time left before the husk explodes above it; null takes the label away.</summary>
+    public void SetCountdown(string text)
+    {
+        if (text == null)
+        {
+            if (GodotObject.IsInstanceValid(_label)) _label.QueueFree();
+            _label = null;
+            return;
+        }
+        if (_label == null)
+        {
+            _label = new Label3D { Name = "HuskCountdown", Billboard = BaseMaterial3D.BillboardModeEnum.Enabled, FixedSize = true,
+                PixelSize = 0.0009f, FontSize = 32, OutlineSize = 8, NoDepthTest = true, Modulate = new Color(1f, 0.55f, 0.3f),
+                Transform = new Transform3D(_frame.Basis, _frame.Origin + _frame.Basis.Y.Normalized() * (_height + 2f)) };
+            _node.AddChild(_label);
+        }
+        _label.Text = text;
+    }
+
     public static string Countdown(long seconds)
     {
         if (seconds < 0) seconds = 0;

@@ -152,7 +152,7 @@ public partial class InspectCard : PanelContainer
                             // Only a transit order counts here; Refresh compares against this to
                             // notice when it changes.
                             _gateOrderAvailable = view.OrderFor(pick.Body) is { } gateOrder
-                                && gateOrder.Order.Kind == OrderKind.Transit;
+                                && gateOrder.Order.Kind == OrderKind.Jump;
                             _liveText = v => GateText(v, body);
                             _text.Text = GateText(view, body);
                             // The jump button is offered only when the gate leads to a known
@@ -204,7 +204,7 @@ public partial class InspectCard : PanelContainer
         if (there == null)
         {
             // Nothing a transit could cross to.
-            return state == GateState.Activating
+            return state == GateState.Awake
                 ? "Awake: it answers your ship, but nothing answers from the other side yet."
                 : "Dormant.";
         }
@@ -266,8 +266,8 @@ public partial class InspectCard : PanelContainer
             // The press is checked again at click time, since the disabled state is only as fresh
             // as the last Refresh.
             if (view != null && view.InputEnabled && !view.Frozen
-                && (order.Kind != OrderKind.Transit
-                    || view.OrderFor(order.Body) is { Order.Kind: OrderKind.Transit }))
+                && (order.Kind != OrderKind.Jump
+                    || view.OrderFor(order.Body) is { Order.Kind: OrderKind.Jump }))
                 Ordered?.Invoke(order, words);
         };
         _buttons.AddChild(button);
@@ -298,7 +298,7 @@ public partial class InspectCard : PanelContainer
         if (_gateOrderAvailable is { } expectedGateOrder
             && Pick.Kind == SpacePickKind.Body
             && expectedGateOrder != (view.OrderFor(Pick.Body) is
-                { Order.Kind: OrderKind.Transit }))
+                { Order.Kind: OrderKind.Jump }))
         {
             Show(view, Pick);
             return;
@@ -321,8 +321,8 @@ public partial class InspectCard : PanelContainer
                 button.Text = next;
             // Buttons are dead while input is off or the view is frozen; a transit button also
             // needs the body to still offer a transit order, as the press handler checks again.
-            button.Disabled = !live || order.Kind == OrderKind.Transit
-                && view.OrderFor(order.Body) is not { Order.Kind: OrderKind.Transit };
+            button.Disabled = !live || order.Kind == OrderKind.Jump
+                && view.OrderFor(order.Body) is not { Order.Kind: OrderKind.Jump };
         }
     }
 }

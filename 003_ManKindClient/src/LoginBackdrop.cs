@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ManKind.Net.Universe;
-using ManKind.Sim.Core;
 using ManKind.Sim.Numerics;
 using ManKind.Sim.Space;
 using ManKind.Sim.Systems;

@@ -27,7 +27,7 @@ public partial class Main : Node3D
 
     private readonly Dictionary<int, CombatRef> _aims = new();
     private readonly Dictionary<int, CombatRef> _unitAims = new();
-    private readonly List<(Vector3, double)> _destructions = new();
+    private readonly List<(Vector3 At, double Clock)> _destructions = new();
     private string _printedLine = "";
     /// <summary>
     /// A negative value means no departure is pending; IsTransitioning treats zero or more as

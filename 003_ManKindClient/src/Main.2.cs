@@ -7,8 +7,6 @@ using ManKind.Net;
 using ManKind.Net.Update;
 using Godot;
 using ManKind.Sim.Systems;
-using ManKind.Sim.Scenario;
-using ManKind.Sim.Persistence;
 using ManKind.Sim.Space;
 using ManKind.Sim.Terrain;
 using ManKind.Sim.Simulation;
@@ -214,7 +212,7 @@ public partial class Main : Node3D
                 // When the server refuses the vessel on a haven exit, the early-graduation
                 // question is asked after the fact and the order is sent again if the player
                 // agrees.
-                if (result == CommandResult.RefusedVessel && havenJump && !acceptsEarlyGraduation)
+                if (result == CommandResult.GraduationRequired && havenJump && !acceptsEarlyGraduation)
                     AskEarlyGraduation(order, words, confirmed, pvpConfirmed);
             });
     }
@@ -267,8 +265,8 @@ public partial class Main : Node3D
         // The integer division drops the remainder, so 2,500,000 shows as 2 t.
         return r => r switch
         {
-            CommandResult.RefusedFuel => $"not enough {gate.GateFuel}: carry {need / 1000000} t to set off",
-            CommandResult.RefusedGate => (authority?.Invoke() is { } view ? HavenPresentation.IsGateClosed(view, layout.System, gate) : GateRules.IsClosed(layout.System, gate))
+            CommandResult.NotEnoughResources => $"not enough {gate.GateFuel}: carry {need / 1000000} t to set off",
+            CommandResult.NoPermit => (authority?.Invoke() is { } view ? HavenPresentation.IsGateClosed(view, layout.System, gate) : GateRules.IsClosed(layout.System, gate))
                 ? "the gate to " + to.Name + " is closed for now"
                 : "the gate to " + to.Name + " is closed to you",
             _ => null,
@@ -278,7 +276,7 @@ public partial class Main : Node3D
     private void Inspect(SpacePick pick)
     {
         if (_system == null) return;
-        if (pick.Kind == SpacePickKind.Empty)
+        if (pick.Kind == SpacePickKind.None)
         {
             // The close sound plays only when a card was actually open.
             if (_inspect.Visible) InterfaceAudio.Play(this, UiSound.MenuClose);

@@ -231,6 +231,10 @@ public partial class Main : Node3D
 		ConnectionLost($"the connection ended on {_net!.Client.Welcome?.PlanetId} ({reason})", "Connection lost: log in again");
 	}
 
+	/// <summary>Online, a gate's state is what the server's view of this player says of it.</summary>
+	private GateState SpaceGateState(StarSystemDef system, SystemBody gate) =>
+		HavenPresentation.GateState(_net!.Client.View, system, gate);
+
 	private GameUi EnsureUi()
 	{
 		// The UI is built once and then kept for the whole session, so its event handlers are

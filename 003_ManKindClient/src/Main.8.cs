@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using Godot;
 using ManKind.Sim.Combat;
-using ManKind.Sim.Economy;
-using ManKind.Sim.Elevation;
 using ManKind.Sim.Grid;
 using ManKind.Sim.Systems;
 using ManKind.Sim.Terrain;
@@ -78,7 +76,7 @@ public partial class Main
 	{
 		// Answers to older requests, and accepted answers, are ignored; only a refusal of the
 		// current request cancels the trip.
-		if (request != _surfaceTravelRequest || result == CommandResult.Accepted)
+		if (request != _surfaceTravelRequest || result == CommandResult.Ok)
 			return;
 		CancelSurfaceDestination();
 	}
@@ -253,6 +251,7 @@ public partial class Main
 		var what = interrupt ? "MoveShip" : What(step);
 		int request = 0;
 		bool retrying = false;
+		CommandResult answer = CommandResult.Ok;
 		// Whatever ui.Act reports comes back on the exact instant it already answered — gating
 		// anything on it would take out every order after the first (the 0096 lesson); a refusal
 		// seen here is the step's authoritative answer, so one that did not arrive leaves it owed.
@@ -318,11 +317,27 @@ public partial class Main
 		// chain exists to prevent.
 		void Confirmed(CommandResult result)
 		{
+			answer = result;
 			// A rejection drops the step rather than leaving it owed, so the chain moves past it.
-			if (result == CommandResult.Rejected)
+			if (result == CommandResult.NotHere)
 				_orders.Dropped();
 			else if (request != 0 && (retrying || !Applied(request)))
 				_orders.Sent(request, now);
+		}
+
+		// Backpressure is resent by the chain after its backoff, so it logs nothing.
+		bool Resubmit(CommandResult result) => result == CommandResult.RateLimited;
+
+		// The chain's own refusals read as such; anything else keeps the usual words.
+		string OrderNotice(CommandResult result) =>
+			result == CommandResult.Busy ? "the other side is busy: the order stops here" : null;
+
+		// Hands the step's answer to the chain; it advances, backs off for a resend, or stops.
+		bool Applied(int id)
+		{
+			_orders.Sent(id, now);
+			_orders.Answered(id, answer, OrderClock);
+			return true;
 		}
 	}
 

@@ -38,8 +38,8 @@ public partial class Main : Node3D
     private int _systemShots;
     private long _faultsSeen;
     private bool _routeWaitDock;
-    private (string, Task<PlanetSurface>, ulong)? _prefetch;
-    private (string, Task<PlanetSurface>, ulong)? _prefetchDropped;
+    private (string Planet, Task<PlanetSurface> Task, ulong Started)? _prefetch;
+    private (string Planet, Task<PlanetSurface> Task, ulong Started)? _prefetchDropped;
     private ulong _prefetchDoneMs;
     public const double LeavingTimeoutSeconds = 10d;
     private SubViewport _capture;
@@ -120,8 +120,8 @@ public partial class Main : Node3D
     private CanvasLayer _galaxyLayer;
     private ConfirmationDialog _pvpEntryDialog;
     private PlanetBrowseView _planetBrowse;
-    private (string, CellId)? _surfaceDestination;
-    private (string, CellId)? _surfaceFocus;
+    private (string Environment, CellId Cell)? _surfaceDestination;
+    private (string Environment, CellId Cell)? _surfaceFocus;
     private int? _surfaceTravelRequest;
     private string _surfaceTravelStage;
     private bool _selectSurfaceShip;

@@ -453,7 +453,7 @@ public partial class Main
 		if (!Online || _net?.Client.Welcome == null || !_starSystem.PlanetIds.Contains(planetId)) return null;
 		if (_net.Client.Welcome.PlanetId != planetId) {
 			_ui?.Log("Go to the ship's planet before giving a surface move.");
-			completed?.Invoke(CommandResult.Rejected);
+			completed?.Invoke(CommandResult.NotHere);
 			return null;
 		}
 		// The travel camera is held only when the move was started from the browser.

@@ -29,7 +29,7 @@ public static class MiningSiteEconomics
             if (price > 0)
             {
                 gross = tonnesPerHour * price;
-                payback = StructureCatalog.Get(StructureKind.MiningSite).CostCredits / gross;
+                payback = StructureCatalog.Get(StructureKind.Extractor).CostCredits / gross;
             }
         }
         return new Quote(tonnesPerHour, seconds, market, gross, payback);

@@ -172,7 +172,7 @@ namespace ManKind.Client
                     Advance();
                     return false;
 
-                case CommandResult.Backpressure:
+                case CommandResult.RateLimited:
                     if (_busy >= BusyBackoffSeconds.Length)
                     {
                         Fail();
@@ -183,7 +183,7 @@ namespace ManKind.Client
                     return true;
 
                 // Busy on the far side is treated as final and is not retried.
-                case CommandResult.OtherSideBusy:
+                case CommandResult.Busy:
                     Fail();
                     return false;
 
@@ -211,6 +211,17 @@ namespace ManKind.Client
                     }
                     return false;
             }
+        }
+
+        /// <summary>The step's send was refused outright: it is dropped and the chain moves past it.</summary>
+        public void Dropped()
+        {
+            if (_order == null || _next >= _order.Steps.Count) return;
+            _inFlight = null;
+            _inFlightIsCurrent = false;
+            Unresolved = false;
+            _busy = 0;
+            Advance();
         }
 
         /// <summary>Drops the current order and returns to idle.</summary>

@@ -117,8 +117,8 @@ public partial class PlacementOverlay : Node3D
             surveyed, yields, automatic);
         // Extraction refusals are dropped while the footprint is unsurveyed, since the panel then
         // asks for a survey rather than showing a refusal.
-        if (!surveyed && HoverReason is CommandResult.ExtractionUnsupported
-            or CommandResult.MineralSpotOccupied)
+        if (!surveyed && HoverReason is CommandResult.NoDeposit
+            or CommandResult.DepositShareFull)
         {
             HoverReason = null;
         }
@@ -244,13 +244,13 @@ public partial class PlacementOverlay : Node3D
         // get; the painted rules use a budget of 128 instead.
         HoverReason = kind >= 0 && Placement.HoverCell is { } anchorCell && _preview != null
             ? _preview.Check((StructureKind)kind, anchorCell, Placement.FootprintRotation, default)
-                is not CommandResult.Accepted and { } reason ? reason : null
+                is not CommandResult.Ok and { } reason ? reason : null
             : null;
         // A builder target the tool disallows overrides any preview result, including acceptance.
         if (kind >= 0 && Placement.HoverCell is { } c2
             && Placement.BuildTargetAllowed?.Invoke(kind, c2) == false)
         {
-            HoverReason = CommandResult.InsufficientAmmunition;
+            HoverReason = CommandResult.NoBuilderInRange;
         }
         RefreshMiningSurvey(kind);
 
@@ -341,6 +341,33 @@ public partial class PlacementOverlay : Node3D
     private double _sincePaint;
     private long _paintResourceRevision;
 
+    /// <summary>
+    /// A surveyed anchor's tint: for the fit map the largest class that fits; otherwise the
+    /// ground verdict, with fitting ground that the painted rules refuse shown as a failed rule.
+    /// Excluded anchors get no tint.
+    /// </summary>
+    private Color? Tint(PlacementSurveyCell cell, (int Kind, int Rot, bool Fit, int Occupancy) job)
+    {
+        if (job.Fit)
+        {
+            for (int i = 0; i < Classes.Length && i < cell.Results.Length; i++)
+                if (cell.Results[i] == PlacementResult.Ok) return Classes[i].Colour;
+            return FitNone;
+        }
+        if (cell.Results.Length == 0) return null;
+        return cell.Results[0] switch
+        {
+            PlacementResult.Ok => _paintPreview is { } rules
+                && rules.Check((StructureKind)job.Kind, cell.Anchor, job.Rot, PlacementResult.Ok) != CommandResult.Ok
+                    ? RuleFails : Valid,
+            PlacementResult.NotLand => Water,
+            PlacementResult.Lava => Lava,
+            PlacementResult.TooUneven => Uneven,
+            PlacementResult.Occupied => Taken,
+            _ => null,
+        };
+    }
+
     private void CaptureRules(PlanetClient? client)
     {
         _paintPreview = client != null
@@ -390,7 +417,7 @@ public partial class PlacementOverlay : Node3D
             hash.Add(client.Counts(u));
             // The player's own builders drive the range rules from their exact position, so
             // a builder moving within its cell still changes what is painted.
-            if (u.Owner == PlayerId && u.Kind == UnitKind.Builder)
+            if (u.Owner == PlayerId && u.Kind == UnitKind.GroundBuilder)
             {
                 hash.Add(p);
             }
@@ -561,7 +588,7 @@ public partial class PlacementOverlay : Node3D
                 rings.Add((grid.CellCenter(landed), FitRadiusMeters, ShipRing));
             }
             foreach (var u in client.Units.Values.Where(u => u.Owner == PlayerId
-                && u.Kind == UnitKind.Builder
+                && u.Kind == UnitKind.GroundBuilder
                 && (Selection == null || selection?.Selected.Contains(u.Id) == true)))
             {
                 rings.Add((client.PositionOf(u), 60.0, BuilderRing));

@@ -196,7 +196,7 @@ public partial class PlacementTool : Node3D
         HoverResult = result;
         // Green needs both a valid footprint and build rights. A valid cell the player may not
         // build on still shows red.
-        var green = result == PlacementResult.Valid && HoverBuildAllowed;
+        var green = result == PlacementResult.Ok && HoverBuildAllowed;
         var color = green ? new Color(0.2f, 1f, 0.3f, 0.55f) : new Color(1f, 0.2f, 0.15f, 0.55f);
         DrawCells(cells, color);
     }
@@ -206,7 +206,7 @@ public partial class PlacementTool : Node3D
     {
         var t = Types[typeIndex];
         var cells = _validator.FootprintCells(anchor, t.Footprint, rotation);
-        return _validator.Validate(cells, t.Footprint) == PlacementResult.Valid;
+        return _validator.Validate(cells, t.Footprint) == PlacementResult.Ok;
     }
 
     /// The replicated placement entry point: occupy without a ghost.
@@ -233,7 +233,7 @@ public partial class PlacementTool : Node3D
             return false;
         var t = Types[SelectedType];
         var cells = _validator.FootprintCells(anchor, t.Footprint, FootprintRotation);
-        if (_validator.Validate(cells, t.Footprint) != PlacementResult.Valid) return false;
+        if (_validator.Validate(cells, t.Footprint) != PlacementResult.Ok) return false;
 
         // When publishing, nothing is occupied and _nextId is untouched. The map only changes when
         // the structure is applied through AddRemoteStructure or Reserve.
@@ -529,6 +529,52 @@ public partial class PlacementTool : Node3D
             _ghostMesh.SurfaceAddVertex(d);
         }
         _ghostMesh.SurfaceEnd();
+    }
+
+    /// A structure as shown: the footprint block (a thin slab under kinds that
+    /// have a model), the kind's model over it in the owner's colour, wrapped in
+    /// a construction site while unfinished. Its frame, model and markers are kept.
+    private Node3D SpawnStructure(IReadOnlyList<CellId> cells, int typeIndex, CellId anchor, int rotation,
+        bool finished, int structureId, Color team)
+    {
+        var type = Types[typeIndex];
+        var kind = (StructureKind)typeIndex;
+        var modelled = StructureModels.Has(kind);
+        var root = new Node3D { Name = "Structure" + structureId };
+        AddChild(root);
+        var block = SpawnStructureMesh(cells, modelled ? type with { HeightM = 0.5f } : type,
+            modelled ? new Color(.36f, .37f, .39f) : team, out var top);
+        RemoveChild(block);
+        root.AddChild(block);
+        root.SetMeta("structure_id", structureId);
+        root.SetMeta("rotation", rotation);
+        if (!modelled) return root;
+        var grid = _surface.Grid;
+        var centroid = Vector3.Zero;
+        foreach (var cell in cells) centroid += Conv.ToGd(grid.CellCenter(cell));
+        var normal = centroid.Normalized();
+        var north = Conv.ToGd(grid.CellCenter(anchor));
+        var neighbor = Conv.ToGd(grid.CellCenter(grid.Neighbor(anchor, GridDir.PlusI))) - north;
+        var tangent = (neighbor - normal * neighbor.Dot(normal)).Normalized();
+        var bitangent = tangent.Cross(normal).Normalized();
+        float cellSize = neighbor.Length() * _surface.Radius;
+        int width = type.Footprint.Width, depth = type.Footprint.Depth;
+        // Odd rotations are quarter turns, so width and depth swap; rotations 2 and 3 add a half turn.
+        if ((rotation & 1) != 0) (width, depth) = (depth, width);
+        var model = StructureModels.Build(kind, width * cellSize, depth * cellSize, team, rotation);
+        Node3D shown = finished ? model : ConstructionSite.Create(model, width * cellSize, depth * cellSize);
+        shown.Transform = new Transform3D(new Basis(tangent, normal, bitangent), normal * top);
+        if ((rotation & 2) != 0) shown.RotateObjectLocal(Vector3.Up, Mathf.Pi);
+        StructureModels.AimRollouts(model, shown.Transform.AffineInverse() * (north * top));
+        root.AddChild(shown);
+        _models[structureId] = model;
+        if (shown is ConstructionSite site) _sites[structureId] = site;
+        _frames[structureId] = new SiteFrameInfo(normal * top, normal, StructureModels.Height(model),
+            shown.Transform.Basis.X.Normalized(), new Vector2(width * cellSize, depth * cellSize));
+        var markers = new Dictionary<string, Vector3>();
+        foreach (var (name, point) in StructureModels.Markers(model)) markers[name] = shown.Transform * point;
+        _markers[structureId] = markers;
+        return root;
     }
 
     /// A flat-roofed block over the footprint, its roof HeightM above the

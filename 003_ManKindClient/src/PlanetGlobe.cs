@@ -223,6 +223,96 @@ public sealed partial class PlanetGlobe
         }
     }
 
+    /// <summary>
+    /// Builds the globe on a worker: every face a (detail+1)² lattice of equal-angle directions,
+    /// each lifted by its relief above sea level (in planet radii) and coloured as the surface is.
+    /// </summary>
+    private PlanetGlobe(PlanetDefinition world, int detail)
+    {
+        var clock = Stopwatch.StartNew();
+        Definition = world;
+        Detail = detail;
+        var (sampler, levels) = GroundOf(world);
+        int side = detail + 1, perFace = side * side;
+        _pos = new Vector3[6 * perFace];
+        _nrm = new Vector3[6 * perFace];
+        _col = new Color[6 * perFace];
+        var heights = new float[6 * perFace];
+        bool sea = false;
+        float top = 1f;
+        for (int f = 0; f < 6; f++)
+        {
+            for (int j = 0; j < side; j++)
+            {
+                for (int i = 0; i < side; i++)
+                {
+                    double x = Math.Tan((i / (double)detail - 0.5) * Math.PI / 2);
+                    double y = Math.Tan((j / (double)detail - 0.5) * Math.PI / 2);
+                    Vec3d dir = PlanetGrid.DirectionFromPlane((CubeFace)(byte)f, x, y);
+                    var sample = sampler.Sample(dir, levels, true);
+                    float h = (float)sample.HeightMeters;
+                    int v = f * perFace + j * side + i;
+                    heights[v] = h;
+                    float r = 1f + Math.Max(h, 0f) * ReliefScale / (float)world.Radius;
+                    top = Math.Max(top, r);
+                    sea |= !sample.IsLand;
+                    _pos[v] = dir.ToGd() * r;
+                    _col[v] = PlanetSurface.BaseColor(world, dir, h, sample.IsLand, sample.IsLava, sample.IsSteep);
+                }
+            }
+        }
+        var idx = new List<int>(6 * detail * detail * 6);
+        for (int f = 0; f < 6; f++)
+        {
+            for (int j = 0; j < detail; j++)
+            {
+                for (int i = 0; i < detail; i++)
+                {
+                    int a = f * perFace + j * side + i, b = a + 1, c = a + side, d = c + 1;
+                    Vector3 n = (_pos[b] - _pos[a]).Cross(_pos[d] - _pos[a]);
+                    // Godot's front faces wind clockwise seen from outside.
+                    if (n.Dot(_pos[a]) > 0) idx.AddRange(new[] { a, d, b, a, c, d });
+                    else idx.AddRange(new[] { a, b, d, a, d, c });
+                    n = n.Dot(_pos[a]) > 0 ? n : -n;
+                    _nrm[a] += n; _nrm[b] += n; _nrm[c] += n; _nrm[d] += n;
+                }
+            }
+        }
+        for (int v = 0; v < _nrm.Length; v++) _nrm[v] = _nrm[v].Normalized();
+        _idx = idx.ToArray();
+        HasSea = sea && !levels.AllLand;
+        TopRadius = top;
+        VertexCount = _pos.Length;
+        BuildMs = clock.Elapsed.TotalMilliseconds;
+    }
+
+    /// <summary>A coarse sampling of the world: the mean surface colour, and the share of land
+    /// standing more than a quarter of the world's relief above sea level.</summary>
+    private static Sketch SampleSketch(PlanetDefinition world)
+    {
+        var (sampler, levels) = GroundOf(world);
+        const int steps = 16;
+        float r = 0, g = 0, b = 0, high = 0;
+        int count = 0;
+        for (int f = 0; f < 6; f++)
+        {
+            for (int j = 0; j < steps; j++)
+            {
+                for (int i = 0; i < steps; i++)
+                {
+                    Vec3d dir = PlanetGrid.DirectionFromPlane((CubeFace)(byte)f, (i + 0.5) / steps * 2 - 1, (j + 0.5) / steps * 2 - 1);
+                    var sample = sampler.Sample(dir, levels, true);
+                    float h = (float)sample.HeightMeters;
+                    Color c = PlanetSurface.BaseColor(world, dir, h, sample.IsLand, sample.IsLava, sample.IsSteep);
+                    r += c.R; g += c.G; b += c.B;
+                    if (sample.IsLand && h > world.ReliefMeters * 0.25) high++;
+                    count++;
+                }
+            }
+        }
+        return new Sketch(new Color(r / count, g / count, b / count), high / count);
+    }
+
     private void Upload()
     {
         var clock = Stopwatch.StartNew();

@@ -169,8 +169,8 @@ public partial class PlanetHoverCard : PanelContainer
         // Every region other than the two named ones shows as PvP.
         string region = info.Region switch
         {
-            SystemRegion.SafeZone => "Safe starting zone",
-            SystemRegion.PveZone => "PvE region",
+            SystemRegion.Haven => "Safe starting zone",
+            SystemRegion.PvE => "PvE region",
             _ => "PvP region"
         };
         var regionLabel = Add(info.SystemName + " / " + region, CommandTheme.Muted, 12);
@@ -289,14 +289,14 @@ public partial class PlanetHoverCard : PanelContainer
     /// <summary>
     /// A null biome or any unlisted biome shows as SURFACE.
     /// </summary>
-    private static string TerrainName(Sim.Biome? biome) => biome switch
+    private static string TerrainName(Sim.Terrain.Biome? biome) => biome switch
     {
-        Sim.Biome.Oceanic => "OCEANIC",
-        Sim.Biome.Volcanic => "VOLCANIC",
-        Sim.Biome.Temperate => "TEMPERATE",
-        Sim.Biome.Desert => "DESERT",
-        Sim.Biome.Dry => "DRY ROCK",
-        Sim.Biome.Frozen => "FROZEN",
+        Sim.Terrain.Biome.Oceanic => "OCEANIC",
+        Sim.Terrain.Biome.Volcanic => "VOLCANIC",
+        Sim.Terrain.Biome.Temperate => "TEMPERATE",
+        Sim.Terrain.Biome.Desert => "DESERT",
+        Sim.Terrain.Biome.Barren => "DRY ROCK",
+        Sim.Terrain.Biome.Frozen => "FROZEN",
         _ => "SURFACE"
     };
 }

@@ -42,7 +42,7 @@ internal static class PlanetRockPalette {
     /// </summary>
     private static Pigments? For(PlanetDefinition world) {
         var named=NamedFor(world.Id); if(named is not null)return named;
-        return world.Biome==Biome.RockyWorld?GeneratedByWorld.GetValue(world,static w=>new(Generate(w.Seed))).Value:null;
+        return world.Biome==Biome.Barren?GeneratedByWorld.GetValue(world,static w=>new(Generate(w.Seed))).Value:null;
     }
     private static Pigments Generate(ulong seed) {
         // Integer bit mixer; the same seed always yields the same palette.
@@ -83,13 +83,13 @@ internal static class PlanetRockPalette {
         "kestrel.talon"=>"Burnt copper / red dust",
         "redoubt.bastion"=>"Navy slate / charcoal rock",
         "redoubt.nocturne"=>"Plum minerals / dark rose",
-        _=>Worlds.ById(world) is {Biome:Biome.RockyWorld} planet?planet.DisplayName+" / layered mineral regolith":"Uncatalogued rock",
+        _=>Worlds.ById(world) is {Biome:Biome.Barren} planet?planet.DisplayName+" / layered mineral regolith":"Uncatalogued rock",
     };
     /// <summary>
     /// Returns false, leaving color default, for non-rocky worlds or when no palette resolves.
     /// </summary>
     public static bool TryColor(PlanetDefinition world,Vec3d direction,float height,bool steep,out Color color) {
-        color=default; if(world.Biome!=Biome.RockyWorld||For(world) is not Pigments selected)return false;
+        color=default; if(world.Biome!=Biome.Barren||For(world) is not Pigments selected)return false;
         // Noise is sampled on the unit sphere, so only direction matters; both 32-bit halves of
         // the seed feed the offset.
         var point=direction.Normalized(); uint offset=(uint)(world.Seed^(world.Seed>>32));
@@ -124,7 +124,7 @@ internal static class PlanetRockPalette {
         /// Only impact craters are kept, with their radius stored in world-radius units and
         /// squared.
         /// </summary>
-        public CraterField(PlanetDefinition world){var craters=new List<Crater>();foreach(var feature in new TerrainSampler(world).Features) if(feature.Kind==TerrainFeatureKind.ImpactCrater){var range=feature.RadiusMeters/world.Radius;craters.Add(new(feature,range*range));}Craters=craters;}}
+        public CraterField(PlanetDefinition world){var craters=new List<Crater>();foreach(var feature in new TerrainSampler(world).Features) if(feature.Kind==TerrainFeatureKind.Crater){var range=feature.RadiusMeters/world.Radius;craters.Add(new(feature,range*range));}Craters=craters;}}
     private sealed class GeneratedPalette { public readonly Pigments Value; public GeneratedPalette(Pigments value)=>Value=value; }
     private static readonly ConditionalWeakTable<PlanetDefinition,GeneratedPalette> GeneratedByWorld=new();
     private static double Noise(Vec3d p,uint seed){int x=(int)Math.Floor(p.X),y=(int)Math.Floor(p.Y),z=(int)Math.Floor(p.Z);double tx=Smooth(p.X-x),ty=Smooth(p.Y-y),tz=Smooth(p.Z-z);

@@ -27,15 +27,15 @@ public sealed partial class PlanetSurface {
 
 	/// <summary>Per-ore-type color for overlays and the resource points (semantics, not theme colors).</summary>
 	public static Color ResourceColor(ResourceType r) => r switch {
-		ResourceType.Regolith => new Color(0.55f, 0.35f, 0.18f), ResourceType.IronOre => new Color(0.75f, 0.75f, 0.78f),
-		ResourceType.IceWater => new Color(0.2f, 0.55f, 1f), ResourceType.Kerogen => new Color(0.4f, 0.95f, 0.3f),
-		ResourceType.Uranium => new Color(0.85f, 0.4f, 0.3f), ResourceType.Rhenium => new Color(1f, 0.6f, 0.2f),
-		ResourceType.PGE => new Color(0.15f, 0.1f, 0.1f), ResourceType.Cinnabar => new Color(0.9f, 0.9f, 0.3f),
-		ResourceType.Thorium => new Color(0.7f, 0.85f, 1f), ResourceType.RareEarths => new Color(0.85f, 0.55f, 1f),
-		ResourceType.Coal => new Color(0.45f, 1f, 0.25f), ResourceType.HydrogenGas => new Color(0.6f, 0.9f, 1f),
-		ResourceType.Methane => new Color(0.3f, 1f, 0.8f), ResourceType.SulfurSalt => new Color(1f, 0.72f, 0.05f),
-		ResourceType.Lithium => new Color(1f, 0.2f, 0.55f), ResourceType.Sand => new Color(0.78f, 0.74f, 0.66f),
-		ResourceType.DeepHydrocarbons => new Color(0.65f, 0.45f, 0.95f),
+		ResourceType.Soil => new Color(0.55f, 0.35f, 0.18f), ResourceType.Iron => new Color(0.75f, 0.75f, 0.78f),
+		ResourceType.Water => new Color(0.2f, 0.55f, 1f), ResourceType.Food => new Color(0.4f, 0.95f, 0.3f),
+		ResourceType.Uranium => new Color(0.85f, 0.4f, 0.3f), ResourceType.Copper => new Color(1f, 0.6f, 0.2f),
+		ResourceType.Oil => new Color(0.15f, 0.1f, 0.1f), ResourceType.Gold => new Color(0.9f, 0.9f, 0.3f),
+		ResourceType.Titanium => new Color(0.7f, 0.85f, 1f), ResourceType.Iridium => new Color(0.85f, 0.55f, 1f),
+		ResourceType.Runnel => new Color(0.45f, 1f, 0.25f), ResourceType.Hydrogen => new Color(0.6f, 0.9f, 1f),
+		ResourceType.Gas => new Color(0.3f, 1f, 0.8f), ResourceType.Silver => new Color(1f, 0.72f, 0.05f),
+		ResourceType.Polymer => new Color(1f, 0.2f, 0.55f), ResourceType.Rock => new Color(0.78f, 0.74f, 0.66f),
+		ResourceType.Concrete => new Color(0.65f, 0.45f, 0.95f),
 		_ => Colors.White
 	};
 	public ResourceType? Overlay { get; private set; }
@@ -123,7 +123,7 @@ public sealed partial class PlanetSurface {
 					var fl = terrain.FlagsOf(cs[k]);
 					if ((fl & CellFlags.Land) != 0) land++;
 					if ((fl & CellFlags.Lava) != 0) lava++;
-					if ((fl & CellFlags.Rock) != 0) rock++;
+					if ((fl & CellFlags.Steep) != 0) rock++;
 				}
 				h /= n;
 				_heightM[f][j * stride + i] = h;
@@ -174,6 +174,49 @@ public sealed partial class PlanetSurface {
 		return result;
 	}
 
+	/// <summary>
+	/// One corner's color: the base shading, greyed where none of the corner's cells is surveyed,
+	/// and tinted toward a resource's color by its strongest incidence (0..100) among those cells:
+	/// the chosen overlay resource, or with the resource modes the richest resource present.
+	/// Knowledge comes from the snapshot when there is a cache, else from the terrain within radar.
+	/// </summary>
+	private Color SampleCornerColor(CubeFace face, int i, int j, ResourceType? overlay, bool withResources,
+		bool hasKnowledge, KnownResourceSnapshot? cells, (Vec3d Dir, double FootprintRadius)[]? radar) {
+		var color = _color[(int)face][j * (N + 1) + i];
+		Span<CellId> around = stackalloc CellId[4];
+		var n = Grid.CellsAroundCorner(face, i, j, around);
+		var count = ResourceTypes.Count;
+		Span<int> best = stackalloc int[count];
+		var known = false;
+		for (var k = 0; k < n; k++) {
+			var cell = around[k];
+			if (hasKnowledge) {
+				if (cells is null || !cells.TryGet(cell, out var incidences)) continue;
+				known = true;
+				for (var r = 0; r < count && r < incidences.Count; r++) best[r] = Math.Max(best[r], incidences[r]);
+			} else {
+				if (radar is not null && !Covered(Grid.CellCenter(cell), radar)) continue;
+				known = true;
+				for (var r = 0; r < count; r++) best[r] = Math.Max(best[r], Terrain.Incidence(cell, (ResourceType)r));
+			}
+		}
+		if (!known) return withResources || overlay is not null ? UnknownColor(color) : color;
+		ResourceType? shown = overlay;
+		if (shown is null && withResources) {
+			var top = 0;
+			for (var r = 0; r < count; r++)
+				if (best[r] > top) { top = best[r]; shown = (ResourceType)r; }
+		}
+		if (shown is not { } resource || (int)resource >= count || best[(int)resource] <= 0) return color;
+		return color.Lerp(ResourceColor(resource), 0.25f + 0.6f * Math.Clamp(best[(int)resource] / 100f, 0f, 1f));
+	}
+
+	private bool Covered(Vec3d dir, (Vec3d Dir, double FootprintRadius)[] radar) {
+		foreach (var (center, radius) in radar)
+			if ((dir - center).Length * Grid.Radius <= radius) return true;
+		return false;
+	}
+
 	/// <summary>Dark gray derived from a color, for unsurveyed cells.</summary>
 	private static Color UnknownColor(Color c) {
 		// Mean brightness is scaled to 55% with a slight blue tint. For example, (0.6, 0.3, 0.0)
@@ -216,7 +259,7 @@ public sealed partial class PlanetSurface {
 		if (lava) return new Color(0.55f, 0.13f, 0.05f, 1f);
 		if (steep) return biome switch {
 			Biome.Desert => new Color(0.2f, 0.18f, 0.17f, 1f),
-			Biome.Glacier => new Color(0.55f, 0.62f, 0.7f, 1f),
+			Biome.Frozen => new Color(0.55f, 0.62f, 0.7f, 1f),
 			_ => new Color(0.42f, 0.4f, 0.37f, 1f) // bare stone bands on steep slopes
 		};
 		// Land shades run from the low colour to the high colour over the first 60 m. Metal uses a
@@ -225,10 +268,10 @@ public sealed partial class PlanetSurface {
 		var alt = Math.Clamp(h / 60f, 0f, 1f);
 		return biome switch {
 			Biome.Desert => new Color(0.3f, 0.25f, 0.22f, 1f).Lerp(new Color(0.45f, 0.4f, 0.36f, 1f), alt),
-			Biome.Rocky => new Color(0.72f, 0.55f, 0.36f, 1f).Lerp(new Color(0.58f, 0.4f, 0.3f, 1f), alt),
-			Biome.Metal => new Color(0.28f, 0.29f, 0.31f, 1f).Lerp(new Color(0.54f, 0.55f, 0.57f, 1f), Math.Clamp(h / 5f, 0f, 1f)),
-			Biome.Glacier => new Color(0.76f, 0.83f, 0.9f, 1f).Lerp(new Color(0.94f, 0.97f, 1f, 1f), alt),
-			Biome.Vegetated => h < 1.5f ? new Color(0.78f, 0.72f, 0.52f, 1f) : new Color(0.32f, 0.55f, 0.28f, 1f).Lerp(new Color(0.45f, 0.5f, 0.35f, 1f), alt),
+			Biome.Barren => new Color(0.72f, 0.55f, 0.36f, 1f).Lerp(new Color(0.58f, 0.4f, 0.3f, 1f), alt),
+			Biome.Volcanic => new Color(0.28f, 0.29f, 0.31f, 1f).Lerp(new Color(0.54f, 0.55f, 0.57f, 1f), Math.Clamp(h / 5f, 0f, 1f)),
+			Biome.Frozen => new Color(0.76f, 0.83f, 0.9f, 1f).Lerp(new Color(0.94f, 0.97f, 1f, 1f), alt),
+			Biome.Temperate => h < 1.5f ? new Color(0.78f, 0.72f, 0.52f, 1f) : new Color(0.32f, 0.55f, 0.28f, 1f).Lerp(new Color(0.45f, 0.5f, 0.35f, 1f), alt),
 			// Anything else: shore sand, then green to grey with altitude
 			_ => h < 1f ? new Color(0.74f, 0.69f, 0.5f, 1f) : new Color(0.25f, 0.5f, 0.22f, 1f).Lerp(new Color(0.55f, 0.5f, 0.38f, 1f), alt)
 		};

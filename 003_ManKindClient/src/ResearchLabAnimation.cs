@@ -129,7 +129,7 @@ public partial class ResearchLabAnimation : Node
 		_player!.Play(ResearchClip, 0);
 		// Resumes from the saved position instead of frame zero, so leaving and re-entering the
 		// tree or toggling research does not visibly jump.
-		_player.Seek(_position, update: true, updateOnlyIfNeeded: true);
+		_player.Seek(_position, update: true, updateOnly: true);
 		if (_paused) _player.Pause();
 		_running = true;
 		SetEffects(true);
@@ -156,7 +156,7 @@ public partial class ResearchLabAnimation : Node
 			// snap it back to rest.
 			var restored = _dish!.Transform;
 			_player!.Play(IdleClip, 0);
-			_player.Seek(0, update: true, updateOnlyIfNeeded: true);
+			_player.Seek(0, update: true, updateOnly: true);
 			_player.Pause(); _dish.Transform = restored;
 		}
 		else if (GodotObject.IsInstanceValid(_player)) _player!.Pause();

@@ -37,7 +37,7 @@ public sealed class ShiftRoute
     {
         // A plan that already ended, or a different unit set, starts a fresh round.
         if (_ended || !SameUnits(units)) Reset(units);
-        if (op == PlanOp.Move) {
+        if (op == PlanOp.Waypoints) {
             _pending.Add(point);
             return;
         }
@@ -56,7 +56,7 @@ public sealed class ShiftRoute
         // every point.
         var end = _pending.Count <= room ? _end : null;
         if (end == null && taken.Length == 0) return null;
-        return new RouteOrder(end?.Op ?? PlanOp.Move, Plan, _units, taken, end?.Target ?? 0);
+        return new RouteOrder(end?.Op ?? PlanOp.Waypoints, Plan, _units, taken, end?.Target ?? 0);
     }
 
     /// <summary>The order just went out as <paramref name="request"/>.</summary>
@@ -65,7 +65,7 @@ public sealed class ShiftRoute
         _inFlight = request;
         _sent = order.Points.ToList();
         _pending.RemoveRange(0, _sent.Count);
-        _sentEnd = order.Op == PlanOp.Move ? null : (order.Op, order.Target);
+        _sentEnd = order.Op == PlanOp.Waypoints ? null : (order.Op, order.Target);
         // The end leaves the queue once it is sent, so it never goes out twice.
         if (_sentEnd != null) _end = null;
     }
@@ -80,7 +80,7 @@ public sealed class ShiftRoute
             Plan = value;
             // The next Add then resets, so later points start a new plan.
             if (_sentEnd != null) _ended = true;
-        } else if (result == CommandResult.NoRoute) {
+        } else if (result == CommandResult.NoPath) {
             // Inserting at the front puts the sent points back ahead of points added while the
             // request was out.
             _pending.InsertRange(0, _sent);

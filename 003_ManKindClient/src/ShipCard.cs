@@ -126,7 +126,7 @@ public partial class ShipCard : PanelContainer
         var e = view.Estimate(order);
         // A time is shown only when the estimate is accepted with a non-negative tick count;
         // otherwise the bare label stays, as with a null estimate.
-        return e is { Result: CommandResult.Accepted, Ticks: >= 0 }
+        return e is { Result: CommandResult.Ok, Ticks: >= 0 }
             ? $"{what} · {view.Clock(e.Value.Ticks)}"
             : what;
     }

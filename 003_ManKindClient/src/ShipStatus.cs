@@ -141,7 +141,7 @@ namespace ManKind.Client
                 FlightPlan p = other.Plan;
                 // The plan itself is skipped by reference, not by value, so an equal copy from
                 // another entry would still be counted.
-                if (ReferenceEquals(p, plan) || p.Lane != plan.Lane || SpaceTraffic.StateOf(p, t) != ShipState.HeldInLane)
+                if (ReferenceEquals(p, plan) || p.Lane != plan.Lane || SpaceTraffic.StateOf(p, t) != ShipState.Queued)
                     continue;
                 double otherEntry = EntryTick(p);
                 // Ships without an entry tick (-1) never push this ship back.
@@ -283,11 +283,11 @@ namespace ManKind.Client
                 {
                     // The transit countdown comes from an order estimate, not EndTick, and is
                     // shown only when the order would be accepted with a positive time.
-                    string then = estimate(OrderFor(p)) is { Result: ManKind.Sim.Simulation.CommandResult.Accepted, Ticks: > 0 } e
+                    string then = estimate(OrderFor(p)) is { Result: ManKind.Sim.Simulation.CommandResult.Ok, Ticks: > 0 } e
                         ? $" · {Clock(e.Ticks, rate)}" : "";
                     return $"Flying to {where}{then}";
                 }
-                case ShipState.HeldInLane:
+                case ShipState.Queued:
                     // Once the ship is on its entry, slot or hangar leg it has left the line, so
                     // no place is shown.
                     return Cleared(p, tick)
@@ -331,7 +331,7 @@ namespace ManKind.Client
                 ShipState.Holding when SpaceTraffic.IsOverflow(plan, layout) => $"{name} · waiting for a place in line",
                 ShipState.Holding => $"{name} · holding",
                 ShipState.Undocking => $"{name} · leaving {where}",
-                ShipState.HeldInLane => $"{name} · in line for {where}",
+                ShipState.Queued => $"{name} · in line for {where}",
                 ShipState.Landing => AtHub(plan) ? $"{name} · parking at {where}" : $"{name} · docking at {where}",
                 ShipState.Approaching => $"{name} · approaching {heading}",
                 ShipState.Jumping => $"{name} · jumping to {heading}",
@@ -354,10 +354,10 @@ namespace ManKind.Client
                 ShipState.Docked => new CardButtons(true, handOver, false, false, false),
                 ShipState.Berthed => new CardButtons(true, false, false, true, false),
                 ShipState.InGap => new CardButtons(false, false, false, false, true),
-                ShipState.Undocking or ShipState.Departing or ShipState.Arriving
+                ShipState.Undocking or ShipState.WaitingToUndock or ShipState.Arriving
                     => new CardButtons(false, false, handOver, true, true),
                 ShipState.Holding => new CardButtons(false, false, handOver, true, false),
-                ShipState.Transiting or ShipState.HeldInLane
+                ShipState.Transiting or ShipState.Queued
                     => new CardButtons(false, false, handOver && lane.Part == StationPart.Hub,
                                        lane.Part == StationPart.Collar, true),
                 _ => default,

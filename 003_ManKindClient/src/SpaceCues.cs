@@ -252,7 +252,7 @@ public partial class SpaceCues : Node3D
                 // slot at or past the lane's position count. A stowed ship only counts while
                 // holding or between legs.
                 if (plan.Slot != 255 && plan.Slot > 0 && plan.Slot < SpaceLayout.PositionsOf(slot)
-                    && (state is ShipState.Descending or ShipState.Stowed
+                    && (state is ShipState.Docking or ShipState.Stowed
                         && (state is not ShipState.Stowed || legKind is null or LegKind.Hold)))
                     _held.Add((slot, plan.Slot, state == ShipState.Stowed));
             }

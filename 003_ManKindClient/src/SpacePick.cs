@@ -2,8 +2,10 @@ using ManKind.Sim.Numerics;
 
 namespace ManKind.Client;
 
+#if UNUSED_DUPLICATE
 /// <summary>What a pick ray hit.</summary>
 public enum SpacePickKind : byte { None, Celestial, Ship, ArmTip, Plane }
+#endif
 
 /// <summary>
 /// The outcome of one pick ray cast. <see cref="None"/> is the miss — a ray that met nothing is an

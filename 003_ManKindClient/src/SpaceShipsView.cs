@@ -785,7 +785,7 @@ public partial class SpaceShipsView : Node3D
     static void Light(Rig rig, FlightPlan plan, double tick, double heading)
     {
         // The tick is floored because the traffic state is defined on whole ticks.
-        var lit = SpaceTraffic.StateOf(plan, (long)Math.Floor(tick)) is ShipState.Hold or ShipState.MarkRemoval;
+        var lit = SpaceTraffic.StateOf(plan, (long)Math.Floor(tick)) is ShipState.Holding or ShipState.MarkRemoval;
         if (lit != rig.LampsOn)
         {
             rig.LampsOn = lit;

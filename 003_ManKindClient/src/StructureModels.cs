@@ -21,23 +21,23 @@ public static class StructureModels
 	/// draw rather than masquerade as something they are not.</summary>
 	private static readonly HashSet<StructureKind> Placeholders =
 		[
-			StructureKind.Outpost,
+			StructureKind.OutpostCore,
 			StructureKind.Extractor,
 			StructureKind.Depot,
 			StructureKind.Generator,
 			StructureKind.ResearchLab,
 			StructureKind.VehicleWorkshop,
 			StructureKind.SensorMast,
-			StructureKind.Reactor,
-			StructureKind.Stockpile,
+			StructureKind.HeavyGenerator,
+			StructureKind.LargeDepot,
 			StructureKind.VehicleBay,
 			StructureKind.ProcessingPlant,
 			StructureKind.Habitat,
 			StructureKind.AssemblyPlant,
 			StructureKind.CommandCore,
-			StructureKind.Turret,
+			StructureKind.SentryTurret,
 			StructureKind.FieldBattery,
-			StructureKind.Quarters,
+			StructureKind.CityHousing,
 			StructureKind.CityServices,
 		];
 
@@ -659,7 +659,7 @@ public static class StructureModels
 		StructureActivity activity = StructureCatalog.ActivityOf(kind);
 		// Kinds whose activity is none or storage keep their plain lamps on the running state
 		// alone.
-		return activity is not (StructureActivity.None or StructureActivity.Storage);
+		return activity is not (StructureActivity.None or StructureActivity.Supplying);
 	}
 
 	/// <summary>Switches a model's materials to reveal copies and returns
@@ -963,7 +963,7 @@ public static class StructureModels
 		Scenes[kind] = scene;
 		// The warning fires only for a file that is on disk but not imported; a file that is
 		// simply absent stays silent.
-		if (scene is null && FileAccess.FileExists(path))
+		if (scene is null && Godot.FileAccess.FileExists(path))
 		{
 			GD.PushWarning(
 				$"{path} is not imported; drawing the placeholder. Run tools/import-models.ps1, or godot --headless --path client/godot --import"
@@ -990,7 +990,7 @@ public static class StructureModels
 		float s = Mathf.Min(sx, sz);
 		switch (kind)
 		{
-			case StructureKind.Outpost:
+			case StructureKind.OutpostCore:
 				OutpostCore(root, sx, sz, s, accent);
 				break;
 			case StructureKind.Extractor:
@@ -1011,10 +1011,10 @@ public static class StructureModels
 			case StructureKind.SensorMast:
 				SensorMast(root, s, accent);
 				break;
-			case StructureKind.Reactor:
+			case StructureKind.HeavyGenerator:
 				HeavyGenerator(root, sx, sz, s, accent);
 				break;
-			case StructureKind.Stockpile:
+			case StructureKind.LargeDepot:
 				LargeDepot(root, sx, sz, accent);
 				break;
 			case StructureKind.VehicleBay:
@@ -1035,13 +1035,13 @@ public static class StructureModels
 				// forms respond to docks and state.
 				CommandCoreAnimation.Attach(root);
 				break;
-			case StructureKind.Turret:
+			case StructureKind.SentryTurret:
 				SentryTurret(root, accent);
 				break;
 			case StructureKind.FieldBattery:
 				FieldBattery(root, accent);
 				break;
-			case StructureKind.Quarters:
+			case StructureKind.CityHousing:
 				Housing(root, s, accent);
 				break;
 			case StructureKind.CityServices:
@@ -1068,7 +1068,7 @@ public static class StructureModels
 		Vector3 scale = new(xz, xz, along / (2f * footprint.Depth));
 		// Turn and scale together, composed over the kit's own transform.
 		model.Transform = new Transform3D(
-			Basis.FromEuler(new Vector3(0f, turned ? Mathf.Pi / 2f : 0f, 0f)).ScaledLocal(scale),
+			Basis.FromEuler(new Vector3(0f, turned ? Mathf.Pi / 2f : 0f, 0f)) * Basis.FromScale(scale),
 			Vector3.Zero
 		) * model.Transform;
 		root.AddChild(model);
@@ -1100,7 +1100,7 @@ public static class StructureModels
 		{
 			VehicleWorkshopAnimation.Attach(root);
 		}
-		if (kind == StructureKind.Outpost)
+		if (kind == StructureKind.OutpostCore)
 		{
 			AnchorholdAnimation.Attach(root);
 		}

@@ -27,7 +27,7 @@ public static class SurfaceOrderRules
     {
         ArgumentNullException.ThrowIfNull(target);
         ArgumentNullException.ThrowIfNull(units);
-        if (target.Kind == TargetKind.None || (units.Count == 0 && ship == null))
+        if (target.Kind == TargetKind.Nothing || (units.Count == 0 && ship == null))
             return SurfaceOrder.None("");
         // Ctrl forces a plain move whatever the target is, before any verb is considered.
         if (ctrl)
@@ -38,7 +38,7 @@ public static class SurfaceOrderRules
             case TargetKind.Terrain:
                 return Move(units, ship, target.Cell);
             case TargetKind.Rival:
-                return SurfaceOrder.None($"{target.Name} · no order (Ctrl: move here)", SurfaceVerb.Move);
+                return SurfaceOrder.None($"{target.Name} · no order (Ctrl: move here)", [SurfaceVerb.Move]);
             case TargetKind.Stray:
                 return Attack(target, units, ship);
             case TargetKind.OwnUnit:
@@ -95,7 +95,7 @@ public static class SurfaceOrderRules
     {
         ArgumentNullException.ThrowIfNull(target);
         ArgumentNullException.ThrowIfNull(units);
-        if (target.Kind == TargetKind.None || units.Count == 0)
+        if (target.Kind == TargetKind.Nothing || units.Count == 0)
             return SurfaceOrder.None(units.Count == 0 && ship != null ? "Only vehicles take routes" : "");
         // At most 64 vehicles get the route; the rest are named in the text as staying.
         var stayers = units.Take(64).ToList();
@@ -111,21 +111,21 @@ public static class SurfaceOrderRules
             var fits = stayers.Where(u => MayPark(u.Kind, spec)).Take(target.FreeSlots).ToList();
             if (fits.Count == stayers.Count)
                 return new SurfaceOrder(SurfaceVerb.Dock, [new OrderStep(StepKind.Waypoint, ids,
-                        target.Anchor, target.Id, PlanOp.DockAt, [])], 0,
+                        target.Anchor, target.Id, PlanOp.Dock, [])], 0,
                     $"Route ends: dock {Count(fits.Count, "vehicle")} in {target.Name}{over}{stay}", []);
         }
         // Boarding as a route end needs an idle ship with berths for all routed vehicles, and none
         // of them may be a ship, loaded or damaged.
         if (target.Kind == TargetKind.OwnShip && target.ShipIdle && stayers.Count <= target.FreeBerths)
         {
-            if (stayers.All(u => u.Kind != UnitKind.Ship && !u.Loaded && !u.Damaged))
+            if (stayers.All(u => u.Kind != UnitKind.Generic && !u.Loaded && !u.Damaged))
                 return new SurfaceOrder(SurfaceVerb.Board, [new OrderStep(StepKind.Waypoint, ids,
-                        target.Anchor, 0, PlanOp.BoardAt, [])], 0,
+                        target.Anchor, 0, PlanOp.Board, [])], 0,
                     $"Route ends: board {Count(stayers.Count, "vehicle")}{over}", []);
         }
         var goal = target.Kind is TargetKind.OwnShip or TargetKind.Stray ? target.Anchor : target.Cell;
         return new SurfaceOrder(SurfaceVerb.Move, [new OrderStep(StepKind.Waypoint, ids,
-                goal, 0, PlanOp.MoveTo, [goal])], 0,
+                goal, 0, PlanOp.Waypoints, [goal])], 0,
             $"Add a waypoint · {Count(stayers.Count, "vehicle")}{over}{stay}", []);
     }
 
@@ -137,7 +137,7 @@ public static class SurfaceOrderRules
         var stayers = units.Take(64).ToList();
         var over = units.Count > stayers.Count ? $" · {units.Count - stayers.Count} stay" : "";
         // An empty point list gives the default cell as the step goal.
-        return new SurfaceOrder(SurfaceVerb.Move, [new OrderStep(StepKind.SetPlan, Ids(stayers),
+        return new SurfaceOrder(SurfaceVerb.Move, [new OrderStep(StepKind.SetPolicy, Ids(stayers),
                 points.Count > 0 ? points[0] : default, target, op, [.. points])], 0,
             words + over, []);
     }
@@ -149,9 +149,9 @@ public static class SurfaceOrderRules
     {
         var steps = new List<OrderStep>(2);
         if (units.Count > 0)
-            steps.Add(new OrderStep(StepKind.MoveUnits, Ids(units), goal, 0, PlanOp.None, null));
+            steps.Add(new OrderStep(StepKind.MoveUnits, Ids(units), goal, 0, PlanOp.Stop, null));
         if (ship != null)
-            steps.Add(new OrderStep(StepKind.MoveShip, [], goal, 0, PlanOp.None, null));
+            steps.Add(new OrderStep(StepKind.MoveShip, [], goal, 0, PlanOp.Stop, null));
         return steps.ToArray();
     }
 
@@ -164,13 +164,13 @@ public static class SurfaceOrderRules
         // offered as the alternative.
         var armed = units.Where(u => IsArmed(u.Kind)).Take(64).ToList();
         if (armed.Count == 0)
-            return SurfaceOrder.None($"{target.Name} · no armed vehicle selected (Ctrl: move here)", SurfaceVerb.Move);
+            return SurfaceOrder.None($"{target.Name} · no armed vehicle selected (Ctrl: move here)", [SurfaceVerb.Move]);
         string noun = armed.All(u => u.Kind == armed[0].Kind)
             ? Count(armed.Count, UnitCatalog.Get(armed[0].Kind).Name)
             : Count(armed.Count, "armed vehicle");
         string stay = Stays(units.Where(u => !armed.Contains(u)), ship != null);
         return new SurfaceOrder(SurfaceVerb.Attack,
-            [new OrderStep(StepKind.Attack, Ids(armed), target.Anchor, target.Id, PlanOp.AttackTarget, [])], 0,
+            [new OrderStep(StepKind.Attack, Ids(armed), target.Anchor, target.Id, PlanOp.Attack, [])], 0,
             $"Attack the {target.Name} · {noun}{stay}",
             [SurfaceVerb.Move]);
     }
@@ -189,24 +189,24 @@ public static class SurfaceOrderRules
         if (!target.Finished || target.Unpaid <= 0)
             return null;
         var spec = StructureCatalog.Get(target.Structure);
-        var vans = units.Where(u => u.Kind == UnitKind.Builder).ToList();
+        var vans = units.Where(u => u.Kind == UnitKind.GroundBuilder).ToList();
         // The ship counts as a builder only when it is idle and the structure allows building from
         // the ship.
         bool shipBuilds = ship is { Idle: true } && spec.ShipCanBuild;
         if (vans.Count == 0 && !shipBuilds)
             return null;
         long mine = ManKind.Sim.Simulation.Repair.StructureCost(target.Structure, target.Unpaid);
-        string stay = Stays(units.Where(u => u.Kind != UnitKind.Builder), ship != null && !shipBuilds);
+        string stay = Stays(units.Where(u => u.Kind != UnitKind.GroundBuilder), ship != null && !shipBuilds);
         // If any builder is within reach, or the ship is within its longer reach, repair is
         // ordered at once and the cost is charged. Otherwise the order only moves the builders, or
         // else the ship, closer, with cost 0 in the order.
         if (vans.Any(b => b.Meters <= SurfaceOrderRules.BuilderMeters) || shipBuilds && ship!.Meters <= SurfaceOrderRules.ShipBuilderMeters)
             return new SurfaceOrder(SurfaceVerb.Repair,
-                [new OrderStep(StepKind.RepairItem, [], default, target.Id, PlanOp.None, null)], mine,
+                [new OrderStep(StepKind.RepairStructure, [], default, target.Id, PlanOp.Stop, null)], mine,
                 $"Repair {target.Name} · {mine:N0} cr{stay}", []);
         var approach = vans.Count > 0
-            ? new OrderStep(StepKind.MoveUnits, Ids(vans), target.Anchor, 0, PlanOp.None, null)
-            : new OrderStep(StepKind.MoveShip, [], target.Anchor, 0, PlanOp.None, null);
+            ? new OrderStep(StepKind.MoveUnits, Ids(vans), target.Anchor, 0, PlanOp.Stop, null)
+            : new OrderStep(StepKind.MoveShip, [], target.Anchor, 0, PlanOp.Stop, null);
         // The distance shown is the nearest builder's, or the ship's when there is no builder.
         double close = vans.Count > 0 ? vans.Min(b => b.Meters) : ship!.Meters;
         return new SurfaceOrder(SurfaceVerb.Repair, [approach], 0,
@@ -241,15 +241,15 @@ public static class SurfaceOrderRules
             var unsortedParked = unitsInRange.All(u => u.Meters <= SurfaceOrderRules.DockMeters)
                                  && target.NearestUnselectedMeters > SurfaceOrderRules.DockNearExclusionMeters;
             OrderStep[] steps = unsortedParked
-                ? [new OrderStep(StepKind.DockAt, [], default, target.Id, PlanOp.None, null)]
-                : covered.Select(u => new OrderStep(StepKind.DockUnit, [u.Id], default, target.Id, PlanOp.None, null)).ToArray();
+                ? [new OrderStep(StepKind.DockNear, [], default, target.Id, PlanOp.Stop, null)]
+                : covered.Select(u => new OrderStep(StepKind.DockUnit, [u.Id], default, target.Id, PlanOp.Stop, null)).ToArray();
             return new SurfaceOrder(SurfaceVerb.Dock,
                 steps, 0,
                 $"Dock {covered.Count} in {target.Name} · {room}{stay}", []);
         }
         var ids = Ids(covered);
         return new SurfaceOrder(SurfaceVerb.Dock,
-            [new OrderStep(StepKind.UnitOrder, ids, target.Anchor, target.Id, PlanOp.DockAt, [])], 0,
+            [new OrderStep(StepKind.UnitOrder, ids, target.Anchor, target.Id, PlanOp.Dock, [])], 0,
             $"Move, then dock {covered.Count} in {target.Name} · {covered.Max(u => u.Meters):0} m · {room}{stay}", []);
     }
 
@@ -267,7 +267,7 @@ public static class SurfaceOrderRules
             why ??= "Every berth is taken";
             return null;
         }
-        var boardable = units.Where(u => u.Kind != UnitKind.Ship && !u.Loaded && !u.Damaged)
+        var boardable = units.Where(u => u.Kind != UnitKind.Generic && !u.Loaded && !u.Damaged)
             .OrderBy(u => u.Meters).ThenBy(u => u.Id).ToList();
         if (boardable.Count == 0)
         {
@@ -283,10 +283,10 @@ public static class SurfaceOrderRules
         var ids = Ids(covered);
         if (covered.All(u => u.Meters <= BoardMeters))
             return new SurfaceOrder(SurfaceVerb.Board,
-                [new OrderStep(StepKind.BoardAt, ids, default, 0, PlanOp.None, null)], 0,
+                [new OrderStep(StepKind.LoadShip, ids, default, 0, PlanOp.Stop, null)], 0,
                 $"Board {covered.Count} · {room}{stay}", []);
         return new SurfaceOrder(SurfaceVerb.Board,
-            [new OrderStep(StepKind.UnitOrder, ids, target.Anchor, 0, PlanOp.BoardAt, [])], 0,
+            [new OrderStep(StepKind.UnitOrder, ids, target.Anchor, 0, PlanOp.Board, [])], 0,
             $"Move, then board {covered.Count} · {covered.Max(u => u.Meters):0} m · {room}{stay}", []);
     }
 
@@ -307,16 +307,16 @@ public static class SurfaceOrderRules
         string noun = Count(fits, "vehicle");
         return ship.Meters <= SurfaceOrderRules.TransferMeters
             ? new SurfaceOrder(SurfaceVerb.Transfer,
-                [new OrderStep(StepKind.ShipTransfer, [], default, target.Id, PlanOp.None, null)], 0,
+                [new OrderStep(StepKind.TransferShipVehicles, [], default, target.Id, PlanOp.Stop, null)], 0,
                 $"Unload {noun} into {target.Name}", [])
             : new SurfaceOrder(SurfaceVerb.Transfer,
-                [new OrderStep(StepKind.MoveShip, [], target.Anchor, 0, PlanOp.None, null)], 0,
+                [new OrderStep(StepKind.MoveShip, [], target.Anchor, 0, PlanOp.Stop, null)], 0,
                 $"Fly closer to unload {noun} into {target.Name} · {ship.Meters:0} m", []);
     }
 
     /// <summary>Only vehicles that fit the structure may park in it.</summary>
     private static bool MayPark(UnitKind kind, StructureSpec spec) =>
-        kind != UnitKind.Ship && UnitCatalog.Get(kind).Size <= spec.MaxVehicleSize;
+        kind != UnitKind.Generic && UnitCatalog.Get(kind).Size <= spec.MaxVehicleSize;
 
     private static string? Refusal(SurfaceTarget target)
     {

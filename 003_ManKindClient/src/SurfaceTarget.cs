@@ -28,5 +28,5 @@ public sealed record SurfaceTarget(
     /// <summary>
     /// A single shared instance; as a record it is compared by value, not by reference.
     /// </summary>
-    public static SurfaceTarget Nothing { get; } = new(TargetKind.None, default);
+    public static SurfaceTarget Nothing { get; } = new(TargetKind.Nothing, default);
 }

@@ -44,16 +44,15 @@ public static class SurveySiteRecommendations
                     // compare.
                     if ((uint)(seed.I + di) < grid.N && (uint)(seed.J + dj) < grid.N)
                     {
-                        cell = seed;
-                        cell.I += di; cell.J += dj;
+                        cell = seed with { I = seed.I + di, J = seed.J + dj };
                     }
                     else
                     {
                         // Off the seed's face the lattice indices no longer line up, so step in
                         // world space along the seed's local neighbour directions instead.
                         var origin = grid.CellCenter(seed);
-                        var east = grid.CellCenter(grid.Neighbor(seed, GridDir.East)) - origin;
-                        var north = grid.CellCenter(grid.Neighbor(seed, GridDir.North)) - origin;
+                        var east = grid.CellCenter(grid.Neighbor(seed, GridDir.PlusI)) - origin;
+                        var north = grid.CellCenter(grid.Neighbor(seed, GridDir.PlusJ)) - origin;
                         cell = grid.CellOf(origin + east * di + north * dj);
                     }
                     // Overlapping seeds and off-face stepping can reach the same cell twice; each
@@ -83,7 +82,7 @@ public static class SurveySiteRecommendations
         if (opening.PlanetId != terrain.Definition.Id || opening.GridN != grid.N)
             return new(opening, Array.Empty<SurveyedMineSite>(), 0);
 
-        var footprint = StructureCatalog.Get(StructureKind.Mine).Footprint;
+        var footprint = StructureCatalog.Get(StructureKind.Extractor).Footprint;
         var anchors = new Dictionary<ResourceType, CellId[]>();
         var coverage = new HashSet<CellId>();
         foreach (var observed in resources)

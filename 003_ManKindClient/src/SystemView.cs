@@ -1217,14 +1217,14 @@ public partial class SystemView : Node3D
         var collar = SpaceLayout.LaneOf(plan.Lane).Index;
         return (order.Kind, state) switch
         {
-            (OrderKind.Dock, ShipState.Parked) => "already docked at " + name + ", parked in its hangars",
+            (OrderKind.Dock, ShipState.Docked) => "already docked at " + name + ", parked in its hangars",
             (OrderKind.Dock, ShipState.Berthed) => $"already docked at {name}, berthed at collar {collar}",
-            (OrderKind.Dock, ShipState.Departing) when atCollar => $"staying berthed at {name}, collar {collar}",
-            (OrderKind.Dock, ShipState.Departing) => "staying parked in " + name + "'s hangars",
+            (OrderKind.Dock, ShipState.WaitingToUndock) when atCollar => $"staying berthed at {name}, collar {collar}",
+            (OrderKind.Dock, ShipState.WaitingToUndock) => "staying parked in " + name + "'s hangars",
             (OrderKind.DockAt, ShipState.Berthed) when order.Body == collar => $"already berthed at {name}, collar {collar}",
-            (OrderKind.DockAt, ShipState.Departing) when atCollar && order.Body == collar => $"staying berthed at {name}, collar {collar}",
-            (OrderKind.Park, ShipState.Parked) => "already parked in " + name + "'s hangars",
-            (OrderKind.Park, ShipState.Departing) when !atCollar => "staying parked in " + name + "'s hangars",
+            (OrderKind.DockAt, ShipState.WaitingToUndock) when atCollar && order.Body == collar => $"staying berthed at {name}, collar {collar}",
+            (OrderKind.Park, ShipState.Docked) => "already parked in " + name + "'s hangars",
+            (OrderKind.Park, ShipState.WaitingToUndock) when !atCollar => "staying parked in " + name + "'s hangars",
             _ => null,
         };
     }
@@ -1551,7 +1551,7 @@ public partial class SystemView : Node3D
                 case OrderKind.Dock:
                     // While docked, the dock tooltip shows the station's occupancy instead of an
                     // estimate.
-                    return OwnState is ShipState.Parked or ShipState.Berthed or ShipState.Departing
+                    return OwnState is ShipState.Docked or ShipState.Berthed or ShipState.WaitingToUndock
                         ? $"{bay}{body.Name} · you are docked · {Counts.Docked} docked"
                         : $"{bay}Dock · collar {SoonestCollar()} · {time}{queue} · {Visiting} visiting";
                 case OrderKind.DockAt:
@@ -1752,8 +1752,8 @@ public partial class SystemView : Node3D
 
         // Docking is announced only on the step into Parked or Berthed from a state that was not
         // already docked. It needs a previous state, so the first frame seen never announces it.
-        if ((state is ShipState.Parked or ShipState.Berthed) && _watchState is { } before &&
-            before is not (ShipState.Parked or ShipState.Berthed or ShipState.Departing))
+        if ((state is ShipState.Docked or ShipState.Berthed) && _watchState is { } before &&
+            before is not (ShipState.Docked or ShipState.Berthed or ShipState.WaitingToUndock))
         {
             Said?.Invoke(state == ShipState.Berthed
                 ? $"Berthed at collar {SpaceTraffic.CollarOf(plan, (long)Math.Floor(DrawTick))}"
@@ -1891,7 +1891,7 @@ public partial class SystemView : Node3D
         }
 
         var state = SpaceTraffic.StateOf(plan, (long)Math.Floor(tick));
-        if (state == ShipState.Parked)
+        if (state == ShipState.Docked)
         {
             // This accumulates real seconds spent parked. It resets whenever the ship is in any
             // other state.

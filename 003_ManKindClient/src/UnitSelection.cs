@@ -56,7 +56,7 @@ public partial class UnitSelection : Control
     /// a selected builder vehicle.</summary>
     public bool CanBuild => _client is not null &&
         ((ShipSelected && _client.View.ShipLanded is not null && !_client.ShipMoving(_me)) ||
-         Selected.Any(id => _client.Units.TryGetValue(id, out var u) && u.Owner == _me && u.Kind == UnitKind.Builder));
+         Selected.Any(id => _client.Units.TryGetValue(id, out var u) && u.Owner == _me && u.Kind == UnitKind.GroundBuilder));
 
     /// <summary>Whether the selected ship or a selected builder reaches the target cell for that structure type.</summary>
     public bool CanBuildAt(int type, CellId target)
@@ -69,7 +69,7 @@ public partial class UnitSelection : Control
         if (ShipSelected && !_client.ShipMoving(_me) && _client.View.ShipLanded is { } landed &&
             StructureCatalog.BuilderReaches(true, kind, (_surface.Grid.CellCenter(landed) - at).Length * _surface.Radius))
             { return true; }
-        return Selected.Any(id => _client.Units.TryGetValue(id, out var u) && u.Owner == _me && u.Kind == UnitKind.Builder &&
+        return Selected.Any(id => _client.Units.TryGetValue(id, out var u) && u.Owner == _me && u.Kind == UnitKind.GroundBuilder &&
             StructureCatalog.BuilderReaches(false, kind, (_client.PositionOf(u) - at).Length * _surface.Radius));
     }
     public bool MoveArmed => _moveClick is not null && _placement!.ClickOverride == _moveClick;
@@ -387,7 +387,7 @@ public partial class UnitSelection : Control
     {
         if (_client is null) { return; }
         Prune();                                          //a vehicle that has since died is no part of the order
-        var order = SurfaceOrderRules.Move(SelectedVehicles(goal), SelectedShipFor(goal), goal, force: true);
+        var order = SurfaceOrderRules.Move(SelectedVehicles(goal), SelectedShipFor(goal), goal, forced: true);
         if (order.Steps.Count > 0) { Ordered?.Invoke(order); }
     }
 
@@ -526,9 +526,9 @@ public partial class UnitSelection : Control
     {
         var radius = u.Kind switch
         {
-            UnitKind.Builder => 2.4f,
-            UnitKind.MobileFactory or UnitKind.MothershipOffice => 3f,
-            UnitKind.Sentinel => 1.6f,
+            UnitKind.GroundBuilder => 2.4f,
+            UnitKind.Lander or UnitKind.HeavyLander => 3f,
+            UnitKind.GunRover => 1.6f,
             _ => 1.3f,
         };
         return SphereHit(at, radius, origin, ray);
@@ -581,15 +581,15 @@ public partial class UnitSelection : Control
                 return structure.Owner == _me
                     ? StructureTarget(structure, clicked)
                     // Another player's building is an enemy target.
-                    : new SurfaceTarget(TargetKind.Enemy, clicked ?? structure.Anchor, structure.Anchor, structure.Id,
+                    : new SurfaceTarget(TargetKind.Rival, clicked ?? structure.Anchor, structure.Anchor, structure.Id,
                         structure.Kind, false, false, 0, 0, double.PositiveInfinity,
                         Pilot(structure.Owner) + "'s " + StructureCatalog.Get(structure.Kind).Name);
             case SurfacePickKind.Unit when _client!.Units.TryGetValue(pick.Id, out var unit):
                 var at = _surface!.Grid.CellOf(_client.PositionOf(unit));
                 var manned = UnitCatalog.Get(unit.Kind).Name;
                 return unit.Owner == _me
-                    ? new SurfaceTarget(TargetKind.OwnMaker, clicked ?? at, at, unit.Id, default, false, false, 0, 0, double.PositiveInfinity, manned)
-                    : new SurfaceTarget(TargetKind.Enemy, clicked ?? at, at, unit.Id, default, false, false, 0, 0, double.PositiveInfinity, Pilot(unit.Owner) + "'s " + manned);
+                    ? new SurfaceTarget(TargetKind.OwnUnit, clicked ?? at, at, unit.Id, default, false, false, 0, 0, double.PositiveInfinity, manned)
+                    : new SurfaceTarget(TargetKind.Rival, clicked ?? at, at, unit.Id, default, false, false, 0, 0, double.PositiveInfinity, Pilot(unit.Owner) + "'s " + manned);
             case SurfacePickKind.Ship:
                 if (pick.Id == _me)
                 {
@@ -601,11 +601,11 @@ public partial class UnitSelection : Control
                 var yat = _client!.ShipPositionOf(pick.Id, _surface!.Grid) is { } spot
                     ? _surface.Grid.CellOf(spot)
                     : clicked.GetValueOrDefault();
-                return new SurfaceTarget(TargetKind.Enemy, clicked ?? yat, yat, pick.Id, default, false, false, 0, 0,
+                return new SurfaceTarget(TargetKind.Rival, clicked ?? yat, yat, pick.Id, default, false, false, 0, 0,
                     double.PositiveInfinity, Pilot(pick.Id) + "'s ship");
             case SurfacePickKind.Stray when _client!.Hostiles.TryGetValue(pick.Id, out var hostile):
                 var hat = _surface!.Grid.CellOf(_client.PositionOf(hostile));
-                return new SurfaceTarget(TargetKind.Hostile, clicked ?? hat, hat, hostile.Id, default, false, false, 0, 0,
+                return new SurfaceTarget(TargetKind.Stray, clicked ?? hat, hat, hostile.Id, default, false, false, 0, 0,
                     double.PositiveInfinity, HostileCatalog.Get(hostile.Kind).Name);
         }
         return clicked is CellId cell ? SurfaceTarget.Terrain(cell) : SurfaceTarget.Nothing;
@@ -654,13 +654,13 @@ public partial class UnitSelection : Control
             // The distance measures only vehicles that would be sent there. Selected vehicles,
             // settlers and vehicles too large for the bays are skipped, and it stays infinite when
             // none is left.
-            if (u.Owner != _me || Selected.Contains(u.Id) || u.Kind == UnitKind.Settler) { continue; }
-            if (spec.MaxVehicleSize != VehicleSize.None && UnitCatalog.Get(u.Kind).Size > spec.MaxVehicleSize) { continue; }
+            if (u.Owner != _me || Selected.Contains(u.Id) || u.Kind == UnitKind.Generic) { continue; }
+            if (spec.MaxVehicleSize != 0 && UnitCatalog.Get(u.Kind).Size > spec.MaxVehicleSize) { continue; }
             distance = double.Min(distance, MetresTo(u, s.Anchor));
         }
         return new SurfaceTarget(TargetKind.OwnStructure, clicked ?? s.Anchor, s.Anchor, s.Id, s.Kind,
-            IsComplete: s.Finished, IsRunning: s.Finished && s.Public.Running, Bays: int.Max(0, bays), Ore: ore,
-            DistanceToNearestVehicleMetres: distance, Title: spec.Name);
+            Finished: s.Finished, Running: s.Finished && s.Public.Running, FreeSlots: int.Max(0, bays), Unpaid: ore,
+            NearestUnselectedMeters: distance, Name: spec.Name);
     }
 
     public SurfaceTarget? StructureTarget(int id) => _client is not null && _client.Structures.TryGetValue(id, out var s) && s.Owner == _me
@@ -848,6 +848,23 @@ public partial class UnitSelection : Control
         DrawTip();
     }
 
+    //The order tip beside the pointer, on a dark plate; an attack reads in red.
+    private void DrawTip()
+    {
+        if (Tooltip is not string tip || _tipAt is not Vector2 at) { return; }
+        var font = ThemeDB.FallbackFont;
+        var width = font.GetStringSize(tip, HorizontalAlignment.Left, -1, 13).X + 16;
+        var plate = new Rect2(at + new Vector2(18, 18), new Vector2(width, 24));
+        var view = GetViewportRect().Size;
+        // Kept on screen: flipped to the pointer's other side near the right and bottom edges.
+        if (plate.End.X > view.X) { plate.Position = new Vector2(at.X - 18 - width, plate.Position.Y); }
+        if (plate.End.Y > view.Y) { plate.Position = new Vector2(plate.Position.X, at.Y - 18 - 24); }
+        DrawRect(plate, new Color(0.02f, 0.05f, 0.08f, 0.88f));
+        DrawRect(plate, _tipVerb == SurfaceVerb.Attack ? new Color(1f, 0.35f, 0.25f) : Accent, false, 1f);
+        DrawString(font, plate.Position + new Vector2(8, 17), tip, HorizontalAlignment.Left, -1, 13,
+            _tipVerb == SurfaceVerb.Attack ? new Color(1f, 0.6f, 0.5f) : Colors.White);
+    }
+
     //Route lines and numbered corners for the plans of the selected vehicles; legs already walked are dimmer.
     private void DrawRoutes()
     {
@@ -956,8 +973,9 @@ public partial class UnitSelection : Control
         DrawCircle(bulb, 7, new Color(light, .18f));
         DrawCircle(bulb, 4, light);
         DrawString(font, cap.Position + new Vector2(24, 17), state.Caption, HorizontalAlignment.Left, -1, 13, light);
-        if (hover is { } warning)
+        if (hover is { } hovered)
         {
+            var warning = hovered;
             var label = warning.Text;
             var tipWidth = font.GetStringSize(label, HorizontalAlignment.Left, -1, 13).X + 16;
             var tip = new Rect2(Mathf.Clamp(bounds.Position.X, 8, Mathf.Max(8, view.End.X - tipWidth - 8)),
@@ -971,7 +989,7 @@ public partial class UnitSelection : Control
     {
         void Line(float ax, float ay, float bx, float by) =>
             DrawLine(centre + new Vector2(ax, ay), centre + new Vector2(bx, by), color, 2f, true);
-        if (kind is BuildingWarningKind.EnergyField or BuildingWarningKind.PowerLink)
+        if (kind is BuildingWarningKind.Power or BuildingWarningKind.PowerLink)
         {
             DrawColoredPolygon([centre + new Vector2(2, -8), centre + new Vector2(-6, 1), centre + new Vector2(-1, 1),
                 centre + new Vector2(-3, 8), centre + new Vector2(6, -2), centre + new Vector2(1, -2)], color);
@@ -981,9 +999,9 @@ public partial class UnitSelection : Control
         else if (kind == BuildingWarningKind.Disabled) { Line(-6, -6, 6, 6); Line(-6, 6, 6, -6); }
         else if (kind == BuildingWarningKind.Standby) { Line(-3, -7, -3, 7); Line(3, -7, 3, 7); }
         else if (kind == BuildingWarningKind.Workers) { DrawCircle(centre + new Vector2(-3, -4), 3, color); DrawArc(centre + new Vector2(-3, 6), 6, Mathf.Pi, Mathf.Tau, 10, color, 2, true); Line(6, -3, 6, 2); DrawCircle(centre + new Vector2(6, 5), 1, color); }
-        else if (kind is BuildingWarningKind.Storage or BuildingWarningKind.StoredOre)
+        else if (kind is BuildingWarningKind.Storage or BuildingWarningKind.Inputs)
         { DrawRect(new Rect2(centre - new Vector2(7, 6), new Vector2(14, 13)), color, false, 2); Line(-6, -2, 6, -2); if (kind == BuildingWarningKind.Storage) { Line(-4, 2, 4, 2); Line(-4, 5, 4, 5); } else { Line(0, -8, 0, 2); Line(-3, -1, 0, 2); Line(3, -1, 0, 2); } }
-        else if (kind is BuildingWarningKind.Process or BuildingWarningKind.Core) { Line(-6, 7, 5, -5); Line(1, -8, 8, -1); Line(-7, 7, -3, 7); }
+        else if (kind is BuildingWarningKind.Growth or BuildingWarningKind.Core) { Line(-6, 7, 5, -5); Line(1, -8, 8, -1); Line(-7, 7, -3, 7); }
         else
         {
             DrawPolyline([centre + new Vector2(0, -8), centre + new Vector2(8, 7), centre + new Vector2(-8, 7), centre + new Vector2(0, -8)], color, 2, true);

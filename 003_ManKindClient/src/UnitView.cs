@@ -444,9 +444,9 @@ public partial class UnitView : Node3D
         var self = u.Kind switch
         {
             UnitKind.GroundBuilder => new Color(1.0f, 0.85f, 0.2f),
-            UnitKind.Scout => new Color(0.4f, 1.0f, 0.5f),
-            UnitKind.Interceptor => new Color(0.85f, 0.6f, 0.3f),
-            UnitKind.Attacker or UnitKind.Transport => new Color(0.75f, 0.75f, 1.0f),
+            UnitKind.RoverScout => new Color(0.4f, 1.0f, 0.5f),
+            UnitKind.GroundHauler => new Color(0.85f, 0.6f, 0.3f),
+            UnitKind.Lander or UnitKind.HeavyLander => new Color(0.75f, 0.75f, 1.0f),
             UnitKind.GunRover => new Color(0.55f, 0.62f, 0.5f),
             _ => new Color(0.2f, 0.9f, 1.0f),
         };

@@ -149,9 +149,9 @@ public sealed class OfflineTraffic : SpaceSource
     {
         if (berth < 0)
             berth = Enumerable.Range(0, 3).OrderBy(
-                k => _traffic.Estimate(You, ShipOrder.DockAt(k), _tick + 1) is { Result: CommandResult.Accepted, Ticks: >= 0 } e
+                k => _traffic.Estimate(You, ShipOrder.DockAt(k), _tick + 1) is { Result: CommandResult.Ok, Ticks: >= 0 } e
                     ? e.Ticks : int.MaxValue).First();
-        if (_traffic.Order(You, ShipOrder.DockAt(berth), _tick + 1) != CommandResult.Accepted) return;
+        if (_traffic.Order(You, ShipOrder.DockAt(berth), _tick + 1) != CommandResult.Ok) return;
         Publish();
         if (!untilBerthed) return;
         var stop = _tick + 3000;
@@ -628,7 +628,7 @@ public sealed class OfflineTraffic : SpaceSource
         var when = tick + 1;
         var trial = _traffic.Estimate(id, order, when);
         // An accepted order is paced by its estimate; anything else by a hundred ticks.
-        var ticks = _traffic.Order(id, order, when) == CommandResult.Accepted
+        var ticks = _traffic.Order(id, order, when) == CommandResult.Ok
             && trial.Ticks > 0 ? trial.Ticks : 100;
         // A landing or collar dock that isn't meant for real is cut short at 30-75% of its flight,
         // so the pilot often changes course midway.

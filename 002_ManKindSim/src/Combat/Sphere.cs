@@ -55,6 +55,13 @@ public static class Sphere
         return (from + Heading(from, to) * (meters / radius)).Normalized();
     }
 
+    /// <summary>
+    /// The angle in degrees between two points of a sphere of <paramref name="radius"/> (or two unit
+    /// directions, since the angle does not depend on scale), from atan2(|a×b|, a·b).
+    /// </summary>
+    public static double AngleBetween(Vec3d a, Vec3d b, double radius) =>
+        Math.Atan2(a.Cross(b).Length, a.Dot(b)) * (180.0 / Math.PI);
+
     public static double Wrap(double a)
     {
         const double Tau = 2.0 * Math.PI;

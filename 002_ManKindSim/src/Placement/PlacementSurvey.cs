@@ -86,7 +86,7 @@ public sealed class PlacementSurvey
                 var point = j * vw + i; exactRestrictions[point] = diagnostic; var h = _terrain.Height(c);
                 // Only blocking diagnostics record the cell index; Join keeps the smallest, so the
                 // earliest blocked cell in row order is reported. int.MaxValue means none.
-                exactValues[point] = new(h, h, diagnostic is PlacementResult.OutOfBounds or PlacementResult.Underwater or PlacementResult.Occupied ? point : int.MaxValue, diagnostic == PlacementResult.Excluded); SampledCellCount++; yield return 0;
+                exactValues[point] = new(h, h, diagnostic is PlacementResult.Lava or PlacementResult.NotLand or PlacementResult.Occupied ? point : int.MaxValue, diagnostic == PlacementResult.Excluded); SampledCellCount++; yield return 0;
             }
             for (var f = 0; f < _footprints.Length; f++)
             {

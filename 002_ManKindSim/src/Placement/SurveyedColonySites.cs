@@ -61,7 +61,7 @@ public static class SurveyedColonySites
                 // once.
                 if (!tried.Add(core) || coreAllowed is not null && !coreAllowed(core)) continue;
                 var coreCells = validator.FootprintCells(core, quotas);
-                if (validator.Validate(coreCells, quotas) != PlacementProblem.None || !Known(coreCells, knownValues) ||
+                if (validator.Validate(coreCells, quotas) != PlacementResult.Ok || !Known(coreCells, knownValues) ||
                     footprintAllowed is not null && !footprintAllowed(coreCells)) continue;
                 // Holds the core plus every mine accepted so far, so mines overlap neither the
                 // core nor each other, across resources too.
@@ -117,7 +117,7 @@ public static class SurveyedColonySites
             if (++inspected > budget) break;
             if (!Valid(geometry.Grid, anchor) || !seen.Add(anchor)) continue;
             var cells = validator.FootprintCells(anchor, site);
-            if (validator.Validate(cells, site) != PlacementProblem.None ||
+            if (validator.Validate(cells, site) != PlacementResult.Ok ||
                 footprintAllowed is not null && !footprintAllowed(cells)) continue;
             var totals = new int[resources.Count]; bool known = true;
             foreach (var cell in cells)
@@ -148,7 +148,7 @@ public static class SurveyedColonySites
     private static bool Known(IReadOnlyList<CellId> cells, Func<CellId, IReadOnlyList<byte>?> lookup)
         => cells.Count > 0 && cells.All(c => { var v = lookup(c); return v is not null && v.Count == ResourceTypes.Count; });
 
-    private static bool Valid(PlanetGrid grid, CellId cell) => cell.Face < 6 && cell.I < grid.N && cell.J < grid.N;
+    private static bool Valid(PlanetGrid grid, CellId cell) => (int)cell.Face < 6 && cell.I < grid.N && cell.J < grid.N;
 
     /// <summary>Geometric anchor proposals in square rings around one seed. The scan budget
     /// belongs to the caller.</summary>

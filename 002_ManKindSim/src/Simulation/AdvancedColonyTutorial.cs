@@ -4,8 +4,10 @@ using ManKind.Sim.Terrain;
 
 namespace ManKind.Sim.Simulation;
 
+#if UNUSED_DUPLICATE
 public enum AdvancedColonyStage : byte { None, Concrete, Polymer, HabitatGrowth, ProduceLander, LanderDelivery, FinishTl1, PrepareDeparture, Ready }
 public enum AdvancedColonyBlocker : byte { None, ChoosePlanet, StartProduction, CompleteTl1, GatesClosed, LoadGateFuel, ReturnToHome, GraduationRequired, ExitGateLocked, PayDeparture, Undocking, InTransit }
+#endif
 /// <summary>Bounded read model — never carries the complete profile or economy.</summary>
 public sealed record AdvancedColonyTutorialView(AdvancedColonyStage Stage, StarterTutorialAchievement Achievements, AdvancedColonyBlocker Blocker,
     string PlanetId = "", int PlantId = 0, int HabitatId = 0, int AssemblyId = 0, int LanderId = 0, int SecondsToShift = 0,
@@ -43,7 +45,7 @@ public static class AdvancedColonyTutorial
         // combat sort first (false before true), and the ordinal id gives a fixed order among
         // equals.
         var readiness = haven.Gates.Where(g => g.GateTo != null).Select(g => (Gate: g, System: StarSystems.ById(g.GateTo!))).Where(x => x.System != null).OrderBy(x => x.System!.PlayerCombatAllowed).ThenBy(x => x.System!.Id, StringComparer.Ordinal)
-            .Select(x => (x.Gate, System: x.System!, Result: GateRules.CanTransit(profile, haven, x.System!, profile.Haven, profile.HavenGate, free: false, ignoreClosures))).ToArray();
+            .Select(x => (x.Gate, System: x.System!, Result: GateRules.CanTransit(profile, haven, x.System!, profile.Haven, profile.HavenGate, acceptEarly: false, ignoreClosures))).ToArray();
         // Prefer a gate that can be crossed now, then one that only lacks fuel, then any gate.
         // With no gates this stays the default tuple, whose System is null.
         var candidate = readiness.FirstOrDefault(x => x.Result == CommandResult.Ok); if (candidate.System == null) candidate = readiness.FirstOrDefault(x => x.Result == CommandResult.NotEnoughResources); if (candidate.System == null) candidate = readiness.FirstOrDefault();

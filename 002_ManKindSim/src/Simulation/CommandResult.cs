@@ -52,6 +52,13 @@ public enum CommandResult : byte
     CityLimit,
     NotHere,
     NotCharted,
+    // Client-side outcomes and refusals of the order chain, last so wire values keep their meaning.
+    Pending,
+    Failed,
+    OrderUnresolved,
+    AlreadyInitializedForBodyId,
+    DependencyMissing,
+    UnsupportedForCurrentPhase,
 }
 
 public enum LinkKind : byte

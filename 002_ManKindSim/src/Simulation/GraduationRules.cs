@@ -1,4 +1,3 @@
-using ManKind.Sim.Runtime;
 
 namespace ManKind.Sim.Simulation;
 

@@ -2,7 +2,6 @@ using System.Text;
 using ManKind.Sim.Grid;
 using ManKind.Sim.Placement;
 using ManKind.Sim.Terrain;
-using ManKind.Sim.World;
 
 namespace ManKind.Sim.Simulation;
 
@@ -87,13 +86,13 @@ public static class HullCatalog
             // Entries must stay in HullKind ordinal order, because Get reads All[(int)kind]
             // without checking that the entry's Kind matches.
             Kind = HullKind.Plumbline, Name = "Plumbline", Role = "builder",
-            Size = HullSize.Medium, Atmospheric = true, Jumps = true, Builds = true, Hold = new HoldSpec(200_000_000, 60, 4, VehicleSize.Medium),
+            Size = HullSize.Medium, Atmospheric = true, Jumps = true, Builds = true, Hold = new HoldSpec(200_000_000, 60, 4, VehicleSize.Lander),
             Tech = TechId.None, ShipyardPrice = 0, Box = HullSizes.Envelope(HullSize.Medium),
         },
         new HullSpec
         {
             Kind = HullKind.Tender, Name = "Tender", Role = "landing hauler",
-            Size = HullSize.Medium, Atmospheric = true, Jumps = true, Hold = new HoldSpec(400_000_000, 120, 8, VehicleSize.Medium),
+            Size = HullSize.Medium, Atmospheric = true, Jumps = true, Hold = new HoldSpec(400_000_000, 120, 8, VehicleSize.Lander),
             Tech = TechId.FrontierEngineering, ShipyardPrice = 16_000, Box = HullSizes.Envelope(HullSize.Medium),
         },
         new HullSpec

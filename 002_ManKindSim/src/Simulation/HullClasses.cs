@@ -50,11 +50,11 @@ public static class HullClasses
 		double k = Scale(c);
 
 		return new HullBox(
-			LengthHigh: 11.19 * k,
-			LengthLow:  -0.60 * k,
-			HeightHigh: 6.77 * k,
-			WidthHigh:  15.02 * k,
-			WidthLow:   12.08 * k
+			HalfWidth: 11.19 * k,
+			Bottom:  -0.60 * k,
+			Top: 6.77 * k,
+			Nose:  15.02 * k,
+			Tail:   12.08 * k
 		);
 	}
 

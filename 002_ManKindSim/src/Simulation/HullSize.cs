@@ -41,7 +41,7 @@ public static class HullSizes
     public static bool IsValid(HullSize s) => (byte)s >= (byte)Min && (byte)s <= (byte)Max;
 
     /// <summary>Her drawn scale against a medium hull's (TDD-4.3.3).</summary>
-    public static double Scale(HullSize s) => s switch
+    public static double Scale(this HullSize s) => s switch
     {
         HullSize.Light => 0.6,
         HullSize.Medium => 1.0,

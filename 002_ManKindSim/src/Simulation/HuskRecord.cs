@@ -1,4 +1,3 @@
-using ManKind.Sim.Land;
 
 namespace ManKind.Sim.Simulation;
 

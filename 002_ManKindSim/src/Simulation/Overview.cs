@@ -1,7 +1,6 @@
 namespace ManKind.Sim.Simulation;
 
 using System.Collections.Immutable;
-using ManKind.Sim.Simulation.State;
 using ManKind.Sim.Terrain;
 
 public sealed partial class PlanetSimulation

@@ -37,7 +37,7 @@ public sealed partial class PlanetSimulation
                 .OrderBy(id => Meters(Units.Position[Units.IndexOf(id)], at)).ThenBy(id => id)
                 .Take(free).ToList();
             if (chosen.Count == 0) continue;
-            int order = IssueOwned(plan.Owner, chosen, building.Anchor, buildingPark: true);
+            int order = IssueOwned(plan.Owner, chosen, building.Anchor, planLeg: true);
             if (order <= 0) continue;
             // Only units that actually took the order are recorded, so a unit the order skipped
             // stays in the remaining list.
@@ -52,7 +52,7 @@ public sealed partial class PlanetSimulation
         }
         if (sent == 0) return;
         plan.State = PlanState.Sheltering;
-        Report(plan, CommandResult.Ok, sent, done: true, arrived: true);
+        Report(plan, CommandResult.Ok, sent, attended: true, shelter: true);
         MarkPlansChanged(plan.Owner);
     }
     private void StepShelter(UnitPlan plan)
@@ -80,7 +80,7 @@ public sealed partial class PlanetSimulation
             }
             PendingPlanActs.Add(new PlanAct(plan.Owner, plan.Id, PlanOp.Dock,
                 docked > 0 ? CommandResult.Ok : reason, docked,
-                finished: true, died: false));
+                Attended: true, Shelter: true));
             MarkPlansChanged(plan.Owner);
         }
         if (plan.Members.Count == 0)
@@ -127,7 +127,7 @@ public sealed partial class PlanetSimulation
         Movement.Stop(onMap);
         if (plan.State == PlanState.ActPending)
         {
-            if (plan.Op == PlanOp.Dock) ActOnArrival(plan, atScene: false);
+            if (plan.Op == PlanOp.Dock) ActOnArrival(plan, attended: false);
             return;
         }
         var starts = onMap.Select(id => (id, at: Units.Position[Units.IndexOf(id)],
@@ -220,7 +220,7 @@ public sealed partial class PlanetSimulation
             // riding.
             if (plan.Legs.Count == 0 && AllInRange(plan, riding))
             {
-                if (plan.Op == PlanOp.Dock) ActOnArrival(plan, atScene: false);
+                if (plan.Op == PlanOp.Dock) ActOnArrival(plan, attended: false);
                 else
                 {
                     plan.State = PlanState.ActPending;
@@ -416,7 +416,7 @@ public sealed partial class PlanetSimulation
         foreach (var held in plan.Held)
         {
             var cell = SetDownFrom(RailPosition(plan, held, second), goal, taken, reachable);
-            Units.Restore(held.Id, held.Owner, Grid.CellCenter(cell), held.Speed, region: -1, held.Kind);
+            Units.Restore(held.Id, held.Owner, Grid.CellCenter(cell), held.Speed, order: -1, held.Kind);
             int i = Units.IndexOf(held.Id);
             Units.CargoResource[i] = held.CargoResource;
             Units.CargoGrams[i] = held.CargoGrams;

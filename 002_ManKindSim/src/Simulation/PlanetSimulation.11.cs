@@ -1,11 +1,8 @@
-using ManKind.Sim.Ai;
 using ManKind.Sim.Combat;
 using ManKind.Sim.Grid;
-using ManKind.Sim.Living;
 using ManKind.Sim.Navigation;
 using ManKind.Sim.Numerics;
 using ManKind.Sim.Systems;
-using ManKind.Sim.Tasks;
 using ManKind.Sim.Terrain;
 using ManKind.Sim.Units;
 
@@ -23,7 +20,7 @@ public sealed partial class PlanetSimulation
                 && ExtractionRate(s) > 0 && ExtractionShare(s.CoreId, power, shares)[(int)mined] > 0,
             StructureActivity.Supplying => power.Groups.TryGetValue(GroupOf(s), out var drawn) && drawn.Supply > 0,
             StructureActivity.Researching => _players.TryGetValue(s.Owner, out var studied)
-                && studied.ResearchTarget is not ResearchTarget.None
+                && studied.ResearchTarget is not TechId.None
                 && ZoneAllows(studied.ResearchTarget) && !Withholds(studied.ResearchTarget),
             StructureActivity.Producing => s.JobActive && s.Queue is { Count: > 0 } queue
                 && s.JobProgress < UnitCatalog.Get(queue[0]).BuildSeconds,
@@ -378,7 +375,7 @@ public sealed partial class PlanetSimulation
     /// <summary>Whether this planet is one a PvE raid may spawn on at all.</summary>
     /// <remarks>K-space in a PvE region.</remarks>
     public static bool RaidEligible(StarSystemDef system) =>
-        system.Zone is SystemZone.K && system.Region is SystemRegion.PvE;
+        system.Zone is GalaxyZone.SharedPve && system.Region is SystemRegion.PvE;
 
     /// <summary>Someone is here to defend it: present and holding something worth taking.</summary>
     public bool PlanetActive => _players.Values.Any(p => !p.Away && HoldsAssets(p.Id));
@@ -442,7 +439,7 @@ public sealed partial class PlanetSimulation
 
         foreach (var scout in c.Scouts.ToList())
             if (now - scout.SpawnSecond >= ScoutCapSeconds)
-                EndScout(c, scout, returned: false);
+                EndScout(c, scout, marked: false);
             else if (!_structures.ContainsKey(scout.Core) && !scout.Spoiled)
             {
                 scout.Spoiled = true;

@@ -133,7 +133,7 @@ public sealed partial class PlanetSimulation
             _ => new List<HostileKind>
             {
                 HostileKind.Kite, HostileKind.Kite, HostileKind.Hound,
-                HostileKind.Hound, HostileKind.Siege,
+                HostileKind.Hound, HostileKind.Crawler,
             },
         };
         // The cap is tested against the full roster, before any ground kinds are dropped below.

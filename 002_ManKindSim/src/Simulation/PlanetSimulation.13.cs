@@ -109,20 +109,20 @@ public sealed partial class PlanetSimulation {
 		if (player.ShipLanded is not { } landed)
 			return (CommandResult.ShipNotLanded, 0);
 		if (!_structures.TryGetValue(structureId, out StructureState? structure))
-			return (CommandResult.BadStructure, 0);
-		if (structure.Owner != owner) return (CommandResult.NotYours, 0);
-		if (!StructureCatalog.Parks(structure.Kind)) return (CommandResult.NotTransferable, 0);
+			return (CommandResult.UnknownStructure, 0);
+		if (structure.Owner != owner) return (CommandResult.NotOwner, 0);
+		if (!StructureCatalog.Parks(structure.Kind)) return (CommandResult.InvalidArgument, 0);
 		if (Meters(Grid.CellCenter(landed), Grid.CellCenter(structure.Anchor)) > ScoutCircleMeters)
 			return (CommandResult.OutOfRange, 0);
 		if (!ParkingRuns(structure))
-			return (CommandResult.Dormant, 0);
+			return (CommandResult.NotRunning, 0);
 		// The cargo must hold one to four vehicles, and all of them must be buildable.
 		if (player.Cargo.Vehicles.Count is 0 or > 4 ||
 				player.Cargo.Vehicles.Any(kind => !UnitCatalog.IsBuildable(kind)))
-			return (CommandResult.NotTransferable, 0);
+			return (CommandResult.InvalidArgument, 0);
 		if (requestedKind is { } selectedKind) {
 			if (!UnitCatalog.IsBuildable(selectedKind) || !player.Cargo.Vehicles.Contains(selectedKind))
-				return (CommandResult.NotTransferable, 0);
+				return (CommandResult.InvalidArgument, 0);
 		}
 		UnitKind[] selectedKinds = requestedKind is { } selected ? [selected] : player.Cargo.Vehicles.ToArray();
 		List<UnitKind> eligible = selectedKinds.Where(kind => ZoneAllows(UnitCatalog.Get(kind).Tech)).ToList();
@@ -131,11 +131,11 @@ public sealed partial class PlanetSimulation {
 		var parking = StructureCatalog.Get(structure.Kind);
 		var compatible = eligible.Where(kind => UnitCatalog.Get(kind).Size <= parking.MaxVehicleSize).ToList();
 		if (compatible.Count == 0)
-			return (CommandResult.WrongSize, 0);
+			return (CommandResult.ClassTooLarge, 0);
 		int occupied = structure.Docked?.Count ?? 0;
 		// Docking is all or nothing: if every compatible vehicle does not fit, none is docked.
 		if (occupied + compatible.Count > parking.ParkingSlots)
-			return (CommandResult.Full, 0);
+			return (CommandResult.HangarFull, 0);
 		structure.Docked ??= [];
 		foreach (UnitKind kind in compatible) structure.Docked.Add(new() { Kind = kind });
 		// The removal repeats the tech and size filters used for compatible, so exactly the docked
@@ -321,24 +321,30 @@ public sealed partial class PlanetSimulation {
 		return values;
 	}
 	internal IEnumerable<RadarSource> ForEachRadar(Func<PlayerState, bool> include, PowerState? power = null) {
-		Dictionary<int, PowerProject>? projects = power?.ProjectsByCarrier();
-		foreach (PlayerState player in _players.Values) {
+		foreach (PlayerState player in _players.Values.OrderBy(p => p.Id)) {
 			if (!include(player) || player.ShipHull > 0) continue;
-			var scout = UnitCatalog.Get(UnitKind.ScoutRover);
-			foreach (var unit in player.Units.Values.OrderBy(u => u.Id))
-				if (unit.Kind == UnitKind.ScoutRover && unit.Disabled <= 0 &&
-						Meters(unit.Position, unit.Position) <= scout.MaxRangeMeters)
-					yield return new(
-						RadarSourceKind.ScoutUnit, player.Id, unit.Id,
-						Grid.CellOf(unit.Position), null);
+			var scout = UnitCatalog.Get(UnitKind.RoverScout);
+			for (int i = 0; i < Units.Count; i++)
+				if (Units.Owner[i] == player.Id && Units.Kind[i] == (byte)UnitKind.RoverScout)
+					yield return new(player.Id, RadarSource.Unit, Units.Id[i], Units.Position[i], scout.RadarMeters);
+			// A radar structure counts once built, not a husk, and - when power is given - running.
 			foreach (StructureState structure in _structures.Values.OrderBy(s => s.Id))
-				if (structure.Owner == player.Id && !structure.Razing && structure.Disabled <= 0 &&
-						(power is null || (StructureCatalog.IsCore(structure.Kind)
-							? structure.PowerPriority != 0
-							: projects?.TryGetValue(structure.Id, out PowerProject? project) == true && project.PowerPriority != 0)) &&
-						StructureCatalog.Get(structure.Kind).RadarKind is { } kind &&
-						structure.IsCompleted)
-					yield return new(kind, player.Id, structure.Id, structure.Anchor, null);
+				if (structure.Owner == player.Id && structure.BuildRemaining == 0 && !IsHusk(structure) &&
+						(power is null || StructureCatalog.IsCore(structure.Kind) || power.Running.Contains(structure.Id)) &&
+						StructureCatalog.Get(structure.Kind).RadarMeters is > 0 and var range)
+					yield return new(player.Id, RadarSource.Structure, structure.Id, Grid.CellCenter(structure.Anchor), range);
+		}
+	}
+
+	/// <summary>Keeps a survey source for a live radar; a fresh sweep starts when it stands somewhere its last one did not cover.</summary>
+	private void Observe(RadarSource radar) {
+		var key = (radar.Owner, radar.Kind, radar.Id);
+		if (!_surveySources.TryGetValue(key, out SurveySource? source))
+			_surveySources[key] = source = new SurveySource { Owner = radar.Owner, Center = radar.Center, Range = radar.Range };
+		if (source.Work is null && source.CompletedCenter != radar.Center) {
+			source.Center = source.CapturedCenter = radar.Center;
+			source.Range = radar.Range;
+			source.Work = new SphericalSurvey(Grid, radar.Center, radar.Range);
 		}
 	}
 
@@ -349,7 +355,7 @@ public sealed partial class PlanetSimulation {
 		var active = new HashSet<(int Owner, byte Kind, int Id)>();
 		foreach (RadarSource radar in ForEachRadar(player => !player.Away)) {
 			active.Add((radar.Owner, (byte)radar.Kind, radar.Id));
-			Survey(radar.Owner).AddObserver(radar.Kind, radar.Id, radar.Center, radar.Range);
+			Observe(radar);
 		}
 		// Sources whose radar is no longer active are dropped from the queue.
 		foreach ((int owner, byte kind, int id) in _surveySources.Keys.Where(key => !active.Contains(key)).ToArray())

@@ -1,14 +1,10 @@
 using System.Buffers;
 using System.Collections.Frozen;
-using ManKind.Sim.Accessibility;
-using ManKind.Sim.Common;
 using ManKind.Sim.Grid;
 using ManKind.Sim.Numerics;
 using ManKind.Sim.Placement;
-using ManKind.Sim.Registries;
 using ManKind.Sim.Systems;
 using ManKind.Sim.Terrain;
-using ManKind.Sim.Timeline;
 
 namespace ManKind.Sim.Simulation;
 
@@ -62,7 +58,7 @@ public sealed partial class PlanetSimulation
                     // passes placement and has some yield above zero.
                     var anchor = Validator.FootprintCells(cell, footprint);
                     if (!IsSurveyed(owner, anchor) ||
-                        Validator.Validate(anchor, footprint) is not PlacementError.None ||
+                        Validator.Validate(anchor, footprint) is not PlacementResult.Ok ||
                         !MiningFootprint.Survey(Terrain,
                                 anchor,
                                 StructureKind.Extractor).Any(y => y.GramsPerSecond > 0)) continue;
@@ -79,18 +75,18 @@ public sealed partial class PlanetSimulation
         // Ordering by false first puts finished extractors ahead of unfinished ones, and then ones
         // not in the active set.
         var extractor = structures.Where(s => s.Kind == StructureKind.Extractor).OrderBy(s => s.BuildRemaining > 0)
-                                  .ThenBy(s => _state.StructuresActive.Contains(s.Id)).FirstOrDefault();
+                                  .ThenBy(s => overview.Powered.Contains(s.Id)).FirstOrDefault();
         var lab = structures.Where(s => s.Kind == StructureKind.ResearchLab).OrderBy(s => s.BuildRemaining > 0)
-                            .ThenBy(s => _state.ResearchActive.Contains(s.Id)).FirstOrDefault();
+                            .ThenBy(s => overview.Powered.Contains(s.Id)).FirstOrDefault();
         // Among equal factories, one with a Hauler queued comes first, and the Id settles any
         // remaining tie so the pick is stable.
         var workshop = structures.Where(s => StructureCatalog.IsFactory(s.Kind)).OrderBy(s => s.BuildRemaining > 0)
-                                  .ThenBy(s => _state.StructuresActive.Contains(s.Id))
-                                  .ThenBy(s => s.Queue?.Contains(UnitKind.Hauler) != true).ThenBy(s => s.Id)
+                                  .ThenBy(s => overview.Powered.Contains(s.Id))
+                                  .ThenBy(s => s.Queue?.Contains(UnitKind.GroundHauler) != true).ThenBy(s => s.Id)
                                   .FirstOrDefault();
         var hauler = 0;
         for (var i = 0; i < Units.Count; i++)
-            if (Units.Owner[i] == owner && Units.Kind[i] == (byte)UnitKind.Hauler)
+            if (Units.Owner[i] == owner && Units.Kind[i] == (byte)UnitKind.GroundHauler)
             {
                 hauler = Units.Id[i];
                 break;
@@ -105,8 +101,8 @@ public sealed partial class PlanetSimulation
                 .FinishResearch => ResearchStageBlocker(),
             StarterTutorialStage.BuildWorkshop or StarterTutorialStage
                 .ProduceHauler => FactoryProductionStageBlocker(),
-            StarterTutorialStage.FirstDelivery => _state.Routes.Any(r => !r.Retired) ||
-                                                  _state.LanderRoutes.Any(r => !r.Retired)
+            StarterTutorialStage.FirstDelivery => _state.Routes.Count > 0 ||
+                                                  _state.LanderRoutes.Count > 0
                 ? StarterTutorialBlocker.DeliveryInProgress
                 : StarterTutorialBlocker.ConfigureDelivery,
             _ => StarterTutorialBlocker.None
@@ -120,7 +116,47 @@ public sealed partial class PlanetSimulation
         return new StarterTutorialView(stage, advanced?.Achievements ?? player.TutorialAchievements, blocker,
             Definition.Id, core?.Id ?? 0, extractor?.Id ?? 0, lab?.Id ?? 0, workshop?.Id ?? 0, hauler,
             advanced);
+
+        // Each stage's first unmet step, read from the picked structure and its status.
+        StructureStatus Status(StructureState s) => Statuses(owner, overview).GetValueOrDefault(s.Id);
+        StarterTutorialBlocker BuildingStageBlocker() =>
+            core is null ? StarterTutorialBlocker.PlaceCore
+            : core.BuildRemaining > 0 ? StarterTutorialBlocker.CoreConstruction : StarterTutorialBlocker.None;
+        StarterTutorialBlocker PoweredMiningBlocker()
+        {
+            if (extractor is null) return StarterTutorialBlocker.PlaceMine;
+            if (extractor.BuildRemaining > 0) return StarterTutorialBlocker.MineConstruction;
+            var status = Status(extractor);
+            if (status.HasFlag(StructureStatus.PowerUnlinked)) return StarterTutorialBlocker.MineUnlinked;
+            if (status.HasFlag(StructureStatus.Unpowered)) return StarterTutorialBlocker.MineUnpowered;
+            if (status.HasFlag(StructureStatus.StorageFull)) return StarterTutorialBlocker.MineStorageFull;
+            return ExtractionRate(extractor) > 0 ? StarterTutorialBlocker.None : StarterTutorialBlocker.MineNoResource;
+        }
+        StarterTutorialBlocker ResearchStageBlocker()
+        {
+            if (lab is null) return StarterTutorialBlocker.PlaceLab;
+            if (lab.BuildRemaining > 0) return StarterTutorialBlocker.LabConstruction;
+            var status = Status(lab);
+            if (status.HasFlag(StructureStatus.PowerUnlinked)) return StarterTutorialBlocker.LabUnlinked;
+            if (status.HasFlag(StructureStatus.Unpowered)) return StarterTutorialBlocker.LabUnpowered;
+            return player.ResearchTarget == TechId.None ? StarterTutorialBlocker.SelectResearch : StarterTutorialBlocker.ResearchInProgress;
+        }
+        StarterTutorialBlocker FactoryProductionStageBlocker()
+        {
+            if (workshop is null) return StarterTutorialBlocker.PlaceWorkshop;
+            if (workshop.BuildRemaining > 0) return StarterTutorialBlocker.WorkshopConstruction;
+            var status = Status(workshop);
+            if (status.HasFlag(StructureStatus.PowerUnlinked)) return StarterTutorialBlocker.WorkshopUnlinked;
+            if (status.HasFlag(StructureStatus.Unpowered)) return StarterTutorialBlocker.WorkshopUnpowered;
+            if (workshop.Queue is not { Count: > 0 } queue) return StarterTutorialBlocker.QueueHauler;
+            if (!workshop.JobActive) return StarterTutorialBlocker.FactoryResources;
+            return workshop.JobProgress >= UnitCatalog.Get(queue[0]).BuildSeconds && PadFull(workshop)
+                ? StarterTutorialBlocker.FactoryPadFull : StarterTutorialBlocker.HaulerInProduction;
+        }
     }
+
+    /// <summary>Whether the owner knows the tech.</summary>
+    bool IsResearched(int owner, TechId tech) => GetPlayer(owner) is { } p && TechCatalog.Knows(p.Techs, tech);
 
     static readonly IReadOnlySet<int> NoneRunning = new HashSet<int>();
 

@@ -1,8 +1,6 @@
 namespace ManKind.Sim.Simulation;
 
 using System.Collections.Immutable;
-using ManKind.Sim.Simulation.Entities;
-using ManKind.Sim.Simulation.State;
 using ManKind.Sim.Terrain;
 
 public sealed partial class PlanetSimulation

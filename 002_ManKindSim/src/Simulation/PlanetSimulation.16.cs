@@ -1,11 +1,5 @@
-using ManKind.Sim.Ai;
-using ManKind.Sim.Control;
 using ManKind.Sim.Grid;
-using ManKind.Sim.Items;
-using ManKind.Sim.Logistics;
 using ManKind.Sim.Numerics;
-using ManKind.Sim.Ships;
-using ManKind.Sim.Tech;
 using ManKind.Sim.Terrain;
 using System.Text.Json.Serialization;
 

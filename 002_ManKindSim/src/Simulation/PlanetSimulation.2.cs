@@ -391,7 +391,7 @@ public sealed partial class PlanetSimulation
             // i-- makes the next pass revisit this index, which now holds the following shell.
             c.Shells.RemoveAt(i--);
             var w = shell.Weapon;
-            c.Events.Add(new(CombatEventOp.Fire, CombatRef.OfStructure(shell.Shooter), default, shell.Impact, (byte)Math.Min(255d, Math.Round(w.SplashMeters))));
+            c.Events.Add(new(CombatEventOp.Impact, CombatRef.OfStructure(shell.Shooter), default, shell.Impact, (byte)Math.Min(255d, Math.Round(w.SplashMeters))));
             // Every stray in the splash is collected before any damage is applied. A death during
             // resolution therefore can't change who was in the blast.
             var hit = new List<(Stray S, int Raw)>();
@@ -500,7 +500,7 @@ public sealed partial class PlanetSimulation
             Facing = Units.Velocity[index],
             Second = SimSeconds,
         });
-        c.Events.Add(new(CombatEventOp.Wreck, default, CombatRef.OfUnit(Units.Id[index]), Units.Position[index]));
+        c.Events.Add(new(CombatEventOp.Destroyed, default, CombatRef.OfUnit(Units.Id[index]), Units.Position[index]));
         // Bounded here too: many units can be destroyed between drains.
         CombatStore.Bound(c.Events, MaxPendingPlanReports);
         EndWaitingRouteOf(Units.Id[index]);

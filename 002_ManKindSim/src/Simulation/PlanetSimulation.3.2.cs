@@ -4,8 +4,6 @@ using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using ManKind.Sim.Numerics;
-using ManKind.Sim.Simulation.Entities;
-using ManKind.Sim.Simulation.State;
 using ManKind.Sim.Terrain;
 
 public sealed partial class PlanetSimulation

@@ -76,7 +76,7 @@ public sealed partial class PlanetSimulation
         int crews = 0;
         foreach (var structure in _structures.Values.Where(s => s.Owner == owner)) crews += StructureCrews(structure);
         for (int i = 0; i < Units.Count; i++)
-            if (Units.Owner[i] == owner && Units.Kind[i] != (byte)UnitKind.None)
+            if (Units.Owner[i] == owner && Units.Kind[i] != (byte)UnitKind.Generic)
                 crews += UnitCatalog.Get((UnitKind)Units.Kind[i]).CrewSettlers;
         crews += _state.Routes.Count(r => r.Owner == owner) * UnitCatalog.Get(UnitKind.GroundHauler).CrewSettlers;
         crews += _state.LanderRoutes.Where(r => r.Owner == owner).Sum(r => LanderRouteCrew(r));
@@ -269,7 +269,7 @@ public sealed partial class PlanetSimulation
         // returns nothing; anything else returns half. Example: cost 300 gives 150. Integer
         // division rounds down.
         player.Credits += structure.BuildRemaining > 0 ? def.CostCredits : IsHusk(structure) || structure.HuskRepair ? 0 : def.CostCredits * 50 / 100;
-        RefundUnrestored(structure, salvage: true);
+        RefundUnrestored(structure, toProfile: true);
         // Only crew assigned while operating returns to the pool, so a structure on standby gives
         // back nothing here.
         player.Settlers += AssignedOperatingCrew(structure); // §4.2: only assigned crew rejoins the pool
@@ -324,11 +324,11 @@ public sealed partial class PlanetSimulation
     public (CommandResult Result, int RouteId) StartRoute(int owner, int haulerUnitId, int fromCore, int toCore, ResourceType resource)
     {
         int hi = Units.IndexOf(haulerUnitId);
-        if (hi < 0 || Units.Owner[hi] != owner || Units.Kind[hi] != (byte)UnitKind.GroundHauler) return (CommandResult.UnknownUnit, 0);
+        if (hi < 0 || Units.Owner[hi] != owner || Units.Kind[hi] != (byte)UnitKind.GroundHauler) return (CommandResult.InvalidArgument, 0);
         if (fromCore == toCore || (byte)resource >= ResourceTypes.Count || Loaded(hi) || Damaged(hi)) return (CommandResult.InvalidArgument, 0);
         foreach (var c in new[] { fromCore, toCore })
             if (!_structures.TryGetValue(c, out var cs) || !StructureCatalog.IsCore(cs.Kind) || cs.Owner != owner) return (CommandResult.NotOwner, 0);
-        if (IsHusk(_structures[toCore])) return (CommandResult.ArrivalBlocked, 0); // nobody dumps at a wreck
+        if (IsHusk(_structures[toCore])) return (CommandResult.InvalidArgument, 0); // nobody dumps at a wreck
         if (Meters(Units.Position[hi], Grid.CellCenter(_structures[fromCore].Anchor)) > ChaseMeters) return (CommandResult.OutOfRange, 0);
         // The town must be reachable before the hauler is committed (PLANETS_PLAN D3.2 #7 — "hauler unreachable").
         var dest = FreeCellsNear(_structures[toCore].Anchor, 1).FirstOrDefault(_structures[toCore].Anchor);
@@ -368,13 +368,13 @@ public sealed partial class PlanetSimulation
         int owner, int landerUnitId, int coreId, LanderMode mode, ResourceType resource, string destination = "", int destinationCore = 0)
     {
         int li = Units.IndexOf(landerUnitId);
-        if (li < 0 || Units.Owner[li] != owner || !UnitCatalog.IsLander((UnitKind)Units.Kind[li])) return (CommandResult.UnknownUnit, 0);
+        if (li < 0 || Units.Owner[li] != owner || !UnitCatalog.IsLander((UnitKind)Units.Kind[li])) return (CommandResult.InvalidArgument, 0);
         if (!_structures.TryGetValue(coreId, out var core) || !StructureCatalog.IsCore(core.Kind) || core.Owner != owner)
             return (CommandResult.NotOwner, 0);
         if ((byte)resource >= ResourceTypes.Count || Loaded(li) || Damaged(li)) return (CommandResult.InvalidArgument, 0);
         if (mode is not LanderMode.Export and not LanderMode.Ship) return (CommandResult.InvalidArgument, 0);
         if (Meters(Units.Position[li], Grid.CellCenter(core.Anchor)) > ChaseMeters) return (CommandResult.OutOfRange, 0);
-        if (mode == LanderMode.Export && !System.Trades(resource)) return (CommandResult.ResourceNotLocal, 0);
+        if (mode == LanderMode.Export && !System.Trades(resource)) return (CommandResult.NotTraded, 0);
         // Destination checked now (PLANETS_PLAN §5.3): here, another finished, intact core of the owner;
         // elsewhere, another world of this system with no core named.
         if (mode == LanderMode.Ship && destination == Definition.Id ? !CanLandAt(owner, coreId, destinationCore) :
@@ -495,13 +495,13 @@ public sealed partial class PlanetSimulation
                 // stock is filtered.
                 count++;
                 // Landed stock only — §2.2: wrecks store nothing and an unfinished frame is not Haven's record.
-                if (!IsHusk(s) && s.BuildRemaining == 0)
+                if (!IsHusk(s) && s.BuildRemaining == 0 && s.StockGrams is { } held)
                 {
                     int area = StructureCatalog.Get(s.Kind).FootprintCells;
                     // Each stock value is scaled by 1000 and divided by the footprint area, with
                     // the long multiplication done first. Example: stock 5 on a 4-cell structure
                     // adds 1250.
-                    for (int k = 0; k < s.Stock.Length; k++) stock += s.Stock[k] * 1000L / area;
+                    for (int k = 0; k < held.Length; k++) stock += held[k] * 1000L / area;
                 }
             }
         }

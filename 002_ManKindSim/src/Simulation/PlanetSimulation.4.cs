@@ -38,7 +38,7 @@ public sealed partial class PlanetSimulation
         // Research gates every structure that carries a tech; the authority refuses
         // what the clients never offer.
         if (!TechCatalog.Knows(player.Techs, spec.Tech) || !ZoneAllows(spec.Tech))
-            return (CommandResult.NoTech, 0);
+            return (CommandResult.TechLocked, 0);
 
         // The settlement rule, checked before anything costs. A refusal that leaves
         // occupancy and the player's counters untouched is how this whole class is kept.
@@ -61,18 +61,18 @@ public sealed partial class PlanetSimulation
 
         var cells = Validator.FootprintCells(anchor, spec.Footprint, rotation);
         var fit = Validator.Validate(cells, spec.Footprint);
-        if (fit != CommandResult.Ok) return (CommandResult.InvalidPlacement, 0);
+        if (fit != PlacementResult.Ok) return (CommandResult.InvalidPlacement, 0);
 
         // A unit on a cell stops counting as free and the factory would occupy ground
         // a vehicle still reports standing on. The client cannot see ground it does not
         // hold, so it cannot refuse early - a guess it gets wrong presents as a building
         // that will not go where it is put.
-        if (InTheWay(cells, out var setDown)) return (CommandResult.Blocked, 0);
+        if (InTheWay(cells, out var setDown)) return (CommandResult.InvalidPlacement, 0);
 
         // Built on survey, not on the rock: the outline holds until the survey team has
         // been there.
         if (Rules.RequireSurvey && !IsSurveyed(owner, cells))
-            return (CommandResult.CellUnsurveyed, 0);
+            return (CommandResult.Unsurveyed, 0);
 
         // An extractor lands on the richest ore its footprint touches.
         ResourceType? extracting = null;
@@ -80,27 +80,27 @@ public sealed partial class PlanetSimulation
         if (spec.ExtractionGramsPerSecondAtFullIncidence > 0)
         {
             var best = MiningFootprint.Richest(Terrain, cells);
-            extracting = best.Post;
-            incidence = best.Points;
+            extracting = best.resource;
+            incidence = best.incidence;
         }
         // An extractor over ground with nothing to mine is refused.
         if (spec.ExtractionGramsPerSecondAtFullIncidence > 0 && extracting == null)
-            return (CommandResult.NothingToMine, 0);
+            return (CommandResult.NoDeposit, 0);
 
         // Scarcity is a max-share rule, never a whole-planet claim: no colony may hold
         // more structures over a scarce deposit than its share. Evaluated before the
         // link is paid for, because refusing here must cost nothing.
-        if (!WithinScarceShare(owner, cells)) return (CommandResult.DepositClaimed, 0);
+        if (!WithinScarceShare(owner, cells)) return (CommandResult.DepositShareFull, 0);
 
         // The haven's titanium share is enforced by the authority at placement too,
         // not only by the client.
         if (!WithinHavenTitaniumShare(owner, kind, cells))
-            return (CommandResult.DepositClaimed, 0);
+            return (CommandResult.DepositShareFull, 0);
 
         var at = Grid.CellCenter(anchor);
         // With construction required, a builder must stand near the site.
         if (Rules.RequireBuilder && !HasBuilderNear(player, at, spec))
-            return (CommandResult.NoBuilder, 0);
+            return (CommandResult.NoBuilderInRange, 0);
 
         // Counted where the crew will actually have to stand. The whole colony cannot
         // reserve what the ground under a landed ship holds: eight settlers aboard, two
@@ -117,7 +117,7 @@ public sealed partial class PlanetSimulation
         int coreId = 0;
         // When this is non-null it holds the ship cargo and pad stock arrays themselves.
         // TakeInTurn later writes into those arrays in place.
-        List<(int Payer, CellId Spot)>? returned = null;
+        List<long[]>? returned = null;
         if (!StructureCatalog.IsCore(kind))
         {
             if (StructureCatalog.IsCivilian(kind))
@@ -131,7 +131,7 @@ public sealed partial class PlanetSimulation
             }
             else coreId = NearestCore(owner, at);
             // Zero is the "none" id here, from NearestCore or CivilianCore alike.
-            if (coreId == 0) return (CommandResult.NoCore, 0);
+            if (coreId == 0) return (CommandResult.NoCoreInRange, 0);
             if (LinkFull(kind, coreId)) return (CommandResult.LinkFull, 0);
             // Paid from the link's stock; refused before anything is committed if the
             // stock falls short.
@@ -383,11 +383,9 @@ public sealed partial class PlanetSimulation
         bool free(CellId c)
         {
             if (taken != null && taken.Contains(c)) return false;
-            // Cells too near the water radius, within the navigation margin, never take a unit.
-            if (Grid.CellCenter(c).Length < Nav.WaterRadius + Nav.MinMarginMeters) return false;
-            // A terrain warmer than this biome tolerates is a wall - the same shared rule the
-            // navigator prices the vehicle by.
-            if (Nav.Hot(c)) return false;
+            // Water and ground too hot for the biome are walls - the same shared rule the
+            // navigator walks by - and never take a unit.
+            if (!Nav.IsWalkable(c)) return false;
             var p = Grid.CellCenter(c);
             for (int i = 0; i < Units.Count; i++)
                 if (i != ignoreUnit &&
@@ -491,7 +489,7 @@ public sealed partial class PlanetSimulation
         // A near, idle, landed ship is enough, and then no settler is needed.
         if (throwaway) return true;
         for (int i = 0; i < Units.Count; i++)
-            if (Units.Owner[i] == player.Id && Units.Kind[i] == (byte)UnitKind.Settler &&
+            if (Units.Owner[i] == player.Id && Units.Kind[i] == (byte)UnitKind.GroundBuilder &&
                 Meters(Units.Position[i], at) <= ChaseMeters)
                 return true;
         return false;

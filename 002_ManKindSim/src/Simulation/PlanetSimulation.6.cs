@@ -388,7 +388,7 @@ public sealed partial class PlanetSimulation
 
         // Units that were moving get their saved goal again, one order per goal.
         foreach (var (goal, ids) in restoredByOrder)
-            simulation.Movement.IssueMove(ids, goal, planLeg: false);
+            simulation.Movement.IssueMove(ids, goal, releaseWhenStalled: false);
 
         // Plans are restored after the free units and their orders, and the held units are handed
         // to them here.
@@ -614,9 +614,10 @@ public sealed partial class PlanetSimulation
             Ur(held.CargoGrams, ref hash);
             Ur(held.Damage, ref hash);
         }
-        Fold(ShipDepartures, -22, ref hash);
-        Fold(ShipArrivals, -23, ref hash);
-        return hash;
+        var folded = (hash, 0);
+        FoldReceipts(ShipDepartures, -22, ref folded);
+        FoldReceipts(ShipArrivals, -23, ref folded);
+        return folded.Item1;
     }
 
     /// <summary>Settlers an export route's vehicle needs while it runs;

@@ -26,7 +26,7 @@ public sealed partial class PlanetSimulation
         // The list is copied because routes are removed during the loop.
         foreach (var route in _state.LanderRoutes.ToList())
         {
-            if (route.Mode != LanderRouteMode.Uplink)
+            if (route.Mode != LanderMode.Export)
             {
                 // An Export left by a save keeps no meaning whatever mode the stored value names.
                 route.RunsUntil = 0;
@@ -348,7 +348,7 @@ public sealed partial class PlanetSimulation
         // so a mark never lies after a needed stumble.
         var at = Math.Max(now, player.HavenRecord.LastRequiredAt);
         player.HavenRecord = player.HavenRecord with { Tl1At = at };
-        PendingHavenMarks.Add((player.Id, HavenMark.FirstTl1, at));
+        PendingHavenMarks.Add((player.Id, HavenMark.Tl1At, at));
         // A research that names the first TL1 from this Elapsed can complete with a positive length
         // already recorded for that era; the mark needs the balance then, where a later outage
         // would instead name the era again and credit itself afresh.
@@ -748,7 +748,7 @@ public sealed partial class PlanetSimulation
         var notices = new List<CombatNotice>(raw.Count);
         foreach (var e in raw)
             notices.Add(new CombatNotice(
-                (CombatNoticeCode)(byte)EventKind.StructureExploded, e.Second, e.Id, (byte)e.Kind, e.Anchor,
+                CombatNoticeCode.StructureExploded, e.Second, e.Id, (byte)e.Kind, e.Anchor,
                 notices.Count == 0 ? (byte)Math.Min(255, player.ExplodedDropped) : (byte)0));
         // Taking notices clears them and the dropped count, so each is reported once.
         player.Exploded = null;

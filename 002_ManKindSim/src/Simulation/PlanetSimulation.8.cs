@@ -317,7 +317,7 @@ public sealed partial class PlanetSimulation
         // Counts plans that would survive this order because they keep members outside it; plans
         // wholly taken over do not count toward the limit of 8.
         if (PlansLeftWith(owner, ids) >= 8)
-            return (CommandResult.TooManyPlans, 0);
+            return (CommandResult.QueueFull, 0);
 
         var plan = new UnitPlan { Id = Planner.NextId, Owner = owner, Op = op, Target = target };
         plan.Points.AddRange(points);
@@ -326,7 +326,7 @@ public sealed partial class PlanetSimulation
         {
             var goal = points.Count > 0 ? points[0]
                 : Grid.CellOf(Units.Position[Units.IndexOf(target)]);
-            int leg = IssueOwned(owner, ids, goal, clearPath: true);
+            int leg = IssueOwned(owner, ids, goal, planLeg: true);
             if (leg <= 0) return (CommandResult.NoPath, 0);
             // Only units that actually took the leg's order join; units with no path stay in their
             // old plans.
@@ -338,7 +338,7 @@ public sealed partial class PlanetSimulation
         else if (AllInRange(plan, ids))
             plan.State = PlanState.ActPending;
         else if (EndGoal(plan) is { } goalCell
-            && IssueOwned(owner, ids, goalCell, clearPath: true) is var first && first > 0)
+            && IssueOwned(owner, ids, goalCell, planLeg: true) is var first && first > 0)
         {
             leaves = ids.Where(id => Units.Order[Units.IndexOf(id)] == first).ToList();
             plan.Leg = first;
@@ -383,7 +383,7 @@ public sealed partial class PlanetSimulation
         // only by waypoints, follow or escort.
         if (op != PlanOp.Waypoints && op is not (PlanOp.Follow or PlanOp.Escort)) return null;
         var plan = Planner.Get(planId);
-        if (plan is null || plan.Owner != owner || plan.State != PlanState.Moving
+        if (plan is null || plan.Owner != owner || plan.State != PlanState.Running
             || plan.Op != PlanOp.Waypoints || plan.OnRails
             || plan.Members.Count != ids.Count) return null;
         foreach (int id in plan.Members)
@@ -540,7 +540,7 @@ public sealed partial class PlanetSimulation
         // tried.
         plan.LegTick = _planTicks;
         if (ids.Count == 0) return false;
-        int order = IssueOwned(plan.Owner, ids, goal, clearPath: true);
+        int order = IssueOwned(plan.Owner, ids, goal, planLeg: true);
         if (order <= 0) return false;
         plan.Leg = order;
         plan.LegGoal = Movement.GetOrder(order).Goal;

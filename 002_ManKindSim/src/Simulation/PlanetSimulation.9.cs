@@ -283,7 +283,7 @@ public sealed partial class PlanetSimulation
       .ToList();
     if (members.Count == 0) return (CommandResult.InvalidArgument, 0);
     // An owner with eight or more plans left for these members is refused.
-    if (PlansLeftWith(owner, members) >= 8) return (CommandResult.CapReached, 0);
+    if (PlansLeftWith(owner, members) >= 8) return (CommandResult.QueueFull, 0);
     var plan = new UnitPlan
     {
       Id = Planner.NextId,
@@ -299,7 +299,7 @@ public sealed partial class PlanetSimulation
     if (chasing.Count > 0)
     {
       var leg = IssueOwned(
-        owner, chasing, Grid.CellOf(stray.Position), baseline: true);
+        owner, chasing, Grid.CellOf(stray.Position), planLeg: true);
       if (leg <= 0) return (CommandResult.NoPath, 0);
       // Only chasers that took the new order leave their old plans. Chasers that did not take it
       // stay outside this plan.

@@ -31,7 +31,7 @@ public sealed partial class PlanetSimulation
         {
             // A hit never deals more than the raid has left, so the raid's total damage stays
             // within its budget; a budget of 7 and a weapon dealing 10 give a hit of 7.
-            int dealt = (int)Math.Min(WeaponSpec.Dealt(w.Damage), raid.Budget);
+            int dealt = (int)Math.Min(WeaponSpec.Dealt(w.Damage, 0), raid.Budget);
             if (dealt > 0)
             {
                 var target = hit.Kind == CombatRefKind.Unit ? DamageTarget.Unit : DamageTarget.Structure;
@@ -321,7 +321,7 @@ public sealed partial class PlanetSimulation
     public long DockedRepairCost(StructureState s) =>
         s.Docked is { } slots ? slots.Sum(d => Repair.VehicleCost(d.Kind, Unpaid(d))) : 0;
 
-    /// <summary>Assigns idle landed ships, then builder units in id order, to repairs and construction sites; returns which structure each owner builds and mends.</summary>
+    /// <summary>Assigns idle landed ships, then builder units in id order, to repairs and construction sites; returns the crews on each construction site and on each structure being mended.</summary>
     (Dictionary<int, int> crews, Dictionary<int, int> repairs) BuilderJobs()
     {
         var crews = new Dictionary<int, int>();
@@ -338,7 +338,7 @@ public sealed partial class PlanetSimulation
                 if (ShipIdle(player) && player.ShipLanded is { } landed) Crew(player.Id, Grid.CellCenter(landed), true);
             var roster = new List<(int Id, int Index)>();
             for (int i = 0; i < Units.Count; i++)
-                if (Units.Kind[i] == UnitKind.Builder) roster.Add((Units.Id[i], i));
+                if (Units.Kind[i] == (byte)UnitKind.GroundBuilder) roster.Add((Units.Id[i], i));
             // Builders are crewed in id order, keeping assignment independent of their order in
             // the unit arrays.
             foreach ((int _, int i) in roster.OrderBy(b => b.Id))
@@ -348,39 +348,35 @@ public sealed partial class PlanetSimulation
 
         void Crew(int owner, Vec3d at, bool colony)
         {
-            // The first structure in range by id is mended; a later crew for the same owner
-            // overwrites the job recorded for that owner.
-            if (mending.Find(s => PosInBuilderRange(at, Grid.CellCenter(s.Anchor))) is { } own)
+            bool Reaches(StructureState s) =>
+                StructureCatalog.BuilderReaches(colony, s.Kind, Meters(at, Grid.CellCenter(s.Anchor)));
+            // The first structure in reach by id is mended: one more crew on it. The economy step
+            // mends per crew (MendStructure).
+            if (mending.Find(Reaches) is { } own)
             {
-                repairs[owner] = own.Id;
-                Mend(own, builderHp);
-                // Docked vehicles are mended at a fifth of the builder rate; MendDocked multiplies
-                // by five per second.
-                MendDocked(own, builderHp / 5);
+                repairs[own.Id] = repairs.GetValueOrDefault(own.Id) + 1;
                 return;
             }
-            if (husks.Find(s => PosInBuilderRange(at, Grid.CellCenter(s.Anchor))) is { } husk)
+            if (husks.Find(Reaches) is { } husk)
             {
-                repairs[owner] = husk.Id;
-                Mend(husk, builderHp);
+                repairs[husk.Id] = repairs.GetValueOrDefault(husk.Id) + 1;
                 return;
             }
             StructureState? pick = null;
-            double nearest = Measures.MaxShareDegrees;
-            // Builder units take only sites with no build materials; a landed colony ship can take
-            // any site. The nearest within MaxShareDegrees wins.
-            foreach (StructureState s in colony ? sites : sites.Where(s => s.BuildMaterials is null))
+            double nearest = double.MaxValue;
+            // The nearest site in reach wins; a landed colony ship reaches only sites it may build.
+            foreach (StructureState s in sites)
             {
-                double distance = Sphere.AngleBetween(at, Grid.CellCenter(s.Anchor), Grid.Radius);
-                if (distance < nearest) (pick, nearest) = (s, distance);
+                double distance = Meters(at, Grid.CellCenter(s.Anchor));
+                if (Reaches(s) && distance < nearest) (pick, nearest) = (s, distance);
             }
             if (pick is null) return;
-            crews[owner] = pick.Id;
-            HandleCommand(owner, new BuildStep(pick.Id));
+            // One more crew on the site; the economy step builds per crew.
+            crews[pick.Id] = crews.GetValueOrDefault(pick.Id) + 1;
         }
     }
 
-    /// <summary>Which structure each repairing owner mends this second.</summary>
+    /// <summary>Crews mending each structure this second.</summary>
     public Dictionary<int, int> RepairCrews() => BuilderJobs().repairs;
 
     static void Mend(StructureState s, long hp)
@@ -421,11 +417,11 @@ public sealed partial class PlanetSimulation
 
     /// <summary>Receipts of ships that left this planet.</summary>
     public IReadOnlyList<PlanetShipReceipt> ShipDepartures =>
-        _state.ShipDepartures ?? Array.Empty<PlanetShipReceipt>();
+        (IReadOnlyList<PlanetShipReceipt>?)_state.ShipDepartures ?? Array.Empty<PlanetShipReceipt>();
 
     /// <summary>Receipts of ships that arrived on this planet.</summary>
     public IReadOnlyList<PlanetShipReceipt> ShipArrivals =>
-        _state.ShipArrivals ?? Array.Empty<PlanetShipReceipt>();
+        (IReadOnlyList<PlanetShipReceipt>?)_state.ShipArrivals ?? Array.Empty<PlanetShipReceipt>();
 
     public bool HasShipHere(int owner, int hull) =>
         hull > 0 && GetPlayer(owner)?.ShipHull == hull;

@@ -79,7 +79,7 @@ public sealed partial class PlanetSimulation
         if (IsHaven && TechCatalog.LevelComplete(player.Techs, 1)) MarkStarterTutorial(owner, StarterTutorialAchievement.Tl1Completed);
         var profile = new PlayerProfile { Id = owner, Location=Definition.Id,
             Introduction = player.TutorialIntroduction,
-            FactionId = ManKind.Sim.Systems.FactionCatalog.All.FirstOrDefault(f => IntroSequenceCatalog.FactionId(f.Id) == player.TutorialIntroduction)?.Id ?? "",
+            FactionId = ManKind.Sim.Systems.FactionCatalog.All.FirstOrDefault(f => f.HomeSystemId == ManKind.Sim.Systems.StarSystems.Of(Definition.Id)?.Id)?.Id ?? "",
             TutorialAchievements=player.TutorialAchievements, Techs = player.Techs, Cargo = player.Cargo,
             Haven = player.HavenRecord, HavenGate = player.HavenGate };
         AdvancedColonyTutorialView? view = AdvancedColonyTutorial.FromProfile(profile);
@@ -94,7 +94,7 @@ public sealed partial class PlanetSimulation
         int lander = 0;
         // The first lander shuttle the owner has, in unit order, is reported. 0 means there is
         // none.
-        for (int i = 0; i < Units.Count; i++) if (Units.Owner[i] == owner && Units.Kind[i] == (int)UnitKind.LanderCargoShuttle)
+        for (int i = 0; i < Units.Count; i++) if (Units.Owner[i] == owner && Units.Kind[i] == (int)UnitKind.Lander)
         {
             lander = Units.Id[i];
             break;
@@ -107,13 +107,58 @@ public sealed partial class PlanetSimulation
             AdvancedColonyStage.LanderDelivery => LanderDeliveryBlocker(),
             _ => view.Blocker
         };
-        // Off the haven, only the exchange and develop stages report their own blocker. Every
+        // Off the haven, only the departure and TL1 stages report their own blocker. Every
         // other stage reports ChoosePlanet.
-        if (!IsHaven && view.Stage is not AdvancedColonyStage.ExchangeGoods and not AdvancedColonyStage.DevelopGoods)
+        if (!IsHaven && view.Stage is not AdvancedColonyStage.PrepareDeparture and not AdvancedColonyStage.FinishTl1)
             blocker = AdvancedColonyBlocker.ChoosePlanet;
         return view with { Blocker = blocker, PlanetId = Definition.Id, PlantId = plant?.Id ?? 0,
             HabitatId = habitat?.Id ?? 0, AssemblyId = assembly?.Id ?? 0, LanderId = lander,
             SecondsToShift = SecondsToShift };
+
+        // The owner's structure of a kind, a finished one first; each stage's first unmet step.
+        StructureState? Built(StructureKind kind) =>
+            structures.Where(s => s.Kind == kind).OrderBy(s => s.BuildRemaining > 0).ThenBy(s => s.Id).FirstOrDefault();
+        StructureStatus Status(StructureState s) => Statuses(owner, overview).GetValueOrDefault(s.Id);
+        AdvancedColonyBlocker AdvancedBlocker(StructureKind kind, Recipe wanted)
+        {
+            if (plant is null) return AdvancedColonyBlocker.PlacePlant;
+            if (plant.BuildRemaining > 0) return AdvancedColonyBlocker.PlantConstruction;
+            var status = Status(plant);
+            if (status.HasFlag(StructureStatus.PowerUnlinked)) return AdvancedColonyBlocker.PlantUnlinked;
+            if (status.HasFlag(StructureStatus.Unpowered)) return AdvancedColonyBlocker.PlantUnpowered;
+            if (plant.Recipe != wanted)
+                return wanted == Recipe.Concrete ? AdvancedColonyBlocker.SelectConcreteRecipe : AdvancedColonyBlocker.SelectPolymerRecipe;
+            if (status.HasFlag(StructureStatus.InputsMissing)) return AdvancedColonyBlocker.ProcessingInputs;
+            return status.HasFlag(StructureStatus.StorageFull) ? AdvancedColonyBlocker.ProcessingStorageFull
+                : AdvancedColonyBlocker.ProcessingInProgress;
+        }
+        AdvancedColonyBlocker HabitatGrowthBlocker()
+        {
+            if (!TechCatalog.Knows(player.Techs, TechId.Habitat)) return AdvancedColonyBlocker.ResearchHabitat;
+            if (habitat is null) return AdvancedColonyBlocker.PlaceHabitat;
+            if (habitat.BuildRemaining > 0) return AdvancedColonyBlocker.HabitatConstruction;
+            var status = Status(habitat);
+            if (status.HasFlag(StructureStatus.PowerUnlinked)) return AdvancedColonyBlocker.HabitatUnlinked;
+            if (status.HasFlag(StructureStatus.Unpowered)) return AdvancedColonyBlocker.HabitatUnpowered;
+            return status.HasFlag(StructureStatus.GrowthPaused) ? AdvancedColonyBlocker.HabitatFoodWater
+                : AdvancedColonyBlocker.GrowthInProgress;
+        }
+        AdvancedColonyBlocker LanderProductionBlocker()
+        {
+            if (!TechCatalog.Knows(player.Techs, TechId.AssemblyPlant)) return AdvancedColonyBlocker.ResearchAssemblyPlant;
+            if (assembly is null) return AdvancedColonyBlocker.PlaceAssemblyPlant;
+            if (assembly.BuildRemaining > 0) return AdvancedColonyBlocker.AssemblyConstruction;
+            var status = Status(assembly);
+            if (status.HasFlag(StructureStatus.PowerUnlinked)) return AdvancedColonyBlocker.AssemblyUnlinked;
+            if (status.HasFlag(StructureStatus.Unpowered)) return AdvancedColonyBlocker.AssemblyUnpowered;
+            if (assembly.Queue is not { Count: > 0 } queue || !UnitCatalog.IsLander(queue[0])) return AdvancedColonyBlocker.QueueLander;
+            if (!assembly.JobActive) return AdvancedColonyBlocker.FactoryResources;
+            return assembly.JobProgress >= UnitCatalog.Get(queue[0]).BuildSeconds && PadFull(assembly)
+                ? AdvancedColonyBlocker.FactoryPadFull : AdvancedColonyBlocker.LanderInProduction;
+        }
+        AdvancedColonyBlocker LanderDeliveryBlocker() =>
+            _state.LanderRoutes.Any(r => r.Owner == owner) ? AdvancedColonyBlocker.LanderDeliveryInProgress
+                : AdvancedColonyBlocker.ConfigureLanderDelivery;
     }
 
     public List<CargoDeparture> CargoDepartures => _state.CargoDepartures;
@@ -195,11 +240,11 @@ public sealed partial class PlanetSimulation
         StructureState? city = CityCoreOf(owner);
         // When the owner has a city, only that core is considered, even if another core is nearer.
         // A husked city core refuses outright.
-        if (city != null) return IsHusk(city) ? (CommandResult.CityHusked, 0)
+        if (city != null) return IsHusk(city) ? (CommandResult.NotRunning, 0)
             : Meters(Grid.CellCenter(city.Anchor), at) <= ScoutCircleMeters ? (CommandResult.Ok, city.Id)
-            : (CommandResult.TooFar, 0);
+            : (CommandResult.OutOfRange, 0);
         int core = NearestCore(owner, at, ScoutCircleMeters, false);
-        return core == 0 ? (CommandResult.NotACore, 0) : (CommandResult.Ok, core);
+        return core == 0 ? (CommandResult.NoCoreInRange, 0) : (CommandResult.Ok, core);
     }
 
     /// <summary>Places a city on a core and raises its food reserve to what a full
@@ -471,7 +516,7 @@ public sealed partial class PlanetSimulation
             var key = (e.Target, e.Id, e.Target == DamageTarget.Docked ? e.Slot : 0);
             // The default tuple is used only on a key's first hit. Later hits add to the total but
             // keep that first source and kind.
-            var cur = work.GetValueOrDefault(key, (0L, e.SourceOwner, e.SourceKind));
+            (long Total, int Source, byte Kind) cur = work.GetValueOrDefault(key, (0L, e.SourceOwner, e.SourceKind));
             work[key] = (cur.Total + e.Hp, cur.Source, cur.Kind);
         }
         // Both queues are cleared before any damage is applied, so each queued hit settles exactly
@@ -496,14 +541,14 @@ public sealed partial class PlanetSimulation
             c.Record(feed[^1]);
             if (result == DamageResult.Husked && !previousBuild)
             {
-                Notify(c, owner, new(CombatNoticeCode.StructureHusked, SimSeconds, id, code, cell));
+                Notify(c, owner, new(CombatNoticeCode.StructureHusked, SimSeconds, id, code, cell, 0));
                 PendingHusked.Add(new HuskRecord(SimSeconds, id,
                     (StructureKind)(byte)code, owner));
                 // The pending husk list is kept to a bound of 4096 entries.
                 ManKind.Sim.Combat.CombatStore.Bound(PendingHusked, 4096);
             }
             else if (result == DamageResult.Destroyed)
-                Notify(c, owner, new(CombatNoticeCode.VehicleDestroyed, SimSeconds, id, code, cell));
+                Notify(c, owner, new(CombatNoticeCode.VehicleDestroyed, SimSeconds, id, code, cell, 0));
         }
         return feed;
     }

@@ -1,8 +1,6 @@
 namespace ManKind.Sim.Simulation;
 
 using System.Collections.Frozen;
-using ManKind.Sim.Simulation.Entities;
-using ManKind.Sim.Simulation.State;
 
 public sealed partial class PlanetSimulation
 {

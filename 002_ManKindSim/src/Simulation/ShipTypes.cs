@@ -9,6 +9,7 @@ public enum HullKind : byte
     Quiver,
 }
 
+#if UNUSED_DUPLICATE
 public enum HullSize : byte
 {
     /// <summary>
@@ -18,6 +19,7 @@ public enum HullSize : byte
     Medium = 2,
     Heavy = 3,
 }
+#endif
 
 public enum Relation : byte
 {

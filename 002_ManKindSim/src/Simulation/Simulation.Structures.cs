@@ -37,7 +37,7 @@ public sealed partial class PlanetSimulation
                     break;
                 case PlanOp.Dock:
                     p.Next = p.Points.Count;
-                    ActOnArrival(p, moved: false);
+                    ActOnArrival(p, attended: false);
                     break;
                 case PlanOp.Board:
                     p.Next = p.Points.Count;
@@ -326,7 +326,7 @@ public sealed partial class PlanetSimulation
     private int AutoPowerLink(int owner, StructureKind kind, Vec3d at)
     {
         if (StructureCatalog.IsProducer(kind))
-            return NearestCore(owner, at, maxMeters: ScoutCircleMeters, running: false) is var nc && nc != 0 ? nc : -1;
+            return NearestCore(owner, at, range: ScoutCircleMeters, finishedOnly: false) is var nc && nc != 0 ? nc : -1;
         if (!StructureCatalog.IsConsumer(kind)) return 0;
         List<StructureState> near = SourcesNear(owner, at);
         if (near.Count == 0) return -1;
@@ -395,14 +395,14 @@ public sealed partial class PlanetSimulation
     public CommandResult Relink(int owner, int structureId, int coreId) => Relink(owner, structureId, LinkKind.Power, coreId);
     /// <summary>
     /// <paramref name="target"/> is a power source for <see cref="LinkKind.Power"/> (a core for a
-    /// producer; -1 unlinks) and a core for <see cref="LinkKind.Core"/>.
+    /// producer; -1 unlinks) and a core for <see cref="LinkKind.Stock"/>.
     /// </summary>
     public CommandResult Relink(int owner, int structureId, LinkKind kind, int target)
     {
         if (!_structures.TryGetValue(structureId, out var s)) return CommandResult.UnknownStructure;
         if (s.Owner != owner) return CommandResult.NotOwner;
         bool power = kind == LinkKind.Power;
-        if (kind is not (LinkKind.Power or LinkKind.Core)) return CommandResult.InvalidArgument;
+        if (kind is not (LinkKind.Power or LinkKind.Stock)) return CommandResult.InvalidArgument;
         if (power ? !StructureCatalog.HasPowerLink(s.Kind) : StructureCatalog.IsCore(s.Kind)) return CommandResult.InvalidArgument;
 
         // Unlinking is only allowed for power links. For a core relink, -1 fails the check below.

@@ -78,10 +78,10 @@ public static class StructureCatalog
                 StorageGrams = 1600 * Ton, Tech = TechId.CommandCore, Housing = 60, ParkingSlots = 9, MaxVehicleSize = VehicleSize.Lander, Hp = 5000,
                 CostResources = new[] { ResourceAmount.Tons(Terrain.ResourceType.Iron, 15), ResourceAmount.Tons(Terrain.ResourceType.Concrete, 20) } },
         new() { Kind = StructureKind.SentryTurret, BuildSeconds = 150, Name = "Sentry Turret", Footprint = Grade(4, 4), RadarMeters = 160, CostCredits = 350, CrewSettlers = 2, PowerUsed = 40, Tech = TechId.SentryTurret, Hp = 750,
-                Weapon = new ManKind.Sim.Combat.WeaponSpec(ManKind.Sim.Combat.WeaponTargets.Vehicle, 0, 150, 16, 2, 0, 0, 90, 0),
+                Weapon = new ManKind.Sim.Combat.WeaponSpec(ManKind.Sim.Combat.WeaponTargets.Ground | ManKind.Sim.Combat.WeaponTargets.Air, 0, 150, 16, 2, 0, 0, 90, 0),
                 CostResources = new[] { ResourceAmount.Tons(Terrain.ResourceType.Iron, 10), ResourceAmount.Tons(Terrain.ResourceType.Titanium, 4), ResourceAmount.Tons(Terrain.ResourceType.Concrete, 8) } },
         new() { Kind = StructureKind.FieldBattery, BuildSeconds = 360, Name = "Field Battery", Footprint = Grade(6, 6), RadarMeters = 160, CostCredits = 900, CrewSettlers = 4, PowerUsed = 120, Tech = TechId.FieldBattery, Hp = 2000,
-                Weapon = new ManKind.Sim.Combat.WeaponSpec(ManKind.Sim.Combat.WeaponTargets.Siege, 60, 400, 150, 10, 6, 250, 20, 2),
+                Weapon = new ManKind.Sim.Combat.WeaponSpec(ManKind.Sim.Combat.WeaponTargets.Ground, 60, 400, 150, 10, 6, 250, 20, 2),
                 CostResources = new[] { ResourceAmount.Tons(Terrain.ResourceType.Iron, 20), ResourceAmount.Tons(Terrain.ResourceType.Titanium, 8), ResourceAmount.Tons(Terrain.ResourceType.Concrete, 20), ResourceAmount.Tons(Terrain.ResourceType.Polymer, 4) } },
         new() { Kind = StructureKind.City, BuildSeconds = 500, Name = "Freehold", Footprint = Grade(8, 6), CostCredits = 1600, CrewSettlers = 6, PowerUsed = 70, Tech = TechId.Civics, Hp = 2400,
                 CityRole = CityRole.Core, ResidentCap = 480, Retired = true, // superseded by the housing/utilities split below

@@ -13,6 +13,8 @@ public sealed record StructureSpec
     public required StructureKind Kind { get; init; }
     public required string Name { get; init; }
     public required FootprintSpec Footprint { get; init; }
+    /// <summary>Cells the footprint covers.</summary>
+    public int FootprintCells => Footprint.Width * Footprint.Depth;
     /// <summary>What a site of this structure is bid at and bought upon — the refurbishment fee floor (§9.5).</summary>
     public long CostCredits { get; init; }
     /// <summary>What constructing it draws out of the site's city stock, per §7.9.4. Husk repair is priced in these materials as well as in credits.</summary>

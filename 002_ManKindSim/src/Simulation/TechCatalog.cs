@@ -28,11 +28,11 @@ public static class TechCatalog
     /// </summary>
     public static readonly TechSpec[] All =
     {
-        new(TechId.Core, "Core", TechId.Core, 0, 0, true),
+        new(TechId.None, "Core", TechId.None, 0, 0, true),
         new(
             TechId.SurfaceEngineering,
             "Surface Engineering",
-            TechId.Core,
+            TechId.None,
             600,
             400,
             true),
@@ -57,7 +57,7 @@ public static class TechCatalog
         new(
             TechId.FrontierEngineering,
             "Frontier Engineering",
-            TechId.Core,
+            TechId.None,
             1800,
             1000,
             true,
@@ -100,7 +100,7 @@ public static class TechCatalog
             [ResourceAmount.Tons(ResourceType.Iridium, 10), ResourceAmount.Tons(ResourceType.Titanium, 10)],
             2),
         new(
-            TechId.DeepGateAttunement,
+            TechId.GatePermit,
             "Deep Gate Attunement",
             TechId.FrontierEngineering,
             3600,
@@ -115,7 +115,7 @@ public static class TechCatalog
         new(
             TechId.VoidEngineering,
             "Void Engineering",
-            TechId.Core,
+            TechId.None,
             2400,
             1500,
             true,
@@ -140,7 +140,7 @@ public static class TechCatalog
             [ResourceAmount.Tons(ResourceType.Silver, 40)],
             3),
         new(
-            TechId.FarGateAttunement,
+            TechId.FarGatePermit,
             "Far Gate Attunement",
             TechId.VoidEngineering,
             5400,
@@ -165,7 +165,7 @@ public static class TechCatalog
         new(TechId.CommandCore, "Command Core", TechId.SurfaceEngineering, 540, 200, false),
         // Elective: never required for a level to complete.
         new(
-            TechId.Armaments,
+            TechId.SentryTurret,
             "Armaments",
             TechId.SurfaceEngineering,
             600,
@@ -175,9 +175,9 @@ public static class TechCatalog
             1,
             true),
         new(
-            TechId.SentryTurret,
+            TechId.FieldBattery,
             "Field Battery",
-            TechId.Armaments,
+            TechId.SentryTurret,
             1200,
             300,
             false,

@@ -96,13 +96,11 @@ public static class UnitCatalog
             CostResources = [ResourceAmount.Tons(ResourceType.Iron, 10), ResourceAmount.Tons(ResourceType.Titanium, 4)],
             Weapon = new(
                 WeaponTargets.Ground,
-                minRange: 0,
-                maxRange: 120,
-                damage: 14,
-                cooldownSeconds: 2,
-                accuracyBps: 0,
-                evasionPenaltyBps: 0,
-                projectileSpeed: 120),
+                MinMeters: 0,
+                MaxMeters: 120,
+                Damage: 14,
+                IntervalSeconds: 2,
+                ShellSpeed: 120),
         },
     };
 

@@ -3,10 +3,14 @@ using ManKind.Sim.Terrain;
 namespace ManKind.Sim.Simulation;
 
 /// <summary>What a producible unit is: the truck, or the Military option of the unit factory.</summary>
+#if UNUSED_DUPLICATE
 public enum UnitKind : byte { Truck, Tank, Siege, RocketTrooper }
+#endif
 
 /// <summary>Vehicle size classes for bay/parking fit (workshop=ground, assembly=lander).</summary>
+#if UNUSED_DUPLICATE
 public enum VehicleSize : byte { Ground, Lander, Ship }
+#endif
 
 /// <summary>Stats for a producible unit kind.</summary>
 public sealed record UnitSpec

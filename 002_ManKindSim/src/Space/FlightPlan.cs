@@ -496,9 +496,9 @@ public sealed class FlightPlan
         // are already known to be well formed.
         if (target != None && target >= layout.Bodies.Count)
             return $"target {target}: {layout.System.Id} has {layout.Bodies.Count} bodies";
-        if (!layout.HasStation && (end == PlanEnd.Dock || lane != None || slot != None
+        if (!layout.HasStation && (end == PlanEnd.Docked || lane != None || slot != None
             || legs.Any(l => l.Kind is LegKind.CollarIn or LegKind.CollarOut or LegKind.BayIn or LegKind.BayOut
-                or LegKind.LaneIn or LegKind.LaneOut)))
+                or LegKind.Dip or LegKind.Glide)))
             return "station plan in a system without a station";
         if (target != None && layout.Bodies[target].Body.Kind == BodyKind.NavigationAnchor)
             return "retired navigation slot is not a destination";

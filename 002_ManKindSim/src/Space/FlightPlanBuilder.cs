@@ -170,12 +170,12 @@ public sealed class FlightPlanBuilder
     return this;
   }
 
-  public FlightPlan Build(int playerId, uint startTick, PlanEnd? end,
+  public FlightPlan Build(int playerId, uint startTick, PlanEnd end,
     byte lane = byte.MaxValue, byte slot = byte.MaxValue, byte target = byte.MaxValue,
     HullKind kind = HullKind.Plumbline) =>
     new(playerId, startTick, Start, StartSpeed, Yaw0, end, lane, slot, target, _legs, kind);
 
-  public FlightPlan? TryBuild(int playerId, uint startTick, PlanEnd? end,
+  public FlightPlan? TryBuild(int playerId, uint startTick, PlanEnd end,
     byte lane = byte.MaxValue, byte slot = byte.MaxValue, byte target = byte.MaxValue,
     HullKind kind = HullKind.Plumbline) =>
     Overflow ? null : Build(playerId, startTick, end, lane, slot, target, kind);

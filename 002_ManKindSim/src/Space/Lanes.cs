@@ -1,7 +1,9 @@
 namespace ManKind.Sim.Space;
 
+#if UNUSED_DUPLICATE
 public enum StationPart { None, RingSpawnZone, RingTop, RingBottom, Core }
 public enum LaneKind { None, InterStation, InterPart }
+#endif
 
 /// <summary>
 /// Stable handle: LaneId for InterStation; (part,index) for InterPart/Spawn.

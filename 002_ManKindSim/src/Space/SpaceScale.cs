@@ -129,7 +129,7 @@ public static class SpaceScale
     /// by altitude.
     /// </summary>
     public static double DrawScale(LegKind kind, double y)
-        => kind is LegKind.Dock or LegKind.Undock ? 1.0 : ShipDrawScale(y);
+        => kind is LegKind.BayIn or LegKind.BayOut or LegKind.CollarIn or LegKind.CollarOut ? 1.0 : ShipDrawScale(y);
 
     /// <summary>
     /// The shared ship scale schedule: <see cref="ShipScale"/> * the hull metric and every visual

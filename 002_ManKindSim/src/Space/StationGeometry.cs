@@ -106,7 +106,7 @@ public static class StationGeometry
     public static Vec3d CollarHeading(int k) => At(Arm(k), 0, 1, 0);
 
     /// <summary>Each arm has its own collar queue step.</summary>
-    public static Vec3d CollarQueueStep(int k) => (k % ArmCount + ArmCount) % ArmCount switch
+    public static Vec3d CollarQueueStep(int k) => ((k % ArmCount + ArmCount) % ArmCount) switch
     {
         0 => new Vec3d(72.836, 0, -61.116),
         1 => new Vec3d(-93.636, 0, -16.51),
@@ -132,7 +132,7 @@ public static class StationGeometry
     public static Vec3d HubEntry(int k) => At(Gap(k), HubEntryRadius, HubLaneOffset, 0);
     public static Vec3d HubApproach(int k) => At(Gap(k), HubEntryRadius, HubLaneOffset, FlightLevel);
     /// <summary>Each mouth has its own hub queue step.</summary>
-    public static Vec3d HubQueueStep(int k) => (k % ArmCount + ArmCount) % ArmCount switch
+    public static Vec3d HubQueueStep(int k) => ((k % ArmCount + ArmCount) % ArmCount) switch
     {
         0 => new Vec3d(57.182, 0, -181.359),
         1 => new Vec3d(-185.652, 0, 41.158),

@@ -4,7 +4,9 @@ using ManKind.Sim.Systems;
 namespace ManKind.Sim.Space;
 
 /// <summary>What the owner ordered the ship to do.</summary>
+#if UNUSED_DUPLICATE
 public enum OrderKind { Dock, Undock, MoveTo, Land, Jump, Hold, Park, DockAt }
+#endif
 
 /// <summary>An accepted ship order.</summary>
 public readonly record struct ShipOrder(OrderKind Kind, int Body = -1, double X = 0, double Z = 0)

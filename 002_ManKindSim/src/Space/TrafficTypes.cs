@@ -86,6 +86,21 @@ public enum ShipState : byte
     Landing,
     Transiting,
     Arriving,
+    InGap,
+    Jumping,
+    Held,
+    Stowed,
+    Cleared,
+    TakingOff,
+    Climbing,
+    Waiting,
+    Direct,
+    Inbound,
+    Outbound,
+    MarkRemoval,
+    HoldingOutside,
+    HoldingInbound,
+    Warping,
 }
 
 public enum StationPart : byte

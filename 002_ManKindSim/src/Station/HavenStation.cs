@@ -207,7 +207,7 @@ public static class HavenStation
         if (p.Introduction != StarterIntroduction.CollectBuilder) return CommandResult.InvalidArgument;
         // The hold carries at most 4 vehicles. BuyVehicle uses the same limit.
         if (p.Cargo.Vehicles.Count >= 4) return CommandResult.CargoFull;
-        p.Cargo.Vehicles.Add(UnitKind.Builder);
+        p.Cargo.Vehicles.Add(UnitKind.GroundBuilder);
         p.Introduction = StarterIntroduction.Undock;
         return CommandResult.Ok;
     }
@@ -223,7 +223,7 @@ public static class HavenStation
         if (!UnitCatalog.IsBuildable(kind)) return CommandResult.InvalidArgument;
         var spec = UnitCatalog.Get(kind);
         if (spec.ShipyardPrice <= 0) return CommandResult.InvalidArgument;
-        if (spec.Size > UnitSize.Enormous) return CommandResult.InvalidArgument;
+        if (spec.Size > ShipCargo.MaxVehicle) return CommandResult.InvalidArgument;
         if (!TechCatalog.Knows(p.Techs, spec.Tech)) return CommandResult.TechLocked;
         if (!(system ?? StarSystems.Haven).Allows(spec.Tech)) return CommandResult.TechLocked;
         if (p.Cargo.Vehicles.Count >= 4) return CommandResult.CargoFull;

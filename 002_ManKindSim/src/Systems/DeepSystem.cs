@@ -22,7 +22,7 @@ public static class DeepSystem
     /// <summary>
     /// These bodies use positional arguments in the same order as FrontierSystem's named ones: Id,
     /// Name, Kind, Position, Radius, PlanetId, Landable, DestinationSystem, Resource, then an
-    /// optional EntryTech. Only the Far Gate passes EntryTech (TechId.Static); every other body
+    /// optional EntryTech. Only the Far Gate passes EntryTech (TechId.FarGatePermit); every other body
     /// takes the constructor default. The Far Gate's null destination makes it a gate that leads
     /// nowhere. The return gate names "cinder" as a literal, so it must track FrontierSystem.Id by
     /// hand.
@@ -42,16 +42,16 @@ public static class DeepSystem
             new Vec3d(-80000.0, 0.0, -80000.0), DeepPlanets.Lode.Radius, DeepPlanets.Lode.Id, true, null, ResourceType.Water),
         // The way back (Cinder side 'deepgate'). ± Y offset for TRANSIT.
         new SystemBody("gloam.gate", "Gate to Cinder Reach", BodyKind.Gate,
-            new Vec3d(-80000.0, 5000.0, 0.0), 1600.0, null, false, "cinder", ResourceType.Exotics),
+            new Vec3d(-80000.0, 5000.0, 0.0), 1600.0, null, false, "cinder", ResourceType.Runnel),
 
         // The Far Gate (ADR-059 §7 addendum) — the frontier leg's opening, no destination yet.
         // Named TBD-KNEAD-3 (ADR-047: no feasibility math). Past the ADR-067 §4 SOFT wall.
         // Coarse filler value 18.0 → FINE 1800.0. It lifts +Y off the orbital plane like the other gates.
         new SystemBody("gloam.fargate", "Far Gate", BodyKind.Gate,
             new Vec3d(80000.0, 5000.0, 80000.0), 1800.0, null, false, null, ResourceType.Water,
-            TechId.Static),
+            TechId.FarGatePermit),
         // The Redoubt leg (ADR-061 §1.3.1-A). +Z: Deep = -X/+X radial (Station Three at +X), +Y clear.
         new SystemBody("gloam.redoubtgate", "Gate to Redoubt Reach", BodyKind.Gate,
-            new Vec3d(0.0, 5000.0, 80000.0), 1600.0, null, false, "redoubt", ResourceType.Exotics),
+            new Vec3d(0.0, 5000.0, 80000.0), 1600.0, null, false, "redoubt", ResourceType.Runnel),
     ];
 }

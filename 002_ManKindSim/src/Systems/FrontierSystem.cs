@@ -46,40 +46,40 @@ public static class FrontierSystem
             Id: "cinder.star", Name: "Cinder", Kind: BodyKind.Star,
             Position: Vec3d.Zero,
             Radius: 16000.0,
-            PlanetId: null, Landable: false, DestinationSystem: null,
-            Resource: ResourceType.Water, EntryTech: TechId.First),
+            PlanetId: null, Landable: false, GateTo: null,
+            GateFuel: ResourceType.Water, WakeTech: TechId.None),
 
         // The shipped world — home.
         new SystemBody(
             Id: "cinder.ashfall", Name: "Ashfall", Kind: BodyKind.Planet,
             Position: new Vec3d(0.0, 0.0, -80000.0),
             Radius: FrontierPlanets.Ashfall.Radius,
-            PlanetId: FrontierPlanets.Ashfall.Id, Landable: true, DestinationSystem: null,
-            Resource: ResourceType.Water, EntryTech: TechId.First),
+            PlanetId: FrontierPlanets.Ashfall.Id, Landable: true, GateTo: null,
+            GateFuel: ResourceType.Water, WakeTech: TechId.None),
 
         // The first deep station — the station IS a body in this list (ADR-029 §2 pivot).
         new SystemBody(
             Id: "cinder.station", Name: "Outpost Nine", Kind: BodyKind.Station,
             Position: new Vec3d(0.0, 0.0, -32000.0),
             Radius: 0.0,
-            PlanetId: null, Landable: false, DestinationSystem: null,
-            Resource: ResourceType.Water, EntryTech: TechId.First),
+            PlanetId: null, Landable: false, GateTo: null,
+            GateFuel: ResourceType.Water, WakeTech: TechId.None),
 
         // The second planet — own context: rocky, cool, slow — a different depot economy.
         new SystemBody(
             Id: "cinder.glint", Name: "Glint", Kind: BodyKind.Planet,
             Position: new Vec3d(-80000.0, 0.0, 80000.0),
             Radius: FrontierPlanets.Glint.Radius,
-            PlanetId: FrontierPlanets.Glint.Id, Landable: true, DestinationSystem: null,
-            Resource: ResourceType.Water, EntryTech: TechId.First),
+            PlanetId: FrontierPlanets.Glint.Id, Landable: true, GateTo: null,
+            GateFuel: ResourceType.Water, WakeTech: TechId.None),
 
         // The gas world (ADR-031 §1.5 skimmer objective).
         new SystemBody(
             Id: "cinder.maelstrom", Name: "Maelstrom", Kind: BodyKind.GasGiant,
             Position: new Vec3d(80000.0, 0.0, 80000.0),
             Radius: 11000.0,
-            PlanetId: null, Landable: false, DestinationSystem: null,
-            Resource: ResourceType.Water, EntryTech: TechId.First),
+            PlanetId: null, Landable: false, GateTo: null,
+            GateFuel: ResourceType.Water, WakeTech: TechId.None),
 
         // Stargates (ADR-033). "Leads home" is CONTENT (festival §11.4). The rings sit 5 000 m off the
         // orbital plane for LEGIBILITY: each keeps its place in the scene.
@@ -87,16 +87,16 @@ public static class FrontierSystem
             Id: "cinder.gate", Name: "Gate to Haven", Kind: BodyKind.Gate,
             Position: new Vec3d(-80000.0, 5000.0, -80000.0),
             Radius: 1200.0,
-            PlanetId: null, Landable: false, DestinationSystem: "haven",
-            Resource: ResourceType.Water, EntryTech: TechId.First),
+            PlanetId: null, Landable: false, GateTo: "haven",
+            GateFuel: ResourceType.Water, WakeTech: TechId.None),
 
         // The Deep leads somewhere now — Gloam (ADR-059 §6). Gloam's home gate leads back here.
         new SystemBody(
             Id: "cinder.deepgate", Name: "Deep Gate", Kind: BodyKind.Gate,
             Position: new Vec3d(80000.0, 5000.0, 0.0),
             Radius: 1600.0,
-            PlanetId: null, Landable: false, DestinationSystem: DeepSystem.Id,
-            Resource: ResourceType.Exotics, EntryTech: TechId.First),
+            PlanetId: null, Landable: false, GateTo: DeepSystem.Id,
+            GateFuel: ResourceType.Runnel, WakeTech: TechId.None),
 
         // The first NON-HQ entry (ADR-061 §1.3.2) — Kestrel is a regular generated outskirts system
         // like any other. The COMBAT vertical's NPC interceptors keep Rift its gametype (ADR-067 §6).
@@ -104,7 +104,7 @@ public static class FrontierSystem
             Id: "cinder.kestrelgate", Name: "Gate to Kestrel Rift", Kind: BodyKind.Gate,
             Position: new Vec3d(0.0, 5000.0, 80000.0),
             Radius: 1200.0,
-            PlanetId: null, Landable: false, DestinationSystem: "kestrel",
-            Resource: ResourceType.Water, EntryTech: TechId.First),
+            PlanetId: null, Landable: false, GateTo: "kestrel",
+            GateFuel: ResourceType.Water, WakeTech: TechId.None),
     ];
 }

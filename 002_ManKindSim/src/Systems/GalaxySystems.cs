@@ -79,7 +79,7 @@ public static class GalaxySystems
         Planet(GalaxyPlanets.Peregrine, 0, +80000),
         Station("kestrel", "Rift Station", 0, +32000),
         Planet(GalaxyPlanets.Talon, 0, -80000),
-        new SystemBody("kestrel.zephyr", "Zephyr", BodyKind.Moon,
+        new SystemBody("kestrel.zephyr", "Zephyr", BodyKind.GasGiant,
             new Vec3d(+80000, 0, +80000), 10000),
         Gate("kestrel.cindergate", "Gate to Cinder Reach", -80000, -80000, "cinder"),
         Gate("kestrel.redoubtgate", "Gate to Redoubt Reach", +80000, 0, "redoubt", ResourceType.Hydrogen),

@@ -1,4 +1,3 @@
-using ManKind.Sim.Geometry;
 using ManKind.Sim.Simulation;
 using ManKind.Sim.Terrain;
 
@@ -129,7 +128,7 @@ public static class StarSystems
                     ResourceType.Copper, ResourceType.Copper,
                     ResourceType.Titanium, ResourceType.Titanium,
                     ResourceType.Food, ResourceType.Water, ResourceType.Oil, ResourceType.Gas },
-            techLevel: 1)
+            TechLevel: 1)
         {
             // Haven is the only system given trade sets and a station blurb promising services.
             // Every other system has empty buy and sell lists.
@@ -144,7 +143,7 @@ public static class StarSystems
             FrontierSystem.Bodies,
             new HashSet<ResourceType>(),
             Array.Empty<ResourceType>(),
-            techLevel: 2)
+            TechLevel: 2)
         {
             Region = SystemRegion.PvP, // the Forge: claims with ≥ 0.5% Iron forge and play (claim-plan.md).
             GalaxyPosition = new GalaxyPosition(0.68, 0.5), EntryClosed = true,
@@ -157,7 +156,7 @@ public static class StarSystems
             DeepSystem.Bodies,
             new HashSet<ResourceType>(),
             Array.Empty<ResourceType>(),
-            techLevel: 3)
+            TechLevel: 3)
         {
             Region = SystemRegion.PvP, // The Hole: deep rated-PvP space (claim-plan.md).
             GalaxyPosition = new GalaxyPosition(0.82, 0.75), EntryTech = TechId.GatePermit,
@@ -178,7 +177,7 @@ public static class StarSystems
             GalaxySystems.SereinBodies,
             new HashSet<ResourceType>(),
             Array.Empty<ResourceType>(),
-            techLevel: 1)
+            TechLevel: 1)
         {
             Region = SystemRegion.PvE, // Arena Succor pad; near-zone claims only (claim-plan.md).
             GalaxyPosition = new GalaxyPosition(0.31, 0.5), EntryClosed = true,
@@ -189,7 +188,7 @@ public static class StarSystems
             GalaxySystems.MorrowBodies,
             new HashSet<ResourceType>(),
             Array.Empty<ResourceType>(),
-            techLevel: 1)
+            TechLevel: 1)
         {
             Region = SystemRegion.PvE, // Arena Succor pad; near-zone claims only (claim-plan.md).
             GalaxyPosition = new GalaxyPosition(0.15, 0.25),
@@ -200,7 +199,7 @@ public static class StarSystems
             GalaxySystems.AmberBodies,
             new HashSet<ResourceType>(),
             Array.Empty<ResourceType>(),
-            techLevel: 1)
+            TechLevel: 1)
         {
             Region = SystemRegion.PvE, // Arena Succor pad; near-zone claims only (claim-plan.md).
             GalaxyPosition = new GalaxyPosition(0.15, 0.75),
@@ -211,7 +210,7 @@ public static class StarSystems
             GalaxySystems.KestrelBodies,
             new HashSet<ResourceType>(),
             Array.Empty<ResourceType>(),
-            techLevel: 2)
+            TechLevel: 2)
         {
             Region = SystemRegion.PvP, // the Forge: claims with ≥ 0.5% Iron forge and play (claim-plan.md).
             GalaxyPosition = new GalaxyPosition(0.82, 0.25),
@@ -222,7 +221,7 @@ public static class StarSystems
             GalaxySystems.RedoubtBodies,
             new HashSet<ResourceType>(),
             Array.Empty<ResourceType>(),
-            techLevel: 3)
+            TechLevel: 3)
         {
             Region = SystemRegion.PvP, // The Hole: deep rated-PvP space (claim-plan.md).
             GalaxyPosition = new GalaxyPosition(0.96, 0.5), EntryTech = TechId.GatePermit,

@@ -14,8 +14,8 @@ public sealed record SystemBody(
     BodyKind Kind,
     Vec3d Position,                 // absolute position in the primary frame
     double Radius,
-    string PlanetId,                // set for Planet bodies
-    bool Landable,                  // planets: solid surface to land on
+    string PlanetId = null,         // set for Planet bodies
+    bool Landable = false,                  // planets: solid surface to land on
     string GateTo = null,           // Gate bodies: the system id it links to
     ResourceType GateFuel = ResourceType.Gas,   // the toll commodity
     TechId WakeTech = TechId.None);             // Gate bodies: the hyperdrive this wake demands

@@ -37,7 +37,7 @@ public static class StarterSystem
         new("haven.station", "Haven Station", BodyKind.Station, new Vec3d(-32_000, 0, 0), 300, null, false, null),
         new("haven.kiln", "Kiln", BodyKind.Planet, new Vec3d(-80_000, 0, 80_000), StarterPlanets.Kiln.Radius, StarterPlanets.Kiln.Id, true, null),
         new("haven.shoal", "Shoal", BodyKind.Planet, new Vec3d(0, 0, -80_000), StarterPlanets.Shoal.Radius, StarterPlanets.Shoal.Id, true, null),
-        new("haven.bellows", "Bellows", BodyKind.Moon, new Vec3d(80_000, 0, 80_000), 9_000, null, false, null),
+        new("haven.bellows", "Bellows", BodyKind.GasGiant, new Vec3d(80_000, 0, 80_000), 9_000, null, false, null),
         new("haven.gate", "PvP Gate to Cinder Reach", BodyKind.Gate, new Vec3d(80_000, 5_000, -80_000), 1_200, null, false, "cinder"),
         new("haven.pvegate", "PvE Gate to Serein", BodyKind.Gate, new Vec3d(-80_000, 5_000, -80_000), 1_200, null, false, "serein")
     ];

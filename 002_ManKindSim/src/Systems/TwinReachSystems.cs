@@ -21,7 +21,7 @@ internal static class TwinReachSystems
                 var hearth = bodies[node.Id + ".hearth"];
                 var list = new List<SystemBody> { new($"{node.Id}.star", node.Name, BodyKind.Star, Numerics.Vec3d.Zero, 10000), new(hearth.Id, hearth.DisplayName, BodyKind.Planet, new(0, 0, -80000), hearth.Radius, hearth.Id, true) };
                 if (role != NpcStationRole.None) list.Add(new($"{node.Id}.station", node.Name + (node.PirateHub ? "" : " Station"), BodyKind.Station, new(0, 0, -32000), 1800));
-                var market = node.StartingHub ? originals["haven"].Market : node.PirateHub ? new HashSet<ResourceType> { ResourceType.Iron, ResourceType.Titanium, ResourceType.Nickel, ResourceType.Gold, ResourceType.Lead, ResourceType.Crystal, ResourceType.Silicon, ResourceType.Carbon, ResourceType.Sulfur, ResourceType.Hydrogen, ResourceType.Gas } : (IReadOnlySet<ResourceType>)new HashSet<ResourceType>();
+                var market = node.StartingHub ? originals["haven"].Market : node.PirateHub ? new HashSet<ResourceType> { ResourceType.Iron, ResourceType.Titanium, ResourceType.Iron, ResourceType.Gold, ResourceType.Copper, ResourceType.Iridium, ResourceType.Soil, ResourceType.Oil, ResourceType.Rock, ResourceType.Hydrogen, ResourceType.Gas } : (IReadOnlySet<ResourceType>)new HashSet<ResourceType>();
                 // Tech level is 3 in deep space, 2 in frontier PvP and 1 elsewhere; the station
                 // name is the last body, added just above.
                 def = new(node.Id, node.Name, $"{node.Id}.space", role == NpcStationRole.None ? "" : list[^1].Name, list.AsReadOnly(), market, node.StartingHub ? originals["haven"].ContractPool : [], node.Zone == GalaxyZone.DeepSpace ? 3 : node.Zone == GalaxyZone.FrontierPvp ? 2 : 1)
@@ -31,7 +31,7 @@ internal static class TwinReachSystems
                 };
             }
             // Starting hubs index the faction table, so their FactionIndex must be 0, 1 or 2.
-            systems.Add(node.Id, def with { Zone = node.Zone, Region = node.Id == "haven" ? SystemRegion.Haven : node.Zone is GalaxyZone.Sanctuary or GalaxyZone.OrdinaryFrontier ? SystemRegion.PvE : SystemRegion.PvP, GalaxyPosition = node.Position, FactionIndex = node.FactionIndex, ArmIndex = node.ArmIndex, StationRole = role, EntryClosed = def.EntryClosed, StationFactionId = node.StartingHub ? new[] { "haven", "hearthline", "wayfarer" }[node.FactionIndex!.Value] : node.PirateHub ? "blackwake" : null });
+            systems.Add(node.Id, def with { Zone = node.Zone, Region = node.Id == "haven" ? SystemRegion.Haven : node.Zone is GalaxyZone.SharedPve or GalaxyZone.FactionStart ? SystemRegion.PvE : SystemRegion.PvP, GalaxyPosition = node.Position, FactionIndex = node.FactionIndex, ArmIndex = node.ArmIndex, StationRole = role, EntryClosed = def.EntryClosed, StationFactionId = node.StartingHub ? new[] { "haven", "hearthline", "wayfarer" }[node.FactionIndex!.Value] : node.PirateHub ? "blackwake" : null });
         }
         foreach (var link in TwinReachCatalog.Links)
         {
@@ -61,7 +61,7 @@ internal static class TwinReachSystems
     }
     private static StarSystemDef AppendGate(StarSystemDef origin, StarSystemDef to, ResourceType fuel)
     {
-        var gate = new SystemBody(origin.Id + ".twin-gate-" + to.Id, to.Name, BodyKind.GateStation, GatePosition(origin), fuel == ResourceType.Hydrogen ? 1600 : 1200, GateTo: to.Id, GateFuel: fuel);
+        var gate = new SystemBody(origin.Id + ".twin-gate-" + to.Id, to.Name, BodyKind.Gate, GatePosition(origin), fuel == ResourceType.Hydrogen ? 1600 : 1200, GateTo: to.Id, GateFuel: fuel);
         return origin with { Bodies = Array.AsReadOnly(origin.Bodies.Append(gate).ToArray()) };
     }
     private static Numerics.Vec3d GatePosition(StarSystemDef origin)

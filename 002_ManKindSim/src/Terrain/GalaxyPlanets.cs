@@ -29,12 +29,12 @@ public static class GalaxyPlanets
     {
         var map = new Dictionary<ResourceType, Richness>
         {
-            [ResourceType.Iron]=Richness.Rich, [ResourceType.Copper]=Richness.Abundant,
+            [ResourceType.Iron]=Richness.Rich, [ResourceType.Copper]=Richness.Rich,
             [ResourceType.Titanium]=Richness.Rich, [ResourceType.Uranium]=Richness.Rich,
             [ResourceType.Silver]=Richness.Rich, [ResourceType.Gold]=Richness.Medium,
             [ResourceType.Iridium]=Richness.Medium, [ResourceType.Water]=Richness.Medium
         };
-        map[metal] = Richness.Abundant; map[supply] = Richness.Abundant;
+        map[metal] = Richness.Rich; map[supply] = Richness.Rich;
         return map;
     }
     /// <summary>
@@ -44,7 +44,7 @@ public static class GalaxyPlanets
         ResourceType metal)
     {
         var map = Supplies(ResourceType.Iron, ResourceType.Gas);
-        map[metal] = Richness.Abundant;
+        map[metal] = Richness.Rich;
         return map;
     }
     /// <summary>
@@ -54,8 +54,8 @@ public static class GalaxyPlanets
         ResourceType metal, Richness runnel)
     {
         var map = Supplies(ResourceType.Iron, ResourceType.Water);
-        map[metal] = Richness.Abundant;
-        map[ResourceType.Rare] = runnel;
+        map[metal] = Richness.Rich;
+        map[ResourceType.Runnel] = runnel;
         return map;
     }
 

@@ -21,7 +21,7 @@ public sealed record PlanetDefinition
     public double ContinentScale { get; init; } = 0.7;
     public double MaxWalkableSlope { get; init; } = 0.7;
     public int DepositLayoutVersion { get; init; }
-    public SurfaceFeatureSettings SurfaceFeatures { get; init; } = new();
+    public SurfaceFeatureSettings SurfaceFeatures { get; init; } = null;
     public IReadOnlyDictionary<ResourceType, Richness> Resources { get; init; } =
         new Dictionary<ResourceType, Richness>();
     public IReadOnlyList<FlatStamp> Stamps { get; init; } = Array.Empty<FlatStamp>();

@@ -38,14 +38,14 @@ public static class FrontierPlanets
         Mountains = 0,
         SurfaceFeatures = new(10, 3, 0.085, 23, 15, 0UL),
         ContinentScale = 0.9,
-        Resources = new()
+        Resources = new Dictionary<ResourceType, Richness>()
         {
-            [ResourceType.Ore] = Richness.Scarce,
-            [ResourceType.Fuel] = Richness.Rich,
-            [ResourceType.Biomass] = Richness.Common,
-            [ResourceType.Nitrogen] = Richness.Scarce,
-            [ResourceType.Sulfur] = Richness.Scarce,
-            [ResourceType.Exotic] = Richness.Rich,
+            [ResourceType.Iron] = Richness.Poor,
+            [ResourceType.Oil] = Richness.Rich,
+            [ResourceType.Food] = Richness.Medium,
+            [ResourceType.Gas] = Richness.Poor,
+            [ResourceType.Rock] = Richness.Poor,
+            [ResourceType.Runnel] = Richness.Rich,
         },
     };
 
@@ -61,12 +61,12 @@ public static class FrontierPlanets
         ReliefMeters = 3,
         Mountains = 0,
         SurfaceFeatures = new(2, 6, 0.075, 19, 20, 0UL),
-        Resources = new()
+        Resources = new Dictionary<ResourceType, Richness>()
         {
-            [ResourceType.Fuel] = Richness.Rich,
-            [ResourceType.Biomass] = Richness.Scarce,
-            [ResourceType.Stone] = Richness.Common,
-            [ResourceType.Toxin] = Richness.Rich,
+            [ResourceType.Oil] = Richness.Rich,
+            [ResourceType.Food] = Richness.Poor,
+            [ResourceType.Rock] = Richness.Medium,
+            [ResourceType.Gas] = Richness.Rich,
         },
     };
 
@@ -91,13 +91,13 @@ public static class DeepPlanets
         ReliefMeters = 3,
         Mountains = 0,
         SurfaceFeatures = new(5, 4, 0.065, 12, 12, 0UL),
-        Resources = new()
+        Resources = new Dictionary<ResourceType, Richness>()
         {
-            [ResourceType.Fuel] = Richness.Common,
-            [ResourceType.Nectar] = Richness.Rich,
-            [ResourceType.Biomass] = Richness.Scarce,
-            [ResourceType.Regolith] = Richness.Rich,
-            [ResourceType.Water] = Richness.Common,
+            [ResourceType.Oil] = Richness.Medium,
+            [ResourceType.Food] = Richness.Rich,
+            [ResourceType.Food] = Richness.Poor,
+            [ResourceType.Soil] = Richness.Rich,
+            [ResourceType.Water] = Richness.Medium,
         },
     };
 
@@ -113,13 +113,13 @@ public static class DeepPlanets
         ReliefMeters = 3,
         Mountains = 0,
         SurfaceFeatures = new(7, 3, 0.08, 25, 18, 0UL),
-        Resources = new()
+        Resources = new Dictionary<ResourceType, Richness>()
         {
-            [ResourceType.Fuel] = Richness.Rich,
-            [ResourceType.Biomass] = Richness.Common,
-            [ResourceType.Stone] = Richness.Scarce,
-            [ResourceType.Crystal] = Richness.Rich,
-            [ResourceType.Water] = Richness.Scarce,
+            [ResourceType.Oil] = Richness.Rich,
+            [ResourceType.Food] = Richness.Medium,
+            [ResourceType.Rock] = Richness.Poor,
+            [ResourceType.Iridium] = Richness.Rich,
+            [ResourceType.Water] = Richness.Poor,
         },
     };
 

@@ -14,9 +14,9 @@ public static class StarterPlanets
         Biome = Biome.Barren,
         SurfaceFeatures = new(6, 3, 0.065, 14, 14),
         ReliefMeters = 3, Mountains = 0,
-        Resources = new() { [ResourceType.Water] = Richness.Rich, [ResourceType.Organics] = Richness.Medium,
-            [ResourceType.Timber] = Richness.Rich, [ResourceType.Fiber] = Richness.Rich,
-            [ResourceType.Copper] = Richness.Poor, [ResourceType.Tin] = Richness.Poor, [ResourceType.Quartz] = Richness.Poor },
+        Resources = new Dictionary<ResourceType, Richness>() { [ResourceType.Water] = Richness.Rich, [ResourceType.Food] = Richness.Medium,
+            [ResourceType.Food] = Richness.Rich, [ResourceType.Food] = Richness.Rich,
+            [ResourceType.Copper] = Richness.Poor, [ResourceType.Copper] = Richness.Poor, [ResourceType.Rock] = Richness.Poor },
     };
 
     /// <summary>Small and mineral-rich.</summary>
@@ -27,9 +27,9 @@ public static class StarterPlanets
         Biome = Biome.Barren,
         SurfaceFeatures = new(3, 8, 0.085, 24, 17),
         ReliefMeters = 3, Mountains = 0,
-        Resources = new() { [ResourceType.Water] = Richness.Poor, [ResourceType.Organics] = Richness.Rich,
-            [ResourceType.Copper] = Richness.Rich, [ResourceType.Tin] = Richness.Rich, [ResourceType.Rare] = Richness.Poor,
-            [ResourceType.Rare2] = Richness.Rich },
+        Resources = new Dictionary<ResourceType, Richness>() { [ResourceType.Water] = Richness.Poor, [ResourceType.Food] = Richness.Rich,
+            [ResourceType.Copper] = Richness.Rich, [ResourceType.Copper] = Richness.Rich, [ResourceType.Runnel] = Richness.Poor,
+            [ResourceType.Iridium] = Richness.Rich },
     };
 
     /// <summary>Rich in rare resources.</summary>
@@ -40,9 +40,9 @@ public static class StarterPlanets
         Biome = Biome.Barren,
         SurfaceFeatures = new(2, 5, 0.07, 10, 17),
         ReliefMeters = 3, Mountains = 0, ContinentScale = 0.35,
-        Resources = new() { [ResourceType.Water] = Richness.Medium, [ResourceType.Organics] = Richness.Poor,
-            [ResourceType.Timber] = Richness.Rich, [ResourceType.Fiber] = Richness.Medium,
-            [ResourceType.Tin] = Richness.Poor, [ResourceType.Quartz] = Richness.Rich, [ResourceType.Rare] = Richness.Rich },
+        Resources = new Dictionary<ResourceType, Richness>() { [ResourceType.Water] = Richness.Medium, [ResourceType.Food] = Richness.Poor,
+            [ResourceType.Food] = Richness.Rich, [ResourceType.Food] = Richness.Medium,
+            [ResourceType.Copper] = Richness.Poor, [ResourceType.Rock] = Richness.Rich, [ResourceType.Runnel] = Richness.Rich },
     };
 
     /// <summary>

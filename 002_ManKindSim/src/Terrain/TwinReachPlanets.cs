@@ -25,14 +25,14 @@ public static class TwinReachPlanets
         var seed = StableSeed(node.Id);
         var resources = new Dictionary<ResourceType, Richness>
         {
-            [ResourceType.Stone] = Richness.Medium,
+            [ResourceType.Rock] = Richness.Medium,
             [ResourceType.Iron] = Richness.Rich,
             [ResourceType.Copper] = Richness.Medium,
-            [ResourceType.Coal] = Richness.Medium,
-            [ResourceType.Limestone] = Richness.Medium,
-            [ResourceType.Silicon] = Richness.Poor,
-            [ResourceType.QuartzSand] = Richness.Poor,
-            [ResourceType.Sulfur] = Richness.Poor,
+            [ResourceType.Oil] = Richness.Medium,
+            [ResourceType.Rock] = Richness.Medium,
+            [ResourceType.Soil] = Richness.Poor,
+            [ResourceType.Soil] = Richness.Poor,
+            [ResourceType.Rock] = Richness.Poor,
             [ResourceType.Water] = Richness.Poor
         };
         var concealed = new[] { ResourceType.Iron, ResourceType.Copper, ResourceType.Oil, ResourceType.Gas, ResourceType.Titanium };
@@ -40,12 +40,12 @@ public static class TwinReachPlanets
         resources[concealed[seed % (ulong)concealed.Length]] = Richness.Rich;
         // Low seed bits pick the extras independently: bit 0 here, bits 1 and 2 below. Deep space
         // also gets this rim pick.
-        if (node.Zone is GalaxyZone.Rim or GalaxyZone.DeepSpace)
+        if (node.Zone is GalaxyZone.FrontierPvp or GalaxyZone.DeepSpace)
             resources[(seed & 1) == 0 ? ResourceType.Iridium : ResourceType.Uranium] = Richness.Rich;
         if (node.Zone == GalaxyZone.DeepSpace)
         {
             resources[(seed & 2) == 0 ? ResourceType.Silver : ResourceType.Gold] = Richness.Rich;
-            resources[ResourceType.Monazite] = (seed & 4) == 0 ? Richness.Medium : Richness.Poor;
+            resources[ResourceType.Uranium] = (seed & 4) == 0 ? Richness.Medium : Richness.Poor;
         }
 
         // Radius ranges from 250 to 314, since seed % 65 is 0 to 64.

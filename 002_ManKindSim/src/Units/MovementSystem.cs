@@ -169,6 +169,60 @@ public sealed class MovementSystem
     }
 
     /// <summary>
+    /// Steps every unit with an order by <paramref name="dt"/> seconds: along its flow toward the
+    /// goal at its speed, pushed off overlapping bodies. A unit releases on arriving, on settling
+    /// against a member of its order that already stopped near the goal, on walking off the flow,
+    /// or - when its order says so - on stalling.
+    /// </summary>
+    public void Tick(double dt)
+    {
+        int n = _grid.N;
+        double radius = _grid.Radius;
+        var buckets = new Dictionary<int, List<int>>();
+        for (var i = 0; i < _units.Count; i++)
+        {
+            var idx = _grid.CellOf(_units.Position[i]).ToIndex(n);
+            if (!buckets.TryGetValue(idx, out var bucket)) buckets[idx] = bucket = new List<int>(2);
+            bucket.Add(i);
+        }
+        MovingUnits = 0;
+        for (var i = 0; i < _units.Count; i++)
+        {
+            if (_units.Order[i] <= 0 || !_orders.TryGetValue(_units.Order[i], out var order)) continue;
+            var pos = _units.Position[i];
+            var cell = _grid.CellOf(pos);
+            int steps = order.Field!.StepsToGoal(cell);
+            if (steps < 0 || (order.GoalCenter - pos).Length * radius <= order.ArrivalRadius(SeparationRadius)
+                || (steps <= order.ArriveSteps && BlockedAt(i, cell, order.Id, radius, n, buckets)))
+            {
+                Release(i);
+                continue;
+            }
+            if (steps < _units.BestSteps[i]) { _units.BestSteps[i] = steps; _units.Stalled[i] = 0; }
+            else if (++_units.Stalled[i] >= StallReleaseTicks && order.ReleaseWhenStalled) { Release(i); continue; }
+
+            var target = order.Field.TryGetNext(cell, out var next) ? _grid.CellCenter(next) : order.GoalCenter;
+            var heading = Tangent(target - pos, pos);
+            if (heading.LengthSquared == 0) continue;
+            var push = Vec3d.Zero;
+            Repulse(i, cell.ToIndex(n), radius, buckets, ref push);
+            for (var d = 0; d < 4; d++) Repulse(i, _grid.Neighbor(cell, (GridDir)d).ToIndex(n), radius, buckets, ref push);
+            var way = heading.Normalized() + Tangent(push, pos);
+            if (way.LengthSquared == 0) continue;
+            var velocity = way.Normalized() * _units.Speed[i];
+            // Never past the next waypoint in one step.
+            var step = System.Math.Min(_units.Speed[i] * dt / radius, (target - pos).Length);
+            var moved = (pos + way.Normalized() * step).Normalized();
+            var movedCell = _grid.CellOf(moved);
+            if (!_nav.IsWalkable(movedCell) || !order.Field.Contains(movedCell)) { _units.Velocity[i] = Vec3d.Zero; continue; }
+            _units.Position[i] = moved;
+            _units.Velocity[i] = velocity;
+            MovingUnits++;
+        }
+        ResolveOverlaps(buckets);
+    }
+
+    /// <summary>
     /// Brings every flow field that spans any of the given cells in line with how the terrain is
     /// now, and lets go of units the new shape has cut off: the order keeps its goal (moved to
     /// the nearest walkable cell if it has turned to rock) and its corridor is rebuilt over the

@@ -1,0 +1,168 @@
+// A stand-in for the game's gateway and planet host: what each connected player sees, sent when it changes.
+using LiteNetLib;
+using ManKind.Net;
+using ManKind.Sim.Grid;
+using ManKind.Sim.Numerics;
+using ManKind.Sim.Simulation;
+
+namespace ManKind.HostStandIn;
+
+sealed partial class PlanetHost
+{
+    /// <summary>One connection and what it was last sent.</summary>
+    sealed class Session(NetPeer peer)
+    {
+        public readonly NetPeer Peer = peer;
+        public int PlayerId;
+        public string Name = "";
+        public (CellId Focus, float Radius)? View;
+        public CameraPlace Camera;
+        public byte[] PlayerState;
+        public readonly Dictionary<int, RemoteStructure> Structures = new();
+        public readonly Dictionary<int, RemoteUnit> Units = new();
+        public Dictionary<int, CellId> Landed;
+        public List<(int, int, int)> Construction;
+        public List<SurfaceShipRecord> Ships;
+
+        /// <summary>A new view starts from nothing sent.</summary>
+        public void Forget()
+        {
+            PlayerState = null;
+            Structures.Clear();
+            Units.Clear();
+            Landed = null;
+            Construction = null;
+            Ships = null;
+        }
+    }
+
+    void SyncAll()
+    {
+        var overview = _sim.ReadOverview();
+        foreach (var session in _sessions.Values.Where(s => s.PlayerId != 0).ToList()) Sync(session, overview);
+    }
+
+    bool Sees(Session s, int owner, Vec3d at) =>
+        owner == s.PlayerId || s.View is { } v && (_sim.Grid.CellCenter(v.Focus) - at).Length * _sim.Grid.Radius <= v.Radius;
+
+    void Sync(Session s, PlanetSimulation.Overview overview)
+    {
+        var view = PlayerView.FromPlanet(_sim, s.PlayerId, null, overview);
+        _w.Reset();
+        _w.Put((byte)MsgType.PlayerState);
+        view.Write(_w);
+        var state = _w.CopyData();
+        if (s.PlayerState is null || !state.AsSpan().SequenceEqual(s.PlayerState))
+        {
+            s.PlayerState = state;
+            Send(s);
+        }
+        SyncStructures(s);
+        SyncUnits(s);
+
+        var landed = _sim.Players.Where(p => p.ShipLanded is not null).ToDictionary(p => p.Id, p => p.ShipLanded!.Value);
+        if (s.Landed is null || s.Landed.Count != landed.Count || landed.Any(l => !s.Landed.TryGetValue(l.Key, out var c) || c != l.Value))
+        {
+            s.Landed = landed;
+            PlanetCodec.WriteLandedShips(_w, landed);
+            Send(s);
+        }
+
+        var ships = _sim.Players.Where(p => p.ShipFlight is not null)
+            .Select(p => new SurfaceShipRecord(p.Id, p.ShipFlight.Direction, p.ShipFlight.Goal, p.ShipHull == 0 && p.Away)).ToList();
+        // Flying ships are re-sent every sync, and once more when the last one has landed.
+        if (ships.Count > 0 || s.Ships is not { Count: 0 })
+        {
+            s.Ships = ships;
+            SurfaceShipCodec.Write(_w, _tick, ships);
+            Send(s);
+        }
+    }
+
+    void SyncStructures(Session s)
+    {
+        var states = _sim.PublicStates(_sim.Structures);
+        var crews = _sim.ConstructionCrews();
+        var seen = new HashSet<int>();
+        var changed = new List<RemoteStructure>();
+        var sites = new List<(int, int, int)>();
+        foreach (var st in _sim.Structures)
+        {
+            if (!Sees(s, st.Owner, _sim.Grid.CellCenter(st.Anchor))) continue;
+            seen.Add(st.Id);
+            var remote = new RemoteStructure(st.Id, st.Owner, st.Kind, st.Anchor, st.Rotation, st.BuildRemaining == 0,
+                st.CoreId == st.Id ? 0 : st.CoreId, st.PowerLink, states.TryGetValue(st.Id, out var p) ? p.Pack() : (byte)0,
+                st.Docked is { Count: > 0 } docked ? docked.Select(d => d.Kind).ToArray() : null,
+                PlanetSimulation.IsHusk(st) ? RemoteStructure.HuskFlag : (byte)0);
+            if (!s.Structures.TryGetValue(st.Id, out var old) || !Same(old, remote)) changed.Add(remote);
+            s.Structures[st.Id] = remote;
+            if (st.BuildRemaining > 0)
+            {
+                int total = Math.Max(1, StructureCatalog.Get(st.Kind).BuildSeconds);
+                sites.Add((st.Id, (total - Math.Min(total, st.BuildRemaining)) * 1000 / total, crews.GetValueOrDefault(st.Id)));
+            }
+        }
+        var removed = s.Structures.Keys.Where(id => !seen.Contains(id)).ToList();
+        foreach (var id in removed) s.Structures.Remove(id);
+        for (int i = 0; i < changed.Count; i += 256)
+        {
+            PlanetCodec.WriteStructures(_w, changed.GetRange(i, Math.Min(256, changed.Count - i)));
+            Send(s);
+        }
+        if (removed.Count > 0)
+        {
+            PlanetCodec.WriteStructuresRemoved(_w, removed);
+            Send(s);
+        }
+        if (s.Construction is null || !s.Construction.SequenceEqual(sites))
+        {
+            s.Construction = sites;
+            PlanetCodec.WriteConstruction(_w, sites);
+            Send(s);
+        }
+    }
+
+    static bool Same(RemoteStructure a, RemoteStructure b) =>
+        a with { Docked = null } == b with { Docked = null }
+        && (a.Docked ?? []).AsSpan().SequenceEqual(b.Docked ?? []);
+
+    void SyncUnits(Session s)
+    {
+        var units = _sim.Units;
+        double radius = _sim.Grid.Radius;
+        var seen = new HashSet<int>();
+        var frames = new List<RemoteUnit>();
+        for (int i = 0; i < units.Count; i++)
+        {
+            if (!Sees(s, units.Owner[i], units.Position[i])) continue;
+            int id = units.Id[i];
+            seen.Add(id);
+            uint? yields = _sim.YieldsInSeconds(i) is long y ? (uint)Math.Min(y, uint.MaxValue) : null;
+            // A unit whose last key still predicts where it is gets no new one.
+            if (s.Units.TryGetValue(id, out var old) && old.Owner == units.Owner[i] && old.Kind == (UnitKind)units.Kind[i]
+                && old.YieldsIn == yields && (old.KeyVelocity - units.Velocity[i]).Length < Protocol.StoppedSpeed
+                && (Codec.Extrapolate(old.KeyPosition, old.KeyVelocity, (_tick - old.KeyTick) * TickSeconds, radius)
+                    - units.Position[i]).Length * radius < Protocol.KeyframeErrorMeters)
+                continue;
+            var frame = new RemoteUnit
+            {
+                Id = id, Owner = units.Owner[i], Kind = (UnitKind)units.Kind[i], KeyTick = _tick,
+                KeyPosition = units.Position[i], KeyVelocity = units.Velocity[i], YieldsIn = yields,
+            };
+            s.Units[id] = frame;
+            frames.Add(frame);
+        }
+        var removed = s.Units.Keys.Where(id => !seen.Contains(id)).ToList();
+        foreach (var id in removed) s.Units.Remove(id);
+        for (int i = 0; i < frames.Count; i += 256)
+        {
+            PlanetCodec.WriteUnitKeyframes(_w, _tick, frames.GetRange(i, Math.Min(256, frames.Count - i)));
+            Send(s);
+        }
+        if (removed.Count > 0)
+        {
+            PlanetCodec.WriteUnitsRemoved(_w, removed);
+            Send(s);
+        }
+    }
+}
