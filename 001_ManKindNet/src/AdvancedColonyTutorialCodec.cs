@@ -105,9 +105,9 @@ internal static class AdvancedColonyTutorialCodec
 
     private static void Validate(AdvancedColonyTutorialView view)
     {
-        // Every listed low achievement bit (mask 0x3FF) must be set; Inactive is never sent, and
+        // Every listed low achievement bit (mask 0x3FF) must be set; None is never sent, and
         // CompletedTl1Techs may not exceed RequiredTl1Techs.
-        bool ok = Enum.IsDefined(view.Stage) && view.Stage != AdvancedColonyStage.Inactive &&
+        bool ok = Enum.IsDefined(view.Stage) && view.Stage != AdvancedColonyStage.None &&
             Enum.IsDefined(view.Blocker) && Enum.IsDefined(view.Fuel) && Enum.IsDefined(view.GateReadiness) &&
             ((int)view.Achievements & 0x3FF) == 0x3FF &&
             view.PlanetId is not null && view.PlanetId.Length <= 128 && view.ExitSystemId is not null &&

@@ -10,7 +10,7 @@ public sealed partial class PlanetClient
     void Handle(NetDataReader reader)
     {
         // The whole message, type byte included, for the readers that check it themselves.
-        var bytes = reader.GetRemainingBytesSpan();
+        var bytes = new ReadOnlySpan<byte>(reader.RawData, reader.Position, reader.AvailableBytes);
         var type = (MsgType)reader.GetByte();
         if (OnCamera(type, bytes) || OnRoster(type, bytes) || OnCombat(type, reader) || OnPlans(type, reader))
             return;

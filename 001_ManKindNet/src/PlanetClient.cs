@@ -211,7 +211,7 @@ public sealed partial class PlanetClient : IDisposable
         // An unknown hull is refused only once the fleet is known; before any fleet view only hull
         // <= 0 is rejected here, and ShipHere decides the rest.
         var result = hull <= 0 || HasFleet && Fleet.All(s => s.Hull != hull)
-            ? CommandResult.UnknownTarget
+            ? CommandResult.InvalidArgument
             : !ShipHere(hull) ? CommandResult.NotHere : CommandResult.Ok;
         if (result == CommandResult.Ok)
             return false;
@@ -406,14 +406,12 @@ public sealed partial class PlanetClient : IDisposable
     public SurfaceTransitionRecord? ShipTransition(int owner)
     {
         if (!SurfaceTransitions.TryGetValue(owner, out var remote)) return null;
-        var record = remote.State;
         // Elapsed time is advanced by local time since receipt and kept within 0 and the
         // transition's duration.
-        record.ElapsedSeconds = Math.Clamp(
+        return remote.State with { ElapsedSeconds = Math.Clamp(
             remote.State.ElapsedSeconds + Math.Max(0, LocalSeconds - remote.ReceivedAt),
             0,
-            remote.State.DurationSeconds);
-        return record;
+            remote.State.DurationSeconds) };
     }
 
     public Vec3d? ShipPositionOf(int owner, PlanetGrid grid)
@@ -463,19 +461,19 @@ public sealed partial class PlanetClient : IDisposable
     public bool IsDocked =>
         Layout is not null && (MyShip is { } ship
             ? SpaceTraffic.IsDocked(ship.Plan, (long)Math.Floor(SpaceTickNow))
-            : !_table.HasFullSet && EntryKind == SpacePlaceKind.Station);
+            : !_table.HasFullSet && EntryKind == SpacePlaceKind.Docked);
 
     public bool IsDockConfirmed =>
         Layout is not null && (MyShip is { } ship
             ? SpaceTraffic.IsDocked(ship.Plan, SpaceTickReported)
               && SpaceTraffic.IsDocked(ship.Plan,
                   Math.Max(SpaceTickReported, (long)Math.Floor(SpaceTickNow)) + DockLeadTicks)
-            : !_table.HasFullSet && EntryKind == SpacePlaceKind.Station);
+            : !_table.HasFullSet && EntryKind == SpacePlaceKind.Docked);
 
     public bool IsInside =>
         Layout is not null && (MyShip is { } ship
             ? SpaceTraffic.IsInside(ship.Plan, (long)Math.Floor(SpaceTickNow))
-            : !_table.HasFullSet && EntryKind == SpacePlaceKind.Station);
+            : !_table.HasFullSet && EntryKind == SpacePlaceKind.Docked);
 
     double LocalSeconds => TestClock?.Invoke() ?? _clock.Elapsed.TotalSeconds;
     internal Func<double> TestClock { get; set; }
@@ -500,7 +498,7 @@ public sealed partial class PlanetClient : IDisposable
         // A request id is used even when refused, so ids stay unique; failure is raised at once.
         if (Worlds.ById(planetId) is null || _peer is null || Welcome is null)
         {
-            Raise(ColonyLandmarksFailed, planetId, CommandResult.UnknownTarget);
+            Raise(ColonyLandmarksFailed, planetId, CommandResult.InvalidArgument);
             return request;
         }
         _landmarkRequests[planetId] = new LandmarkRequest(request, planetId, LocalSeconds);
@@ -517,10 +515,10 @@ public sealed partial class PlanetClient : IDisposable
 
     void PollColonyLandmarks()
     {
-        // Requests older than 15 s fail with NoChange; the array copy lets the loop remove
+        // Requests older than 15 s fail with Busy; the array copy lets the loop remove
         // entries.
         foreach (var pending in _landmarkRequests.Values.Where(p => LocalSeconds - p.At > 15).ToArray())
-            FailColonyLandmarks(pending.Request, CommandResult.NoChange);
+            FailColonyLandmarks(pending.Request, CommandResult.Busy);
     }
 
     void FailColonyLandmarks(int request, CommandResult result)
@@ -570,7 +568,7 @@ public sealed partial class PlanetClient : IDisposable
         Raise(ColonyLandmarksChanged, batch.PlanetId);
     }
 
-    /// <summary>Every plan the server last reported, except those still committing.</summary>
+    /// <summary>Every plan the server last reported, except those that have ended.</summary>
     public Dictionary<int, PlanRecord> Plans { get; } = new();
     public event Action<IReadOnlyList<PlanRecord>> PlansReceived;
 
@@ -611,7 +609,7 @@ public sealed partial class PlanetClient : IDisposable
         if (!UnitPlanCodec.TryReadPlans(r, out var list)) { CombatFaults++; return true; }
         Plans.Clear();
         foreach (var p in list)
-            if (p.State != PlanState.Committing) Plans[p.Id] = p;
+            if (p.State != PlanState.Ended) Plans[p.Id] = p;
         Raise(PlansReceived, list);
         return true;
     }
@@ -1088,7 +1086,7 @@ public sealed partial class PlanetClient : IDisposable
     public int Dismantle(int structureId)
     { int r = Request(MsgType.Dismantle); _w.Put(structureId); Send(); return r; }
 
-    public int Relink(int structureId, int coreId) => Relink(structureId, LinkKind.Core, coreId);
+    public int Relink(int structureId, int coreId) => Relink(structureId, LinkKind.Stock, coreId);
     public int Relink(int structureId, LinkKind kind, int target)
     { int r = Request(MsgType.Relink); _w.Put(structureId); _w.Put((byte)kind); _w.Put(target); Send(); return r; }
 
@@ -1387,7 +1385,7 @@ public sealed partial class PlanetClient : IDisposable
 
     public int? GroundBuilderSite(RemoteUnit unit, PlanetGrid grid)
     {
-        if (unit.Kind != UnitKind.Builder) return null;
+        if (unit.Kind != UnitKind.GroundBuilder) return null;
         int? nearest = null;
         foreach (var structure in Structures.Values)
         {

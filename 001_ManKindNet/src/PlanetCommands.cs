@@ -52,7 +52,7 @@ public static class SpaceRosterCodec
                 var owner = (int)Codec.GetVarUInt(reader); var hull = (int)Codec.GetVarUInt(reader);
                 if (owner <= 0 || hull <= 0) return false;
                 if (reader.GetBool()) { ships[i] = new RestingShipView(owner, hull, default, default, 0, 0, 0, 0, Removed: true); continue; }
-                var kind = (HullKind)reader.GetByte(); var end = (PlanEnd)reader.GetByte();
+                var kind = (HullKind)reader.GetByte(); var end = (ManKind.Sim.Space.PlanEnd)reader.GetByte();
                 float x = reader.GetFloat(), y = reader.GetFloat(), z = reader.GetFloat();
                 var planVersion = reader.GetUShort();
                 byte lane = reader.GetByte(), slot = reader.GetByte(), target = reader.GetByte(), yaw = reader.GetByte();
@@ -273,7 +273,7 @@ public sealed class StructureEvents
             var docked = structure.Docked;
             if (docked is not null) NoteDocked(structure.Id, docked);
             if (structure.Public.Busy) _nowBusy.Add(structure.Id);
-            if (structure.Finished && StructureCatalog.ActivityOf(structure.Kind) == StructureActivity.Fabrication)
+            if (structure.Finished && StructureCatalog.ActivityOf(structure.Kind) == StructureActivity.Producing)
                 _factories.Add(structure);
         }
         Watch(view, grid, self, nowSeconds);

@@ -83,8 +83,7 @@ public sealed class PlayerView
             // The recomputed advanced tutorial takes its progress from the projected profile.
             // While still in progress, the live context fields (blocker, ids, shift timer) are
             // kept from the previous view, since the profile projection cannot supply them.
-            if (refreshed is { Stage: not AdvancedColonyStage.Complete and
-                not AdvancedColonyStage.Branded }) refreshed = refreshed with
+            if (refreshed is { Stage: not AdvancedColonyStage.Ready }) refreshed = refreshed with
             {
                 Blocker = advanced.Blocker, PlanetId = advanced.PlanetId,
                 PlantId = advanced.PlantId, HabitatId = advanced.HabitatId,
@@ -133,7 +132,7 @@ public sealed class PlayerView
         var v = new PlayerView
         {
             Contacts = profile?.Contacts.ToList() ?? [],
-            Introduction = profile?.Introduction ?? StarterIntroduction.NotStarted,
+            Introduction = profile?.Introduction ?? StarterIntroduction.None,
             FactionId = profile?.FactionId ?? "",
             Credits = p.Credits,
             Settlers = p.Settlers,
@@ -171,7 +170,7 @@ public sealed class PlayerView
             // Only units carrying cargo or damage get entries, so absence means zero.
             if (sim.Units.CargoGrams[u] > 0)
                 v.UnitCargo[sim.Units.Id[u]] =
-                    (sim.Units.CargoResource[u], sim.Units.CargoGrams[u]);
+                    ((ResourceType)sim.Units.CargoResource[u], sim.Units.CargoGrams[u]);
             if (sim.Units.Damage[u] > 0) v.UnitDamage[sim.Units.Id[u]] = sim.Units.Damage[u];
         }
 
@@ -644,7 +643,7 @@ public sealed class PlayerView
         {
             // Accepted only on top of a completed first colony with the same
             // achievements.
-            if (v.Tutorial?.Stage != StarterTutorialStage.ColonyComplete ||
+            if (v.Tutorial?.Stage != StarterTutorialStage.Complete ||
                 v.Tutorial.Achievements != advanced.Achievements)
                 throw new InvalidDataException(
                     "Advanced tutorial has no matching completed first-colony context.");

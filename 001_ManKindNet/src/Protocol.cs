@@ -93,6 +93,7 @@ public enum SpaceOp : byte
     Resync = 3,
     Park = 4,
     DockAt = 5,
+    SurfaceDestination = 6,
 }
 
 public enum SocialOp : byte

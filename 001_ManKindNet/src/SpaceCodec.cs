@@ -542,10 +542,10 @@ public static class SpaceCodec
         // This refuses any op value above 5 and any NaN or infinite coordinate.
         if ((byte)op > 5 || !float.IsFinite(x) || !float.IsFinite(z))
         {
-            return CommandResult.BadRequest;
+            return CommandResult.InvalidArgument;
         }
 
-        return op == SpaceOp.DockAt && CollarOf(x, z) < 0 ? CommandResult.BadRequest : CommandResult.Accepted;
+        return op == SpaceOp.DockAt && CollarOf(x, z) < 0 ? CommandResult.InvalidArgument : CommandResult.Ok;
     }
 
     /// <summary>The collar index a dock order's <c>(X,Z)</c> names: <c>0,1,2</c> for an exact

@@ -62,7 +62,7 @@ public partial class AsteroidBelt : Node3D
             {
                 if (rock.Variant != variant) continue;
                 Basis basis = Basis.FromEuler(Conv.ToGd(rock.Rotation), EulerOrder.Yxz)
-                                   .ScaledLocal(Conv.ToGd(rock.Scale));
+                                   * Basis.FromScale(Conv.ToGd(rock.Scale));
                 mm.SetInstanceTransform(j, new Transform3D(basis, Conv.ToGd(rock.Position)));
                 // Deterministic per-instance spin axis + signed speed in custom data.
                 var axis = new Vector3(

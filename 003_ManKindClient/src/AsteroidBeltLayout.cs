@@ -29,8 +29,8 @@ public static class AsteroidBeltLayout
 
     public static IReadOnlyList<AsteroidRock> Create(StarSystemDef system)
     {
-        // Only Belt3 systems with a star get a belt; all others get an empty list.
-        if (system.Zone != GalaxyZone.Belt3 || !system.Bodies.Any(b => b.Kind == BodyKind.Star))
+        // Only deep-space systems with a star get a belt; all others get an empty list.
+        if (system.Zone != GalaxyZone.DeepSpace || !system.Bodies.Any(b => b.Kind == BodyKind.Star))
             return Array.Empty<AsteroidRock>();
         SpaceLayout layout = SpaceLayout.Of(system);
         SpaceBody star = layout.Bodies.First(b => b.Body.Kind == BodyKind.Star);

@@ -76,12 +76,12 @@ public partial class Benchmark : Node
         _phases.Add(new Phase("colony", 8, (t, dt) =>
         {
             // Flying over the colony
-            Camera.Pan(4f * (float)dt, 0);
+            Camera.Pan(4f * (float)dt, 0, false);
         }));
         _phases.Add(new Phase("pan-colony", 8, (t, dt) =>
         {
             // Pan across the colony, speed scaled by the camera distance
-            Camera.Pan(0, 1.2f * (float)dt * Camera.Distance);
+            Camera.Pan(0, 1.2f * (float)dt * Camera.Distance, false);
         }));
         _phases.Add(new Phase("pan-fast", 12, (t, dt) =>
         {
@@ -89,7 +89,7 @@ public partial class Benchmark : Node
             if (t == 0) Camera.LookAtDirection(Camera.Focus, 600f, Camera.Heading);
             // Pan rate is 2πR / 12 per second. Over the 12 s phase that adds up to one
             // circumference; with R = 100 it is about 52.4 per second.
-            Camera.Pan(0, (float)(2 * Math.PI * Radius / 12.0 * dt));
+            Camera.Pan(0, (float)(2 * Math.PI * Radius / 12.0 * dt), false);
         }));
         foreach (var p in _phases) _stats[p.Name] = new Stats();
 

@@ -218,21 +218,21 @@ public partial class GalaxyMapView : Control
 
     private static string ZoneName(GalaxyZone zone) => zone switch
     {
-        GalaxyZone.FoundationPve => "Shared PvE",
-        GalaxyZone.FactionFrontier => "Faction starting zones",
-        GalaxyZone.BoundaryPvp => "Broad PvP",
+        GalaxyZone.SharedPve => "Shared PvE",
+        GalaxyZone.FactionStart => "Faction starting zones",
+        GalaxyZone.FrontierPvp => "Broad PvP",
         _ => "Deep space · PvP"
     };
 
     private static Color ZoneColor(GalaxyZone zone) => zone switch
     {
-        GalaxyZone.FoundationPve => new Color(.43f, .77f, .96f),
-        GalaxyZone.FactionFrontier => new Color(.46f, .87f, .62f),
-        GalaxyZone.BoundaryPvp => new Color(1f, .46f, .32f),
+        GalaxyZone.SharedPve => new Color(.43f, .77f, .96f),
+        GalaxyZone.FactionStart => new Color(.46f, .87f, .62f),
+        GalaxyZone.FrontierPvp => new Color(1f, .46f, .32f),
         _ => new Color(.77f, .56f, .98f)
     };
 
-    private static bool Pirate(StarSystemDef system) => system.StationRole == NpcStationRole.Pirate;
+    private static bool Pirate(StarSystemDef system) => system.StationRole == NpcStationRole.PirateHub;
 
     /// <summary>Exact ID/name first, then forgiving substring matching over system/station names.</summary>
     private static StarSystemDef? SearchSystem(string query)
@@ -269,11 +269,11 @@ public partial class GalaxyMapView : Control
 
     private bool InFocus(StarSystemDef system) => MapFocus switch
     {
-        "inner" => (byte)system.Zone <= (byte)GalaxyZone.FactionFrontier,
-        "frontier" => system.Zone == GalaxyZone.BoundaryPvp,
-        "arm0" => system.Zone == GalaxyZone.DeepSpacePvp && system.ArmIndex == 0,
-        "arm1" => system.Zone == GalaxyZone.DeepSpacePvp && system.ArmIndex == 1,
-        "arm2" => system.Zone == GalaxyZone.DeepSpacePvp && system.ArmIndex == 2,
+        "inner" => (byte)system.Zone <= (byte)GalaxyZone.FactionStart,
+        "frontier" => system.Zone == GalaxyZone.FrontierPvp,
+        "arm0" => system.Zone == GalaxyZone.DeepSpace && system.ArmIndex == 0,
+        "arm1" => system.Zone == GalaxyZone.DeepSpace && system.ArmIndex == 1,
+        "arm2" => system.Zone == GalaxyZone.DeepSpace && system.ArmIndex == 2,
         _ => true
     };
 
@@ -629,11 +629,11 @@ public partial class GalaxyMapView : Control
                 DrawCircle(new Vector2((i * 137.41f + 27f) % Mathf.Max(1, Size.X), (i * 83.17f + 61f) % Mathf.Max(1, Size.Y)),
                     i % 8 == 0 ? 1.2f : .65f, new Color(.41f, .62f, .76f, .18f));
 
-            var pveSystems = StarSystems.All.Where(s => s.Zone == GalaxyZone.FoundationPve).ToArray();
+            var pveSystems = StarSystems.All.Where(s => s.Zone == GalaxyZone.SharedPve).ToArray();
             Vector2 center = pveSystems.Aggregate(Vector2.Zero, (v, s) => v + Point(s)) / pveSystems.Length;
             // The zone rings are drawn from the outermost zone in, so the inner fills layer on
             // top. Each ring is centred on the mean screen position of the PvE systems.
-            foreach (var zone in new[] { GalaxyZone.BoundaryPvp, GalaxyZone.FactionFrontier, GalaxyZone.FoundationPve }
+            foreach (var zone in new[] { GalaxyZone.FrontierPvp, GalaxyZone.FactionStart, GalaxyZone.SharedPve }
                 .Where(zone => StarSystems.All.Any(s => s.Zone == zone && Context!.InFocus(s))))
             {
                 // The radius covers every system of the zone, including ones filtered out, plus 13

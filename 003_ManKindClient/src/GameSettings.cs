@@ -491,7 +491,7 @@ public sealed record GameSettings
 
         /// <summary>The stored value, or nothing when the file does not carry it.</summary>
         Variant? Raw(string section, string key)
-            => cfg.HasSectionKey(section, key) ? cfg.GetValue(section, key) : null;
+            => cfg.HasSectionKey(section, key) ? cfg.GetValue(section, key) : (Variant?)null;
 
         /// <summary>Notes that a stored value was not used and returns the one that is.</summary>
         T Fallback<T>(string section, string key, Variant raw, T value, string why)

@@ -57,6 +57,39 @@ public static class HoverSlide
     }
 
     /// <summary>
+    /// How far along <paramref name="dir"/> the hull must slide so that none of its levels below the
+    /// scaffold roof (<paramref name="top"/>, the levels hanging from <paramref name="belly"/>) overlaps the
+    /// site's footprint of half-size <paramref name="half"/>: the end of the span of slides that still
+    /// collide, tested on every box and planform axis; zero when the hull is already clear.
+    /// </summary>
+    public static float Slide(Vector2 cam, float camHeight, Vector2 half, float top, float belly, Vector2 nose, Vector2 starboard, Vector2 dir, Level[] levels)
+    {
+        float need = 0f;
+        foreach (var level in levels)
+        {
+            if (belly + level.Height >= top) continue;
+            var pts = new Vector2[level.Planform.Length];
+            for (int i = 0; i < pts.Length; i++) pts[i] = starboard * level.Planform[i].X + nose * level.Planform[i].Y;
+            float tIn = 0f, tOut = float.PositiveInfinity;
+            bool miss = false;
+            for (int a = 0; a < level.Normals.Length + 2 && !miss; a++)
+            {
+                var n = a == 0 ? Vector2.UnitX : a == 1 ? Vector2.UnitY
+                    : starboard * level.Normals[a - 2].X + nose * level.Normals[a - 2].Y;
+                if (n.LengthSquared() < 1e-12f) continue;
+                float lo = float.PositiveInfinity, hi = float.NegativeInfinity;
+                foreach (var q in pts) { float d = Vector2.Dot(n, q); lo = MathF.Min(lo, d); hi = MathF.Max(hi, d); }
+                float box = MathF.Abs(n.X) * half.X + MathF.Abs(n.Y) * half.Y, k = Vector2.Dot(n, dir);
+                // Overlap on this axis while lo + k·t <= box and hi + k·t >= -box.
+                Clip(box - lo, k, ref tIn, ref tOut, ref miss);
+                Clip(hi + box, -k, ref tIn, ref tOut, ref miss);
+            }
+            if (!miss && tIn <= tOut && float.IsFinite(tOut)) need = MathF.Max(need, tOut);
+        }
+        return need;
+    }
+
+    /// <summary>
     /// Clips a parameter range against one half-plane, where h is the slack at the start and d its
     /// rate of change; a range pushed past its other end is left for the caller to notice.
     /// </summary>

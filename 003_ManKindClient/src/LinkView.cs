@@ -50,7 +50,7 @@ public partial class LinkView : Node3D
         // The core is excluded even if it has storage.
         return !StructureCatalog.IsCore(kind) && (spec.StorageGrams > 0 || spec.ExtractionGramsPerSecondAtFullIncidence > 0
                                                                        || StructureCatalog.IsFactory(kind)
-                                                                       || kind == StructureKind.CloneGantry);
+                                                                       || kind == StructureKind.Habitat);
     }
 
     public bool ShowAll { get; set; }
@@ -90,7 +90,7 @@ public partial class LinkView : Node3D
                 if (s.PowerLink > 0 && mine.TryGetValue(s.PowerLink, out var provider))
                 {
                     // The red colour is taken from the consumer's own status, not the provider's.
-                    var color = (statuses.GetValueOrDefault(s.Id) & StructureStatus.PowerUnpowered) != 0 ? Red : PowerColor;
+                    var color = (statuses.GetValueOrDefault(s.Id) & StructureStatus.Unpowered) != 0 ? Red : PowerColor;
                     lines.Add((Marker(s, PowerMarker), Marker(provider, PowerMarker),
                         provider.Finished ? color : color with { A = 0.45f }, !provider.Finished)); // unfinished = faded, dashed
                 }
@@ -190,7 +190,7 @@ public partial class LinkView : Node3D
             var network = GroupOf(s, mine);
             if (StructureCatalog.IsSource(s.Kind))
                 spare[network] = spare.GetValueOrDefault(network) + spec.PowerProduced;
-            else if (network != 0 && (Client!.View.Statuses.GetValueOrDefault(s.Id) & StructureStatus.Paused) == 0)
+            else if (network != 0 && (Client!.View.Statuses.GetValueOrDefault(s.Id) & StructureStatus.Standby) == 0)
                 spare[network] = spare.GetValueOrDefault(network) - spec.PowerUsed; // draws
         }
         return spare;
@@ -303,11 +303,11 @@ public partial class LinkView : Node3D
     /// pulses (2). An empty mark means none.</summary>
     public static (string Text, Color Color, int Mode) Glyph(StructureStatus s)
     {
-        if ((s & StructureStatus.Frozen) != 0) return ("✖", Red, 0);
-        if ((s & StructureStatus.Unintegrated) != 0) return ("○", Red, 1);
-        if ((s & (StructureStatus.PowerUnpowered | StructureStatus.PowerShort)) != 0) return ("▲", Red, 1);
-        if ((s & (StructureStatus.IdleNoInput | StructureStatus.IdleOutputFull)) != 0) return ("■", Yellow, 2);
-        if ((s & StructureStatus.Paused) != 0) return ("‖", Grey, 0);
+        if ((s & StructureStatus.Disabled) != 0) return ("✖", Red, 0);
+        if ((s & StructureStatus.CoreUnfinished) != 0) return ("○", Red, 1);
+        if ((s & (StructureStatus.Unpowered | StructureStatus.PowerUnlinked)) != 0) return ("▲", Red, 1);
+        if ((s & (StructureStatus.InputsMissing | StructureStatus.StorageFull)) != 0) return ("■", Yellow, 2);
+        if ((s & StructureStatus.Standby) != 0) return ("‖", Grey, 0);
         return ("", Grey, 0);
     }
 

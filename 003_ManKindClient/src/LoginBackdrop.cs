@@ -249,7 +249,7 @@ public partial class LoginBackdrop : SubViewportContainer
 					_animated.Add((ShaderMaterial)mesh.MaterialOverride);
 					mesh.AddChild(SpaceLooks.AirShell(SpaceLooks.GiantAir(spaceBody.Body), starPos, 1.0f));
 					break;
-				case BodyKind.Jumpgate:
+				case BodyKind.Gate:
 					// Ring so the gate has one readable orientation, set by the gate's axis.
 					Vector3 axis = Conv.ToGd(layout.GateOf(spaceBody.Body.Id).Axis).Normalized();
 					// The columns are X = up, Y = gate axis, Z = up × axis, so the torus's own Y

@@ -11,6 +11,7 @@ namespace ManKind.Client
       Space,
       Leaving,
       Planet,
+      Contact,
     }
   }
 }

@@ -58,7 +58,7 @@ public partial class Main : Node3D
             double more = name.Length > 1 ? double.Parse(name[1], CultureInfo.InvariantCulture) : 0;
             System.Func<OfflineTraffic, bool> moment = OfflineTraffic.Moment(name[0]);
             if (moment == null) GD.PrintErr($"--advance-until={name[0]}: drop:collar|hub:<k>, slide:collar:<k>, berth:collar:<k>, enter:hub:<k>, leave:collar|hub:<k>, climb:<gap>, queue:collar|hub:<k>[:n], land, takeoff, jump or arrive (each may end :you or :class4)");
-            else if (traffic.AdvanceUntil(moment)) { traffic.FastForward(more); GD.Print($"--advance-until={until}: tick {traffic.Tick} ({(traffic.Tick - 1000) / LeavingTimeoutSeconds:0.0} s), ship {traffic.MomentShip}"); }
+            else if (traffic.AdvanceUntil(moment, 900)) { traffic.FastForward(more); GD.Print($"--advance-until={until}: tick {traffic.Tick} ({(traffic.Tick - 1000) / LeavingTimeoutSeconds:0.0} s), ship {traffic.MomentShip}"); }
             else GD.PrintErr($"--advance-until={name[0]}: not within 900 s");
         }
         // Pause, advance, viewer and the camera switches only act in an offline run without a
@@ -72,7 +72,7 @@ public partial class Main : Node3D
         int viewer = offline && _args.TryGetValue("viewer", out string seat) && int.TryParse(seat, out int player) ? player : 1;
         _system = new SystemView { System = system, MyPlayerId = viewer, Source = traffic,
             Entry = you.Kind,
-            GateStateOf = b => GateRules.IsClosed(system, b, true) ? GateState.Closed : GateState.Open, GlobeDetail = GlobeDetail, DrawGlobes = GlobesOn,
+            GateStateOf = b => GateRules.IsClosed(system, b, true) ? GateState.Locked : GateState.Open, GlobeDetail = GlobeDetail, DrawGlobes = GlobesOn,
             PlaceholderStation = PlaceholderStation };
         WireView(_system);
         if (Vec2Arg("mouse") is Vector2 touched) _system.MouseOverride = touched;
@@ -81,7 +81,7 @@ public partial class Main : Node3D
         traffic.YouLanded += planet => GetTree().CreateTimer(0.8).Timeout += () => ArriveAt(planet);
         // Traffic tracing is reset before the switch. A --you of class4 jumps to open space;
         // anything else returns to the haven.
-        traffic.YouJumped += _ => GetTree().CreateTimer(0.8).Timeout += () => { traffic.TraceReset(); SwitchSystem(_args.GetValueOrDefault("you") == "class4" ? StarSystems.OpenSpace : StarSystems.Haven); };
+        traffic.YouJumped += to => GetTree().CreateTimer(0.8).Timeout += () => { traffic.TraceReset(); SwitchSystem(_args.GetValueOrDefault("you") == "class4" ? to : StarSystems.Haven); };
         AddChild(_system);
         EnterSpaceState();
         // A given place means a real arrival, so the debug switches below are skipped.
@@ -119,9 +119,9 @@ public partial class Main : Node3D
         // A spoke lane gives its own station part, and a cargo lane gives the feeder it is on.
         // Only a back bay of the collar or hub yields a dock point; any other part keeps the plain
         // preset.
-        StationPart part = lane.Kind == LaneKind.Spoke ? lane.Part
-            : lane.Kind == LaneKind.Cargo ? held.Feeder : StationPart.None;
-        return part == StationPart.CollarBack || part == StationPart.HubBack
+        StationPart part = lane.Kind == LaneKind.In ? lane.Part
+            : lane.Kind == LaneKind.Out ? held.Feeder : StationPart.None;
+        return part == StationPart.Collar || part == StationPart.Hub
             ? $"dock:{new DockPoint(part, lane.Index)}" : "dock:moment";
     }
 
@@ -165,7 +165,7 @@ public partial class Main : Node3D
         if (view == null || view.Frozen || _state != SpaceViewState.Space) return;
         StarSystemDef destination;
         // Station-bound orders are dropped where the layout has no station.
-        if (!view.Layout.HasStation && order.Kind is (OrderKind.Dock or OrderKind.Stop or OrderKind.Berth or OrderKind.SurfaceDestination)) return;
+        if (!view.Layout.HasStation && order.Kind is (OrderKind.Dock or OrderKind.Hold or OrderKind.DockAt or OrderKind.SurfaceDestination)) return;
         // Offline orders are answered at once, and the result goes to the status line rather than
         // the server.
         if (_offline != null)
@@ -178,12 +178,12 @@ public partial class Main : Node3D
         // Any pending surface destination is cancelled before the order is weighed, even if it is
         // then dropped or refused.
         CancelSurfaceDestination();
-        destination = order.Kind == OrderKind.Sail && order.Body >= 0 && order.Body < view.Layout.Bodies.Count && view.Layout.Bodies[order.Body].Body.GateTo is { } gateTo ? StarSystems.ById(gateTo) : null;
+        destination = order.Kind == OrderKind.Jump && order.Body >= 0 && order.Body < view.Layout.Bodies.Count && view.Layout.Bodies[order.Body].Body.GateTo is { } gateTo ? StarSystems.ById(gateTo) : null;
         // A sail goes on only toward a known system whose gate the server view shows open;
         // otherwise it is dropped silently.
-        if (order.Kind == OrderKind.Sail && !(_net.Client.HasView && destination != null && HavenPresentation.GateState(_net.Client.View, view.System, view.Layout.Bodies[order.Body].Body) == GateState.Open)) return;
+        if (order.Kind == OrderKind.Jump && !(_net.Client.HasView && destination != null && HavenPresentation.GateState(_net.Client.View, view.System, view.Layout.Bodies[order.Body].Body) == GateState.Open)) return;
         // Entering the PvP system asks once before anything is spent.
-        if (!confirmed && !pvpConfirmed && destination != null && destination.Region == SystemRegion.Pvp && view.System.Region != SystemRegion.Pvp)
+        if (!confirmed && !pvpConfirmed && destination != null && destination.Region == SystemRegion.PvP && view.System.Region != SystemRegion.PvP)
         {
             AskPvpEntry(view, order, words, acceptsEarlyGraduation);
             return;
@@ -239,7 +239,7 @@ public partial class Main : Node3D
     /// </summary>
     private static string NoWayBack(SpaceLayout layout, ShipOrder order, PlayerView authority = null)
     {
-        if (order.Kind != OrderKind.Sail || order.Body < 0 || order.Body >= layout.Bodies.Count) return null;
+        if (order.Kind != OrderKind.Jump || order.Body < 0 || order.Body >= layout.Bodies.Count) return null;
         StarSystemDef destination = layout.Bodies[order.Body].Body.GateTo is { } name ? StarSystems.ById(name) : null;
         if (destination == null) return null;
         // The reopened haven gate leading to the player's home faction system gives no warning
@@ -258,7 +258,7 @@ public partial class Main : Node3D
     /// <summary>The words for a gate refusal, where the world there is known from here. Null for an order that is not about a gate. The authority, when given, is the client's own view and is asked instead of the local gate rules.</summary>
     private static System.Func<CommandResult, string> Explain(SpaceLayout layout, ShipOrder order, System.Func<PlayerView> authority = null)
     {
-        if (order.Kind != OrderKind.Sail || order.Body < 0 || order.Body >= layout.Bodies.Count) return null;
+        if (order.Kind != OrderKind.Jump || order.Body < 0 || order.Body >= layout.Bodies.Count) return null;
         SystemBody gate = layout.Bodies[order.Body].Body;
         if (gate.GateTo == null || StarSystems.ById(gate.GateTo) is not { } to) return null;
         long need = GateRules.FuelNeeded(layout.System, to);
@@ -272,6 +272,18 @@ public partial class Main : Node3D
             _ => null,
         };
     }
+
+    /// <summary>Offline, the player's ship has landed: the planet it landed on is loaded behind the frozen view.</summary>
+    private void ArriveAt(string planet)
+    {
+        int index = Worlds.All.ToList().FindIndex(w => w.Id == planet);
+        if (index < 0 || _state != SpaceViewState.Space) return;
+        _state = SpaceViewState.Leaving;
+        LoadPlanet(index);
+    }
+
+    /// <summary>Offline, the player's ship went through a gate: the system it leads to starts fresh.</summary>
+    private void SwitchSystem(StarSystemDef system) => StartOfflineSpace(system.Id);
 
     private void Inspect(SpacePick pick)
     {
@@ -325,18 +337,18 @@ public partial class Main : Node3D
                 return net.Travel(_starSystem.Station.Id, false);
             case OrderKind.Land:
                 return net.Travel(layout.Bodies[order.Body].Body.PlanetId, false);
-            case OrderKind.Sail:
+            case OrderKind.Jump:
                 return net.Travel(StarSystems.ById(layout.Bodies[order.Body].Body.GateTo).SpaceEnvironmentId, acceptsEarlyGraduation);
-            case OrderKind.Fly:
-                return net.SpaceOrder(SpaceOp.Move, (float)order.X, (float)order.Z);
-            case OrderKind.Stop:
-                return net.SpaceOrder(SpaceOp.Stop);
-            case OrderKind.Berth:
-                return net.SpaceOrder(SpaceOp.Berth);
+            case OrderKind.MoveTo:
+                return net.SpaceOrder(SpaceOp.MoveTo, (float)order.X, (float)order.Z);
+            case OrderKind.Hold:
+                return net.SpaceOrder(SpaceOp.Hold);
+            case OrderKind.DockAt:
+                return net.SpaceOrder(SpaceOp.DockAt);
             case OrderKind.SurfaceDestination:
                 return net.SpaceOrder(SpaceOp.SurfaceDestination, order.Body);
             default:
-                return net.SpaceOrder(SpaceOp.Approach);
+                return net.SpaceOrder(SpaceOp.Park);
         }
     }
 

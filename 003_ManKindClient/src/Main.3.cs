@@ -231,6 +231,13 @@ public partial class Main : Node3D
 		ConnectionLost($"the connection ended on {_net!.Client.Welcome?.PlanetId} ({reason})", "Connection lost: log in again");
 	}
 
+	/// <summary>A newer release was published while playing: said in the log, once per release (GameFiles keeps count).</summary>
+	private void OnReleaseNoticed(WelcomeInfo welcome, string notice)
+	{
+		GD.Print($"Release notice on {welcome.PlanetId}: {notice}");
+		_ui?.Log(notice);
+	}
+
 	/// <summary>Online, a gate's state is what the server's view of this player says of it.</summary>
 	private GateState SpaceGateState(StarSystemDef system, SystemBody gate) =>
 		HavenPresentation.GateState(_net!.Client.View, system, gate);

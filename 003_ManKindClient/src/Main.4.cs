@@ -70,7 +70,7 @@ public partial class Main : Node3D
         if (body.Kind != BodyKind.Planet || !body.Landable || body.PlanetId == null) return null;
         // A plan that only passes by or orbits the planet has no arrive leg and so triggers no
         // prefetch.
-        return plan.Legs.Any(l => l.Kind == LegKind.Arrive) ? body.PlanetId : null;
+        return plan.Legs.Any(l => l.Kind == LegKind.Land) ? body.PlanetId : null;
     }
 
     /// <summary>Drop the prefetch for a destination that changed: a generation still running is held

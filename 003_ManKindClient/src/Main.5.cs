@@ -85,7 +85,7 @@ namespace ManKind.Client
             _camera.LookAtDirection(mean, float.Parse(_args.GetValueOrDefault("zoom", "140"), System.Globalization.CultureInfo.InvariantCulture), Vector3.Up);
             // This is the distance between the centres of two neighbouring cells, scaled by the
             // radius. It assumes CellCenter returns points on the unit sphere.
-            double pitch = (Conv.ToGd(grid.CellCenter(grid.Neighbor(at, GridDir.N))) - Conv.ToGd(grid.CellCenter(at))).Length() * _surface!.Radius;
+            double pitch = (Conv.ToGd(grid.CellCenter(grid.Neighbor(at, GridDir.PlusJ))) - Conv.ToGd(grid.CellCenter(at))).Length() * _surface!.Radius;
             _status = $"lineup: {placed} of {2 * order.Count} placed (own colour in the first {rows} rows, a rival's in the last {rows}); {pitch:0.00} m cells at {at}";
             GD.Print(_status);
         }
@@ -103,14 +103,14 @@ namespace ManKind.Client
             if (_placement is null) return;
             if (_args.TryGetValue("state", out string? ss))
             {
-                // An absent or unknown recipe falls back to OutIron. Any state other than busy or
+                // An absent or unknown recipe falls back to Concrete. Any state other than busy or
                 // running shows as idle.
-                Recipe recipe = _args.TryGetValue("recipe", out string? rs) && Enum.TryParse(rs, true, out Recipe rc) ? rc : Recipe.OutIron;
+                Recipe recipe = _args.TryGetValue("recipe", out string? rs) && Enum.TryParse(rs, true, out Recipe rc) ? rc : Recipe.Concrete;
                 var qs = ss switch
                 {
-                    "busy" => new PublicState(Producing: true, ReceivingNow: true, recipe),
-                    "running" => new PublicState(Producing: true, ReceivingNow: false, recipe),
-                    _ => new PublicState(Producing: false, ReceivingNow: false, recipe),
+                    "busy" => new PublicState(Running: true, Busy: true, recipe),
+                    "running" => new PublicState(Running: true, Busy: false, recipe),
+                    _ => new PublicState(Running: false, Busy: false, recipe),
                 };
                 for (int i = first; i < end; i++)
                     _placement.ShowState(i, qs);
@@ -128,7 +128,7 @@ namespace ManKind.Client
             }
             if (_args.TryGetValue("parked", out string? pn) && int.TryParse(pn, out int queued))
             {
-                var fleet = new[] { UnitKind.Tank, UnitKind.Forwarder, UnitKind.Engineer };
+                var fleet = new[] { UnitKind.GunRover, UnitKind.GroundHauler, UnitKind.GroundBuilder };
                 for (int i = first; i < end; i++)
                     if (_placement.KindOf(i) is { } kind && StructureCatalog.Parks(kind))
                     {
@@ -175,7 +175,7 @@ namespace ManKind.Client
                     {
                         Vec3d p = d.Center + rng.NextUnitVector() * d.AngularRadius * 0.8;
                         Vec3d n = p.Normalized();
-                        if (validator.Validate(validator.FootprintCells(grid.CellOf(n), spec, 0), spec) == PlacementError.None) { spot = n; break; }
+                        if (validator.Validate(validator.FootprintCells(grid.CellOf(n), spec, 0), spec) == PlacementResult.Ok) { spot = n; break; }
                     }
                     _camera.LookAtDirection(Conv.ToGd(spot), 160, Vector3.Up);
                     _placement.ForcedAimDirection = Conv.ToGd(spot);
@@ -187,7 +187,7 @@ namespace ManKind.Client
                     // more left under construction
                     CellId start = grid.CellOf(_surface.Terrain.Deposits.First().Center);
                     var show = Enum.GetValues<StructureKind>().Where(StructureModels.Has).Select(k => (k, own: true))
-                        .Concat(new[] { (StructureKind.Principality, own: false), (StructureKind.Forwarder, own: false) })
+                        .Concat(new[] { (StructureKind.CommandCore, own: false), (StructureKind.Depot, own: false) })
                         .ToList();
                     int first = 1_000_000, placed = 0;
                     var stage = new Dictionary<int, float>();
@@ -251,14 +251,14 @@ namespace ManKind.Client
                             var cells = validator.FootprintCells(start, spec, 0);
                             // A start is accepted only if its footprint reaches the required
                             // number of faces and also passes validation.
-                            if (cells.Select(c => c.Face).Distinct().Count() >= (seam ? 2 : 3) && validator.Validate(cells, spec) == PlacementError.None)
+                            if (cells.Select(c => c.Face).Distinct().Count() >= (seam ? 2 : 3) && validator.Validate(cells, spec) == PlacementResult.Ok)
                             { pick = start; break; }
                         }
                         if (pick is not null) break;
                     }
-                    // With no valid site, the camera aims near a seam of face N anyway, and the
+                    // With no valid site, the camera aims near a seam of face PosY anyway, and the
                     // ghost shows as unbuildable.
-                    CellId aimCell = pick ?? new CellId(CubeFace.N, size - 3, size / 2);
+                    CellId aimCell = pick ?? new CellId(CubeFace.PosY, size - 3, size / 2);
                     Vector3 aim = Conv.ToGd(grid.CellCenter(aimCell));
                     _camera.LookAtDirection(aim, 70, Vector3.Up);
                     _placement.ForcedAimDirection = aim;
@@ -281,7 +281,7 @@ namespace ManKind.Client
             int kind = _args.TryGetValue("kind", out string? kn)
                 && Enum.TryParse(kn, true, out StructureKind chosen)
                 && StructureModels.Has(chosen)
-                ? (byte)chosen : (byte)StructureKind.Principality;
+                ? (byte)chosen : (byte)StructureKind.CommandCore;
             CellId start = grid.CellOf(_surface.Terrain.Deposits.First().Center);
             CellId? site = null;
             // ring out from the first deposit until the whole row and the landing pad fit

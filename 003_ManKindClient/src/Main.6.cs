@@ -79,7 +79,7 @@ public partial class Main : Node3D
             case Key.U:
                 if (Online && _placement?.HoverCell is CellId spawnAt)
                 {
-                    _net!.Client.SpawnUnits(8, spawnAt);
+                    _net!.Client.SpawnUnits(8, spawnAt, 6f);
                 }
                 break;
             case Key.G:
@@ -290,7 +290,7 @@ public partial class Main : Node3D
             _autoFlown = true;
             if (AutoFlyOrder(flyStage) is (ShipOrder order, string label))
             {
-                Order(order, label, allowAnywhere: true);
+                Order(order, label, true);
             }
         }
 

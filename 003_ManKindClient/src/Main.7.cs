@@ -188,17 +188,17 @@ public partial class Main : Node3D
             if (!remote.Finished) continue;
             var state = remote.Public;
             _placement.ShowState(remote.Id, state);
-            if (StructureCatalog.IsValid(remote.Kind) && StructureCatalog.ActivityOf(remote.Kind) == StructureActivity.LogisticsLauncher)
+            if (StructureCatalog.IsValid(remote.Kind) && StructureCatalog.ActivityOf(remote.Kind) == StructureActivity.Supplying)
                 _placement.ShowRollouts(remote.Id, _events.Rollouts(remote.Id));
             if (remote.Docked != null) _placement.ShowParking(remote.Id, remote.Kind, remote.Docked, _events.Docks(remote.Id).Item1);
             // The drum turns with the structure's state.
-            if (remote.Kind == StructureKind.OrbitalDrum)
+            if (remote.Kind == StructureKind.HeavyGenerator)
             {
                 var drum = _placement.Part(remote.Id, "Drum");
                 if (drum != null) StructureModels.TurnPlaceholderDrum(drum, state, delta);
             }
             // The crane moves while the port is busy.
-            if (remote.Kind == StructureKind.CorePort)
+            if (remote.Kind == StructureKind.CommandCore)
             {
                 var hook = _placement.Part(remote.Id, "Crane");
                 if (hook != null) StructureModels.MoveCrane(hook, state.Busy, delta);
@@ -338,7 +338,7 @@ public partial class Main : Node3D
         foreach (var structure in client.Structures.Values)
             if (structure.Owner == _net.PlayerId && structure.Finished &&
                 StructureCatalog.Get(structure.Kind).RadarMeters > 0 &&
-                (client.View.Statuses.GetValueOrDefault(structure.Id) & (StructureStatus.NoPower | StructureStatus.Destroyed)) == 0)
+                (client.View.Statuses.GetValueOrDefault(structure.Id) & (StructureStatus.Unpowered | StructureStatus.Disabled)) == 0)
                 domes.Add((grid.CellCenter(structure.Anchor), StructureCatalog.Get(structure.Kind).RadarMeters));
         foreach (var unit in client.Units.Values)
             if (unit.Owner == _net.PlayerId) domes.Add((client.PositionOf(unit), UnitCatalog.Get(unit.Kind).RadarMeters));

@@ -11,6 +11,7 @@ using ManKind.Sim.Simulation;
 using ManKind.Sim.Space;
 using ManKind.Sim.Units;
 using ManKind.Net;
+using PlanEnd = ManKind.Sim.Units.PlanEnd;
 
 namespace ManKind.Client;
 
@@ -204,11 +205,11 @@ public partial class Main
 	{
 		var noun = plan.Op switch
 		{
-			PlanOp.MoveTo => "Route",
+			PlanOp.Waypoints => "Route",
 			PlanOp.Patrol => "Patrol",
 			PlanOp.Follow => "Follow",
-			PlanOp.DockAt => "Dock",
-			PlanOp.BoardAt => "Board",
+			PlanOp.Dock => "Dock",
+			PlanOp.Board => "Board",
 			PlanOp.Escort => "Escort",
 			PlanOp.Guard => "Guard",
 			PlanOp.Attack => "Attack",
@@ -216,22 +217,22 @@ public partial class Main
 		};
 		// A lost attack target is checked before the general switch, so Attack never receives the
 		// generic "unit it kept with" wording.
-		if (plan.Op == PlanOp.Attack && plan.End == PlanEnd.Lost)
+		if (plan.Op == PlanOp.Attack && plan.End == PlanEnd.TargetLost)
 			return "Attack over: its target is gone";
 		return plan.End switch
 		{
 			// A second attack on the same unit — the shot loop's end, and no news anybody wants.
-			PlanEnd.Superseded => null,
-			PlanEnd.Rejected => $"{noun} on arrival: {plan.Refusal}",
-			PlanEnd.Achieved => plan.Op switch { PlanOp.DockAt => "Docked on arrival", PlanOp.BoardAt => "Boarded on arrival", _ => $"{noun} done" },
+			PlanEnd.Replaced => null,
+			PlanEnd.Refused => $"{noun} on arrival: {plan.Refusal}",
+			PlanEnd.Done => plan.Op switch { PlanOp.Dock => "Docked on arrival", PlanOp.Board => "Boarded on arrival", _ => $"{noun} done" },
 			PlanEnd.Sheltered => "Guard sheltered: every vehicle parked out of the raid's way (undock them when it is over)",
-			PlanEnd.Cancelled => $"{noun} stopped",
-			PlanEnd.Emptied => $"{noun} ended: its vehicles left the map",
-			PlanEnd.Lost => $"{noun} ended: the unit it kept with is gone",
-			PlanEnd.NotAFriend => $"{noun} ended: no longer mutual Friends",
-			PlanEnd.Unreachable => $"{noun} ended: no way to what is left of it",
-			PlanEnd.ShipMoved => "Board ended: the ship left",
-			PlanEnd.ShipLifted => "Board ended: the ship kept flying",
+			PlanEnd.Stopped => $"{noun} stopped",
+			PlanEnd.MembersGone => $"{noun} ended: its vehicles left the map",
+			PlanEnd.TargetLost => $"{noun} ended: the unit it kept with is gone",
+			PlanEnd.AllianceEnded => $"{noun} ended: no longer mutual Friends",
+			PlanEnd.NoWay => $"{noun} ended: no way to what is left of it",
+			PlanEnd.ShipGone => "Board ended: the ship left",
+			PlanEnd.ShipWait => "Board ended: the ship kept flying",
 			PlanEnd.TargetGone => "Attack ended: no radar of yours has seen its target for 10 s",
 			_ => $"{noun} ended",
 		};
@@ -293,15 +294,15 @@ public partial class Main
 		}
 		Func<int> send = step.Kind switch
 		{
-			StepKind.MoveUnits => () => client.MoveUnits(step.Points!, step.Units),
-			StepKind.DockUnit => () => client.DockUnits([step.Units[0]], step.Target),
-			StepKind.DockNear => () => client.DockNearby(step.Target),
-			StepKind.LoadShip => () => client.LoadShip(step.Units, step.Target),
-			StepKind.TransferShipVehicles => () => client.TransferShipVehicles(step.Target, RangeCatalog.DockReach + RangeCatalog.RepairReach),
+			StepKind.MoveUnits => () => client.MoveUnits(step.Units, step.Goal),
+			StepKind.DockUnit => () => client.DockUnit(step.Units[0], step.Target),
+			StepKind.DockNear => () => client.UnitOrder(PlanOp.Dock, 0, step.Units, Array.Empty<CellId>(), step.Target),
+			StepKind.LoadShip => () => client.LoadShip(0, default, 0, step.Units, step.Target),
+			StepKind.TransferShipVehicles => () => client.TransferShipVehicles(step.Target),
 			StepKind.RepairStructure => () => client.RepairStructure(step.Target),
-			StepKind.Attack => () => client.AttackUnit(step.Units, step.Target),
-			StepKind.UnitOrder => () => client.IssueUnitOrder(step.Units, step.Op, step.Target, step.Points),
-			StepKind.Waypoint => () => client.Waypoint(waypoint!.Op, waypoint.Target, waypoint.Points),
+			StepKind.Attack => () => client.Attack(step.Units, new CombatRef(CombatRefKind.Unit, step.Target)),
+			StepKind.UnitOrder => () => client.UnitOrder(step.Op, 0, step.Units, step.Points ?? Array.Empty<CellId>(), step.Target),
+			StepKind.Waypoint => () => client.UnitOrder(waypoint!.Op, waypoint.Plan, waypoint.Units, waypoint.Points, waypoint.Target),
 			_ => throw new ArgumentOutOfRangeException(nameof(step), step.Kind, null),
 		};
 		if (waypoint is not null)
@@ -366,8 +367,8 @@ public partial class Main
 			// the working-vehicle list.
 			StepKind.UnitOrder => step.Op switch
 			{
-				PlanOp.DockAt => $"{noun} on their way to park in {name}",
-				PlanOp.BoardAt => $"{noun} on their way to board the ship",
+				PlanOp.Dock => $"{noun} on their way to park in {name}",
+				PlanOp.Board => $"{noun} on their way to board the ship",
 				PlanOp.Patrol => $"{noun} patrolling {step.Points?.Length ?? 0} points",
 				PlanOp.Follow => $"{noun} following #{step.Target}",
 				PlanOp.Escort => $"{noun} escorting #{step.Target}",
@@ -387,8 +388,8 @@ public partial class Main
 		var adds = order.Points.Length == 1 ? "a waypoint" : $"{order.Points.Length} waypoints";
 		var becomes = order.Op switch
 		{
-			PlanOp.DockAt => _net!.Client.Structures.TryGetValue(order.Target, out var structure) ? ", then park in " + StructureCatalog.Get(structure.Kind).Name : ", then park",
-			PlanOp.BoardAt => ", then board the ship",
+			PlanOp.Dock => _net!.Client.Structures.TryGetValue(order.Target, out var structure) ? ", then park in " + StructureCatalog.Get(structure.Kind).Name : ", then park",
+			PlanOp.Board => ", then board the ship",
 			_ => "",
 		};
 		return order.Points.Length == 0 ? $"route ends{becomes}" : $"{adds} added{becomes}";
@@ -421,7 +422,7 @@ public partial class Main
 			// children beside it, and the planet's pickables raised their limits to answer
 			// for them. Shutting hands the orbital child back and lowers both — here is
 			// where the traveller looks again.
-			CloseGalaxyCore(deferRelease: false);
+			CloseGalaxyCore(false);
 			ClosePlanetBrowse();
 			return;
 		}
@@ -442,7 +443,7 @@ public partial class Main
 		if (_starterShipSelectionPending && _net.Client.HasView && _net.Client.MyShip is not null)
 		{
 			_starterShipSelectionPending = false;
-			if (_net.Client.View.Introduction != StarterIntroduction.AssignCrews)
+			if (_net.Client.View.Introduction != StarterIntroduction.CollectBuilder)
 				_system?.SelectOwnShip();
 		}
 		_followedHull = _state == SpaceViewState.Space && _system?.CameraState.Following is not null
@@ -678,7 +679,7 @@ public partial class Main
 			if (ocean is not null) _browseVisibility.Remove(ocean);
 			browse.AdoptPlanet(surface, renderer, camera, ocean);
 			browse.SetColonyLandmarks(surface.Terrain.Definition.Id,
-				[.. colonies ?? []]);
+				[.. colonies ?? Enumerable.Empty<RemoteStructure>()]);
 			_renderer = null;
 			_ocean = null;
 			_camera = new OrbitCamera { Current = false };

@@ -34,7 +34,7 @@ public partial class Main : Node3D
         // The landed check above falls through here when the ship is not found on the surface.
         if (StarSystems.IsSpace(welcome.PlanetId) && client.Layout is { } layout
             && client.Traffic.TryGetValue(me, out var ship) && layout.PlanetOf(planetId) is { } here
-            && ship.Plan.Target == here.Index && ship.Plan.End == PlanEnd.Orbit)
+            && ship.Plan.Target == here.Index && ship.Plan.End == PlanEnd.Holding)
         {
             var plan = ship.Plan;
             double now = client.SpaceTickNow;
@@ -42,7 +42,7 @@ public partial class Main : Node3D
             // on it and never looks at a later one.
             for (int i = 0; i < plan.Legs.Count; i++)
             {
-                if (plan.Legs[i].Kind != LegKind.SurfaceZone)
+                if (plan.Legs[i].Kind != LegKind.Land)
                     continue;
                 // Ticks scale to seconds by 0.1 per tick, so a leg that started 30 ticks ago
                 // reports 3.0 elapsed; duration uses the same scale so the two compare directly.

@@ -201,13 +201,13 @@ public partial class Main : Node3D
         var emitters = _ui?.Radar ?? Array.Empty<(Vec3d, double)>();
         // A battery blueprint under the cursor joins the existing radar emitters as a preview, so
         // its band shows the coverage it would add.
-        if (_placement is { SelectedType: StructureKind.ArtilleryBattery } &&
+        if (_placement is { SelectedType: StructureKind.FieldBattery } &&
             _placement.HoverCell is { } preview)
         {
             var previewPoint = _surface.Grid.CellCenter(preview);
             var previewEmitters = new List<(Vec3d, double)>(emitters)
             {
-                (previewPoint, StructureCatalog.Get(StructureKind.ArtilleryBattery).RadarMeters)
+                (previewPoint, StructureCatalog.Get(StructureKind.FieldBattery).RadarMeters)
             };
             _batteryBand.Show(previewPoint, previewEmitters);
             return;
@@ -215,7 +215,7 @@ public partial class Main : Node3D
         // Only a battery owned by this player shows its band; any other selection clears it.
         if (_selection?.SelectedStructureId is { } id &&
             client.Structures.TryGetValue(id, out var structure) &&
-            structure.Kind == StructureKind.ArtilleryBattery &&
+            structure.Kind == StructureKind.FieldBattery &&
             structure.Owner == _net?.PlayerId)
         {
             _batteryBand.Show(_surface.Grid.CellCenter(structure.Anchor), emitters);
@@ -249,12 +249,12 @@ public partial class Main : Node3D
                 var point = client.PositionOf(unit);
                 // A turret's muzzle sits at 1.35 above the ground and everything else at 0.6, so
                 // tracers leave the barrel rather than the hull.
-                var height = muzzle && unit.Kind == UnitKind.Turret ? 1.35f : 0.6f;
+                var height = muzzle && unit.Kind == UnitKind.GunRover ? 1.35f : 0.6f;
                 // Land units can ride shelves above the current planetary radius. Use the
                 // same solid raster surface as their render and weapon muzzle so traces do
                 // not start below a rising ramp.
                 return Conv.ToGd(point).Normalized() * (_surface.Radius + _surface.GroundHeight(point) + height);
-            case CombatRefKind.Hostile:
+            case CombatRefKind.Stray:
                 return _hostileView?.StrayPosition(r.Id);
             default:
                 // A shell leaves the revolving breech; the straight muzzle bay is only the
@@ -281,7 +281,7 @@ public partial class Main : Node3D
                     if (e.Shooter.Kind == CombatRefKind.Structure) _aims[e.Shooter.Id] = e.Target;
                     else if (e.Shooter.Kind == CombatRefKind.Unit) _unitAims[e.Shooter.Id] = e.Target;
                     break;
-                case CombatEventOp.Fire:
+                case CombatEventOp.Hit:
                     // Shell weapons show only a spark where the shell lands at fire time; the
                     // shell's own flight comes later in ShellFlight.
                     if (Shelled(e.Shooter))
@@ -296,14 +296,14 @@ public partial class Main : Node3D
                         else if (e.Shooter.Kind == CombatRefKind.Unit) _unitAims[e.Shooter.Id] = e.Target;
                         if (WorldOf(e.Shooter, true) is { } muzzle && WorldOf(e.Target) is { } hit)
                         {
-                            bool hostile = e.Shooter.Kind == CombatRefKind.Hostile;
+                            bool hostile = e.Shooter.Kind == CombatRefKind.Stray;
                             _combatFx.Tracer(muzzle, hit, hostile ? HostileView.HostileColor : null);
                             // Hostile shots get their own tracer colour and no muzzle spark.
                             if (!hostile) _combatFx.Spark(muzzle, 0.3f);
                         }
                     }
                     break;
-                case CombatEventOp.ShellFlight:
+                case CombatEventOp.Shell:
                     // A default point means the server gave no landing spot, and no shell is
                     // drawn.
                     if (_surface != null && e.Point != default && WorldOf(e.Shooter, true) is { } launch)
@@ -320,7 +320,7 @@ public partial class Main : Node3D
                     }
                     break;
 
-                case CombatEventOp.ObjectDestroyed:
+                case CombatEventOp.Destroyed:
                     if (_surface != null && e.Point != default)
                     {
                         // The wreck sits on the ground surface without the unit lift used for
@@ -394,7 +394,7 @@ public partial class Main : Node3D
             }
             // An aim at a hostile the client no longer lists is dropped; otherwise the turret
             // would keep tracking a position that no longer resolves.
-            if (aim.Kind == CombatRefKind.Hostile && !client.Hostiles.ContainsKey(aim.Id))
+            if (aim.Kind == CombatRefKind.Stray && !client.Hostiles.ContainsKey(aim.Id))
             {
                 lost.Add(id);
                 continue;
@@ -419,7 +419,7 @@ public partial class Main : Node3D
             var pitch = _placement.Part(id, StructureModels.PitchNode(s.Kind));
             if (pitch is null) continue;
             var axle = yaw.ToLocal(target) - pitch.Position;
-            bool shell = s.Kind == StructureKind.ArtilleryBattery;
+            bool shell = s.Kind == StructureKind.FieldBattery;
             // Artillery pitch comes from the shell's ground distance, not the line of sight, so a
             // lobbing battery raises its barrel even for a target at its own height.
             float elevation = shell

@@ -34,11 +34,11 @@ public partial class Main
 					if (!_placement.HoverBuildAllowed) lines.Add("Choose a site within reach of your selected constructor.");
 					else if (_placement.HoverResult is { } result && result != PlacementResult.Ok)
 						lines.Add(result switch {
-							PlacementResult.Unbuildable => "Choose dry land for the footprint.",
-							PlacementResult.OnLava => "The footprint crosses lava.",
-							PlacementResult.TooSteep => "Choose more level ground.",
+							PlacementResult.NotLand => "Choose dry land for the footprint.",
+							PlacementResult.Lava => "The footprint crosses lava.",
+							PlacementResult.TooUneven => "Choose more level ground.",
 							PlacementResult.Occupied => "The footprint is occupied.",
-							PlacementResult.NoResource => "This site is reserved.",
+							PlacementResult.Excluded => "This site is reserved.",
 							_ => "Choose another site.",
 						});
 					else {
@@ -248,7 +248,7 @@ public partial class Main
 			// same connection and system view are still current, the player is still in space and
 			// no departure has started.
 			if (ReferenceEquals(_net, connection) && ReferenceEquals(_system, view) && _state == SpaceViewState.Space &&
-				_leavingFor < 0) Order(order, words, acceptsEarlyGraduation: acceptsEarlyGraduation, acceptsPvpEntry: true);
+				_leavingFor < 0) Order(order, words, false, acceptsEarlyGraduation: acceptsEarlyGraduation, pvpConfirmed: true);
 		};
 		_pvpEntryDialog.Canceled += () => {
 			_pvpEntryDialog = null;

@@ -47,7 +47,7 @@ namespace ManKind.Client
         public static ShipState Shown(FlightPlan plan, double tick, double rate = 10)
         {
             ShipState state = StateAt(plan, tick);
-            if (state != ShipState.Holding || plan.End != PlanEnd.System)
+            if (state != ShipState.Holding || plan.End != PlanEnd.Holding)
                 return state;
             // The grace window is in ticks: one second at rate 10 is 10 ticks past EndTick, after
             // which the ship shows as plain holding.
@@ -61,23 +61,23 @@ namespace ManKind.Client
         public static bool IsStationUndock(FlightPlan plan)
         {
             // A station undock ends in the system with no slot and no target, both marked by 255.
-            if (plan.End != PlanEnd.System || plan.Slot != 255
+            if (plan.End != PlanEnd.Holding || plan.Slot != 255
                 || plan.Target != 255)
                 return false;
             int i = plan.Legs.Count - 1;
-            if (i < 0 || plan.Legs[i].Kind != LegKind.Hold)
+            if (i < 0 || plan.Legs[i].Kind != LegKind.Wait)
                 return false;
             // Trailing hold legs are skipped so the check lands on the last leg that actually
             // moved; a plan made only of holds is not an undock.
-            while (i >= 0 && plan.Legs[i].Kind == LegKind.Hold)
+            while (i >= 0 && plan.Legs[i].Kind == LegKind.Wait)
                 --i;
-            return i >= 0 && plan.Legs[i].Kind is LegKind.PrimaryHop or LegKind.SystemHop;
+            return i >= 0 && plan.Legs[i].Kind is LegKind.Cruise or LegKind.GateIn;
         }
 
         public static bool IsArrival(FlightPlan plan)
         {
             foreach (var leg in plan.Legs)
-                if (leg.Kind is LegKind.PrimaryArrival or LegKind.SystemArrival)
+                if (leg.Kind is LegKind.Brake or LegKind.GateOut)
                     return true;
             return false;
         }
@@ -95,8 +95,8 @@ namespace ManKind.Client
             LaneRef lane = SpaceLayout.LaneOf(plan.Lane);
             return lane.Kind switch
             {
-                LaneKind.Station => lane.Part == StationPart.Collar ? $"collar {lane.Index}" : $"hub {lane.Index}",
-                LaneKind.System => plan.Feeder switch
+                LaneKind.In => lane.Part == StationPart.Collar ? $"collar {lane.Index}" : $"hub {lane.Index}",
+                LaneKind.Out => plan.Feeder switch
                 {
                     StationPart.Hub => $"hub {lane.Index}",
                     StationPart.Collar => $"collar {lane.Index}",
@@ -109,8 +109,8 @@ namespace ManKind.Client
         public static bool AtHub(FlightPlan plan)
         {
             LaneRef lane = SpaceLayout.LaneOf(plan.Lane);
-            return lane.Kind == LaneKind.Station ? lane.Part == StationPart.Hub
-                : lane.Kind == LaneKind.System && plan.Feeder == StationPart.Hub;
+            return lane.Kind == LaneKind.In ? lane.Part == StationPart.Hub
+                : lane.Kind == LaneKind.Out && plan.Feeder == StationPart.Hub;
         }
 
         /// <summary>
@@ -120,10 +120,10 @@ namespace ManKind.Client
         {
             // Only plans that end at the station have an entry; for repeated entry legs the last
             // one counts.
-            if (plan.End != PlanEnd.Station)
+            if (plan.End != PlanEnd.Docked)
                 return -1;
             for (int i = plan.Legs.Count - 1; i >= 0; --i)
-                if (plan.Legs[i].Kind == LegKind.Entry)
+                if (plan.Legs[i].Kind == LegKind.Descend)
                     return plan.LegEndTick(i);
             return -1;
         }
@@ -152,7 +152,7 @@ namespace ManKind.Client
         }
 
         public static bool Cleared(FlightPlan plan, double tick)
-            => LegAt(plan, tick) is LegKind.Entry or LegKind.StationSlot or LegKind.Hangar;
+            => LegAt(plan, tick) is LegKind.Descend or LegKind.CollarIn or LegKind.BayIn;
 
         public static string TargetName(SpaceLayout layout, FlightPlan plan)
         {
@@ -180,10 +180,10 @@ namespace ManKind.Client
             for (int i = 0; i < plan.Legs.Count; ++i)
             {
                 LegKind k = plan.Legs[i].Kind;
-                if (k is not (LegKind.PrimaryArrival or LegKind.SystemArrival))
+                if (k is not (LegKind.Brake or LegKind.GateOut))
                     continue;
                 Vec3d from = plan.LegStart(i);
-                if (k == LegKind.PrimaryArrival)
+                if (k == LegKind.Brake)
                 {
                     // Distance is compared in the X-Z plane only, squared to avoid a root; the
                     // height axis is ignored.
@@ -213,7 +213,7 @@ namespace ManKind.Client
             if (plan.Lane == 254)
                 return "Waiting for a place at the hangars";
             LaneRef lane = SpaceLayout.LaneOf(plan.Lane);
-            return lane.Kind == LaneKind.Station && lane.Part == StationPart.Collar
+            return lane.Kind == LaneKind.In && lane.Part == StationPart.Collar
                 ? $"Waiting for a place at collar {lane.Index}" : "Waiting for a place in line";
         }
 
@@ -225,7 +225,7 @@ namespace ManKind.Client
             LaneRef lane = SpaceLayout.LaneOf(plan.Lane);
             // Non-station lanes, and station parts other than hub or collar, fall back to a plain
             // dock order.
-            if (lane.Kind == LaneKind.Station)
+            if (lane.Kind == LaneKind.In)
                 return lane.Part switch
                 {
                     StationPart.Hub => ShipOrder.Park,
@@ -247,7 +247,7 @@ namespace ManKind.Client
         static double RunStart(FlightPlan plan)
         {
             for (int i = 0; i < plan.Legs.Count; ++i)
-                if (plan.Legs[i].Kind is LegKind.PrimaryHop or LegKind.SystemHop)
+                if (plan.Legs[i].Kind is LegKind.Cruise or LegKind.GateIn)
                     return plan.LegStartTick(i);
             return -1;
         }
@@ -260,7 +260,7 @@ namespace ManKind.Client
             // Before this ship has a plan in the table, the line falls back on where the player
             // entered.
             if (!ships.TryGetValue(me, out RemoteShip mine))
-                return entry != SpacePlaceKind.Station ? "Arriving…" : $"Parked in {station}";
+                return entry != SpacePlaceKind.Docked ? "Arriving…" : $"Parked in {station}";
             FlightPlan p = mine.Plan;
             ShipState state = Shown(p, tick, rate);
             string where = PointOf(p) ?? "the station";
@@ -306,7 +306,7 @@ namespace ManKind.Client
                 default:
                     if (SpaceTraffic.IsOverflow(p, layout))
                         return $"{OverflowLine(p)}{Then(left, rate)}";
-                    return p.End == PlanEnd.Station && PointOf(p) != null
+                    return p.End == PlanEnd.Docked && PointOf(p) != null
                         ? $"Flying to {where}{Then(left, rate)}"
                         : $"Flying to {heading}{Then(left, rate)}";
             }
@@ -347,7 +347,7 @@ namespace ManKind.Client
         {
             // Only small ships or smaller get a hand-over; this compares enum values, so it relies
             // on sizes being ordered by value.
-            bool handOver = (int)plan.Size <= (int)ShipSize.Small;
+            bool handOver = (int)plan.Size <= (int)HullSize.Light;
             LaneRef lane = SpaceLayout.LaneOf(plan.Lane);
             return Shown(plan, tick, rate) switch
             {

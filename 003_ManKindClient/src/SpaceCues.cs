@@ -201,8 +201,8 @@ public partial class SpaceCues : Node3D
     public static int CollarOfPlan(FlightPlan plan)
     {
         var lane = SpaceLayout.LaneOf(plan.Lane);
-        if (lane is { Kind: LaneKind.Hub, Part: StationPart.Collar }) return lane.Index;
-        if (lane is { Kind: LaneKind.Climb } && plan.Feeder == StationPart.Collar) return lane.Index;
+        if (lane is { Kind: LaneKind.In, Part: StationPart.Collar }) return lane.Index;
+        if (lane is { Kind: LaneKind.Out } && plan.Feeder == StationPart.Collar) return lane.Index;
         return -1;
     }
 
@@ -228,11 +228,11 @@ public partial class SpaceCues : Node3D
         {
             var plan = ship.Plan;
             var lane = SpaceLayout.LaneOf(plan.Lane);
-            if (lane.Kind is not (LaneKind.Hub or LaneKind.Climb)) continue;
+            if (lane.Kind is not (LaneKind.In or LaneKind.Out)) continue;
             _plansSeen.Add(plan);
             int slot = plan.Lane;
             int index = lane.Index;
-            bool into = lane.Kind == LaneKind.Hub;
+            bool into = lane.Kind == LaneKind.In;
             var state = SpaceTraffic.StateOf(plan, server);
             var sample = plan.At(tick);
             // The sample's leg index can run past the last leg once the plan is finished; the leg
@@ -242,34 +242,34 @@ public partial class SpaceCues : Node3D
             if (into)
             {
                 // Ticketed while a ship bound for its destination waits or holds.
-                if (plan.End == PlanEnd.Destination && state is ShipState.Held or ShipState.Stowed)
+                if (plan.End == PlanEnd.Docked && state is ShipState.Queued or ShipState.Holding)
                     s.Ticketed = true;
-                if (state == ShipState.Stowed) s.Waiting++;
-                if (legKind is LegKind.Drop && plan.End == PlanEnd.Destination)
+                if (state == ShipState.Holding) s.Waiting++;
+                if (legKind is LegKind.Descend && plan.End == PlanEnd.Docked)
                     s.ShipY = sample.Position.Y;
-                if (legKind is LegKind.Stow) s.InBay = true;
+                if (legKind is LegKind.BayIn) s.InBay = true;
                 // A held marker needs a real queue slot: 255 and slot 0 are skipped, and so is any
                 // slot at or past the lane's position count. A stowed ship only counts while
                 // holding or between legs.
                 if (plan.Slot != 255 && plan.Slot > 0 && plan.Slot < SpaceLayout.PositionsOf(slot)
-                    && (state is ShipState.Docking or ShipState.Stowed
-                        && (state is not ShipState.Stowed || legKind is null or LegKind.Hold)))
-                    _held.Add((slot, plan.Slot, state == ShipState.Stowed));
+                    && (state is ShipState.Docking or ShipState.Holding
+                        && (state is not ShipState.Holding || legKind is null or LegKind.Wait)))
+                    _held.Add((slot, plan.Slot, state == ShipState.Holding));
             }
             else
             {
-                if (state is ShipState.TakingOff or ShipState.Climbing)
+                if (state is ShipState.WaitingToUndock or ShipState.Undocking)
                     s.Ticketed = true;
-                if (state == ShipState.TakingOff)
+                if (state == ShipState.WaitingToUndock)
                 {
                     s.Waiting++;
                     if (plan.Feeder == StationPart.Hub) s.WaitingInHub++;
                 }
-                if (legKind is LegKind.Climb && state == ShipState.Climbing) s.ShipY = sample.Position.Y;
-                if (legKind is LegKind.Stay) s.InBay = true;
+                if (legKind is LegKind.Climb && state == ShipState.Undocking) s.ShipY = sample.Position.Y;
+                if (legKind is LegKind.BayOut) s.InBay = true;
             }
             if (lane.Part == StationPart.Hub
-                || (lane.Kind == LaneKind.Climb && plan.Feeder == StationPart.Hub))
+                || (lane.Kind == LaneKind.Out && plan.Feeder == StationPart.Hub))
             {
                 // The memo also stores a null window, so a plan whose door never opens is not
                 // resolved again on later frames.
@@ -282,7 +282,7 @@ public partial class SpaceCues : Node3D
             if (c >= 0)
             {
                 ref var col = ref _collars[c];
-                if (legKind is LegKind.Slide or LegKind.Release) col.Sliding = true;
+                if (legKind is LegKind.CollarIn or LegKind.CollarOut) col.Sliding = true;
                 var (enter, leave) = plan.LockZoneTicks();
                 col.Pulse = Math.Max(col.Pulse, Math.Max(RingPulse(enter, tick), RingPulse(leave, tick)));
                 // Only the player's own ship drives the clamp: held shut until its release leg is
@@ -293,7 +293,7 @@ public partial class SpaceCues : Node3D
                     // falls within the lead, and the clamp stays held shut.
                     double release = double.MaxValue;
                     for (int i = 0; i < plan.Legs.Count; i++)
-                        if (plan.Legs[i].Kind == LegKind.Release)
+                        if (plan.Legs[i].Kind == LegKind.CollarOut)
                         {
                             release = plan.LegStartTick(i);
                             break;
@@ -508,8 +508,8 @@ public partial class SpaceCues : Node3D
     }
 
     /// <summary>Whether a ship on this leg gets a guide line.</summary>
-    public static bool LinedLeg(LegKind? leg) => leg is LegKind.Climb or LegKind.Drop or LegKind.Waypoint
-        or LegKind.Descent or LegKind.Approach or LegKind.Exit;
+    public static bool LinedLeg(LegKind? leg) => leg is LegKind.Climb or LegKind.Descend or LegKind.Dip
+        or LegKind.Land or LegKind.Glide or LegKind.Ascend;
 
     private void LightStation(double delta)
     {

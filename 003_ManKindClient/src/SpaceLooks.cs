@@ -81,8 +81,8 @@ public static class SpaceLooks
     /// </summary>
     public static Air? AirOf(PlanetDefinition world) => world.Biome switch
     {
-        Biome.Terrestrial => new Air(new(0.42f, 0.62f, 1.00f, 1f), 0.045f, 0.17f),
-        Biome.Ocean => new Air(new(0.36f, 0.58f, 1.00f, 1f), 0.045f, 0.17f),
+        Biome.Temperate => new Air(new(0.42f, 0.62f, 1.00f, 1f), 0.045f, 0.17f),
+        Biome.Oceanic => new Air(new(0.36f, 0.58f, 1.00f, 1f), 0.045f, 0.17f),
         Biome.Frozen => new Air(new(0.80f, 0.52f, 0.34f, 1f), 0.040f, 0.15f),
         Biome.Volcanic => new Air(new(0.92f, 0.72f, 0.50f, 1f), 0.040f, 0.30f),
         Biome.Barren => null,

@@ -186,7 +186,7 @@ public partial class SpaceShipsView : Node3D
     /// </summary>
     public void Removed(int playerId, RemovalReason reason)
     {
-        if (reason == RemovalReason.Accident || !_ships.TryGetValue(playerId, out var ship) || ship.Gone.HasValue) return;
+        if (reason == RemovalReason.Replaced || !_ships.TryGetValue(playerId, out var ship) || ship.Gone.HasValue) return;
         ship.Gone = reason;
         ship.GoneFor = 0;
     }
@@ -238,8 +238,8 @@ public partial class SpaceShipsView : Node3D
                     ship.GoneFor += delta;
                     var finished = ship.Gone switch
                     {
-                        RemovalReason.Departure => ship.GoneFor > LogoutSeconds,
-                        RemovalReason.Annihilation =>
+                        RemovalReason.LoggedOut => ship.GoneFor > LogoutSeconds,
+                        RemovalReason.Gated =>
                             tick >= ship.Plan.EndTick
                                 ? (tick - ship.Plan.EndTick) / 10 > GateFlashSeconds
                                 : ship.GoneFor > 3.6,
@@ -381,7 +381,7 @@ public partial class SpaceShipsView : Node3D
         // below its own height above the surface.
         double fade = 1;
         double shrink = 1;
-        if (kind is LegKind.Land or LegKind.LaunchAscent || s.Gone == RemovalReason.Landed)
+        if (kind is LegKind.Land or LegKind.Ascend || s.Gone == RemovalReason.Landed)
         {
             var ground = GroundOf(s);
             if (ground != null)
@@ -401,12 +401,12 @@ public partial class SpaceShipsView : Node3D
         // A ship removed after landing still drives the heat glow above, but the ship itself is
         // never drawn.
         if (s.Gone == RemovalReason.Landed) return false;
-        if (kind is LegKind.GateOut or LegKind.GateIn || s.Gone == RemovalReason.Annihilation)
+        if (kind is LegKind.GateOut or LegKind.GateIn || s.Gone == RemovalReason.Gated)
         {
             if (Gate(s, plan, sample, kind, position, tick)) return false;
         }
 
-        if (s.Gone == RemovalReason.Departure)
+        if (s.Gone == RemovalReason.LoggedOut)
             fade *= Math.Clamp(1 - s.GoneFor / LogoutSeconds, 0, 1);
         if (s.Id != MyPlayerId)
             fade *= SpaceTraffic.DrawAlpha(MyPlayerId, plan, tick);
@@ -501,7 +501,7 @@ public partial class SpaceShipsView : Node3D
 
     static LegKind KindAt(FlightPlan plan, FlightSample sample)
     {
-        if (plan.Legs.Count == 0) return LegKind.None;
+        if (plan.Legs.Count == 0) return LegKind.Wait;
         // A sample past the last leg reads the last leg's kind.
         return plan.Legs[Math.Min(sample.Leg, plan.Legs.Count - 1)].Kind;
     }
@@ -516,7 +516,7 @@ public partial class SpaceShipsView : Node3D
     static Vec3d Bob(int id, FlightPlan plan, double tick)
     {
         // Only plans parked in open space (slot 255) bob, and only after the plan has ended.
-        if (plan.End != PlanEnd.Parked || plan.Slot != 255 || tick < plan.EndTick) return Vec3d.Zero;
+        if (plan.End != PlanEnd.Holding || plan.Slot != 255 || tick < plan.EndTick) return Vec3d.Zero;
         var ramp = Math.Clamp((tick - plan.EndTick) / 10 / BobRampSeconds, 0, 1);
         ramp = ramp * ramp * (3 - 2 * ramp);
         // id × 1.7 radians offsets each player's phase. For example, players 1 and 2 are about 97°
@@ -540,9 +540,9 @@ public partial class SpaceShipsView : Node3D
         for (var i = plan.Legs.Count - 1; i >= 0 && land < 0; i--)
             if (plan.Legs[i].Kind == LegKind.Land) land = i;
         for (var i = 0; i < plan.Legs.Count && land < 0; i++)
-            if (plan.Legs[i].Kind == LegKind.LaunchAscent) land = i;
+            if (plan.Legs[i].Kind == LegKind.Ascend) land = i;
         if (land < 0) return null;
-        var up = plan.Legs[land].Kind == LegKind.LaunchAscent;
+        var up = plan.Legs[land].Kind == LegKind.Ascend;
         var last = up ? plan.LegStart(land) : plan.Legs[land].End;
         SpaceBody body = null;
         var resting = double.MaxValue;
@@ -643,15 +643,15 @@ public partial class SpaceShipsView : Node3D
     /// </summary>
     bool Gate(Ship s, FlightPlan plan, FlightSample sample, LegKind kind, Vec3d at, double tick)
     {
-        if (plan.Legs.Count == 0) return s.Gone == RemovalReason.Annihilation;
+        if (plan.Legs.Count == 0) return s.Gone == RemovalReason.Gated;
 
-        var leaving = s.Gone == RemovalReason.Annihilation || kind == LegKind.GateOut;
+        var leaving = s.Gone == RemovalReason.Gated || kind == LegKind.GateOut;
         var past = sample.Leg >= plan.Legs.Count;
         if (!leaving && past) return false;
 
         // An annihilated ship that was not on a gate-out leg fades straight away instead of flying
         // through.
-        var fading = leaving && (past || s.Gone == RemovalReason.Annihilation && kind != LegKind.GateOut);
+        var fading = leaving && (past || s.Gone == RemovalReason.Gated && kind != LegKind.GateOut);
         var leg = Math.Min(sample.Leg, plan.Legs.Count - 1);
         var last = leaving ? plan.Legs[leg].End : plan.LegStart(leg);
         SpaceGate gate = null;
@@ -823,9 +823,9 @@ public partial class SpaceShipsView : Node3D
         var station = Layout.Station;
         if (station is null) return plan.Final;
         var lane = SpaceLayout.LaneOf(plan.Lane);
-        if (lane.Kind == LaneKind.Hub)
+        if (lane.Kind == LaneKind.In)
             return lane.Part != StationPart.Collar ? Layout.Hubs[lane.Index].Mouth : Layout.Collars[lane.Index].Face;
-        if (lane.Kind == LaneKind.Feeder)
+        if (lane.Kind == LaneKind.Out)
             return plan.Feeder != StationPart.Collar ? Layout.Hubs[lane.Index].Mouth : Layout.Collars[lane.Index].Face;
 
         StationHub nearest = null;
@@ -855,13 +855,13 @@ public partial class SpaceShipsView : Node3D
 
         var lane = SpaceLayout.LaneOf(plan.Lane);
         var berthing = sample.Leg < plan.Legs.Count &&
-            (plan.Legs[sample.Leg].Kind is LegKind.BerthIn or LegKind.BerthOut) &&
-            (lane.Kind is LaneKind.Hub or LaneKind.Feeder);
+            (plan.Legs[sample.Leg].Kind is LegKind.CollarIn or LegKind.CollarOut) &&
+            (lane.Kind is LaneKind.In or LaneKind.Out);
         if (berthing && lane.Part != StationPart.Collar)
         {
             var hub = Layout.Hubs[lane.Index];
             var offset = sample.Position - station.Centre;
-            var radius = plan.Legs[sample.Leg].Kind == LegKind.BerthOut
+            var radius = plan.Legs[sample.Leg].Kind == LegKind.CollarOut
                 ? StationGeometry.HubDrawOutRadius(plan.Size)
                 : StationGeometry.HubDrawInRadius(plan.Size);
             // The ship is hidden once its horizontal projection on the hub axis falls inside 12.5

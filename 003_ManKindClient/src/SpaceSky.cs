@@ -51,9 +51,9 @@ namespace ManKind.Client
         {
             (Color primary, Color secondary, Color core, float strength, float width, float stars, float seed) = zone switch
             {
-                GalaxyZone.Scout  => (new Color(.04f,.64f,.65f), new Color(.15f,.28f,.9f), new Color(.4f,.9f,.78f), 1.10f, .37f, 1.0f, 19f),
-                GalaxyZone.Ash    => (new Color(.74f,.1f,.075f), new Color(.37f,.08f,.5f), new Color(.98f,.43f,.16f), 1.15f, .35f, .85f, 41f),
-                GalaxyZone.Veil   => (new Color(.36f,.1f,.72f), new Color(.055f,.25f,.52f), new Color(.64f,.4f,.95f), .90f, .28f, .65f, 73f),
+                GalaxyZone.SharedPve  => (new Color(.04f,.64f,.65f), new Color(.15f,.28f,.9f), new Color(.4f,.9f,.78f), 1.10f, .37f, 1.0f, 19f),
+                GalaxyZone.FrontierPvp    => (new Color(.74f,.1f,.075f), new Color(.37f,.08f,.5f), new Color(.98f,.43f,.16f), 1.15f, .35f, .85f, 41f),
+                GalaxyZone.DeepSpace   => (new Color(.36f,.1f,.72f), new Color(.055f,.25f,.52f), new Color(.64f,.4f,.95f), .90f, .28f, .65f, 73f),
                 _                 => (new Color(.08f,.31f,.86f), new Color(.85f,.31f,.07f), new Color(.98f,.78f,.4f), 1.15f, .38f, 1.0f, 7f),
             };
             // The shader is loaded once and shared by every zone's material; only the parameters

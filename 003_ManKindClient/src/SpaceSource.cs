@@ -73,11 +73,11 @@ namespace ManKind.Client
             foreach (var ship in Ships.Values)
             {
                 var state = SpaceTraffic.StateOf(ship.Plan, tick);
-                // Held, Waiting and Direct all count as docked. An overflow plan counts as queued
+                // Docked, berthed and waiting to undock all count as docked. An overflow plan counts as queued
                 // even when its state would otherwise make it in flight.
-                if (state is ShipState.Held or ShipState.Waiting or ShipState.Direct)
+                if (state is ShipState.Docked or ShipState.Berthed or ShipState.WaitingToUndock)
                     docked++;
-                else if (state is ShipState.Inbound or ShipState.Outbound
+                else if (state is ShipState.Queued or ShipState.Holding
                       || SpaceTraffic.IsOverflow(ship.Plan, layout))
                     queued++;
                 else

@@ -212,7 +212,7 @@ public partial class SystemView : Node3D
     public Func<ResourceType, long>? Cargo { get; set; }
     public int Visiting { get; private set; }
     public HullSize OwnSize =>
-        Source?.Ships.TryGetValue(MyPlayerId, out var mine) == true ? mine.Plan.Size : HullSize.Small;
+        Source?.Ships.TryGetValue(MyPlayerId, out var mine) == true ? mine.Plan.Size : HullSize.Light;
 
     // A harness can set these to arrange the affordance it is measuring. They take
     // precedence over the live mouse and keyboard state.
@@ -262,7 +262,7 @@ public partial class SystemView : Node3D
             var body = space.Body;
             // Allowances and the station get no sphere here. The station is built separately from
             // its own model.
-            if (body.Kind is BodyKind.Allowance or BodyKind.Station)
+            if (body.Kind is BodyKind.NavigationAnchor or BodyKind.Station)
             {
                 continue;
             }
@@ -288,7 +288,7 @@ public partial class SystemView : Node3D
                         Scale = Vector3.One * 2.6f,
                     });
                     break;
-                case BodyKind.Giant:
+                case BodyKind.GasGiant:
                     // Lit from the station's side, or from the star where there is no station.
                     mesh.Mesh = SpaceLooks.Sphere;
                     mesh.Scale = Vector3.One * radius;
@@ -384,7 +384,7 @@ public partial class SystemView : Node3D
         foreach (var space in Layout.Bodies)
         {
             var body = space.Body;
-            if (body.Kind == BodyKind.Allowance)
+            if (body.Kind == BodyKind.NavigationAnchor)
             {
                 continue;
             }
@@ -429,7 +429,7 @@ public partial class SystemView : Node3D
                             : new Color(0.62f, 0.62f, 0.66f);
                     },
                 },
-                BodyKind.Giant => new SpaceLabels.Entry
+                BodyKind.GasGiant => new SpaceLabels.Entry
                 {
                     Text = body.Name,
                     Colour = new Color(0.9f, 0.9f, 0.9f),
@@ -452,7 +452,7 @@ public partial class SystemView : Node3D
                     Fades = true,
                 },
             };
-            if (body.Kind is BodyKind.Star or BodyKind.Planet or BodyKind.Giant)
+            if (body.Kind is BodyKind.Star or BodyKind.Planet or BodyKind.GasGiant)
             {
                 entry.Occludes = gd;   // the sphere the lane line would otherwise run through
             }
@@ -470,7 +470,7 @@ public partial class SystemView : Node3D
             return;
         }
 
-        if (Entry == SpacePlaceKind.Ground)
+        if (Entry == SpacePlaceKind.Planet)
         {
             if (Source.Ships.TryGetValue(MyPlayerId, out var mine))
             {
@@ -524,7 +524,7 @@ public partial class SystemView : Node3D
         _firstPlanSeen = true;
         // The collar view is skipped when the view did not come up from the ground, when a script
         // has posed the camera, or when the player has already taken it.
-        if (!AutomaticFlightCamera || Entry != SpacePlaceKind.Ground || _scripted || _view.Taken != 0)
+        if (!AutomaticFlightCamera || Entry != SpacePlaceKind.Planet || _scripted || _view.Taken != 0)
         {
             return;
         }
@@ -917,7 +917,7 @@ public partial class SystemView : Node3D
         {
             double? hit = space.Body.Kind == BodyKind.Station
                 ? Layout.StationPickHit(eye, direction, 0)?.T
-                : space.Body.Kind is BodyKind.Star or BodyKind.Planet or BodyKind.Giant
+                : space.Body.Kind is BodyKind.Star or BodyKind.Planet or BodyKind.GasGiant
                     ? SphereHit(eye, direction, space.Centre, space.Radius)
                     : null;
             // Any body hit closer than the ship hides it from the box selection.
@@ -1034,7 +1034,7 @@ public partial class SystemView : Node3D
         var arm = -1;
         foreach (var space in Layout.Bodies)
         {
-            if (space.Body.Kind == BodyKind.Allowance)
+            if (space.Body.Kind == BodyKind.NavigationAnchor)
             {
                 continue;
             }
@@ -1187,7 +1187,7 @@ public partial class SystemView : Node3D
         // Hulls larger than Small, and Ctrl-clicks, always park. A specific collar is only chosen
         // when the own ship is not selected and the arm index is 0 to 2. Otherwise the order is a
         // plain dock.
-        var order = park || OwnSize > HullSize.Small ? ShipOrder.Park
+        var order = park || OwnSize > HullSize.Light ? ShipOrder.Park
             : !OwnShipSelected && arm >= 0 && arm < 3 ? ShipOrder.DockAt(arm)
             : ShipOrder.Dock;
         var words = order.Kind switch
@@ -1242,8 +1242,8 @@ public partial class SystemView : Node3D
             // A ship already approaching, held or cleared for a collar lane reports that collar,
             // not the fastest one.
             var lane = SpaceLayout.LaneOf(mine.Plan.Lane);
-            if (lane.Kind == LaneKind.Dock && lane.Part == StationPart.Collar &&
-                ShipStatus.StateAt(mine.Plan, DrawTick) is ShipState.Approaching or ShipState.Held or ShipState.Cleared)
+            if (lane.Kind == LaneKind.In && lane.Part == StationPart.Collar &&
+                ShipStatus.StateAt(mine.Plan, DrawTick) is ShipState.Approaching or ShipState.Queued or ShipState.Docking)
             {
                 return lane.Index;
             }
@@ -1270,7 +1270,7 @@ public partial class SystemView : Node3D
     {
         foreach (var space in Layout.Bodies)
         {
-            if (space.Body.Kind != BodyKind.Allowance &&
+            if (space.Body.Kind != BodyKind.NavigationAnchor &&
                 (space.Body.Id == name || space.Body.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
             {
                 return space.Index;
@@ -1598,7 +1598,7 @@ public partial class SystemView : Node3D
 
         return (GateStateOf?.Invoke(def) ?? GateState.Dormant) switch
         {
-            GateState.Closed => " (closed)",
+            GateState.Locked => " (closed)",
             GateState.Unreachable => " (awake: nothing answers yet)",
             GateState.Awake => "",
             _ => " (dormant)",
@@ -1711,18 +1711,18 @@ public partial class SystemView : Node3D
             // The first plan seen is already under way, so what it has already passed is not announced.
             var first = _watchKey is null;
             _watchKey = key;
-            _watchCleared = first && (state == ShipState.Cleared || ShipStatus.Cleared(plan, DrawTick));
-            _watchLined = first && state is ShipState.Held or ShipState.Cleared;
+            _watchCleared = first && (state == ShipState.Docking || ShipStatus.Cleared(plan, DrawTick));
+            _watchLined = first && state is ShipState.Queued or ShipState.Docking;
             _watchArrived = first && state == ShipState.Landing;
         }
 
-        var point = SpaceLayout.LaneOf(plan.Lane).Kind == LaneKind.Dock ? ShipStatus.PointOf(plan) : null;
+        var point = SpaceLayout.LaneOf(plan.Lane).Kind == LaneKind.In ? ShipStatus.PointOf(plan) : null;
         // Line and clearance notices are only for a ship inbound to a dock point that is held in
         // line or already cleared.
-        var inbound = point is not null && plan.End == PlanEnd.Dock && state is ShipState.Held or ShipState.Cleared;
+        var inbound = point is not null && plan.End == PlanEnd.Docked && state is ShipState.Queued or ShipState.Docking;
         if (inbound && !_watchCleared)
         {
-            if (state == ShipState.Cleared || ShipStatus.Cleared(plan, DrawTick))
+            if (state == ShipState.Docking || ShipStatus.Cleared(plan, DrawTick))
             {
                 // Clearance implies the line notice is past, so a ship cleared before its place
                 // was announced never hears its place in line afterwards.
@@ -1736,7 +1736,7 @@ public partial class SystemView : Node3D
                 // The place in line is only spoken when the ship is in a queue leg with more than
                 // 15 ticks left in it. Otherwise the notice is skipped, and it is still marked as
                 // done.
-                if (sample.Leg < plan.Legs.Count && plan.Legs[sample.Leg].Kind == LegKind.Queue &&
+                if (sample.Leg < plan.Legs.Count && plan.Legs[sample.Leg].Kind == LegKind.Glide &&
                     plan.LegEndTick(sample.Leg) - DrawTick > 15)
                 {
                     Said?.Invoke(ShipStatus.Ordinal(ShipStatus.PlaceInLine(Source.Ships, plan, DrawTick)) + " in line for " + point);
@@ -1847,10 +1847,10 @@ public partial class SystemView : Node3D
         var leg = sample.Leg < plan.Legs.Count ? plan.Legs[sample.Leg].Kind : (LegKind?)null;
 
         // Leaving a berth: look at the dock the ship is leaving from.
-        if (leg is LegKind.Descend or LegKind.Depart && _dockEasedFor != key)
+        if (leg is LegKind.Descend or LegKind.BayOut && _dockEasedFor != key)
         {
             var lane = SpaceLayout.LaneOf(plan.Lane);
-            if (lane.Kind == LaneKind.Dock)
+            if (lane.Kind == LaneKind.In)
             {
                 _dockEasedFor = key;
                 _backToStart = true;
@@ -1861,7 +1861,7 @@ public partial class SystemView : Node3D
         }
 
         // Heading out: ease to following the ship at a fixed distance.
-        if (plan.End == PlanEnd.Continue && leg == LegKind.Line && _departEasedFor != key)
+        if (plan.End == PlanEnd.Departing && leg == LegKind.Climb && _departEasedFor != key)
         {
             _departEasedFor = key;
             // The follow only happens if the player has not taken the camera during this plan and
@@ -1923,7 +1923,7 @@ public partial class SystemView : Node3D
     {
         for (var leg = plan.Legs.Count - 1; leg >= 0; leg--)
         {
-            if (plan.Legs[leg].Kind == LegKind.Descent)
+            if (plan.Legs[leg].Kind == LegKind.Land)
             {
                 return leg;
             }
@@ -2100,7 +2100,7 @@ public partial class SystemView : Node3D
         _scripted = true;
         foreach (var space in Layout.Bodies)
         {
-            if (space.Body.Kind != BodyKind.Allowance && (space.Body.Id == body || space.Body.Name.Equals(body, StringComparison.OrdinalIgnoreCase)))
+            if (space.Body.Kind != BodyKind.NavigationAnchor && (space.Body.Id == body || space.Body.Name.Equals(body, StringComparison.OrdinalIgnoreCase)))
             {
                 // The distance is given in kilometres and stored in metres. A name that matches no
                 // body still marks the camera as scripted.

@@ -83,7 +83,7 @@ public sealed class OfflineTraffic : SpaceSource
         _tick = StartTick;
         _clock = StartTick;
 
-        EnterShip(You, "you", you, new DetRandom(seed), HullKind.Pico);
+        EnterShip(You, "you", you, new DetRandom(seed), HullKind.Plumbline);
 
         var rng = DetRandom.Derive(seed, $"offline-traffic:{system.Id}");
         for (var i = 0; i < others; i++)
@@ -95,7 +95,7 @@ public sealed class OfflineTraffic : SpaceSource
             // and pilot 48 is "ash3".
             var name = Names[i % Names.Length] + (i >= Names.Length ? (i / Names.Length + 1).ToString() : "");
             var place = RandomPlace(ref rng);
-            Add(id, name, pilotRng, place, HullKind.Pico, ref rng);
+            Add(id, name, pilotRng, place, HullKind.Plumbline, ref rng);
         }
 
         // The haulers, at their own rate: dwelling at the stations and running the gates.
@@ -106,7 +106,7 @@ public sealed class OfflineTraffic : SpaceSource
             var id = others + 2 + i;
             var place = HaulerPlace(ref hrng);
             Add(id, "hauler" + (i > 0 ? (i + 1).ToString() : ""),
-                DetRandom.Derive(seed, $"offline-hauler:{system.Id}:{id}"), place, HullKind.Hauler, ref hrng);
+                DetRandom.Derive(seed, $"offline-hauler:{system.Id}:{id}"), place, HullKind.Dray, ref hrng);
         }
         // Publish runs before berthing so the initial ships are in Ships before Berth's order and
         // run.
@@ -216,6 +216,14 @@ public sealed class OfflineTraffic : SpaceSource
     public override double TickNow => _clock;
     public override IReadOnlyDictionary<int, RemoteShip> Ships => _ships;
 
+    /// <summary>Stops this traffic for good before another takes its place: the clock stops and nothing it raises reaches the old handlers.</summary>
+    public void TraceReset()
+    {
+        Paused = true;
+        YouLanded = null;
+        YouJumped = null;
+    }
+
     /// <summary>Keep the clock's hand still (and the pilots idle) while the game world isn't running.</summary>
     public bool Paused { get; set; }
 
@@ -285,10 +293,10 @@ public sealed class OfflineTraffic : SpaceSource
             else if (q == "class4") class4 = true;
             else if (q.StartsWith("collar") || q.StartsWith("hub"))
             {
-                hub = q.StartsWith("collar") ? StationPart.CollarIn : StationPart.HubIn;
+                hub = q.StartsWith("collar") ? StationPart.Collar : StationPart.Hub;
                 // Cuts the word "collar" (6 letters) or "hub" (3) off to leave the lane number, if
                 // there is one.
-                var rest = q[(hub == StationPart.CollarIn ? 6 : 3)..];
+                var rest = q[(hub == StationPart.Collar ? 6 : 3)..];
                 if (rest.Length > 0)
                 {
                     if (!int.TryParse(rest, out index)) return null;
@@ -300,59 +308,59 @@ public sealed class OfflineTraffic : SpaceSource
         }
         // Stations have three collars and three hubs, so the index must be 0 to 2.
         if (index < 0 || index >= 3) return null;
-        var collar = hub == StationPart.CollarIn;
+        var collar = hub == StationPart.Collar;
         // Lanes 0-2 are the collars' inbound lanes and 3-5 the hubs'. Moments that watch ships
         // leaving read lane 6+index instead.
         var inLane = collar ? index : 3 + index;
         double half = 2500;     // the station's half height
         Func<FlightPlan, bool> pick = p => (!you || p.PlayerId == You)
-            && (!class4 || p.Size == HullSize.Class4);
+            && (!class4 || p.Size == HullSize.Heavy);
         return parts[0] switch
         {
             // A ship in the lane chaining in on arrival, level with the station's half height.
             "drop" => t => t.Any(inLane, pick,
-                (p, kind, at) => kind == LegKind.ChainTo
-                    && p.End == PlanEnd.OnArrival && Math.Abs(at.Y - half) <= 250),
+                (p, kind, at) => kind == LegKind.Descend
+                    && p.End == PlanEnd.Docked && Math.Abs(at.Y - half) <= 250),
             // Inside, just short of where THIS collar's berth is -- read from its own
             // layout -- so it reads the same whichever collar a moment watches.
             "slide" when collar => t => t.Any(inLane, pick,
-                (p, kind, at) => kind == LegKind.SlideToDock
+                (p, kind, at) => kind == LegKind.CollarIn
                     && t.BeforeBerth(index, p, at) is >= 650 and <= 850),
             // A ship in the lane that is docked now.
             "berth" when collar => t => t.AnyPlan(inLane, pick,
                 p => SpaceTraffic.StateOf(p, (long)t._tick) == ShipState.Docked),
             "enter" when !collar => t => t.Any(inLane, pick,
-                (p, kind, at) => kind == LegKind.SlideToHub
+                (p, kind, at) => kind == LegKind.BayIn
                     && t.Out(index, at) is >= 0 and <= 400),
             // Leaving the hub: coming out to the mouth.
             "leave" when !collar => t => t.Any(6 + index, pick,
-                (p, kind, at) => kind == LegKind.SlideFromHub
+                (p, kind, at) => kind == LegKind.BayOut
                     && t.Out(index, at) is >= 0 and <= 600),
             // Leaving a collar: coming out and sliding to the collar's queue spot.
             "leave" when collar => t => t.Any(6 + index, pick,
-                (p, kind, at) => kind == LegKind.SlideHome
+                (p, kind, at) => kind == LegKind.CollarOut
                     && -t.BeforeBerth(index, p, at) is >= 900 and <= 1400),
             "climb" => t => t.Any(6 + index, pick,
-                (p, kind, at) => kind == LegKind.ClimbTo
+                (p, kind, at) => kind == LegKind.Climb
                     && Math.Abs(at.Y - half) <= 250),
             // At least that many ships standing off outside in the lane.
             "queue" => t => t.Waiting(inLane) >= need,
             // A ship six to seven ticks before its burn ends.
             "land" => t => t.Any(-1, pick,
-                (p, kind, at) => kind == LegKind.BurnTo
-                    && (LastOf(p, LegKind.BurnTo) - t._tick) is >= 6 and <= 7),
+                (p, kind, at) => kind == LegKind.Land
+                    && (LastOf(p, LegKind.Land) - t._tick) is >= 6 and <= 7),
             // A ship eight to fourteen ticks into its lift-off leg.
             "takeoff" => t => t.Any(-1, pick,
-                (p, kind, at) => kind == LegKind.JumpTo
-                    && (t._tick - FirstOf(p, LegKind.JumpTo)) is >= 8 and <= 14),
+                (p, kind, at) => kind == LegKind.Ascend
+                    && (t._tick - FirstOf(p, LegKind.Ascend)) is >= 8 and <= 14),
             // A ship in the last few ticks of its warp in.
             "jump" => t => t.Any(-1, pick,
-                (p, kind, at) => kind == LegKind.InboundWarp
-                    && (LastOf(p, LegKind.InboundWarp) - t._tick) is >= 2 and <= 6),
+                (p, kind, at) => kind == LegKind.GateIn
+                    && (LastOf(p, LegKind.GateIn) - t._tick) is >= 2 and <= 6),
             // A ship that has just come out of a gate and is braking.
             "arrive" => t => t.Any(-1, pick,
-                (p, kind, at) => kind == LegKind.InboundBrake
-                    && (t._tick - FirstOf(p, LegKind.InboundBrake)) is >= 2 and <= 6),
+                (p, kind, at) => kind == LegKind.GateOut
+                    && (t._tick - FirstOf(p, LegKind.GateOut)) is >= 2 and <= 6),
             _ => null,
         };
     }
@@ -369,7 +377,7 @@ public sealed class OfflineTraffic : SpaceSource
         var c = _layout.Collars[collar];
         // Hulls of class 3 and smaller use a berth sized for them; larger hulls use the collar's
         // main berth. A positive result means the ship is still short of the berth.
-        var berth = (plan.Size <= HullSize.Class3 ? c.BerthFor(plan.Size) : c.Berth) - at;
+        var berth = (plan.Size <= HullSize.Heavy ? c.BerthFor(plan.Size) : c.Berth) - at;
         return berth.Dot(c.Heading);
     }
 
@@ -434,7 +442,7 @@ public sealed class OfflineTraffic : SpaceSource
         var n = 0;
         foreach (var ship in _ships.Values)
             if (ship.Plan.Lane == lane
-                && SpaceTraffic.StateOf(ship.Plan, _tick) == ShipState.HoldingOutside) n++;
+                && SpaceTraffic.StateOf(ship.Plan, _tick) == ShipState.Queued) n++;
         return n;
     }
 
@@ -505,15 +513,15 @@ public sealed class OfflineTraffic : SpaceSource
     private void OnEvent(TrafficEvent e, uint tick)
     {
         // Only arrivals and finished warps take a ship out; every other event is ignored here.
-        if (e.Kind is not (TrafficEventKind.Arrived or TrafficEventKind.WarpCompleted)) return;
+        if (e.Kind is not (TrafficEventKind.ReachedPlanet or TrafficEventKind.ReachedGate)) return;
         var body = _layout.System.Bodies[e.Body];
-        var landed = e.Kind == TrafficEventKind.Arrived;
+        var landed = e.Kind == TrafficEventKind.ReachedPlanet;
 
         if (e.PlayerId == You)
         {
             // The player's ship is removed from the tape at once. Its pilot entry stays, but it is
             // never flown because RunTo skips You.
-            _traffic.Remove(You, tick, landed ? RemovalReason.Docked : RemovalReason.Jump);
+            _traffic.Remove(You, tick, landed ? RemovalReason.Landed : RemovalReason.Gated);
             if (landed && body.PlanetId != null) YouLanded?.Invoke(body.PlanetId);
             else if (!landed && body.GateTo != null)
             {
@@ -525,7 +533,7 @@ public sealed class OfflineTraffic : SpaceSource
 
         if (!_pilots.TryGetValue(e.PlayerId, out var pilot)) return;
         // They leave the tape when they arrive and come back after a while.
-        _traffic.Remove(e.PlayerId, tick, landed ? RemovalReason.Docked : RemovalReason.Jump);
+        _traffic.Remove(e.PlayerId, tick, landed ? RemovalReason.Landed : RemovalReason.Gated);
         // The ! assumes an Arrived event is always at a body that has a planet id.
         _returnPlace[e.PlayerId] = landed ? SpacePlace.AtPlanet(body.PlanetId!) : SpacePlace.AtGate(body.Id);
         // A pilot who landed or jumped returns 100 to 299 ticks later, at the same body.
@@ -538,7 +546,7 @@ public sealed class OfflineTraffic : SpaceSource
         var state = _traffic.StateOf(id, tick);
         // A ship that is warping or holding inbound can't take a new order, so it asks again in 10
         // ticks without using a random draw for logout.
-        if (state is ShipState.Warping or ShipState.HoldingInbound)
+        if (state is ShipState.Transiting or ShipState.Arriving)
         {
             p.NextOrder = tick + 10;
             return;
@@ -549,7 +557,7 @@ public sealed class OfflineTraffic : SpaceSource
         {
             // The rest place is read before Remove, while the ship is still in the tape.
             var place = _traffic.RestPlace(id, tick);
-            _traffic.Remove(id, tick, RemovalReason.Logout);
+            _traffic.Remove(id, tick, RemovalReason.LoggedOut);
             _returnPlace[id] = place;
             _returns.Add((tick + 200 + (uint)p.Rng.NextInt(400), id));
             // uint.MaxValue keeps the pilot idle until RunTo re-enters it and sets a new
@@ -575,7 +583,7 @@ public sealed class OfflineTraffic : SpaceSource
         }
         // A yacht runs the open system: no cargo bay, so it never docks or splits up
         // at the stations, and its round is movement, planets, and gates.
-        else if (p.Size == HullSize.Class4)
+        else if (p.Size == HullSize.Heavy)
             order = docked
                 ? (roll < 0.45 ? MoveTo(p)
                    : roll < 0.65 && _openGates.Length > 0 ? Jump(p)

@@ -37,4 +37,6 @@ public enum SpacePlaceKind : byte
     Holding,
     Planet,
     Gate,
+    SpaceAtDestination,
+    SpacePlaceSync,
 }

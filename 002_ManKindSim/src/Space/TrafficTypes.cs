@@ -40,6 +40,7 @@ public enum OrderKind : byte
     Jump,
     Park,
     DockAt,
+    SurfaceDestination,
 }
 
 /// <summary>
@@ -59,6 +60,7 @@ public enum RemovalReason : byte
     Landed,
     Gated,
     Replaced,
+    Departed,
 }
 
 public enum RouteStatus : byte
@@ -88,19 +90,7 @@ public enum ShipState : byte
     Arriving,
     InGap,
     Jumping,
-    Held,
-    Stowed,
-    Cleared,
-    TakingOff,
-    Climbing,
-    Waiting,
-    Direct,
-    Inbound,
-    Outbound,
     MarkRemoval,
-    HoldingOutside,
-    HoldingInbound,
-    Warping,
 }
 
 public enum StationPart : byte

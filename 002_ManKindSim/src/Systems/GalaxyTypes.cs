@@ -8,6 +8,12 @@ public enum BodyKind : byte
     Station,
     Gate,
     NavigationAnchor,
+    Asteroid,
+    AsteroidBelt,
+    Ringworld,
+    HullShell,
+    CompanySphere,
+    Washpaper,
 }
 
 /// <summary>
@@ -27,6 +33,7 @@ public enum GateState : byte
     Locked,
     Dormant,
     Awake,
+    Unreachable,
 }
 
 public enum NpcStationRole : byte

@@ -8,6 +8,7 @@ public enum Biome : byte
     Desert,
     Barren,
     Frozen,
+    Gas,
 }
 
 /// <summary>
