@@ -373,6 +373,34 @@ public partial class Main : Node3D
             _renderer?.Invalidate();
     }
 
+    /// <summary>
+    /// The auto-build test: the colony's first building, an outpost core, goes on the first cell, in
+    /// widening rings around the landed ship, where the placement tool says it fits.
+    /// </summary>
+    void AutoBuild(CellId shipCell)
+    {
+        if (_net == null || _placement == null || _surface == null) return;
+        const StructureKind kind = StructureKind.OutpostCore;
+        int type = StructureCatalog.All.Select((s, i) => (s.Kind, i)).First(t => t.Kind == kind).i;
+        var seen = new HashSet<CellId> { shipCell };
+        var ring = new List<CellId> { shipCell };
+        for (int step = 0; step < 8 && ring.Count > 0; step++)
+        {
+            var next = new List<CellId>();
+            foreach (var cell in ring)
+                foreach (var dir in Enum.GetValues<GridDir>())
+                    if (_surface.Grid.Neighbor(cell, dir) is var n && seen.Add(n)) next.Add(n);
+            foreach (var cell in next)
+                if (_placement.CanPlace(cell, type))
+                {
+                    _ui?.Act("auto-build " + StructureCatalog.Get(kind).Name, () => _net.Client.PlaceStructure(kind, cell));
+                    return;
+                }
+            ring = next;
+        }
+        _ui?.Log("auto-build: no room for an outpost core near the ship");
+    }
+
     void SaveShot(string path)
     {
         using (var img = GetViewport().GetTexture().GetImage())   // the view texture of this scene's main viewport

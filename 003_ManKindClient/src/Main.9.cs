@@ -55,7 +55,7 @@ public partial class Main : Node3D
                 var entry = here.Column(me).EntryDirection;
                 return new PlanetBrowseView.BrowseShipState(
                     me, surface.Grid.CellOf(entry), entry, true,
-                    new SurfaceTransitionRecord(me, entry, elapsed, duration, DropSpan: false));
+                    new SurfaceTransitionRecord(me, entry, elapsed, duration, Ascending: false));
             }
         }
         return null;

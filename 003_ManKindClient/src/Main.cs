@@ -201,7 +201,7 @@ public partial class Main : Node3D
         var emitters = _ui?.Radar ?? Array.Empty<(Vec3d, double)>();
         // A battery blueprint under the cursor joins the existing radar emitters as a preview, so
         // its band shows the coverage it would add.
-        if (_placement is { SelectedType: StructureKind.FieldBattery } &&
+        if (_placement is { SelectedType: (int)StructureKind.FieldBattery } &&
             _placement.HoverCell is { } preview)
         {
             var previewPoint = _surface.Grid.CellCenter(preview);

@@ -559,7 +559,7 @@ public partial class ShipView : Node3D
     {
         var reel = s.Rig.Reel.GlobalPosition;
         var work = s.Site is int owned && !s.Leaving && s.ColumnOut >= 0.99f ? WorkOf(owned) : null;
-        var rest = frame is { } f ? (reel - f.At).Dot(f.Up) - 0.05f - CargoHang : 0;
+        var rest = frame is { } sf ? (reel - sf.At).Dot(sf.Up) - 0.05f - CargoHang : 0;
         var reelH = rest;
         var hangs = s.ColumnOut > 0.02f && frame is not null;
         if (work is not null && frame is { } fr)

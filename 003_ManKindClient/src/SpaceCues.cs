@@ -151,7 +151,7 @@ public partial class SpaceCues : Node3D
         };
         AddChild(_rings);
 
-        _lines = new SpaceStrokes("DropLines", shadows: false, colored: false, flat: true);
+        _lines = new SpaceStrokes("DropLines", radial: false, additive: false, depthTest: true);
         AddChild(_lines.Node);
 
         if (Station is not null)

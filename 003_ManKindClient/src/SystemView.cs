@@ -370,7 +370,7 @@ public partial class SystemView : Node3D
             }
         }
         _view = new SpaceViewCamera(Layout);
-        _drawClock.Update(Source.TickNow);
+        _drawClock.Update(Source.TickNow, 0);
         OpenCamera();
         // A zero delta applies the opening pose at once.
         ApplyCamera(0);
@@ -546,7 +546,7 @@ public partial class SystemView : Node3D
         }
         else
         {
-            _view.EaseTo(dock);
+            _view.EaseTo(dock, 1.0);
         }
     }
 
@@ -1855,7 +1855,7 @@ public partial class SystemView : Node3D
                 _dockEasedFor = key;
                 _backToStart = true;
                 _dockedFor = null;
-                _view.EaseTo(Layout.DockCamera(new DockPoint(lane.Part, lane.Index)));
+                _view.EaseTo(Layout.DockCamera(new DockPoint(lane.Part, lane.Index)), 1.0);
                 _dockTaken = _view.Taken;
             }
         }
@@ -2047,7 +2047,7 @@ public partial class SystemView : Node3D
 
         // The draw clock follows its own source, so it is rebuilt against the new one.
         _drawClock = new SpaceDrawClock();
-        _drawClock.Update(Source.TickNow);
+        _drawClock.Update(Source.TickNow, 0);
         // Cached estimates belong to the old source and are discarded.
         _estimates.Clear();
         _estimatesBucket = long.MinValue;

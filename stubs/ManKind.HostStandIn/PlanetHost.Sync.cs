@@ -23,6 +23,7 @@ sealed partial class PlanetHost
         public Dictionary<int, CellId> Landed;
         public List<(int, int, int)> Construction;
         public List<SurfaceShipRecord> Ships;
+        public byte[] Plans;
 
         /// <summary>A new view starts from nothing sent.</summary>
         public void Forget()
@@ -33,6 +34,7 @@ sealed partial class PlanetHost
             Landed = null;
             Construction = null;
             Ships = null;
+            Plans = null;
         }
     }
 
@@ -59,6 +61,16 @@ sealed partial class PlanetHost
         }
         SyncStructures(s);
         SyncUnits(s);
+
+        // The player's standing plans, ended ones included until they have gone out once.
+        UnitPlanCodec.WritePlans(_w, _sim.PlanTable(s.PlayerId).Select(UnitPlanCodec.Record).ToList());
+        var plans = _w.CopyData();
+        if (s.Plans is null || !plans.AsSpan().SequenceEqual(s.Plans))
+        {
+            s.Plans = plans;
+            Send(s);
+        }
+        _sim.PlanTableRead(s.PlayerId);
 
         var landed = _sim.Players.Where(p => p.ShipLanded is not null).ToDictionary(p => p.Id, p => p.ShipLanded!.Value);
         if (s.Landed is null || s.Landed.Count != landed.Count || landed.Any(l => !s.Landed.TryGetValue(l.Key, out var c) || c != l.Value))
