@@ -310,6 +310,8 @@ public partial class Main
 		// request is assigned inside the send callback, so Confirmed reads whatever id the send
 		// produced.
 		_ui.Act(what, () => request = send(), Confirmed, Resubmit, OrderNotice);
+		// The step is in flight until its answer reaches Confirmed, so the chain sends nothing else.
+		_orders.Sent(request, now);
 		return;
 
 		// The step stays pending and the queue stays held while its order is still retrying — or
