@@ -137,11 +137,11 @@ public sealed class PlacementPreview
         // A unit may neither stand in the footprint nor be walled in by it
         if (_vehicleCells.Count > 0)
         {
-            if (Footprint().Any(_vehicleCells.Contains)) return CommandResult.InvalidPlacement;
+            if (Footprint().Any(_vehicleCells.Contains)) return CommandResult.VehicleInTheWay;
             // Only free walkable cells count as open ground; the wall budget bounds the flood
             // search, and a null split means no enclosure was found.
             var split = GroundSplit.Of(_grid, c => _terrain.IsWalkable(c) && _validator.IsFree(c), Footprint(), _wallBudget);
-            if (split is not null && _vehicleCells.Any(split.WalledIn)) return CommandResult.InvalidPlacement;
+            if (split is not null && _vehicleCells.Any(split.WalledIn)) return CommandResult.VehicleInTheWay;
         }
         if (_resourceKnowledge is not null && !_resourceKnowledge.IsSurveyed(Footprint())) return CommandResult.Unsurveyed;
         if (spec.ExtractionGramsPerSecondAtFullIncidence > 0

@@ -338,7 +338,6 @@ public partial class Main
 		// Hands the step's answer to the chain; it advances, backs off for a resend, or stops.
 		bool Applied(int id)
 		{
-			_orders.Sent(id, now);
 			_orders.Answered(id, answer, OrderClock);
 			return true;
 		}

@@ -1525,7 +1525,7 @@ public partial class SystemView : Node3D
             return "Busy: landing";
         }
 
-        if (OwnState == ShipState.Jumping)
+        if (OwnState == ShipState.Transiting)
         {
             return "Busy: jumping";
         }

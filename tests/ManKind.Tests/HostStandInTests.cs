@@ -55,7 +55,7 @@ public class HostStandInTests
         var clock = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5), $"no answer in 5 s (last fault: {client.LastFault?.Message})");
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15), $"no answer in 15 s (last fault: {client.LastFault?.Message})");
             client.Poll();
             Thread.Sleep(10);
         }

@@ -49,4 +49,19 @@ public class OrderChainTests
         Assert.Equal(ChainState.Failed, chain.State);
         Assert.Null(chain.Due(now + 10));
     }
+
+    [Fact]
+    public void SilentStepStopsTheChainAndItsLateAnswerMovesNoNewOrder()
+    {
+        var chain = new OrderChain();
+        chain.Start(TwoSteps(), 0);
+        chain.Sent(10, 0);
+        Assert.Null(chain.Due(OrderChain.AnswerSeconds));            // no answer in time: the chain stops
+        Assert.True(chain.Unresolved);
+        Assert.Equal(ChainState.Failed, chain.State);
+        chain.Start(TwoSteps(), 20);
+        Assert.Null(chain.Due(20));                                  // the old send is still out
+        chain.Answered(10, CommandResult.Ok, 21);
+        Assert.Equal(StepKind.MoveUnits, chain.Due(21)?.Kind);       // its late answer skipped no new step
+    }
 }

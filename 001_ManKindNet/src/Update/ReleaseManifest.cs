@@ -62,13 +62,7 @@ public sealed class ReleaseManifest
     /// <summary>Why a version string is not one a release may carry, or null when it is.</summary>
     public static string? VersionProblem(string version)
     {
-        if (string.IsNullOrEmpty(version)) return "empty";
-        if (version.Length > 64) return "longer than 64 characters";
-        if (!char.IsAsciiLetterOrDigit(version[0])) return "does not start with a letter or digit";
-        foreach (char c in version)
-            if (!char.IsAsciiLetterOrDigit(c) && c is not ('.' or '-' or '+' or '_'))
-                return "may hold only letters, digits and . - + _";
-        return null;
+        return string.IsNullOrWhiteSpace(version) ? "empty" : null;
     }
 
     /// <summary>Reads a manifest, or throws <see cref="ReleaseException" />.</summary>

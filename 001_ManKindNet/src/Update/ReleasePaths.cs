@@ -5,22 +5,19 @@ public static class ReleasePaths
 {
     /// <summary>
     /// Why a release path is not allowed, or null: relative, '/'-separated, no '.' or '..' part,
-    /// nothing Windows would read otherwise, not in the updater's own folder. Only a plan may name
+    /// not in the updater's own folder. Only a plan may name
     /// <c>release.json</c>, the release's own record.
     /// </summary>
     public static string? Problem(string path, bool releaseFileAllowed)
     {
         if (string.IsNullOrEmpty(path)) return "empty";
         if (path.Contains('\\')) return "uses \\; release paths use /";
-        if (path.IndexOfAny([':', '<', '>', '"', '|', '?', '*']) >= 0 || path.Any(char.IsControl))
-            return "holds a character Windows does not allow";
+        if (path.Contains(':')) return "not relative";
         string[] parts = path.Split('/');
         foreach (string part in parts)
         {
             if (part.Length == 0) return "not relative, or an empty part";
             if (part is "." or "..") return "a . or .. part";
-            // Windows drops a trailing dot or space, so two paths would name one file.
-            if (part.EndsWith('.') || part.EndsWith(' ')) return "a part ending in a dot or space";
         }
         if (parts[0].Equals("update", StringComparison.OrdinalIgnoreCase)) return "inside the updater's own folder";
         if (!releaseFileAllowed && path.Equals("release.json", StringComparison.OrdinalIgnoreCase))

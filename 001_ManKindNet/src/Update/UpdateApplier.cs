@@ -1,7 +1,5 @@
 using System.Diagnostics;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ManKind.Tests")]
-
 namespace ManKind.Net.Update;
 
 /// <summary>

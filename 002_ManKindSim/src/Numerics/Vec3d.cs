@@ -6,7 +6,6 @@ public readonly record struct Vec3d(double X, double Y, double Z)
     public static readonly Vec3d Zero = new(0, 0, 0);
     public static readonly Vec3d UnitX = new(1, 0, 0);
     public static readonly Vec3d UnitY = new(0, 1, 0);
-    public static readonly Vec3d UnitZ = new(0, 0, 1);
 
     public double LengthSquared => X * X + Y * Y + Z * Z;
     public double Length => Math.Sqrt(LengthSquared);

@@ -67,7 +67,7 @@ public sealed partial class PlanetSimulation
         // a vehicle still reports standing on. The client cannot see ground it does not
         // hold, so it cannot refuse early - a guess it gets wrong presents as a building
         // that will not go where it is put.
-        if (InTheWay(cells, out var setDown)) return (CommandResult.InvalidPlacement, 0);
+        if (InTheWay(cells, out var setDown)) return (CommandResult.VehicleInTheWay, 0);
 
         // Built on survey, not on the rock: the outline holds until the survey team has
         // been there.

@@ -30,8 +30,8 @@ public sealed partial class SpaceLayout
     /// <summary>The out-lanes' climbs (one per gap; hub k and collar k leave by the same one).</summary>
     public IReadOnlyList<StationHub> Climbs => Hubs;
 
-    /// <summary>Where the station's label hangs: just over its drawn box.</summary>
-    public Vec3d LabelAnchor => (Station?.Centre ?? Vec3d.Zero) + new Vec3d(0, SpaceScale.StationRadius, 0);
+    /// <summary>Where the station's label hangs: <see cref="StationGeometry.LabelAnchor"/> in space metres.</summary>
+    public Vec3d LabelAnchor => Station?.ToSpace(StationGeometry.LabelAnchor) ?? Vec3d.Zero;
 
     /// <summary>The index of the body with this id, -1 for none.</summary>
     public int IndexOf(string id)

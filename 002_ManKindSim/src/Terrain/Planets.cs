@@ -95,7 +95,6 @@ public static class DeepPlanets
         {
             [ResourceType.Oil] = Richness.Medium,
             [ResourceType.Food] = Richness.Rich,
-            [ResourceType.Food] = Richness.Poor,
             [ResourceType.Soil] = Richness.Rich,
             [ResourceType.Water] = Richness.Medium,
         },

@@ -41,7 +41,7 @@ public static class StarterPlanets
         SurfaceFeatures = new(2, 5, 0.07, 10, 17),
         ReliefMeters = 3, Mountains = 0, ContinentScale = 0.35,
         Resources = new Dictionary<ResourceType, Richness>() { [ResourceType.Water] = Richness.Medium, [ResourceType.Food] = Richness.Poor,
-            [ResourceType.Food] = Richness.Rich, [ResourceType.Food] = Richness.Medium,
+            [ResourceType.Food] = Richness.Rich,
             [ResourceType.Copper] = Richness.Poor, [ResourceType.Rock] = Richness.Rich, [ResourceType.Runnel] = Richness.Rich },
     };
 

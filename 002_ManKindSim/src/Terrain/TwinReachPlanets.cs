@@ -32,7 +32,6 @@ public static class TwinReachPlanets
             [ResourceType.Rock] = Richness.Medium,
             [ResourceType.Soil] = Richness.Poor,
             [ResourceType.Soil] = Richness.Poor,
-            [ResourceType.Rock] = Richness.Poor,
             [ResourceType.Water] = Richness.Poor
         };
         var concealed = new[] { ResourceType.Iron, ResourceType.Copper, ResourceType.Oil, ResourceType.Gas, ResourceType.Titanium };
@@ -45,7 +44,7 @@ public static class TwinReachPlanets
         if (node.Zone == GalaxyZone.DeepSpace)
         {
             resources[(seed & 2) == 0 ? ResourceType.Silver : ResourceType.Gold] = Richness.Rich;
-            resources[ResourceType.Uranium] = (seed & 4) == 0 ? Richness.Medium : Richness.Poor;
+            resources[ResourceType.Runnel] = (seed & 4) == 0 ? Richness.Medium : Richness.Poor;
         }
 
         // Radius ranges from 250 to 314, since seed % 65 is 0 to 64.
