@@ -1,6 +1,7 @@
 using System.IO;
 using LiteNetLib.Utils;
 using ManKind.Sim.Simulation;
+using ManKind.Sim.Terrain;
 
 namespace ManKind.Net;
 
@@ -110,6 +111,8 @@ public sealed partial class PlanetClient
         // The server's player id is authoritative.
         _playerId = welcome.PlayerId;
         PlanetGridN = gridN;
+        // Positions are extrapolated on the named planet's sphere.
+        if (Worlds.ById(welcome.PlanetId) is { } world) PlanetRadius = world.Radius;
         ResourceSurveyRequired = surveyRequired;
         ResourceKnowledge.Reset(welcome.PlanetId, gridN);
         _sinceWelcome.Restart();

@@ -137,17 +137,17 @@ namespace ManKind.Client
                 if (StructureCatalog.HasPowerLink(st.Kind))
                 {
                     bool producer = StructureCatalog.IsProducer(st.Kind);
-                    // A producer is offered consumers and a consumer is offered generators, all
-                    // within 120 m. At most the four nearest are shown, with ties broken by id so
-                    // the order stays stable.
-                    foreach (var t in all.Where(t => t.Id != id && StructureCatalog.IsSource(t.Kind) != producer && Terrain.Grid.Distance(t.Anchor, st.Anchor) <= 120)
+                    // A producer is offered cores and a consumer is offered sources (cores and
+                    // generators), all within 120 m. At most the four nearest are shown, with ties
+                    // broken by id so the order stays stable.
+                    foreach (var t in all.Where(t => t.Id != id && (producer ? StructureCatalog.IsCore(t.Kind) : StructureCatalog.IsSource(t.Kind)) && Terrain.Grid.Distance(t.Anchor, st.Anchor) <= 120)
                                          .OrderBy(t => Terrain.Grid.Distance(t.Anchor, st.Anchor)).ThenBy(t => t.Id).Take(4))
                     {
                         int to = t.Id;
                         Btn(linkRow, (producer ? "pool" : "power") + $"→#{to}", () => Act($"#{id} power linked to #{to}", () => _client.Relink(id, LinkKind.Power, to)), true);
                     }
                     if (st.PowerLink > 0)
-                        Btn(linkRow, producer ? "Stand alone" : "Unlink", () => Act($"#{id} power unlinked", () => _client.Relink(id, LinkKind.Power, 0)), true);
+                        Btn(linkRow, producer ? "Stand alone" : "Unlink", () => Act($"#{id} power unlinked", () => _client.Relink(id, LinkKind.Power, -1)), true);
                 }
                 foreach (var c in all.Where(c => StructureCatalog.IsCore(c.Kind) && c.Id != id && Terrain.Grid.Distance(c.Anchor, st.Anchor) <= 120))
                 {
@@ -291,9 +291,9 @@ namespace ManKind.Client
 
         // --- Exports ---
 
-        /// <summary>Landers ordered by mode, then idle ones first, then by running time left, then by id.</summary>
+        /// <summary>Landers ordered parked ones first, then idle ones, then by running time left, then by id.</summary>
         static List<PlayerView.LanderView> LandersSoonestFirst(PlayerView v) =>
-            v.Landers.OrderBy(l => l.Mode == LanderMode.Ship ? 0 : 1).ThenBy(l => l.Idle ? 0 : 1).ThenBy(l => l.RunsLeft).ThenBy(l => l.Id).ToList();
+            v.Landers.OrderBy(l => l.LandedUnit != 0 ? 0 : 1).ThenBy(l => l.Idle ? 0 : 1).ThenBy(l => l.RunsLeft).ThenBy(l => l.Id).ToList();
 
         /// <summary>The parked Lander whose unit this is. Null for a Lander that is flying, or a unit that isn't one.</summary>
         PlayerView.LanderView WaitingRouteOf(int unitId) =>

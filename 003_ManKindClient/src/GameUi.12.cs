@@ -315,7 +315,7 @@ public partial class GameUi : CanvasLayer
         if (ServicesOpen)
         {
             // Graduated players get no Undock button here.
-            if (!_client.View.Haven.Graduated)
+            if (_client.View.Haven is not { Graduated: true })
                 OrderBtn(facility, () => "Undock" + Eta(ShipOrder.Undock), ShipOrder.Undock, "undocking");
         }
         else if (!Docked)

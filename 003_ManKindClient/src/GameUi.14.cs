@@ -266,7 +266,7 @@ public partial class GameUi : CanvasLayer
         if (Tutorial is null) return;
         _tutorialHidden = false;
         Rebuild("Tutorial", TutorialSignature(), BuildTutorial);
-        SelectTab("Tutorial");
+        SelectTab("Tutorial", openTray: false);
     }
 
     private void RefreshTutorial()

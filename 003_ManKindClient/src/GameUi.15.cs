@@ -373,7 +373,7 @@ public partial class GameUi : CanvasLayer
             Btn(controls, "Research", () => SelectTab("Research"), true);
             Text(box, "A generator can pool power into a Core. Select the Extractor or lab to choose its power source and resume it from Standby. Mining counts after real output; research counts after real lab progress. Both continue while you are away.", 0.65f);
         }
-        var hide = Btn(box, "Hide tutorial guide", () => SelectTab("Travel"));
+        var hide = Btn(box, "Hide tutorial guide", ClosePanel);
         hide.Name = "TutorialPageHide";
         bool HasAchievement(StarterTutorialAchievement a) => (tutorial.Achievements & a) == a;
         void Achievement(string text, bool done) => Text(box, (done ? "✓  " : "○  ") + text, 0.8f);

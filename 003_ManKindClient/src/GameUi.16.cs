@@ -61,11 +61,8 @@ public partial class GameUi {
 	string ShipVehicleTransferLabel(int building) =>
 		ShipVehicleTransferKinds(building).Length == 0 ? "No vehicle aboard to transfer"
 			: $"Transfer a {UnitCatalog.Get(ShipVehicleTransferKind(building)).Name} into #{building}";
-	/// <summary>A transfer needs a vehicle aboard and an own, finished building with a free slot.</summary>
-	bool ShipVehicleTransferEnabled(int building) =>
-		ShipVehicleTransferKinds(building).Length > 0 && _client.Structures.TryGetValue(building, out var garage)
-		&& garage.Owner == PlayerId && garage.Finished
-		&& StructureCatalog.Get(garage.Kind).ParkingSlots > (garage.Docked?.Length ?? 0);
+	/// <summary>A transfer is enabled when <see cref="ShipVehicleTransferBlocker"/> finds nothing in its way.</summary>
+	bool ShipVehicleTransferEnabled(int building) => ShipVehicleTransferBlocker(building) is null;
 	void BuildShipVehicleTransfers(Control box) {
 		// Sorted by id so the garage rows keep a stable order between rebuilds.
 		var garages = _client.Structures.Values.Where(s => s.Owner == PlayerId && StructureCatalog.Parks(s.Kind)).OrderBy(s => s.Id).ToArray();

@@ -17,9 +17,9 @@ public partial class GameUi : CanvasLayer
     private int TutorialLanderParkingId()
     {
         var advanced = this.AdvancedTutorial;
-        // A parking id only exists during the Assemble stage on the ground. 0 means there is none,
-        // and callers test for id > 0.
-        if (advanced is null || advanced.Stage != AdvancedColonyStage.ProduceLander || this.InSpace) return 0;
+        // A parking id only exists during the LanderDelivery stage on the ground. 0 means there is
+        // none, and callers test for id > 0.
+        if (advanced is null || advanced.Stage != AdvancedColonyStage.LanderDelivery || this.InSpace) return 0;
         // The lowest id is taken so that the same owned, finished structure with a docked lander
         // is picked every time.
         return this._client.Structures.Values
@@ -109,18 +109,18 @@ public partial class GameUi : CanvasLayer
             if (OwnTutorialLander(tutorial.LanderId)) Btn(tools, "Lander route", () => OpenTutorialLander(tutorial.LanderId), true);
             Btn(tools, "Research", () => SelectTab("Colony"), true);
             Btn(tools, "Colony stock & routes", () => SelectTab("Colony"), true);
-            Btn(tools, "Ship cargo", () => this.SelectTab(ShipSelected ? "Ship" : "Civ"), true);
+            Btn(tools, "Ship cargo", () => this.SelectTab("Ship"), true);
         }
         else
         {
-            Btn(tools, "Navigation", () => this.SelectTab("System"), true);
+            Btn(tools, "Navigation", () => this.SelectTab("Travel"), true);
             if (this.System.HasStation)
             {
                 Btn(tools, "Station Trade · buy supplies", () => this.SelectStationSection("Trade"), true);
                 Btn(tools, "Station Cargo · load ship", () => this.SelectStationSection("Cargo"), true);
             }
         }
-        Btn(box, "Hide tutorial guide", () => this.SelectTab("Travel"), true).Name = "TutorialPageHide";
+        Btn(box, "Hide tutorial guide", this.ClosePanel, true).Name = "TutorialPageHide";
         void Achievement(string text, StarterTutorialAchievement a) => Text(box, ((tutorial.Achievements & a) == a ? "✓  " : "○  ") + text, 0.8f);
     }
 

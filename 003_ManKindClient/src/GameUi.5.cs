@@ -450,8 +450,9 @@ public partial class GameUi : CanvasLayer
     }
 
     /// <summary>Shows a section; <paramref name="scrollToEnd"/> scrolls it to the bottom
-    /// (newest queued row at the bottom after a buy).</summary>
-    public void SelectTab(string name, bool scrollToEnd = false)
+    /// (newest queued row at the bottom after a buy); <paramref name="openTray"/> false switches the
+    /// page without opening the command panel.</summary>
+    public void SelectTab(string name, bool scrollToEnd = false, bool openTray = true)
     {
         // The Build tab is refused outright while the selection can't build, so no page switch or
         // sound happens.
@@ -462,7 +463,7 @@ public partial class GameUi : CanvasLayer
         if (index < 0) return;
         var shownBefore = CurrentTab;
         _tabs.CurrentTab = index;
-        _commandPanel.Visible = true;
+        if (openTray) _commandPanel.Visible = true;
         _panelTitle.Text = name switch
         {
             "Station" => System.StationName,

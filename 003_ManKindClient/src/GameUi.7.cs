@@ -233,9 +233,9 @@ public partial class GameUi : CanvasLayer
         {
             // Only counts as "beyond the gate" when this level lies above the system's tech level
             // and the player isn't held behind a closed gate. Every system of a lower tech level
-            // must also already be opened.
+            // must also be open to the player, not beyond a closed gate.
             var beyondGate = level > System.TechLevel && !HavenPresentation.BeyondClosedGate(v, System)
-                && StarSystems.All.Where(s => s.TechLevel < level).All(s => _client.IsCharted(s.Id));
+                && StarSystems.All.Where(s => s.TechLevel < level).All(s => !HavenPresentation.BeyondClosedGate(v, s));
             var awaitingGate = level > System.TechLevel;
             // Outside the PvP region the reason shown is the region. Inside it, the reason is a
             // system of the needed tech level.

@@ -227,15 +227,15 @@ public partial class GameUi : CanvasLayer
     {
         // The label and the enabled state are re-evaluated through _liveButtons on each refresh.
         // The values given here are only the initial ones.
-        var button = Btn(row, Label(), Act, !Enabled());
+        var button = Btn(row, Label(), Act, Enabled());
         button.Name = $"Ship{(load ? "Load" : all ? "UnloadAll" : "Unload")}{resource}";
-        _liveButtons.Add((button, Label, Enabled));
+        _liveButtons.Add((button, Label, () => !Enabled()));
         string Label()
         {
             var state = _client.View;
             var core = ShipCargoCore();
             if (core is null) return load ? "Load" : "Unload";
-            return load ? $"Load {core.StockGrams[(int)resource] / T} t"
+            return load ? $"Load {Math.Min(core.StockGrams[(int)resource], state.Cargo.FreeGrams) / T} t"
                 : all ? $"Unload all {state.Cargo.Grams[(int)resource] / T} t"
                 : $"Unload {_shipCargoTonnes} t";
         }
@@ -247,17 +247,17 @@ public partial class GameUi : CanvasLayer
             // Unloading requires free core capacity for the chosen tonnes, even for "Unload all",
             // whose amount may differ.
             return load
-                ? state.Cargo.Grams[(int)resource] > 0 && core.StockGrams[(int)resource] >= T
+                ? state.Cargo.FreeGrams >= T && core.StockGrams[(int)resource] >= T
                 : state.Cargo.Grams[(int)resource] > 0
                     && core.CapacityGrams - core.ReservedGrams >= _shipCargoTonnes * T;
         }
         void Act()
         {
-            ActTransaction(load ? $"{Tons((long)ShipCargoCore()!.StockGrams[(int)resource])} {resource} boarded"
+            ActTransaction(load ? $"{Tons(Math.Min(ShipCargoCore()!.StockGrams[(int)resource], _client.View.Cargo.FreeGrams))} {resource} boarded"
                 : $"{Tons(_client.View.Cargo.Grams[(int)resource])} {resource} delivered to core",
                 () => load
                     ? _client.LoadShip(0, resource,
-                        (long)ShipCargoCore()!.StockGrams[(int)resource], null, 0)
+                        Math.Min(ShipCargoCore()!.StockGrams[(int)resource], _client.View.Cargo.FreeGrams), null, 0)
                     : _client.UnloadShip(0, resource,
                         all ? (long)_client.View.Cargo.Grams[(int)resource] : _shipCargoTonnes * T, 0));
         }

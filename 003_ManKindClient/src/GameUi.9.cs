@@ -86,7 +86,7 @@ public partial class GameUi : CanvasLayer {
 				_client.View.Cores.FirstOrDefault(c => c.Id == pool) is { } stock ? StorageSummary(stock) : "");
 			HFlowContainer flow = new();
 			box.AddChild(flow);
-			Btn(flow, "Dock vehicles within 30 m", () => _client.DockUnit(0, id), area.Slots.Count < spec.ParkingSlots);
+			Btn(flow, "Dock vehicles within 30 m", () => DockNear(id), area.Slots.Count < spec.ParkingSlots);
 			if (view.Cargo.Vehicles.Count > 0)
 				ShipVehicleTransferButton(flow, id, $"ParkingTransferVehicles{id}", () => !selectedId.HasValue || SelectedStructureId == selectedId);
 			long cost = area.Slots.Sum(d => Repair.VehicleCost(d.Kind, d.Unpaid));

@@ -173,7 +173,7 @@ public partial class GameUi
         if (this.System.HasStation)
             destinations.Add(($"Export to {this.System.StationName}", LanderMode.Export, "", 0));
         destinations.AddRange(this.System.PlanetIds.Where(p => p != Terrain.Definition.Id).Select(p => ("Ship to " + (Worlds.ById(p)?.DisplayName ?? p), LanderMode.Ship, p, 0)));
-        destinations.AddRange(_client.View.Cores.Where(c => c.Id != near?.core.Id).OrderBy(c => c.Id).Select(c => ("Ship to Core #" + c.Id, LanderMode.Ship, "", c.Id)));
+        destinations.AddRange(_client.View.Cores.Where(c => c.Id != near?.core.Id).OrderBy(c => c.Id).Select(c => ("Ship to Core #" + c.Id, LanderMode.Ship, Terrain.Definition.Id, c.Id)));
         if (destinations.Count == 0) { Text(box, "No other colony destination is available in this system.", 0.65f); return; }
         // Lander destinations are remembered as (mode, planet, core) rather than by index, because
         // the list order changes as cores and the station come and go.
@@ -225,14 +225,14 @@ public partial class GameUi
         Vec3d at = Terrain.Grid.CellCenter(structure.Anchor);
         // Only non-ship vehicles within 30 m of the anchor cell centre are counted, giving a local
         // message before any request goes out.
-        if (_client.Units.Values.Count(u => u.Owner == PlayerId && u.Kind != UnitKind.Generic && (_client.PositionOf(u) - at).Length * Terrain.Grid.Radius <= 30) == 0)
+        var ids = _client.Units.Values.Where(u => u.Owner == PlayerId && u.Kind != UnitKind.Generic && (_client.PositionOf(u) - at).Length * Terrain.Grid.Radius <= 30).Select(u => u.Id).ToArray();
+        if (ids.Length == 0)
         {
             Log($"No vehicle of yours within 30 m of #{structureId}: drive one there first.");
             return;
         }
-        // Unit id 0 is sent with the structure id so that every eligible vehicle nearby is parked
-        // at once.
-        Act($"vehicles within 30 m parked at #{structureId}", () => _client.DockUnit(0, structureId));
+        // Every counted vehicle is ordered to dock in one plan, so they are parked at once.
+        Act($"vehicles within 30 m parked at #{structureId}", () => _client.UnitOrder(ManKind.Sim.Units.PlanOp.Dock, 0, ids, [], structureId));
     }
 
     private void BuildPlants(VBoxContainer box, int? selectedId = null)

@@ -165,7 +165,7 @@ public partial class Main : Node3D
         if (view == null || view.Frozen || _state != SpaceViewState.Space) return;
         StarSystemDef destination;
         // Station-bound orders are dropped where the layout has no station.
-        if (!view.Layout.HasStation && order.Kind is (OrderKind.Dock or OrderKind.Hold or OrderKind.DockAt or OrderKind.SurfaceDestination)) return;
+        if (!view.Layout.HasStation && order.Kind is (OrderKind.Dock or OrderKind.Undock or OrderKind.Park or OrderKind.DockAt or OrderKind.SurfaceDestination)) return;
         // Offline orders are answered at once, and the result goes to the status line rather than
         // the server.
         if (_offline != null)
@@ -266,7 +266,7 @@ public partial class Main : Node3D
         return r => r switch
         {
             CommandResult.NotEnoughResources => $"not enough {gate.GateFuel}: carry {need / 1000000} t to set off",
-            CommandResult.NoPermit => (authority?.Invoke() is { } view ? HavenPresentation.IsGateClosed(view, layout.System, gate) : GateRules.IsClosed(layout.System, gate))
+            CommandResult.TechLocked => (authority?.Invoke() is { } view ? HavenPresentation.IsGateClosed(view, layout.System, gate) : GateRules.IsClosed(layout.System, gate))
                 ? "the gate to " + to.Name + " is closed for now"
                 : "the gate to " + to.Name + " is closed to you",
             _ => null,
@@ -282,8 +282,8 @@ public partial class Main : Node3D
         LoadPlanet(index);
     }
 
-    /// <summary>Offline, the player's ship went through a gate: the system it leads to starts fresh.</summary>
-    private void SwitchSystem(StarSystemDef system) => StartOfflineSpace(system.Id);
+    /// <summary>Offline, the player's ship went through a gate: the system it leads to starts with the ship arriving at its gate back to the one it left.</summary>
+    private void SwitchSystem(StarSystemDef system) => StartOfflineSpace(system.Id, GateRules.GateBetween(system, _starSystem) is { } back ? SpacePlace.AtGate(back.Id) : null);
 
     private void Inspect(SpacePick pick)
     {
@@ -332,7 +332,7 @@ public partial class Main : Node3D
         SpaceLayout layout = SpaceLayout.Of(_starSystem);
         switch (order.Kind)
         {
-            // A dock order without a station falls to the default case and is sent as an approach.
+            // A dock order without a station falls to the default case and is sent as a park.
             case OrderKind.Dock when _starSystem.Station != null:
                 return net.Travel(_starSystem.Station.Id, false);
             case OrderKind.Land:
@@ -343,8 +343,10 @@ public partial class Main : Node3D
                 return net.SpaceOrder(SpaceOp.MoveTo, (float)order.X, (float)order.Z);
             case OrderKind.Hold:
                 return net.SpaceOrder(SpaceOp.Hold);
+            case OrderKind.Undock:
+                return net.SpaceOrder(SpaceOp.Undock);
             case OrderKind.DockAt:
-                return net.SpaceOrder(SpaceOp.DockAt);
+                return net.SpaceOrder(SpaceOp.DockAt, order.Body);
             case OrderKind.SurfaceDestination:
                 return net.SpaceOrder(SpaceOp.SurfaceDestination, order.Body);
             default:

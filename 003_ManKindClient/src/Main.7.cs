@@ -188,17 +188,17 @@ public partial class Main : Node3D
             if (!remote.Finished) continue;
             var state = remote.Public;
             _placement.ShowState(remote.Id, state);
-            if (StructureCatalog.IsValid(remote.Kind) && StructureCatalog.ActivityOf(remote.Kind) == StructureActivity.Supplying)
+            if (StructureCatalog.IsValid(remote.Kind) && StructureCatalog.ActivityOf(remote.Kind) == StructureActivity.Producing)
                 _placement.ShowRollouts(remote.Id, _events.Rollouts(remote.Id));
             if (remote.Docked != null) _placement.ShowParking(remote.Id, remote.Kind, remote.Docked, _events.Docks(remote.Id).Item1);
             // The drum turns with the structure's state.
-            if (remote.Kind == StructureKind.HeavyGenerator)
+            if (remote.Kind == StructureKind.ProcessingPlant)
             {
                 var drum = _placement.Part(remote.Id, "Drum");
                 if (drum != null) StructureModels.TurnPlaceholderDrum(drum, state, delta);
             }
-            // The crane moves while the port is busy.
-            if (remote.Kind == StructureKind.CommandCore)
+            // The crane moves while the plant is busy.
+            if (remote.Kind == StructureKind.AssemblyPlant)
             {
                 var hook = _placement.Part(remote.Id, "Crane");
                 if (hook != null) StructureModels.MoveCrane(hook, state.Busy, delta);

@@ -215,9 +215,9 @@ public partial class Main
 			PlanOp.Attack => "Attack",
 			_ => "Plan",
 		};
-		// A lost attack target is checked before the general switch, so Attack never receives the
+		// A gone attack target is checked before the general switch, so Attack never receives the
 		// generic "unit it kept with" wording.
-		if (plan.Op == PlanOp.Attack && plan.End == PlanEnd.TargetLost)
+		if (plan.Op == PlanOp.Attack && plan.End == PlanEnd.TargetGone)
 			return "Attack over: its target is gone";
 		return plan.End switch
 		{
@@ -228,12 +228,12 @@ public partial class Main
 			PlanEnd.Sheltered => "Guard sheltered: every vehicle parked out of the raid's way (undock them when it is over)",
 			PlanEnd.Stopped => $"{noun} stopped",
 			PlanEnd.MembersGone => $"{noun} ended: its vehicles left the map",
-			PlanEnd.TargetLost => $"{noun} ended: the unit it kept with is gone",
+			PlanEnd.TargetGone => $"{noun} ended: the unit it kept with is gone",
 			PlanEnd.AllianceEnded => $"{noun} ended: no longer mutual Friends",
 			PlanEnd.NoWay => $"{noun} ended: no way to what is left of it",
 			PlanEnd.ShipGone => "Board ended: the ship left",
 			PlanEnd.ShipWait => "Board ended: the ship kept flying",
-			PlanEnd.TargetGone => "Attack ended: no radar of yours has seen its target for 10 s",
+			PlanEnd.TargetLost => "Attack ended: no radar of yours has seen its target for 10 s",
 			_ => $"{noun} ended",
 		};
 	}
@@ -300,8 +300,8 @@ public partial class Main
 			StepKind.LoadShip => () => client.LoadShip(0, default, 0, step.Units, step.Target),
 			StepKind.TransferShipVehicles => () => client.TransferShipVehicles(step.Target),
 			StepKind.RepairStructure => () => client.RepairStructure(step.Target),
-			StepKind.Attack => () => client.Attack(step.Units, new CombatRef(CombatRefKind.Unit, step.Target)),
-			StepKind.UnitOrder => () => client.UnitOrder(step.Op, 0, step.Units, step.Points ?? Array.Empty<CellId>(), step.Target),
+			StepKind.Attack => () => client.Attack(step.Units, new CombatRef(CombatRefKind.Stray, step.Target)),
+			StepKind.UnitOrder or StepKind.SetPolicy => () => client.UnitOrder(step.Op, 0, step.Units, step.Points ?? Array.Empty<CellId>(), step.Target),
 			StepKind.Waypoint => () => client.UnitOrder(waypoint!.Op, waypoint.Plan, waypoint.Units, waypoint.Points, waypoint.Target),
 			_ => throw new ArgumentOutOfRangeException(nameof(step), step.Kind, null),
 		};
@@ -310,6 +310,8 @@ public partial class Main
 		// request is assigned inside the send callback, so Confirmed reads whatever id the send
 		// produced.
 		_ui.Act(what, () => request = send(), Confirmed, Resubmit, OrderNotice);
+		if (waypoint is not null)
+			_shiftRoute.Sent(request, waypoint);
 		// The step is in flight until its answer reaches Confirmed, so the chain sends nothing else.
 		_orders.Sent(request, now);
 		return;
@@ -366,7 +368,7 @@ public partial class Main
 			// The plan op decides the words, not the path: an unparked ground vehicle's order
 			// leaves on MoveUnits too, and "on a route" is a lie for the one a player just used on
 			// the working-vehicle list.
-			StepKind.UnitOrder => step.Op switch
+			StepKind.UnitOrder or StepKind.SetPolicy => step.Op switch
 			{
 				PlanOp.Dock => $"{noun} on their way to park in {name}",
 				PlanOp.Board => $"{noun} on their way to board the ship",

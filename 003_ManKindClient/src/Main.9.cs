@@ -14,7 +14,7 @@ public partial class Main : Node3D
 {
     /// <summary>The observer's own ship on <paramref name="planetId"/>, or null. A ship
     /// landed on the surface reports its cell and position. A ship on a space flight plan
-    /// that ends in orbit of the planet reports the entry point while it is on its
+    /// that lands on the planet reports the entry point while it is on its
     /// surface-zone leg, with the elapsed time and duration of that leg.</summary>
     private PlanetBrowseView.BrowseShipState? BrowseShipState(string planetId)
     {
@@ -34,7 +34,7 @@ public partial class Main : Node3D
         // The landed check above falls through here when the ship is not found on the surface.
         if (StarSystems.IsSpace(welcome.PlanetId) && client.Layout is { } layout
             && client.Traffic.TryGetValue(me, out var ship) && layout.PlanetOf(planetId) is { } here
-            && ship.Plan.Target == here.Index && ship.Plan.End == PlanEnd.Holding)
+            && ship.Plan.Target == here.Index && ship.Plan.End == PlanEnd.Departing)
         {
             var plan = ship.Plan;
             double now = client.SpaceTickNow;

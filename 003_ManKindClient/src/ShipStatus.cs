@@ -77,7 +77,7 @@ namespace ManKind.Client
         public static bool IsArrival(FlightPlan plan)
         {
             foreach (var leg in plan.Legs)
-                if (leg.Kind is LegKind.Brake or LegKind.GateOut)
+                if (leg.Kind is LegKind.Ascend or LegKind.GateOut)
                     return true;
             return false;
         }
@@ -180,10 +180,10 @@ namespace ManKind.Client
             for (int i = 0; i < plan.Legs.Count; ++i)
             {
                 LegKind k = plan.Legs[i].Kind;
-                if (k is not (LegKind.Brake or LegKind.GateOut))
+                if (k is not (LegKind.Ascend or LegKind.GateOut))
                     continue;
                 Vec3d from = plan.LegStart(i);
-                if (k == LegKind.Brake)
+                if (k == LegKind.Ascend)
                 {
                     // Distance is compared in the X-Z plane only, squared to avoid a root; the
                     // height axis is ignored.
@@ -345,9 +345,9 @@ namespace ManKind.Client
 
         public static CardButtons Buttons(FlightPlan plan, double tick, double rate = 10)
         {
-            // Only small ships or smaller get a hand-over; this compares enum values, so it relies
-            // on sizes being ordered by value.
-            bool handOver = (int)plan.Size <= (int)HullSize.Light;
+            // Only ships that may dock at a collar get a hand-over; this compares enum values, so it
+            // relies on sizes being ordered by value.
+            bool handOver = (int)plan.Size <= (int)HullSizes.MaxAtCollar;
             LaneRef lane = SpaceLayout.LaneOf(plan.Lane);
             return Shown(plan, tick, rate) switch
             {

@@ -657,9 +657,9 @@ public static class StructureModels
 	public static bool WorkLamps(StructureKind kind)
 	{
 		StructureActivity activity = StructureCatalog.ActivityOf(kind);
-		// Kinds whose activity is none or storage keep their plain lamps on the running state
+		// Kinds with no activity, storage among them, keep their plain lamps on the running state
 		// alone.
-		return activity is not (StructureActivity.None or StructureActivity.Supplying);
+		return activity is not StructureActivity.None;
 	}
 
 	/// <summary>Switches a model's materials to reveal copies and returns

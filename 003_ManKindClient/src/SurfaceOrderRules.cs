@@ -234,14 +234,14 @@ public static class SurfaceOrderRules
         // single move-then-dock order goes to the structure anchor.
         if (covered.All(u => u.Meters <= SurfaceOrderRules.DockMeters))
         {
-            // A single DockAt step for the whole structure is used only when every parkable
+            // A single DockNear step carrying every covered unit is used only when every parkable
             // selected unit is already in range and no unselected unit is within the exclusion
             // distance. Otherwise each covered unit gets its own DockUnit step, so nothing outside
             // the selection is pulled in.
             var unsortedParked = unitsInRange.All(u => u.Meters <= SurfaceOrderRules.DockMeters)
                                  && target.NearestUnselectedMeters > SurfaceOrderRules.DockNearExclusionMeters;
             OrderStep[] steps = unsortedParked
-                ? [new OrderStep(StepKind.DockNear, [], default, target.Id, PlanOp.Stop, null)]
+                ? [new OrderStep(StepKind.DockNear, Ids(covered), default, target.Id, PlanOp.Stop, null)]
                 : covered.Select(u => new OrderStep(StepKind.DockUnit, [u.Id], default, target.Id, PlanOp.Stop, null)).ToArray();
             return new SurfaceOrder(SurfaceVerb.Dock,
                 steps, 0,

@@ -424,7 +424,7 @@ public partial class SystemView : Node3D
                     LiveColour = () =>
                     {
                         var state = GateStateOf?.Invoke(body);
-                        return state is GateState.Awake or GateState.Unreachable
+                        return state is GateState.Open or GateState.Awake
                             ? new Color(0.7f, 0.8f, 1f)
                             : new Color(0.62f, 0.62f, 0.66f);
                     },
@@ -1167,7 +1167,7 @@ public partial class SystemView : Node3D
             return StationOrder(arm, park);
         }
 
-        if (def.Kind == BodyKind.Gate && def.GateTo is not null && GateStateOf?.Invoke(def) == GateState.Awake &&
+        if (def.Kind == BodyKind.Gate && def.GateTo is not null && GateStateOf?.Invoke(def) == GateState.Open &&
             StarSystems.ById(def.GateTo) is { } next)
         {
             return (ShipOrder.Jump(body), "jumping to " + next.Name);
@@ -1184,10 +1184,10 @@ public partial class SystemView : Node3D
         }
 
         var name = Layout.System.StationName;
-        // Hulls larger than Small, and Ctrl-clicks, always park. A specific collar is only chosen
-        // when the own ship is not selected and the arm index is 0 to 2. Otherwise the order is a
-        // plain dock.
-        var order = park || OwnSize > HullSize.Light ? ShipOrder.Park
+        // Hulls too large for a collar, and Ctrl-clicks, always park. A specific collar is only
+        // chosen when the own ship is not selected and the arm index is 0 to 2. Otherwise the
+        // order is a plain dock.
+        var order = park || OwnSize > HullSizes.MaxAtCollar ? ShipOrder.Park
             : !OwnShipSelected && arm >= 0 && arm < 3 ? ShipOrder.DockAt(arm)
             : ShipOrder.Dock;
         var words = order.Kind switch
@@ -1599,8 +1599,8 @@ public partial class SystemView : Node3D
         return (GateStateOf?.Invoke(def) ?? GateState.Dormant) switch
         {
             GateState.Locked => " (closed)",
-            GateState.Unreachable => " (awake: nothing answers yet)",
-            GateState.Awake => "",
+            GateState.Awake => " (awake: nothing answers yet)",
+            GateState.Open => "",
             _ => " (dormant)",
         };
     }
@@ -2006,7 +2006,7 @@ public partial class SystemView : Node3D
 
             _gateShown[d.Space.Index] = state;
             _gateFlashShown[d.Space.Index] = flash;
-            var lit = state is GateState.Awake or GateState.Unreachable;
+            var lit = state is GateState.Open or GateState.Awake;
 
             // A jump flash brightens the glow towards white.
             var mat = (StandardMaterial3D)d.Mesh.MaterialOverride!;

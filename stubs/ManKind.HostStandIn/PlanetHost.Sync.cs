@@ -1,6 +1,7 @@
 // A stand-in for the game's gateway and planet host: what each connected player sees, sent when it changes.
 using LiteNetLib;
 using ManKind.Net;
+using ManKind.Sim.Combat;
 using ManKind.Sim.Grid;
 using ManKind.Sim.Numerics;
 using ManKind.Sim.Simulation;
@@ -24,6 +25,10 @@ sealed partial class PlanetHost
         public List<(int, int, int)> Construction;
         public List<SurfaceShipRecord> Ships;
         public byte[] Plans;
+        /// <summary>Survey cells sent so far; -1 until the batch that resets the client's map.</summary>
+        public int SurveySent = -1;
+        public readonly HashSet<int> Hostiles = new();
+        public readonly HashSet<int> Wrecks = new();
 
         /// <summary>A new view starts from nothing sent.</summary>
         public void Forget()
@@ -42,6 +47,9 @@ sealed partial class PlanetHost
     {
         var overview = _sim.ReadOverview();
         foreach (var session in _sessions.Values.Where(s => s.PlayerId != 0).ToList()) Sync(session, overview);
+        // Every session has now been told which strays and wrecks are gone.
+        _sim.Combat.Gone.Clear();
+        _sim.Combat.WrecksGone.Clear();
     }
 
     bool Sees(Session s, int owner, Vec3d at) =>
@@ -61,6 +69,8 @@ sealed partial class PlanetHost
         }
         SyncStructures(s);
         SyncUnits(s);
+        SyncSurvey(s);
+        SyncHostiles(s);
 
         // The player's standing plans, ended ones included until they have gone out once.
         UnitPlanCodec.WritePlans(_w, _sim.PlanTable(s.PlayerId).Select(UnitPlanCodec.Record).ToList());
@@ -177,4 +187,92 @@ sealed partial class PlanetHost
             Send(s);
         }
     }
+
+    /// <summary>The player's surveyed cells not sent yet, after a first batch that sets the client's
+    /// map to this planet's layout.</summary>
+    void SyncSurvey(Session s)
+    {
+        var survey = _sim.Survey(s.PlayerId);
+        int known = survey.Count;
+        if (s.SurveySent == known) return;
+        bool reset = s.SurveySent < 0;
+        int sent = Math.Max(0, s.SurveySent);
+        do
+        {
+            var cells = survey.KnownCellsFrom(sent, SurveyCodec.MaxCells)
+                .Select(cell => new SurveyCellRecord(cell, _sim.SurveyIncidences(s.PlayerId, cell).ToArray())).ToList();
+            sent += cells.Count;
+            SurveyCodec.Write(_w, PlanetId, survey.LayoutId, sent, reset, cells);
+            Send(s);
+            reset = false;
+        } while (sent < known);
+        s.SurveySent = known;
+    }
+
+    /// <summary>The strays and wrecks the player sees (a first sighting carries kind and raid owner),
+    /// and the ones that left since the last snapshot, with why.</summary>
+    void SyncHostiles(Session s)
+    {
+        var c = _sim.Combat;
+        var strays = new List<HostileRecord>();
+        foreach (var h in c.Strays)
+        {
+            int raider = c.Raids.Find(r => r.Id == h.Raid)?.Owner ?? 0;
+            if (!Sees(s, raider, h.Position)) continue;
+            strays.Add(new HostileRecord(h.Id, s.Hostiles.Add(h.Id), h.Kind, raider, h.Position, h.Velocity,
+                CombatCodec.HpByte(h.Hp, c.Spec(h.Kind).Hp)));
+        }
+        var removed = new List<RemovalRecord>();
+        foreach (int id in s.Hostiles.Where(id => strays.All(h => h.Id != id)).ToList())
+        {
+            s.Hostiles.Remove(id);
+            var gone = c.Gone.FindLast(g => g.Mount == id);
+            removed.Add(new RemovalRecord(id, c.StrayById.ContainsKey(id) ? HostileRemoval.OutOfView
+                : gone.Mount == id ? (HostileRemoval)gone.Why : HostileRemoval.Killed));
+        }
+        var wrecks = new List<WreckRecord>();
+        var inView = c.Wrecks.Where(w => Sees(s, w.Owner, w.Position)).ToList();
+        foreach (var w in inView.Where(w => s.Wrecks.Add(w.Id)))
+            wrecks.Add(new WreckRecord(w.Id, w.Kind, w.Position, CombatCodec.HeadingByte(w.Facing, w.Position),
+                w.Second >= _sim.SimSeconds - 1));
+        foreach (int id in s.Wrecks.Where(id => inView.All(w => w.Id != id)).ToList())
+        {
+            s.Wrecks.Remove(id);
+            removed.Add(new RemovalRecord(id, c.Wrecks.Any(w => w.Id == id) ? HostileRemoval.WreckOutOfView : HostileRemoval.WreckDespawned));
+        }
+        if (strays.Count == 0 && wrecks.Count == 0 && removed.Count == 0) return;
+        CombatCodec.WriteHostiles(_w, _tick, strays, wrecks, removed);
+        Send(s);
+    }
+
+    /// <summary>This tick's war log to each player it concerns, and each notice to its owner; both are
+    /// drained once sent.</summary>
+    void SendCombatReports()
+    {
+        var c = _sim.Combat;
+        foreach (var s in _sessions.Values.Where(s => s.PlayerId != 0))
+        {
+            var events = c.Events.Where(e => Sees(s, OwnerOf(e.Shooter), e.Point) || OwnerOf(e.Target) == s.PlayerId)
+                .Select(e => new CombatEventRecord(e.Op, e.Shooter, e.Target, e.Point, e.Extra)).ToList();
+            if (events.Count > 0)
+            {
+                CombatCodec.WriteEvents(_w, _tick, events);
+                Send(s);
+            }
+            foreach (var (_, notice) in c.Outbox.Where(n => n.Owner == s.PlayerId))
+            {
+                CombatCodec.WriteNotice(_w, notice);
+                Send(s);
+            }
+        }
+        c.Events.Clear();
+        c.Outbox.Clear();
+    }
+
+    int OwnerOf(CombatRef r) => r.Kind switch
+    {
+        CombatRefKind.Structure => _sim.GetStructure(r.Id)?.Owner ?? 0,
+        CombatRefKind.Unit when _sim.Units.IndexOf(r.Id) is >= 0 and var i => _sim.Units.Owner[i],
+        _ => 0,
+    };
 }

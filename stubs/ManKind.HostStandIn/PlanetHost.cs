@@ -122,7 +122,16 @@ sealed partial class PlanetHost : IDisposable
                         next += TickSeconds;
                         _tick++;
                         _sim.TickMovement(TickSeconds);
-                        if (_tick % 10 == 0) _sim.AdvanceEconomy(1);
+                        // Survey work is claimed in bounded shares every tick; combat shoots every tick
+                        // (shell flight is counted in these ticks) and is upkept once a second.
+                        _sim.StepSurveys();
+                        _sim.TickCombat(TickSeconds);
+                        if (_tick % 10 == 0)
+                        {
+                            _sim.AdvanceEconomy(1);
+                            _sim.CombatSecond();
+                        }
+                        SendCombatReports();
                         if (_tick % 5 == 0) SyncAll();
                     }
                 }
@@ -137,6 +146,8 @@ sealed partial class PlanetHost : IDisposable
         _security.Forget(peer);
         if (!_sessions.Remove(peer, out var session) || session.PlayerId == 0) return;
         if (_sessions.Values.All(s => s.PlayerId != session.PlayerId)) _sim.SetAway(session.PlayerId, true);
+        // Plans are attended while anybody is connected; with nobody they go on rails.
+        if (_sessions.Values.All(s => s.PlayerId == 0)) _sim.SetPlansAttended(false);
     }
 
     void Send(Session session) => session.Peer.Send(_w, DeliveryMethod.ReliableOrdered);
@@ -158,6 +169,7 @@ sealed partial class PlanetHost : IDisposable
         session.PlayerId = playerId;
         session.Name = admission.Name;
         _sim.SetAway(playerId, false);
+        _sim.SetPlansAttended(true);
         _sim.MarkVisited(playerId);
         var welcome = new WelcomeInfo(PlanetId, playerId, _tick, TickSeconds, _spawn[playerId]);
         PlanetCodec.WriteWelcome(_w, welcome, _sim.Grid.N, _sim.Rules.RequireSurvey);

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Net;
 using ManKind.HostStandIn;
 using ManKind.Net;
+using ManKind.Sim.Grid;
+using ManKind.Sim.Units;
 using ManKind.Sim.Simulation;
 using Xunit;
 
@@ -39,6 +41,20 @@ public class HostStandInTests
         // The same ground again: the rules refuse it, and the refusal comes back as the answer.
         var again = Answer(client, results, client.PlaceStructure(StructureKind.OutpostCore, site));
         Assert.Equal(CommandResult.InvalidPlacement, again.Result);
+
+        // The host surveys around the landed ship and sends the cells to the player.
+        Until(client, () => client.ResourceKnowledge.Contains(site));
+
+        // A patrol keeps its units on the map while the player is connected.
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.SpawnUnits(2, site, 5f)).Result);
+        Until(client, () => client.Units.Values.Count(u => u.Owner == id) == 2);
+        var grid = new PlanetGrid(client.PlanetRadius, client.PlanetGridN);
+        var rovers = client.Units.Values.Where(u => u.Owner == id).ToList();
+        var points = rovers.Select(u => grid.CellOf(u.KeyPosition)).Reverse().ToList();
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.UnitOrder(PlanOp.Patrol, 0, rovers.Select(u => u.Id).ToList(), points, 0)).Result);
+        var clock = Stopwatch.StartNew();
+        Until(client, () => clock.Elapsed > TimeSpan.FromSeconds(2));
+        Assert.All(rovers, u => Assert.True(client.Units.ContainsKey(u.Id)));
 
         client.SendChat("hello, planet");
         Until(client, () => client.ChatLines.Any(line => line.PlayerId == id && line.Text == "hello, planet"));

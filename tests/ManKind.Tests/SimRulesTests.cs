@@ -115,6 +115,20 @@ public class SimRulesTests : IClassFixture<CradleFixture>
     }
 
     [Fact]
+    public void ALandedShipSurveysItsGroundAndCrewsOnlyItsOwnersSites()
+    {
+        var (_, ship) = Lander(107, CubeFace.PosZ);
+        while (_sim.StepSurveys() > 0) { }
+        Assert.True(_sim.IsSurveyed(107, [ship]));
+
+        var (_, core) = _sim.PlaceStructure(107, K.OutpostCore, ship);
+        _sim.AddPlayer(108, "P108", 5000, 0);
+        _sim.MigrateShip(108, 1);
+        Assert.Equal(R.Ok, _sim.LandShip(108, Site(ship, K.Depot, 40))); // beside the other player's site
+        Assert.Equal(1, _sim.ConstructionCrews()[core]);
+    }
+
+    [Fact]
     public void GraduationDatesFollowScoreReopeningAndCover()
     {
         const long day = DayMs;

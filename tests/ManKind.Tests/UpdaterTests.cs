@@ -69,4 +69,19 @@ public class UpdaterTests
         Assert.Contains("does not match", result.Error);
         Directory.Delete(install, true);
     }
+
+    [Fact]
+    public void AnApplyCutOffMidSwapLeavesAResultTheGameReadsAsInterrupted()
+    {
+        var (install, _) = Prepare(spoilData: false);
+        var plan = UpdatePlan.Load(UpdateLayout.PlanFile(install));
+
+        // The process dies at the first move: nothing after it runs.
+        Assert.Throws<InvalidOperationException>(() => UpdateApplier.Apply(install, plan,
+            new ApplyOptions { BeforeMove = (_, _) => throw new InvalidOperationException("killed") }));
+
+        Assert.Equal(ManKind.Client.GameFiles.InterruptedText,
+            ManKind.Client.GameFiles.LastUpdateText(UpdateLayout.TakeLastResult(install)!));
+        Directory.Delete(install, true);
+    }
 }

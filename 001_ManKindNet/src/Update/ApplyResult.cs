@@ -32,7 +32,7 @@ public sealed record ApplyResult(
     [JsonPropertyName("repair")]
     public bool Repair { get; init; }
 
-    // The update was withdrawn before it was taken; the next launch tries it again.
+    // Written before the first file is swapped; read back, the update was cut off part-way.
     [JsonPropertyName("interrupted")]
     public bool Interrupted { get; init; }
 }

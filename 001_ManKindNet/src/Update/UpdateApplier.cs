@@ -24,6 +24,9 @@ public static class UpdateApplier
         var swapped = new List<(PlanEntry Entry, bool HadOld)>();
         ApplyResult result;
         UpdateLayout.Log(installDir, $"apply: build {plan.Build} ({plan.Version}), {plan.Entries.Count} files");
+        // Stands until the final result replaces it: read back at the next start, it says the swap was cut off.
+        UpdateLayout.WriteResult(installDir, new ApplyResult(false, plan.Build, plan.Version, plan.Entries.Count,
+            "the update was cut off part-way", DateTimeOffset.UtcNow) { Interrupted = true });
         try
         {
             foreach (var entry in plan.Entries)

@@ -322,10 +322,13 @@ public sealed partial class PlanetSimulation {
 	}
 	internal IEnumerable<RadarSource> ForEachRadar(Func<PlayerState, bool> include, PowerState? power = null) {
 		foreach (PlayerState player in _players.Values.OrderBy(p => p.Id)) {
-			if (!include(player) || player.ShipHull > 0) continue;
+			if (!include(player)) continue;
+			// A landed ship sees around its landing cell.
+			if (player.ShipHull > 0 && player.ShipLanded is { } landed)
+				yield return new(player.Id, RadarSource.Ship, player.ShipHull, Grid.CellCenter(landed), StructureCatalog.ShipRadarMeters);
 			var scout = UnitCatalog.Get(UnitKind.RoverScout);
 			for (int i = 0; i < Units.Count; i++)
-				if (Units.Owner[i] == player.Id && Units.Kind[i] == (byte)UnitKind.RoverScout)
+				if (Units.Owner[i] == player.Id && Units.Kind[i] == (byte)UnitKind.RoverScout && Units.Damage[i] < scout.Hp)
 					yield return new(player.Id, RadarSource.Unit, Units.Id[i], Units.Position[i], scout.RadarMeters);
 			// A radar structure counts once built, not a husk, and - when power is given - running.
 			foreach (StructureState structure in _structures.Values.OrderBy(s => s.Id))

@@ -348,7 +348,8 @@ public sealed partial class PlanetSimulation
 
         void Crew(int owner, Vec3d at, bool colony)
         {
-            bool Reaches(StructureState s) =>
+            // Only the owner's own structures are crewed.
+            bool Reaches(StructureState s) => s.Owner == owner &&
                 StructureCatalog.BuilderReaches(colony, s.Kind, Meters(at, Grid.CellCenter(s.Anchor)));
             // The first structure in reach by id is mended: one more crew on it. The economy step
             // mends per crew (MendStructure).
@@ -362,15 +363,9 @@ public sealed partial class PlanetSimulation
                 repairs[husk.Id] = repairs.GetValueOrDefault(husk.Id) + 1;
                 return;
             }
-            StructureState? pick = null;
-            double nearest = double.MaxValue;
-            // The nearest site in reach wins; a landed colony ship reaches only sites it may build.
-            foreach (StructureState s in sites)
-            {
-                double distance = Meters(at, Grid.CellCenter(s.Anchor));
-                if (Reaches(s) && distance < nearest) (pick, nearest) = (s, distance);
-            }
-            if (pick is null) return;
+            // The lowest id in reach wins, as the client predicts (PlanetClient.ShipSite); a landed
+            // colony ship reaches only sites it may build.
+            if (sites.Find(Reaches) is not { } pick) return;
             // One more crew on the site; the economy step builds per crew.
             crews[pick.Id] = crews.GetValueOrDefault(pick.Id) + 1;
         }

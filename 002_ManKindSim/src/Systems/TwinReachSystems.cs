@@ -21,7 +21,7 @@ internal static class TwinReachSystems
                 var hearth = bodies[node.Id + ".hearth"];
                 var list = new List<SystemBody> { new($"{node.Id}.star", node.Name, BodyKind.Star, Numerics.Vec3d.Zero, 10000), new(hearth.Id, hearth.DisplayName, BodyKind.Planet, new(0, 0, -80000), hearth.Radius, hearth.Id, true) };
                 if (role != NpcStationRole.None) list.Add(new($"{node.Id}.station", node.Name + (node.PirateHub ? "" : " Station"), BodyKind.Station, new(0, 0, -32000), 1800));
-                var market = node.StartingHub ? originals["haven"].Market : node.PirateHub ? new HashSet<ResourceType> { ResourceType.Iron, ResourceType.Titanium, ResourceType.Iron, ResourceType.Gold, ResourceType.Copper, ResourceType.Iridium, ResourceType.Soil, ResourceType.Oil, ResourceType.Rock, ResourceType.Hydrogen, ResourceType.Gas } : (IReadOnlySet<ResourceType>)new HashSet<ResourceType>();
+                var market = node.StartingHub ? originals["haven"].Market : node.PirateHub ? new HashSet<ResourceType> { ResourceType.Iron, ResourceType.Titanium, ResourceType.Gold, ResourceType.Copper, ResourceType.Iridium, ResourceType.Soil, ResourceType.Oil, ResourceType.Rock, ResourceType.Hydrogen, ResourceType.Gas } : (IReadOnlySet<ResourceType>)new HashSet<ResourceType>();
                 // Tech level is 3 in deep space, 2 in frontier PvP and 1 elsewhere; the station
                 // name is the last body, added just above.
                 def = new(node.Id, node.Name, $"{node.Id}.space", role == NpcStationRole.None ? "" : list[^1].Name, list.AsReadOnly(), market, node.StartingHub ? originals["haven"].ContractPool : [], node.Zone == GalaxyZone.DeepSpace ? 3 : node.Zone == GalaxyZone.FrontierPvp ? 2 : 1)

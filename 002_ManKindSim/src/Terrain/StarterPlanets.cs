@@ -15,8 +15,7 @@ public static class StarterPlanets
         SurfaceFeatures = new(6, 3, 0.065, 14, 14),
         ReliefMeters = 3, Mountains = 0,
         Resources = new Dictionary<ResourceType, Richness>() { [ResourceType.Water] = Richness.Rich, [ResourceType.Food] = Richness.Medium,
-            [ResourceType.Food] = Richness.Rich, [ResourceType.Food] = Richness.Rich,
-            [ResourceType.Copper] = Richness.Poor, [ResourceType.Copper] = Richness.Poor, [ResourceType.Rock] = Richness.Poor },
+            [ResourceType.Copper] = Richness.Poor, [ResourceType.Rock] = Richness.Poor },
     };
 
     /// <summary>Small and mineral-rich.</summary>
@@ -28,7 +27,7 @@ public static class StarterPlanets
         SurfaceFeatures = new(3, 8, 0.085, 24, 17),
         ReliefMeters = 3, Mountains = 0,
         Resources = new Dictionary<ResourceType, Richness>() { [ResourceType.Water] = Richness.Poor, [ResourceType.Food] = Richness.Rich,
-            [ResourceType.Copper] = Richness.Rich, [ResourceType.Copper] = Richness.Rich, [ResourceType.Runnel] = Richness.Poor,
+            [ResourceType.Copper] = Richness.Rich, [ResourceType.Runnel] = Richness.Poor,
             [ResourceType.Iridium] = Richness.Rich },
     };
 
@@ -41,7 +40,6 @@ public static class StarterPlanets
         SurfaceFeatures = new(2, 5, 0.07, 10, 17),
         ReliefMeters = 3, Mountains = 0, ContinentScale = 0.35,
         Resources = new Dictionary<ResourceType, Richness>() { [ResourceType.Water] = Richness.Medium, [ResourceType.Food] = Richness.Poor,
-            [ResourceType.Food] = Richness.Rich,
             [ResourceType.Copper] = Richness.Poor, [ResourceType.Rock] = Richness.Rich, [ResourceType.Runnel] = Richness.Rich },
     };
 

@@ -29,8 +29,6 @@ public static class TwinReachPlanets
             [ResourceType.Iron] = Richness.Rich,
             [ResourceType.Copper] = Richness.Medium,
             [ResourceType.Oil] = Richness.Medium,
-            [ResourceType.Rock] = Richness.Medium,
-            [ResourceType.Soil] = Richness.Poor,
             [ResourceType.Soil] = Richness.Poor,
             [ResourceType.Water] = Richness.Poor
         };

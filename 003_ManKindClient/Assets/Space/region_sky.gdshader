@@ -1,0 +1,2 @@
+// Blank placeholder for missing art: a black sky.
+shader_type sky;

@@ -1,0 +1,3 @@
+// Blank placeholder for missing art: an unlit white star.
+shader_type spatial;
+render_mode unshaded;

@@ -1,0 +1,2 @@
+// Blank placeholder for missing art.
+shader_type spatial;
