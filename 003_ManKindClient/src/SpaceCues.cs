@@ -244,17 +244,17 @@ public partial class SpaceCues : Node3D
                 // Ticketed while a ship bound for its destination waits or holds.
                 if (plan.End == PlanEnd.Docked && state is ShipState.Queued or ShipState.Holding)
                     s.Ticketed = true;
-                if (state == ShipState.Holding) s.Waiting++;
+                if (state == ShipState.Queued) s.Waiting++;
                 if (legKind is LegKind.Descend && plan.End == PlanEnd.Docked)
                     s.ShipY = sample.Position.Y;
                 if (legKind is LegKind.BayIn) s.InBay = true;
                 // A held marker needs a real queue slot: 255 and slot 0 are skipped, and so is any
-                // slot at or past the lane's position count. A stowed ship only counts while
-                // holding or between legs.
+                // slot at or past the lane's position count. A queued ship only counts while
+                // waiting or between legs.
                 if (plan.Slot != 255 && plan.Slot > 0 && plan.Slot < SpaceLayout.PositionsOf(slot)
-                    && (state is ShipState.Docking or ShipState.Holding
-                        && (state is not ShipState.Holding || legKind is null or LegKind.Wait)))
-                    _held.Add((slot, plan.Slot, state == ShipState.Holding));
+                    && (state is ShipState.Docking or ShipState.Queued
+                        && (state is not ShipState.Queued || legKind is null or LegKind.Wait)))
+                    _held.Add((slot, plan.Slot, state == ShipState.Queued));
             }
             else
             {

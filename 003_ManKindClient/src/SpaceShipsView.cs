@@ -855,13 +855,13 @@ public partial class SpaceShipsView : Node3D
 
         var lane = SpaceLayout.LaneOf(plan.Lane);
         var berthing = sample.Leg < plan.Legs.Count &&
-            (plan.Legs[sample.Leg].Kind is LegKind.CollarIn or LegKind.CollarOut) &&
+            (plan.Legs[sample.Leg].Kind is LegKind.BayIn or LegKind.BayOut) &&
             (lane.Kind is LaneKind.In or LaneKind.Out);
         if (berthing && lane.Part != StationPart.Collar)
         {
             var hub = Layout.Hubs[lane.Index];
             var offset = sample.Position - station.Centre;
-            var radius = plan.Legs[sample.Leg].Kind == LegKind.CollarOut
+            var radius = plan.Legs[sample.Leg].Kind == LegKind.BayOut
                 ? StationGeometry.HubDrawOutRadius(plan.Size)
                 : StationGeometry.HubDrawInRadius(plan.Size);
             // The ship is hidden once its horizontal projection on the hub axis falls inside 12.5

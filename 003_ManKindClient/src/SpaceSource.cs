@@ -77,7 +77,7 @@ namespace ManKind.Client
                 // even when its state would otherwise make it in flight.
                 if (state is ShipState.Docked or ShipState.Berthed or ShipState.WaitingToUndock)
                     docked++;
-                else if (state is ShipState.Queued or ShipState.Holding
+                else if (state is ShipState.Approaching or ShipState.Queued
                       || SpaceTraffic.IsOverflow(ship.Plan, layout))
                     queued++;
                 else

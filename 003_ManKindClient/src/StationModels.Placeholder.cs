@@ -45,15 +45,15 @@ public static partial class StationModels
             float doorHeight = (float)(StationGeometry.HubMouthTop - StationGeometry.HubMouthBottom);
             float doorY = (float)(StationGeometry.HubMouthBottom + StationGeometry.HubMouthTop) / 2;
             float lane = (float)StationGeometry.HubLaneOffset, width = (float)StationGeometry.HubMouthWidth / 2;
-            rig.DoorIn[i] = FaceBox(face, lane, doorY, new Vector3(Bar, doorHeight, width), hull, $"HubDoor_{i}_In");
-            rig.DoorOut[i] = FaceBox(face, -lane, doorY, new Vector3(Bar, doorHeight, width), hull, $"HubDoor_{i}_Out");
+            rig.DoorIn[i] = FaceBox(face, -lane, doorY, new Vector3(Bar, doorHeight, width), hull, $"HubDoor_{i}_In");
+            rig.DoorOut[i] = FaceBox(face, lane, doorY, new Vector3(Bar, doorHeight, width), hull, $"HubDoor_{i}_Out");
             gap.AddChild(rig.DoorIn[i]);
             gap.AddChild(rig.DoorOut[i]);
             rig.FrameMaterials[i] = Lit(gap, face, 0, (float)StationGeometry.HubFrameTop, new Vector3(Bar, Bar, (float)StationGeometry.HubFrameWidth), new Color(0.5f, 0.75f, 1f), $"HubFrame_{i}");
-            rig.LightsIn[i] = Lit(gap, face, lane, (float)StationGeometry.HubMouthBottom, new Vector3(Bar, Bar, width), new Color(0.4f, 1f, 0.6f), $"HubLights_{i}_In");
-            rig.LightsOut[i] = Lit(gap, face, -lane, (float)StationGeometry.HubMouthBottom, new Vector3(Bar, Bar, width), new Color(0.4f, 1f, 0.6f), $"HubLights_{i}_Out");
-            rig.StatusIn[i] = Lit(gap, face, lane, (float)StationGeometry.HubFrameTop, new Vector3(Bar, Bar, Bar), new Color(1f, 0.8f, 0.3f), $"HubStatus_{i}_In");
-            rig.StatusOut[i] = Lit(gap, face, -lane, (float)StationGeometry.HubFrameTop, new Vector3(Bar, Bar, Bar), new Color(1f, 0.8f, 0.3f), $"HubStatus_{i}_Out");
+            rig.LightsIn[i] = Lit(gap, face, -lane, (float)StationGeometry.HubMouthBottom, new Vector3(Bar, Bar, width), new Color(0.4f, 1f, 0.6f), $"HubLights_{i}_In");
+            rig.LightsOut[i] = Lit(gap, face, lane, (float)StationGeometry.HubMouthBottom, new Vector3(Bar, Bar, width), new Color(0.4f, 1f, 0.6f), $"HubLights_{i}_Out");
+            rig.StatusIn[i] = Lit(gap, face, -lane, (float)StationGeometry.HubFrameTop, new Vector3(Bar, Bar, Bar), new Color(1f, 0.8f, 0.3f), $"HubStatus_{i}_In");
+            rig.StatusOut[i] = Lit(gap, face, lane, (float)StationGeometry.HubFrameTop, new Vector3(Bar, Bar, Bar), new Color(1f, 0.8f, 0.3f), $"HubStatus_{i}_Out");
             rig.Beacons[2 * i + 1] = Lit(gap, (float)StationGeometry.HubDrumRadius, 0, (float)StationGeometry.HubTop + Bar, new Vector3(Bar, Bar, Bar), new Color(1f, 0.25f, 0.2f), $"Beacon_{2 * i + 1}");
         }
         return rig;

@@ -20,6 +20,6 @@ public static class StationServices
         RemoteShip? own = client.MyShip;
         // The space tick is floored to the whole tick it falls in. With no own ship, the ship is
         // never reported as leaving.
-        return own != null && SpaceTraffic.StateOf(own.Plan, (long)Math.Floor(client.SpaceTickNow)) == ShipState.Undocking;
+        return own != null && SpaceTraffic.StateOf(own.Plan, (long)Math.Floor(client.SpaceTickNow)) is ShipState.WaitingToUndock or ShipState.Undocking;
     }
 }

@@ -462,7 +462,7 @@ public partial class SystemView : Node3D
     }
     void OpenCamera()
     {
-        // The start camera is set first, so a view without an automatic camera, or a ground entry
+        // The start camera is set first, so a view without an automatic camera, or a docked entry
         // without a ship, still opens there.
         _view.Set(Layout.StartCamera);
         if (!AutomaticFlightCamera)
@@ -470,7 +470,7 @@ public partial class SystemView : Node3D
             return;
         }
 
-        if (Entry == SpacePlaceKind.Planet)
+        if (Entry == SpacePlaceKind.Docked)
         {
             if (Source.Ships.TryGetValue(MyPlayerId, out var mine))
             {
@@ -509,7 +509,7 @@ public partial class SystemView : Node3D
     bool _firstPlanSeen;
 
     /// <summary>
-    /// On the first plan seen after coming up from the ground, points the camera at the
+    /// On the first plan seen after a docked entry, points the camera at the
     /// collar the ship is berthed at, unless a script or the player has already moved it.
     /// </summary>
     void OpenAtCollar(FlightPlan plan, bool opening)
@@ -522,9 +522,9 @@ public partial class SystemView : Node3D
         }
 
         _firstPlanSeen = true;
-        // The collar view is skipped when the view did not come up from the ground, when a script
+        // The collar view is skipped when the view did not open docked, when a script
         // has posed the camera, or when the player has already taken it.
-        if (!AutomaticFlightCamera || Entry != SpacePlaceKind.Planet || _scripted || _view.Taken != 0)
+        if (!AutomaticFlightCamera || Entry != SpacePlaceKind.Docked || _scripted || _view.Taken != 0)
         {
             return;
         }
@@ -1736,7 +1736,7 @@ public partial class SystemView : Node3D
                 // The place in line is only spoken when the ship is in a queue leg with more than
                 // 15 ticks left in it. Otherwise the notice is skipped, and it is still marked as
                 // done.
-                if (sample.Leg < plan.Legs.Count && plan.Legs[sample.Leg].Kind == LegKind.Glide &&
+                if (sample.Leg < plan.Legs.Count && plan.Legs[sample.Leg].Kind == LegKind.Wait &&
                     plan.LegEndTick(sample.Leg) - DrawTick > 15)
                 {
                     Said?.Invoke(ShipStatus.Ordinal(ShipStatus.PlaceInLine(Source.Ships, plan, DrawTick)) + " in line for " + point);
