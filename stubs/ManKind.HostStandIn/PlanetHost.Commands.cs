@@ -1,19 +1,20 @@
-// A stand-in for the game's gateway and planet host: each planet command, read as PlanetClient writes it, applied through PlanetSimulation.
+// A stand-in for the game's planet host: each planet command, read as PlanetClient writes it, applied through PlanetSimulation.
 using LiteNetLib.Utils;
 using ManKind.Net;
 using ManKind.Sim.Combat;
 using ManKind.Sim.Grid;
 using ManKind.Sim.Simulation;
+using ManKind.Sim.Systems;
 using ManKind.Sim.Terrain;
 
 namespace ManKind.HostStandIn;
 
 sealed partial class PlanetHost
 {
-    /// <summary>Applies one command; the result and the value the client's CommandCompleted carries.</summary>
-    (CommandResult, int) Command(int owner, MsgType type, byte[] bytes, NetDataReader r, out int request)
+    protected override (CommandResult, int) Command(Session session, MsgType type, byte[] bytes, NetDataReader r, out int request)
     {
         request = 0;
+        int owner = session.PlayerId;
         switch (type)
         {
             case MsgType.UnitOrder:
@@ -22,13 +23,22 @@ sealed partial class PlanetHost
                 return _sim.UnitOrder(owner, order.Op, order.Plan, order.Units, order.Points, order.Target,
                     order.TargetKind, order.Confirmed);
             case MsgType.Travel:
-                // One planet is hosted here: there is nowhere to travel to.
-                return TravelCodec.TryRead(bytes, out request, out _, out _, out _)
-                    ? (CommandResult.NotHere, 0) : (CommandResult.InvalidArgument, 0);
+            {
+                // From the ground a ship goes to its system's space; the rest of a journey starts there.
+                if (!TravelCodec.TryRead(bytes, out request, out var destination, out _, out int hull)) return (CommandResult.InvalidArgument, 0);
+                if (destination != StarSystems.ByPlanet(EnvironmentId)?.SpaceEnvironmentId) return (CommandResult.NotHere, 0);
+                if (!_sim.HasShipHere(owner, hull)) return (CommandResult.NotHere, 0);
+                var result = LiftOff(owner, hull);
+                if (result != CommandResult.Ok) return (result, 0);
+                Answer(session, request, result, 0);
+                Redirect(owner, World.HostFor(destination));
+                request = 0;
+                return (result, 0);
+            }
             case MsgType.CameraTo:
                 if (!CameraCodec.TryReadTo(bytes, out var move)) return (CommandResult.InvalidArgument, 0);
                 request = move.Request;
-                return (move.Environment == PlanetId ? CommandResult.Ok : CommandResult.NotHere, 0);
+                return (move.Environment == EnvironmentId ? CommandResult.Ok : CommandResult.NotHere, 0);
         }
         request = r.GetInt();
         switch (type)
@@ -144,7 +154,7 @@ sealed partial class PlanetHost
             case MsgType.SetFoodReserve:
                 return (_sim.SetFoodReserve(owner, r.GetInt(), r.GetByte()), 0);
             default:
-                // Station trade, social and space orders belong to nodes this stand-in does not run.
+                // Station trade and space orders are served in space.
                 return (CommandResult.NotHere, 0);
         }
     }

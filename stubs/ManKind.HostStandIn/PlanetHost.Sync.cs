@@ -1,4 +1,4 @@
-// A stand-in for the game's gateway and planet host: what each connected player sees, sent when it changes.
+// A stand-in for the game's planet host: what each connected player sees, sent when it changes.
 using LiteNetLib;
 using ManKind.Net;
 using ManKind.Sim.Combat;
@@ -10,39 +10,6 @@ namespace ManKind.HostStandIn;
 
 sealed partial class PlanetHost
 {
-    /// <summary>One connection and what it was last sent.</summary>
-    sealed class Session(NetPeer peer)
-    {
-        public readonly NetPeer Peer = peer;
-        public int PlayerId;
-        public string Name = "";
-        public (CellId Focus, float Radius)? View;
-        public CameraPlace Camera;
-        public byte[] PlayerState;
-        public readonly Dictionary<int, RemoteStructure> Structures = new();
-        public readonly Dictionary<int, RemoteUnit> Units = new();
-        public Dictionary<int, CellId> Landed;
-        public List<(int, int, int)> Construction;
-        public List<SurfaceShipRecord> Ships;
-        public byte[] Plans;
-        /// <summary>Survey cells sent so far; -1 until the batch that resets the client's map.</summary>
-        public int SurveySent = -1;
-        public readonly HashSet<int> Hostiles = new();
-        public readonly HashSet<int> Wrecks = new();
-
-        /// <summary>A new view starts from nothing sent.</summary>
-        public void Forget()
-        {
-            PlayerState = null;
-            Structures.Clear();
-            Units.Clear();
-            Landed = null;
-            Construction = null;
-            Ships = null;
-            Plans = null;
-        }
-    }
-
     void SyncAll()
     {
         var overview = _sim.ReadOverview();
@@ -57,7 +24,7 @@ sealed partial class PlanetHost
 
     void Sync(Session s, PlanetSimulation.Overview overview)
     {
-        var view = PlayerView.FromPlanet(_sim, s.PlayerId, null, overview);
+        var view = PlayerView.FromPlanet(_sim, s.PlayerId, World.Profile(s.PlayerId), overview);
         _w.Reset();
         _w.Put((byte)MsgType.PlayerState);
         view.Write(_w);
@@ -202,7 +169,7 @@ sealed partial class PlanetHost
             var cells = survey.KnownCellsFrom(sent, SurveyCodec.MaxCells)
                 .Select(cell => new SurveyCellRecord(cell, _sim.SurveyIncidences(s.PlayerId, cell).ToArray())).ToList();
             sent += cells.Count;
-            SurveyCodec.Write(_w, PlanetId, survey.LayoutId, sent, reset, cells);
+            SurveyCodec.Write(_w, EnvironmentId, survey.LayoutId, sent, reset, cells);
             Send(s);
             reset = false;
         } while (sent < known);

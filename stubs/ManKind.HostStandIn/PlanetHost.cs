@@ -1,90 +1,77 @@
-// A stand-in for the game's gateway and planet host: one PlanetSimulation served over LiteNetLib through SecureLayer.
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Net;
-using LiteNetLib;
+// A stand-in for the game's planet host: one PlanetSimulation served through the shared Host.
 using LiteNetLib.Utils;
 using ManKind.Net;
-using ManKind.Sim.Combat;
 using ManKind.Sim.Grid;
-using ManKind.Sim.Numerics;
 using ManKind.Sim.Placement;
 using ManKind.Sim.Simulation;
+using ManKind.Sim.Systems;
 using ManKind.Sim.Terrain;
 
 namespace ManKind.HostStandIn;
 
-/// <summary>The planet host: players the gateway admitted connect with their session key, and every
-/// command they send is applied to the simulation and answered, then the changed state follows.</summary>
-sealed partial class PlanetHost : IDisposable
+/// <summary>The planet host: every command is applied to the simulation and answered, then the changed
+/// state follows; a ship leaves it for the system's space and lands on it from there.</summary>
+sealed partial class PlanetHost : Host
 {
-    public const float TickSeconds = 0.1f;
-    /// <summary>The stand-in's opening stake for a new player: credits on the planet, settlers aboard the ship.</summary>
-    const long StartCredits = 5000;
-    const int StartSettlers = 20;
     const float MaxViewMeters = 3000;
 
-    sealed record Admission(string Name, string Faction, string Token, string KeyId);
-
-    readonly object _gate = new();
     readonly PlanetSimulation _sim;
-    readonly SecureLayer _security;
-    readonly EventBasedNetListener _listener = new();
-    readonly NetManager _net;
-    readonly ConcurrentDictionary<string, SessionKey> _keys = new();
-    readonly Dictionary<int, Admission> _admitted = new();
     readonly Dictionary<int, CellId> _spawn = new();
-    readonly Dictionary<NetPeer, Session> _sessions = new();
-    readonly NetDataWriter _w = new();
-    readonly Thread _loop;
-    volatile bool _stop;
-    uint _tick;
 
-    public string PlanetId => _sim.Definition.Id;
-    public int Online { get { lock (_gate) return _sessions.Values.Count(s => s.PlayerId != 0); } }
+    public override string EnvironmentId => _sim.Definition.Id;
 
-    public PlanetHost(PlanetDefinition world, int port)
+    public PlanetHost(StandIn world, object gate, PlanetDefinition planet, int port) : base(world, gate, port)
     {
-        _sim = new PlanetSimulation(world);
-        _security = new SecureLayer { RequireEncryption = true, Resolve = id => _keys.GetValueOrDefault(id) };
-        _net = new NetManager(_listener, _security)
-        {
-            ChannelsCount = Protocol.ChannelCount,
-            AutoRecycle = true,
-            DisconnectTimeout = 10000,
-            IPv6Enabled = false,
-        };
-        _listener.ConnectionRequestEvent += request => request.AcceptIfKey(Protocol.ConnectionKey);
-        _listener.PeerConnectedEvent += peer => _sessions[peer] = new Session(peer);
-        _listener.PeerDisconnectedEvent += (peer, _) => Leave(peer);
-        _listener.NetworkReceiveEvent += (peer, reader, _, _) =>
-        {
-            var bytes = reader.GetRemainingBytes();
-            if (_sessions.TryGetValue(peer, out var session) && bytes.Length > 0) Receive(session, bytes);
-        };
-        if (!_net.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, port))
-            throw new InvalidOperationException($"UDP port {port} is taken");
-        _loop = new Thread(Run) { IsBackground = true, Name = "planet host" };
-        _loop.Start();
+        _sim = new PlanetSimulation(planet);
+        Start();
     }
 
-    /// <summary>Lets a logged-in player in: the session key opens the secure layer, and the player
-    /// joins the simulation with a ship in orbit the first time.</summary>
-    public void Admit(int playerId, string name, string faction, string token, SessionKey key)
+    /// <summary>The player joins the simulation the first time with a ship in orbit, carrying what
+    /// their profile holds.</summary>
+    protected override void Admitted(int playerId)
     {
-        lock (_gate)
+        if (_sim.GetPlayer(playerId) is null)
         {
-            _keys[key.IdHex] = key;
-            _admitted[playerId] = new Admission(name, faction, token, key.IdHex);
-            if (_sim.GetPlayer(playerId) is null)
-            {
-                var player = _sim.AddPlayer(playerId, name, StartCredits, 0);
-                _sim.MigrateShip(playerId, 1);
-                player.Cargo.Settlers = StartSettlers;
-                player.Away = true;
-            }
-            if (!_spawn.ContainsKey(playerId)) _spawn[playerId] = SpawnHint(playerId);
+            _sim.Arrive(World.Profile(playerId));
+            _sim.MigrateShip(playerId, 1);
+            _sim.SetAway(playerId, true);
         }
+        if (!_spawn.ContainsKey(playerId)) _spawn[playerId] = SpawnHint(playerId);
+    }
+
+    internal PlayerState Player(int playerId) => _sim.GetPlayer(playerId);
+
+    /// <summary>A ship coming down from space: the profile arrives, and the ship with its hold lands
+    /// near the player's spawn.</summary>
+    public void Land(PlayerProfile profile)
+    {
+        _sim.Arrive(profile);
+        Admitted(profile.Id);
+        string receipt = $"{EnvironmentId}:{profile.Id}:{_tick}:in";
+        // She sets down on open ground nearest the player's spawn, which their buildings may cover by now.
+        var cell = _sim.FreeCellsNear(_spawn[profile.Id], 1).FirstOrDefault(_spawn[profile.Id]);
+        _sim.ReceiveShip(new ShipRecord(profile.Id, 1, profile.Name, profile.Cargo.Clone(), cell), receipt);
+        _sim.AcknowledgeShipArrival(receipt);
+        _sim.SetAway(profile.Id, true);
+        profile.Location = EnvironmentId;
+    }
+
+    /// <summary>The ship leaves for the system's space: the planet writes the player back to the
+    /// profile, the hold goes with the ship, and the player is away here.</summary>
+    CommandResult LiftOff(int owner, int hull)
+    {
+        var profile = World.Profile(owner);
+        var space = World.HostFor(StarSystems.ByPlanet(EnvironmentId).SpaceEnvironmentId) as SpaceHost;
+        if (space is null) return CommandResult.NotHere;
+        profile.Cargo = _sim.GetPlayer(owner).Cargo.Clone();
+        _sim.WriteBack(owner, profile);
+        string receipt = $"{EnvironmentId}:{owner}:{_tick}:out";
+        var sealedOff = _sim.SealShipDeparture(owner, hull, receipt);
+        if (sealedOff != CommandResult.Ok) return sealedOff;
+        _sim.AcknowledgeShipDeparture(receipt);
+        _sim.SetAway(owner, true);
+        space.Enter(profile, SpacePlace.AtPlanet(EnvironmentId));
+        return CommandResult.Ok;
     }
 
     /// <summary>A cell on the player's own face where an outpost core fits, searched outward from the face centre.</summary>
@@ -106,133 +93,62 @@ sealed partial class PlanetHost : IDisposable
         return _sim.FreeCellsNear(centre, 1).FirstOrDefault(centre);
     }
 
-    void Run()
+    protected override void Tick()
     {
-        var clock = Stopwatch.StartNew();
-        double next = TickSeconds;
-        while (!_stop)
+        _sim.TickMovement(TickSeconds);
+        // Survey work is claimed in bounded shares every tick; combat shoots every tick
+        // (shell flight is counted in these ticks) and is upkept once a second.
+        _sim.StepSurveys();
+        _sim.TickCombat(TickSeconds);
+        if (_tick % 10 == 0)
         {
-            lock (_gate)
-            {
-                try
-                {
-                    _net.PollEvents();
-                    if (clock.Elapsed.TotalSeconds >= next)
-                    {
-                        next += TickSeconds;
-                        _tick++;
-                        _sim.TickMovement(TickSeconds);
-                        // Survey work is claimed in bounded shares every tick; combat shoots every tick
-                        // (shell flight is counted in these ticks) and is upkept once a second.
-                        _sim.StepSurveys();
-                        _sim.TickCombat(TickSeconds);
-                        if (_tick % 10 == 0)
-                        {
-                            _sim.AdvanceEconomy(1);
-                            _sim.CombatSecond();
-                        }
-                        SendCombatReports();
-                        if (_tick % 5 == 0) SyncAll();
-                    }
-                }
-                catch (Exception e) { Console.Error.WriteLine($"planet host: {e}"); }
-            }
-            Thread.Sleep(5);
+            _sim.AdvanceEconomy(1);
+            _sim.CombatSecond();
         }
+        SendCombatReports();
+        if (_tick % 5 == 0) SyncAll();
     }
 
-    void Leave(NetPeer peer)
+    protected override void Left(int playerId)
     {
-        _security.Forget(peer);
-        if (!_sessions.Remove(peer, out var session) || session.PlayerId == 0) return;
-        if (_sessions.Values.All(s => s.PlayerId != session.PlayerId)) _sim.SetAway(session.PlayerId, true);
+        if (!Connected(playerId)) _sim.SetAway(playerId, true);
         // Plans are attended while anybody is connected; with nobody they go on rails.
-        if (_sessions.Values.All(s => s.PlayerId == 0)) _sim.SetPlansAttended(false);
+        if (!Players.Any()) _sim.SetPlansAttended(false);
     }
 
-    void Send(Session session) => session.Peer.Send(_w, DeliveryMethod.ReliableOrdered);
-
-    void Hello(Session session, NetDataReader r)
+    protected override void Welcome(Session session)
     {
-        ushort version = r.GetUShort();
-        int playerId = r.GetInt();
-        r.GetString();
-        string token = r.GetString();
-        // Only the player the gateway admitted, on the key it issued for that login, gets in.
-        if (version != Protocol.Version || !_admitted.TryGetValue(playerId, out var admission)
-            || admission.Token != token || _security.KeyIdOf(session.Peer) != admission.KeyId)
-        {
-            session.Peer.Disconnect();
-            return;
-        }
-        foreach (var old in _sessions.Values.Where(s => s.PlayerId == playerId).ToList()) old.Peer.Disconnect();
-        session.PlayerId = playerId;
-        session.Name = admission.Name;
+        int playerId = session.PlayerId;
         _sim.SetAway(playerId, false);
         _sim.SetPlansAttended(true);
         _sim.MarkVisited(playerId);
-        var welcome = new WelcomeInfo(PlanetId, playerId, _tick, TickSeconds, _spawn[playerId]);
+        var welcome = new WelcomeInfo(EnvironmentId, playerId, _tick, TickSeconds, _spawn[playerId]);
         PlanetCodec.WriteWelcome(_w, welcome, _sim.Grid.N, _sim.Rules.RequireSurvey);
         Send(session);
         Sync(session, _sim.ReadOverview());
     }
 
-    void Receive(Session session, byte[] bytes)
+    protected override bool Other(Session session, MsgType type, byte[] bytes, NetDataReader r)
     {
-        var type = (MsgType)bytes[0];
-        var r = new NetDataReader(bytes);
-        r.GetByte();
-        int request = 0;
-        try
+        switch (type)
         {
-            if (session.PlayerId == 0)
-            {
-                if (type == MsgType.Hello) Hello(session, r);
-                return;
-            }
-            switch (type)
-            {
-                case MsgType.View:
-                    var focus = Codec.GetCell(r);
-                    session.View = (focus, Math.Clamp(r.GetFloat(), 0, MaxViewMeters));
-                    session.Forget();
-                    Sync(session, _sim.ReadOverview());
-                    return;
-                case MsgType.Chat:
-                    var text = r.GetString(ChatMessage.MaxLength).Trim();
-                    if (text.Length == 0) return;
-                    PlanetCodec.WriteChat(_w, session.PlayerId, session.Name, text);
-                    foreach (var s in _sessions.Values.Where(s => s.PlayerId != 0)) Send(s);
-                    return;
-                case MsgType.CameraAt:
-                    if (CameraCodec.TryReadAt(bytes, out var place)) session.Camera = place;
-                    return;
-                case MsgType.ColonyLandmarksRequest:
-                    if (!ColonyLandmarkCodec.TryReadRequest(bytes, out request, out var planet))
-                        Answer(session, request, CommandResult.InvalidArgument, 0);
-                    else if (planet != PlanetId) Answer(session, request, CommandResult.NotHere, 0);
-                    else SendLandmarks(session, request);
-                    return;
-            }
-            var (result, value) = Command(session.PlayerId, type, bytes, r, out request);
-            if (request != 0) Answer(session, request, result, value);
-            SyncAll();
-            return;
+            case MsgType.View:
+                var focus = Codec.GetCell(r);
+                session.View = (focus, Math.Clamp(r.GetFloat(), 0, MaxViewMeters));
+                session.Forget();
+                Sync(session, _sim.ReadOverview());
+                return true;
+            case MsgType.ColonyLandmarksRequest:
+                if (!ColonyLandmarkCodec.TryReadRequest(bytes, out int request, out var planet))
+                    Answer(session, request, CommandResult.InvalidArgument, 0);
+                else if (planet != EnvironmentId) Answer(session, request, CommandResult.NotHere, 0);
+                else SendLandmarks(session, request);
+                return true;
         }
-        catch (Exception e)
-        {
-            // A message shorter or other than PlanetClient writes it is refused; anything else is the host's fault.
-            if (e is not (IndexOutOfRangeException or ArgumentException or InvalidDataException or OverflowException))
-                Console.Error.WriteLine($"planet host: {type} from player {session.PlayerId}: {e}");
-        }
-        if (request != 0) Answer(session, request, CommandResult.InvalidArgument, 0);
+        return false;
     }
 
-    void Answer(Session session, int request, CommandResult result, int value)
-    {
-        PlanetCodec.WriteCommandResult(_w, request, result, value);
-        Send(session);
-    }
+    public override void Changed(int playerId) => SyncAll();
 
     void SendLandmarks(Session session, int request)
     {
@@ -241,16 +157,9 @@ sealed partial class PlanetHost : IDisposable
         do
         {
             var part = buildings.Skip(offset).Take(ColonyLandmarkCodec.MaxBuildings).ToList();
-            ColonyLandmarkCodec.Write(_w, new ColonyLandmarkBatch(request, PlanetId, _sim.SimSeconds, offset, buildings.Count, part));
+            ColonyLandmarkCodec.Write(_w, new ColonyLandmarkBatch(request, EnvironmentId, _sim.SimSeconds, offset, buildings.Count, part));
             Send(session);
             offset += part.Count;
         } while (offset < buildings.Count);
-    }
-
-    public void Dispose()
-    {
-        _stop = true;
-        _loop?.Join();
-        _net.Stop();
     }
 }

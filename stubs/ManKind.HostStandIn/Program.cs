@@ -1,4 +1,4 @@
-// A stand-in for the game's gateway and planet host: start it with a port, point the game at http://127.0.0.1:PORT.
+// A stand-in for the game's gateway and hosts: start it with a port, point the game at http://127.0.0.1:PORT.
 namespace ManKind.HostStandIn;
 
 public static class Program
@@ -19,7 +19,7 @@ public static class Program
             }
         }
         using var host = StandIn.Start(port, planet);
-        Console.WriteLine($"gateway http://127.0.0.1:{host.Port}/ and planet host udp 127.0.0.1:{host.Port} ({host.PlanetId}); Ctrl+C stops");
+        Console.WriteLine($"gateway http://127.0.0.1:{host.Port}/ and planet host udp 127.0.0.1:{host.Port} ({host.PlanetId}), other environments on free ports; Ctrl+C stops");
         var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
         stop.Wait();

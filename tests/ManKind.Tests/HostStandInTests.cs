@@ -6,6 +6,9 @@ using ManKind.Net;
 using ManKind.Sim.Grid;
 using ManKind.Sim.Units;
 using ManKind.Sim.Simulation;
+using ManKind.Sim.Station;
+using ManKind.Sim.Systems;
+using ManKind.Sim.Terrain;
 using Xunit;
 
 namespace ManKind.Tests;
@@ -18,6 +21,7 @@ public class HostStandInTests
         using var host = StandIn.Start(0, StandIn.DefaultPlanet);
         using var gateway = new GatewayClient($"http://127.0.0.1:{host.Port}", timeout: TimeSpan.FromSeconds(10));
         int id = await gateway.RegisterAsync("tester", "secret");
+        int friend = await gateway.RegisterAsync("friend", "secret");
         var refused = await Assert.ThrowsAsync<GatewayException>(() => gateway.LoginAsync("tester", "wrong"));
         Assert.Equal(HttpStatusCode.Unauthorized, refused.Status);
         var login = await gateway.LoginAsync("tester", "secret");
@@ -58,6 +62,35 @@ public class HostStandInTests
 
         client.SendChat("hello, planet");
         Until(client, () => client.ChatLines.Any(line => line.PlayerId == id && line.Text == "hello, planet"));
+
+        // Leave to orbit: the planet hands the ship to its system's space, and the client follows the redirect.
+        client.Redirected += (address, port, token, key) => client.Connect(address, port, id, login.Name, token, key);
+        var system = StarSystems.ByPlanet(login.Environment);
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.Travel(system.SpaceEnvironmentId)).Result);
+        Until(client, () => client.Welcome?.PlanetId == system.SpaceEnvironmentId && client.MyShip is not null);
+
+        // Dock at the station, the stand-in's clock run on in steps rather than waited for.
+        var space = host.HostFor(system.SpaceEnvironmentId);
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.Travel(system.Station.Id)).Result);
+        Until(client, () => { space.Advance(50); return client.IsDocked; });
+
+        // Buy into the station account and sell from it: credits move by the station's prices.
+        var resource = Enum.GetValues<ResourceType>().First(system.Trades);
+        var (buy, sell) = HavenStation.Prices[(int)resource];
+        Until(client, () => client.View.StationAccount is not null);
+        long credits = client.View.Credits;
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.StationTrade(StationOp.Buy, (byte)resource, 2_000_000)).Result);
+        Until(client, () => client.View.Credits == credits - 2 * buy);
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.StationTrade(StationOp.Sell, (byte)resource, 2_000_000)).Result);
+        Until(client, () => client.View.Credits == credits - 2 * buy + 2 * sell);
+
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.SetRelation(friend, "friend", Relation.Friend)).Result);
+        Until(client, () => client.View.Contacts.Any(c => c.PlayerId == friend && c.Relation == Relation.Friend));
+
+        // Land back on the planet: the ship comes down there with the player.
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.Travel(login.Environment)).Result);
+        Until(client, () => { space.Advance(50); return client.Welcome?.PlanetId == login.Environment; });
+        Until(client, () => client.LandedShips.ContainsKey(id));
     }
 
     static (CommandResult Result, int Value) Answer(PlanetClient client, Dictionary<int, (CommandResult, int)> results, int request)
