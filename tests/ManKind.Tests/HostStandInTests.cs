@@ -69,13 +69,14 @@ public class HostStandInTests
         Assert.Equal(CommandResult.Ok, Answer(client, results, client.Travel(system.SpaceEnvironmentId)).Result);
         Until(client, () => client.Welcome?.PlanetId == system.SpaceEnvironmentId && client.MyShip is not null);
 
-        // Dock at the station, the stand-in's clock run on in steps rather than waited for.
+        // The station serves only a docked ship. Dock there, the stand-in's clock run on in steps rather than waited for.
+        var resource = Enum.GetValues<ResourceType>().First(system.Trades);
+        Assert.Equal(CommandResult.NotDocked, Answer(client, results, client.StationTrade(StationOp.Buy, (byte)resource, 2_000_000)).Result);
         var space = host.HostFor(system.SpaceEnvironmentId);
         Assert.Equal(CommandResult.Ok, Answer(client, results, client.Travel(system.Station.Id)).Result);
         Until(client, () => { space.Advance(50); return client.IsDocked; });
 
         // Buy into the station account and sell from it: credits move by the station's prices.
-        var resource = Enum.GetValues<ResourceType>().First(system.Trades);
         var (buy, sell) = HavenStation.Prices[(int)resource];
         Until(client, () => client.View.StationAccount is not null);
         long credits = client.View.Credits;
