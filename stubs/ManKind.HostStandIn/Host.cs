@@ -6,7 +6,6 @@ using System.Net;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using ManKind.Net;
-using ManKind.Sim.Combat;
 using ManKind.Sim.Grid;
 using ManKind.Sim.Simulation;
 

@@ -1,5 +1,4 @@
 // A stand-in for the game's planet host: what each connected player sees, sent when it changes.
-using LiteNetLib;
 using ManKind.Net;
 using ManKind.Sim.Combat;
 using ManKind.Sim.Grid;
