@@ -48,6 +48,14 @@ sealed class SpaceHost : Host
     {
         var arrivals = new List<TrafficEvent>();
         _traffic.Advance(_tick, e => { if (e.Kind is TrafficEventKind.ReachedPlanet or TrafficEventKind.ReachedGate) arrivals.Add(e); });
+        // The introduction ends once the ship that collected the builder has undocked and cleared the station.
+        foreach (int id in _traffic.Players)
+            if (World.Profile(id) is { Introduction: StarterIntroduction.Undock } profile
+                && _traffic.StateOf(id, _tick) is not (ShipState.Docked or ShipState.Berthed or ShipState.WaitingToUndock or ShipState.Undocking))
+            {
+                profile.Introduction = StarterIntroduction.Complete;
+                Changed(id);
+            }
         foreach (var e in arrivals) Reached(e);
         if (_traffic.Changed.Count > 0 || _traffic.Removed.Count > 0)
         {

@@ -179,7 +179,8 @@ public sealed class StandIn : IDisposable
             if (_accounts.ContainsKey(name)) return Problem(409, "conflict", "that name is taken");
             var account = new Account { Id = _nextId++, Name = name, Faction = faction, Salt = salt, Hash = hash };
             _accounts[name] = account;
-            var profile = new PlayerProfile { Id = account.Id, Name = name, FactionId = faction, Credits = StartCredits, Location = _planetId };
+            // A new player starts the introduction: the starter builder waits at the home station.
+            var profile = new PlayerProfile { Id = account.Id, Name = name, FactionId = faction, Credits = StartCredits, Location = _planetId, Introduction = StarterIntroduction.CollectBuilder };
             profile.Cargo.Settlers = StartSettlers;
             lock (_gate) _profiles[account.Id] = profile;
             return (201, new { playerId = account.Id, name = account.Name });

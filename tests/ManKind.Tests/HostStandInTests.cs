@@ -76,6 +76,10 @@ public class HostStandInTests
         Assert.Equal(CommandResult.Ok, Answer(client, results, client.Travel(system.Station.Id)).Result);
         Until(client, () => { space.Advance(50); return client.IsDocked; });
 
+        // The new player's starter builder waits here: loading it moves the introduction on to Undock.
+        Assert.Equal(CommandResult.Ok, Answer(client, results, client.StationTrade(StationOp.LoadStarterBuilder, 0, 0)).Result);
+        Until(client, () => client.View.Introduction == StarterIntroduction.Undock && client.View.Cargo.Vehicles.Contains(UnitKind.GroundBuilder));
+
         // Buy into the station account and sell from it: credits move by the station's prices.
         var (buy, sell) = HavenStation.Prices[(int)resource];
         Until(client, () => client.View.StationAccount is not null);
@@ -92,6 +96,8 @@ public class HostStandInTests
         Assert.Equal(CommandResult.Ok, Answer(client, results, client.Travel(login.Environment)).Result);
         Until(client, () => { space.Advance(50); return client.Welcome?.PlanetId == login.Environment; });
         Until(client, () => client.LandedShips.ContainsKey(id));
+        // Clearing the station completed the introduction, and the first-colony guide follows on the planet.
+        Until(client, () => client.View.Introduction == StarterIntroduction.Complete && client.View.Tutorial?.Stage > StarterTutorialStage.Undock);
     }
 
     static (CommandResult Result, int Value) Answer(PlanetClient client, Dictionary<int, (CommandResult, int)> results, int request)
