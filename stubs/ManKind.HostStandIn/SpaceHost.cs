@@ -51,7 +51,7 @@ sealed class SpaceHost : Host
         // The introduction ends once the ship that collected the builder has undocked and cleared the station.
         foreach (int id in _traffic.Players)
             if (World.Profile(id) is { Introduction: StarterIntroduction.Undock } profile
-                && _traffic.StateOf(id, _tick) is not (ShipState.Docked or ShipState.Berthed or ShipState.WaitingToUndock or ShipState.Undocking))
+                && !_traffic.IsDocked(id, _tick) && _traffic.StateOf(id, _tick) != ShipState.Undocking)
             {
                 profile.Introduction = StarterIntroduction.Complete;
                 Changed(id);
