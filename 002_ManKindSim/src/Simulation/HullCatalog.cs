@@ -93,24 +93,24 @@ public static class HullCatalog
         {
             Kind = HullKind.Tender, Name = "Tender", Role = "landing hauler",
             Size = HullSize.Medium, Atmospheric = true, Jumps = true, Hold = new HoldSpec(400_000_000, 120, 8, VehicleSize.Lander),
-            Tech = TechId.FrontierEngineering, ShipyardPrice = 16_000, Box = HullSizes.Envelope(HullSize.Medium),
+            Tech = TechId.FrontierEngineering, ShipyardPrice = 16_000, Sold = true, Box = HullSizes.Envelope(HullSize.Medium),
         },
         new HullSpec
         {
             Kind = HullKind.Dray, Name = "Dray", Role = "bulk freighter",
             Size = HullSize.Heavy, Jumps = true, Hold = HoldSpec.Goods(1_500_000_000),
-            Tech = TechId.FrontierEngineering, ShipyardPrice = 48_000, Box = HullSizes.Envelope(HullSize.Heavy),
+            Tech = TechId.FrontierEngineering, ShipyardPrice = 48_000, Sold = true, Box = HullSizes.Envelope(HullSize.Heavy),
         },
         new HullSpec
         {
             Kind = HullKind.Gig, Name = "Gig", Role = "escort",
-            Size = HullSize.Light, Armed = true, Tech = TechId.VoidEngineering, ShipyardPrice = 16_000, Box = HullSizes.Envelope(HullSize.Light),
+            Size = HullSize.Light, Armed = true, Tech = TechId.VoidEngineering, ShipyardPrice = 16_000, Sold = true, Box = HullSizes.Envelope(HullSize.Light),
         },
         new HullSpec
         {
             Kind = HullKind.Quiver, Name = "Quiver", Role = "carrier",
             Size = HullSize.Heavy, Jumps = true, Hold = HoldSpec.Goods(100_000_000), Hangar = new HangarSpec(6, HullSize.Light),
-            Tech = TechId.VoidEngineering, ShipyardPrice = 96_000, Box = HullSizes.Envelope(HullSize.Heavy),
+            Tech = TechId.VoidEngineering, ShipyardPrice = 96_000, Sold = true, Box = HullSizes.Envelope(HullSize.Heavy),
         },
     ];
 
