@@ -150,6 +150,18 @@ public class SimRulesTests : IClassFixture<CradleFixture>
     }
 
     [Fact]
+    public void ExtractionUnderAFoodReserveStopsAtCapacity()
+    {
+        // Soil and Iron each fit the room left after eight seconds; both together do not.
+        var rate = new long[Enum.GetValues<ResourceType>().Length];
+        rate[(int)ResourceType.Soil] = rate[(int)ResourceType.Iron] = 50;
+        var stock = new long[rate.Length];
+        stock[(int)ResourceType.Food] = 200; // the 10 % reserve is already met
+        PlanetSimulation.ExtractWithReserve(rate, stock, 1050, 0, 10, 100, new long[rate.Length]);
+        Assert.Equal(1050, stock.Sum());
+    }
+
+    [Fact]
     public void DetMathMatchesTheTrigonometryEverywhere()
     {
         for (double x = -1000; x <= 1000; x += 0.37)

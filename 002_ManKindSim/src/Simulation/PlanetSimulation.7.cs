@@ -229,11 +229,12 @@ public sealed partial class PlanetSimulation
             // Both the room and the gap are projected after n repeats. The gap only shrinks by the
             // Food poured and never goes below zero.
             long f2 = free - n * total, g2 = Math.Max(0, gap - n * food);
-            // The three groups are checked separately so each one's cap is tested alone against
+            // The three groups are poured together so their combined draw is tested against
             // the projected room and gap.
-            return ExtractionSecond([before, 0, after], f2, g2)[0] == before
-                && ExtractionSecond([0, food, 0], f2, g2)[1] == food
-                && ExtractionSecond([0, 0, after], f2, g2)[2] == after;
+            var shape = ExtractionSecond([before, food, after], f2, g2);
+            return shape[0] == before
+                && shape[1] == food
+                && shape[2] == after;
         }
     }
     /// <summary>
