@@ -213,7 +213,7 @@ public sealed partial class PlanetSimulation
     // With no leg standing, any member more than 8 m from the target starts a chase. With a leg
     // standing, a new chase starts only when the target has drifted 8 m or more from the leg's
     // goal.
-    var chase = plan.Leg == 0 && !legging
+    var chase = !legging
       ? Members(plan).Any(i => Meters(Units.Position[i], at) > 8.0)
       : Meters(at, Grid.CellCenter(plan.LegGoal)) >= 8.0;
     // Escort also closes in when any member is more than 16 m from the target, but only when no
