@@ -71,6 +71,7 @@ public static class FlightPlanner
     {
       ToFlightLevel(builder);
       route = SpaceRouter.Route(layout, builder.Position, goal, ignoreMask);
+      if (!route.Found) return false;
     }
     var points = route.Points.Skip(1).ToArray();
     if (builder.Speed > 0)
