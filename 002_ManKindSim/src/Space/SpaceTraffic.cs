@@ -520,6 +520,9 @@ public sealed class SpaceTraffic
             var ship = new Ship(plan.PlayerId, plan.Kind) { Plan = plan };
             traffic._ships[plan.PlayerId] = ship;
             traffic.Books(ship, tick);
+            ship.Marks = MarksOf(plan);
+            while (ship.Cursor < ship.Marks.Length && ship.Marks[ship.Cursor].Tick < tick) ship.Cursor++;
+            traffic.Schedule(ship);
         }
         return traffic;
     }
