@@ -191,6 +191,8 @@ public sealed class TerrainSampler
             for (var i = 0; i < total; i++)
                 rawHeights[i] = _stamps[k].Apply(rawHeights[i], Grid.CellCenter(CellId.FromIndex(i, n)), targets[k]);
         }
+        // With AllLand, heights below sea level clamp to zero, matching Height.
+        if (AllLand) for (var i = 0; i < total; i++) if (rawHeights[i] < 0) rawHeights[i] = 0;
         var threshold = float.PositiveInfinity;
         if (lava is not null) {
             var land = new List<float>();
