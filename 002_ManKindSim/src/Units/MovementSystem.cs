@@ -385,7 +385,8 @@ public sealed class MovementSystem
                     // The lower index takes the opposite direction, so the two bodies move apart
                     // rather than together.
                     if (i < j) delta = -delta;
-                    d = 1;
+                    d = sep * 1e-3;
+                    delta = delta * d;
                 }
 
                 // Two idle units leave each other be: only a moving unit pushes or is pushed.
