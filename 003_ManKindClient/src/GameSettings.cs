@@ -225,9 +225,9 @@ public sealed record GameSettings
 
         EnsureBuses();
         Current.ApplyAudio();
-        // Start passes Defaults as previous, not null. So only the video values that differ from
-        // the defaults are set here; the rest keep whatever the window already has.
-        if (applyVideo) Current.ApplyVideo(window, Defaults);
+        // Start passes null as previous, so this is the first application and every video value
+        // is set here, whatever the window already has.
+        if (applyVideo) Current.ApplyVideo(window, null!);
     }
 
     /// <summary>Makes <paramref name="next"/> the settings in force and applies what changed.</summary>
