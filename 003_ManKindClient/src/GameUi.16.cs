@@ -32,10 +32,9 @@ public partial class GameUi {
 		var parking = _client.View.Parking.FirstOrDefault(p => p.Id == building);
 		if (parking is null) return "Waiting for the building's parking state.";
 		int capacity = StructureCatalog.Get(s.Kind).ParkingSlots;
-		// The whole compatible cargo count is tested against free slots, not just the one vehicle
-		// a transfer moves, so three compatible vehicles aboard need three open slots even though
-		// only one leaves per click.
-		if (parking.Slots.Count + count > capacity) return "Parking is full; roll out a parked vehicle first.";
+		// Only the one vehicle a transfer moves is tested against free slots, since only one
+		// leaves per click.
+		if (parking.Slots.Count + 1 > capacity) return "Parking is full; roll out a parked vehicle first.";
 		return null;
 	}
 	void ShipVehicleTransferButton(Control box, int building, string name, Func<bool>? canAct = null) {
