@@ -129,11 +129,11 @@ public partial class GameUi : CanvasLayer
             if (row != null && children[i] is Label label && label.Text == row)
             {
                 for (int j = i + 1; j < children.Count; j++)
-                    if (children[j] is Button next && next.Text == text) return next;
+                    if (children[j] is Button next && next.Text == text && next.IsVisibleInTree()) return next;
             }
             // Without a row, any visible button with matching text counts, searched depth-first in
             // child order, so the first match in tree order wins.
-            if (row == null && children[i] is Button button && button.Text == text) return button;
+            if (row == null && children[i] is Button button && button.Text == text && button.IsVisibleInTree()) return button;
             var found = FindButton(children[i], row, text);
             if (found != null) return found;
         }
