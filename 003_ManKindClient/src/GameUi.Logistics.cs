@@ -152,7 +152,7 @@ public partial class GameUi
         }
         // Items carry the core id as their item id, so the chosen index is turned back into a core
         // id here.
-        destinationSelect.ItemSelected += value => _haulDestinations[unitId] = (int)destinationSelect.GetItemId((int)value);
+        destinationSelect.ItemSelected += value => { _haulDestinations[unitId] = (int)destinationSelect.GetItemId((int)value); RefreshLogisticsPanel(); };
         box.AddChild(destinationSelect);
         string StartText() => RouteStartText(unitId, "hauler");
         // Checked again on each refresh, so the start button disables itself if the vehicle or the
