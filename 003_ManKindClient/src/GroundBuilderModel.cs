@@ -284,9 +284,9 @@ public sealed class GroundBuilderModel
         if (into.Length < PivotCount) throw new ArgumentException("Pose storage is smaller than the rig.", nameof(into));
         if (!double.IsFinite(time)) throw new ArgumentOutOfRangeException(nameof(time), "Pose time must be finite.");
         var animation = GetClip(clip);
-        // Driving and Working wrap, so -1 in a 4 s clip becomes 3. The other clips clamp to the
+        // Idle, Driving and Working wrap, so -1 in a 4 s clip becomes 3. The other clips clamp to the
         // range 0 to duration.
-        time = clip is "Driving" or "Working" ? (time % animation.Duration + animation.Duration) % animation.Duration : Math.Clamp(time, 0d, animation.Duration);
+        time = clip is "Idle" or "Driving" or "Working" ? (time % animation.Duration + animation.Duration) % animation.Duration : Math.Clamp(time, 0d, animation.Duration);
         // At time == duration, 4 s × 30 gives 120, which is FrameCount - 1. The Min keeps the next
         // line from reading past the last frame.
         var continuous = Math.Min(animation.FrameCount - 1, time * FramesPerSecond);
