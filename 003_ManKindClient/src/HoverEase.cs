@@ -23,7 +23,7 @@ public struct HoverEase
         float want = HoverSlide.Slide(cam, camHeight, half, top, belly, nose, starboard, dir, levels);
         // Any equal or longer reading is taken at once and cancels a pending hold.
         if (want >= Distance) { Distance = want; _hold = 0f; }
-        else if (want < Distance - Deadband || want == 0f) // real loss OR empty reading
+        else if (want < Distance - Deadband || want == 0f || _hold >= HoldSeconds) // real loss, empty reading, or an ease already under way
         {
             // a zero reading also waits out the hold
             _hold += dt;
