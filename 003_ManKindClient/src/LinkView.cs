@@ -283,7 +283,15 @@ public partial class LinkView : Node3D
                 continue;
             }
             var (text, color, mode) = Glyph(s);
-            if (text == "") continue;
+            if (text == "")
+            {
+                if (_glyphs.TryGetValue(id, out var stale))
+                {
+                    stale.QueueFree();
+                    _glyphs.Remove(id);
+                }
+                continue;
+            }
             if (!_glyphs.TryGetValue(id, out var label))
             {
                 label = new Label3D { Billboard = BaseMaterial3D.BillboardModeEnum.Enabled, FixedSize = true,
