@@ -76,10 +76,11 @@ public partial class Main : Node3D
         // Builds the interface only when it is missing or no longer matches the view: a colony
         // view waits for the auto flight, and an existing interface is kept unless it lacks the
         // system or ocean that the current view needs.
-        if ((colonyView && !_autoFlown) || (_ui is not null && ((_system is null && !colonyView) || (_ocean is null && _showLinks))))
+        if ((colonyView && !_autoFlown) || (_ui is not null && !((_system is null && !colonyView) || (_ocean is null && _showLinks))))
         {
             return;
         }
+        _ui?.QueueFree();
         AddChild(_ui = _system is not null ? _system.AddComponent<Ui>() : new Ui());
         _ui.Post(_status);
         if (_hud == null && _showLinks && !_autoFlown)
