@@ -226,7 +226,7 @@ public partial class Main : Node3D
 
     private void ResetCombat()
     {
-        _hostileView?.QueueFree(); _hostileView = null;
+        if (GodotObject.IsInstanceValid(_hostileView)) _hostileView.QueueFree(); _hostileView = null;
         _combatFx?.QueueFree(); _combatFx = null;
         _batteryBand?.QueueFree(); _batteryBand = null;
         _combatSurface = null;
