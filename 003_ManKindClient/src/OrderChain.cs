@@ -193,10 +193,11 @@ namespace ManKind.Client
                     // on instead of failing.
                     bool satisfied = done.Kind switch
                     {
-                        StepKind.SetPolicy or StepKind.BuildStructure => true,
+                        StepKind.SetPolicy => true,
+                        StepKind.BuildStructure => StructureSeen?.Invoke(done.Target) == true,
                         // The dock is already in place; the plan's intent holds.
                         StepKind.DockUnit =>
-                            result is CommandResult.AlreadyInitializedForBodyId or CommandResult.DependencyMissing
+                            result is CommandResult.AlreadyInitializedForBodyId
                             || (result == CommandResult.UnsupportedForCurrentPhase
                                 && StructureSeen?.Invoke(done.Target) == true),
                         _ => false,
