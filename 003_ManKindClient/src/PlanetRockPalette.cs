@@ -99,7 +99,7 @@ internal static class PlanetRockPalette {
         float t=(float)Math.Clamp(0.5+(broad-.5)*1.05+(fine-.5)*.16,0,1); color=selected.Dark.Lerp(selected.Light,t);
         // Height 2 is neutral; each 35 units shifts by one step, clamped to darken at most .06 and
         // lighten at most .10. E.g. height 9.5 lightens by .043.
-        float vertical=Math.Clamp((height-2f)/35f,-.06f,.10f); color=vertical>=0?color.Lightened(vertical):color.Darkened(-vertical);
+        float vertical=Math.Clamp((height-2f)/35f*.2f,-.06f,.10f); color=vertical>=0?color.Lightened(vertical):color.Darkened(-vertical);
         if(steep)color=color.Darkened(.07f);
         if(world.SurfaceFeatures is null)return true;
         // Darken each impact crater's floor and brighten its displaced rim.
