@@ -23,11 +23,11 @@ public static class HavenPresentation
         // While destruction is still ahead, extending counts from the current end of cover. Once
         // it has passed, extending counts from now.
         var reference = h.DestructionUnixMs > now ? h.EndOfCoverUnixMs : now;
-        var deadline = Graduation.Add(now, 28 * 86_400_000L);
+        var deadline = Graduation.Add(now, Graduation.MaximumPermitMs);
         // The result is whole days that still fit inside 28 days from now, floored and clamped to
         // 0..28. For example, if cover ends in 10 days, 18 more days fit. After destruction, all
         // 28 fit.
-        return (int)Math.Clamp((deadline - reference) / 86_400_000, 0, 28);
+        return (int)Math.Clamp((deadline - reference) / Graduation.DayMs, 0, 28);
     }
 
     /// <summary>The per-player gate state (SPEC.md §12.5): the gate rules fed with a record rebuilt
@@ -235,7 +235,7 @@ public static class HavenPresentation
         var gate = h.ReopeningPlannedUnixMs;
         return $"The Haven regional gates open on {Date(gate)} ({Remaining(gate, now)}). "
             + (h.StorageOpen ? "Your Tech Level 1 is complete, so you graduate then" : "If your Tech Level 1 is complete by then, you graduate then")
-            + $": no more permits or building in Haven, and trade with other graduates. If your permit still covers your Haven colonies on that date, they keep working until 7 days after the gate opens, {Date(Graduation.Add(gate, 7 * 86_400_000L))}, or longer if it opens late, and are destroyed 12 hours later with everything stored in them; paid days past that are refunded."
+            + $": no more permits or building in Haven, and trade with other graduates. If your permit still covers your Haven colonies on that date, they keep working until 7 days after the gate opens, {Date(Graduation.Add(gate, Graduation.ReopeningGraceMs))}, or longer if it opens late, and are destroyed 12 hours later with everything stored in them; paid days past that are refunded."
             + (h.StorageOpen ? "" : " If you finish Tech Level 1 after the gate opens, you graduate then, and your colonies are destroyed 12 hours later.");
     }
 
@@ -327,8 +327,8 @@ public static class HavenPresentation
         var left = h.EndOfCoverUnixMs - now;
         // The thresholds are 1 day, 2 days and 7 days, in milliseconds. More than a week of cover
         // left gives no warning.
-        return left <= 86_400_000 ? "permit-day" : left <= 2 * 86_400_000 ? "permit-two-days"
-            : left <= 604_800_000 ? "permit-week" : null;
+        return left <= Graduation.DayMs ? "permit-day" : left <= 2 * Graduation.DayMs ? "permit-two-days"
+            : left <= 7 * Graduation.DayMs ? "permit-week" : null;
     }
 }
 

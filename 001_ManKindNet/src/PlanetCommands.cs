@@ -73,7 +73,7 @@ public sealed class StationAccountView
 {
     internal const byte Marker = 0xAA;
     public string StationId = "";
-    public long CapacityGrams = 3_000_000_000L;
+    public long CapacityGrams = StationInventory.ResourceCapacityGrams;
     public long[] Grams = new long[ResourceTypes.Count];
     public int Colonists;
     public int[] GroundUnits = new int[UnitCatalog.All.Length];
@@ -200,7 +200,7 @@ public sealed class StationAccountView
     {
         if (string.IsNullOrWhiteSpace(StationId) || StationId.Length > MaximumStationIdLength
             || !StarSystems.All.Any(system => system.Station?.Id == StationId)
-            || CapacityGrams != 3_000_000_000L || Colonists < 0
+            || CapacityGrams != StationInventory.ResourceCapacityGrams || Colonists < 0
             || Grams.Length != ResourceTypes.Count || Grams.Any(g => g < 0)
             || GroundUnits.Length != UnitCatalog.All.Length || GroundUnits.Any(n => n < 0)
             || !Enum.IsDefined(ActiveHullKind) || StoredHulls.Length > MaximumStoredHulls

@@ -63,12 +63,11 @@ public partial class GameUi : CanvasLayer
         string destruction = "";
         if (haven.Live && completion > 0)
         {
-            // 43,200,000 ms is the 12-hour evacuation and 604,800,000 ms is 7 days. Finishing on
-            // or before a planned reopening adds a week of grace after the reopening and then 12
-            // hours. Otherwise 12 hours are counted from completion.
+            // Finishing on or before a planned reopening adds a week of grace after the reopening
+            // and then the 12-hour evacuation. Otherwise the 12 hours are counted from completion.
             long estimate = Graduation.Add(haven.GateReopened || haven.ReopeningPlannedUnixMs == 0 || completion > haven.ReopeningPlannedUnixMs
-                ? completion : Graduation.Add(haven.ReopeningPlannedUnixMs, 604_800_000L),
-                43_200_000L);
+                ? completion : Graduation.Add(haven.ReopeningPlannedUnixMs, Graduation.ReopeningGraceMs),
+                Graduation.DestructionDelayMs);
             // The permit deadline only caps the estimate when a deadline is set, except when
             // research is expected to finish before a planned reopening and the deadline falls
             // after it. In that case the reopening-grace estimate stands as it is.

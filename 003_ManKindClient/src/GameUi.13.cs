@@ -17,7 +17,7 @@ public partial class GameUi : CanvasLayer
         var movement = StationCard(box, "Resource transfer");
         // Falls back to a 3,000 t station capacity when there is no account; the 200 t hold figure
         // is fixed display text.
-        StationLive(movement, () => $"STATION  {Tons(CurrentStationAccount?.Grams.Sum() ?? 0)} / {Tons(CurrentStationAccount?.CapacityGrams ?? 3_000_000_000L)}\nSHIP HOLD  {Tons(_client.View.Cargo.TotalGrams)} / {Tons(200_000_000L)}");
+        StationLive(movement, () => $"STATION  {Tons(CurrentStationAccount?.Grams.Sum() ?? 0)} / {Tons(CurrentStationAccount?.CapacityGrams ?? StationInventory.ResourceCapacityGrams)}\nSHIP HOLD  {Tons(_client.View.Cargo.TotalGrams)} / {Tons(200_000_000L)}");
         StationText(movement, "Trade uses this station's inventory. Load goods into the ship here before travelling; unload goods here before selling them.", .8f);
         var resources = Enum.GetValues<ResourceType>(); var options = new OptionButton { Name = "CargoResource", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill }; foreach (var r in resources) options.AddItem(Res(r), (int)r);
         options.Select(Array.IndexOf(resources, _stationCargoResource)); options.ItemSelected += index => _stationCargoResource = resources[(int)index]; movement.AddChild(options);
@@ -60,7 +60,7 @@ public partial class GameUi : CanvasLayer
     {
         var market = StationCard(box, "Commodity exchange");
         StationText(market, "Buy into this station account. Sell from this station account. Your ship's hold is changed only in Cargo.", .8f);
-        StationLive(market, () => "Station stock " + Tons(CurrentStationAccount?.Grams.Sum() ?? 0) + " / " + Tons(CurrentStationAccount?.CapacityGrams ?? 3_000_000_000L));
+        StationLive(market, () => "Station stock " + Tons(CurrentStationAccount?.Grams.Sum() ?? 0) + " / " + Tons(CurrentStationAccount?.CapacityGrams ?? StationInventory.ResourceCapacityGrams));
         var resources = Enum.GetValues<ResourceType>().Where(System.Trades).ToArray();
         if (resources.Length == 0) StationText(market, "This station does not trade commodities.", .8f);
         else

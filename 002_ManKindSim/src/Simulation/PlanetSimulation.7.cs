@@ -324,7 +324,7 @@ public sealed partial class PlanetSimulation
         // The fourteen days are the whole grant; a permit still held is never taken away by a new city.
         player.HavenRecord = player.HavenRecord with
         {
-            Cover = player.HavenRecord.Cover == 0 ? Graduation.Add(now, 1209600000L) : player.HavenRecord.Cover,
+            Cover = player.HavenRecord.Cover == 0 ? Graduation.Add(now, Graduation.StarterPermitMs) : player.HavenRecord.Cover,
             StartedAt = now,
         };
         RefreshHavenCopy(player);

@@ -58,8 +58,8 @@ public static class HavenStation
         if (state.EndOfCover == long.MaxValue) return None(CommandResult.InvalidArgument);
         bool active = state.DestructionAt > now;
         var start = active ? state.EndOfCover : now;
-        var end = Graduation.Add(start, days * 86_400_000L);
-        if (end > Graduation.Add(now, 28 * 86_400_000L)) return None(CommandResult.InvalidArgument);
+        var end = Graduation.Add(start, days * Graduation.DayMs);
+        if (end > Graduation.Add(now, Graduation.MaximumPermitMs)) return None(CommandResult.InvalidArgument);
 
         long rate = PermitPricePerDay(active ? structureCount : 0);
         long cost = rate * days;
