@@ -61,13 +61,13 @@ public partial class Main : Node3D
         if (_route.Count > 0 || _routeWaitDock)
         {
             // Only one waypoint is in flight at a time. _routeSent stays set until the dock
-            // arrives.
+            // arrives or the next environment is entered.
             if (_route.Count > 0 && _envTimer > CutHoldSeconds && !_routeSent)
             {
                 _routeSent = true;
                 var next = _route.Dequeue();
                 // A waypoint that is a station id waits for the dock. Any other waypoint leaves
-                // _routeSent set with no wait, so the route stops advancing.
+                // _routeSent set until its environment is entered (OnEnvironmentEntered clears it).
                 _routeWaitDock = StarSystems.All.Any(s => s.Station?.Id == next);
                 // undock → cut glide → orbit → travel: the same actions a player clicks.
                 _ui?.ActSpace("travel to " + next, () => client.Travel(next, false));
