@@ -1,56 +1,140 @@
-using ManKind.Sim.Terrain;
-
 namespace ManKind.Sim.Simulation;
 
-/// <summary>What a producible unit is: the truck, or the Military option of the unit factory.</summary>
-#if UNUSED_DUPLICATE
-public enum UnitKind : byte { Truck, Tank, Siege, RocketTrooper }
-#endif
+using ManKind.Sim.Combat;
+using ManKind.Sim.Terrain;
 
-/// <summary>Vehicle size classes for bay/parking fit (workshop=ground, assembly=lander).</summary>
-#if UNUSED_DUPLICATE
-public enum VehicleSize : byte { Ground, Lander, Ship }
-#endif
-
-/// <summary>Stats for a producible unit kind.</summary>
-public sealed record UnitSpec
+/// <summary>Data-driven static unit specifications.</summary>
+public static class UnitCatalog
 {
     /// <summary>
-    /// Kind and Name are required members, so any object initializer that omits them fails to
-    /// compile.
+    /// Get indexes this array by (int)UnitKind, so each entry must sit at its Kind's numeric value.
+    /// Inserting or reordering entries shifts every lookup. The hauler sets no LoadGrams; its
+    /// capacity comes from HaulerLoadGrams through CargoCapacity.
     /// </summary>
-    public required UnitKind Kind { get; init; }
-    public required string Name { get; init; }
-    public bool IsMilitary { get; init; }
+    public static readonly UnitSpec[] All =
+    {
+        new() { Kind = UnitKind.Generic, Name = "Test unit", SpeedMetersPerSecond = 6.0, Hp = 100 },
+        new()
+        {
+            Kind = UnitKind.GroundBuilder,
+            Name = "Ground Builder",
+            SpeedMetersPerSecond = 5.0,
+            CostCredits = 250,
+            CrewSettlers = 2,
+            BuildSeconds = 300,
+            ShipyardPrice = 900,
+            Hp = 350,
+            CostResources = [ResourceAmount.Tons(ResourceType.Iron, 12), ResourceAmount.Tons(ResourceType.Copper, 4)],
+        },
+        new()
+        {
+            Kind = UnitKind.RoverScout,
+            Name = "Rover Scout",
+            SpeedMetersPerSecond = 12.0,
+            RadarMeters = 250,
+            CostCredits = 150,
+            CrewSettlers = 1,
+            BuildSeconds = 200,
+            ShipyardPrice = 500,
+            Hp = 150,
+            CostResources = [ResourceAmount.Tons(ResourceType.Iron, 6)],
+        },
+        new()
+        {
+            Kind = UnitKind.GroundHauler,
+            Name = "Ground Hauler",
+            SpeedMetersPerSecond = 7.0,
+            CostCredits = 200,
+            CrewSettlers = 1,
+            BuildSeconds = 240,
+            ShipyardPrice = 700,
+            Hp = 250,
+            CostResources = [ResourceAmount.Tons(ResourceType.Iron, 10)],
+        },
+        new()
+        {
+            Kind = UnitKind.Lander,
+            Name = "Lander",
+            Size = VehicleSize.Lander,
+            SpeedMetersPerSecond = 8.0,
+            CostCredits = 400,
+            CrewSettlers = 2,
+            BuildSeconds = 300,
+            ShipyardPrice = 2500,
+            Hp = 450,
+            Tech = TechId.AssemblyPlant,
+            LoadGrams = 30_000_000,
+            CostResources = [ResourceAmount.Tons(ResourceType.Iron, 15), ResourceAmount.Tons(ResourceType.Titanium, 6), ResourceAmount.Tons(ResourceType.Polymer, 4)],
+        },
+        new()
+        {
+            Kind = UnitKind.HeavyLander,
+            Name = "Heavy Lander",
+            Size = VehicleSize.Lander,
+            SpeedMetersPerSecond = 7.0,
+            CostCredits = 1200,
+            CrewSettlers = 3,
+            BuildSeconds = 480,
+            ShipyardPrice = 4000,
+            Hp = 900,
+            Tech = TechId.HeavyLander,
+            LoadGrams = 80_000_000,
+            CostResources = [ResourceAmount.Tons(ResourceType.Iron, 20), ResourceAmount.Tons(ResourceType.Iridium, 10), ResourceAmount.Tons(ResourceType.Titanium, 10)],
+        },
+        new()
+        {
+            Kind = UnitKind.GunRover,
+            Name = "Gun Rover",
+            IsMilitary = true,
+            SpeedMetersPerSecond = 8.0,
+            RadarMeters = 100,
+            CostCredits = 320,
+            CrewSettlers = 3,
+            BuildSeconds = 270,
+            Hp = 500,
+            Tech = TechId.SentryTurret,
+            CostResources = [ResourceAmount.Tons(ResourceType.Iron, 10), ResourceAmount.Tons(ResourceType.Titanium, 4)],
+            Weapon = new(
+                WeaponTargets.Ground,
+                MinMeters: 0,
+                MaxMeters: 120,
+                Damage: 14,
+                IntervalSeconds: 2,
+                ShellSpeed: 120),
+        },
+    };
+
     /// <summary>
-    /// Speed is in metres per second.
+    /// There is no bounds check, so a kind at or past All.Length throws IndexOutOfRangeException.
+    /// The helpers below test the length first and answer false or 0 instead.
     /// </summary>
-    public double SpeedMetersPerSecond { get; init; }
-    public long CostCredits { get; init; }
+    public static UnitSpec Get(UnitKind kind) => All[(int)kind];
+
     /// <summary>
-    /// Defaults to an empty array so that callers can loop over it without a null check. Record
-    /// equality compares this array by reference, not by its contents.
+    /// Returns false rather than throwing for a kind past the table.
     /// </summary>
-    public ResourceAmount[] CostResources { get; init; } = Array.Empty<ResourceAmount>();
-    public int CrewSettlers { get; init; }
-    public int BuildSeconds { get; init; }
-    public TechId Tech { get; init; }
+    public static bool IsMilitary(UnitKind kind) => (int)kind < All.Length && Get(kind).IsMilitary;
 
-    /// <summary>Shipyard purchase price.</summary>
-    public long ShipyardPrice { get; init; }
+    /// <summary>
+    /// Buildable means listed and not the test unit. Tech requirements are not consulted here.
+    /// </summary>
+    public static bool IsBuildable(UnitKind kind) => (int)kind < All.Length && kind != UnitKind.Generic;
 
-    /// <summary>Lading mass in grams (trucks).</summary>
-    public long LoadGrams { get; init; }
+    /// <summary>Cargo capacity for a cargo-bearing unit; 0 for units without a bin.</summary>
+    public static long CargoCapacity(UnitKind k) =>
+        k == UnitKind.GroundHauler ? HaulerLoadGrams : (int)k < All.Length ? Get(k).LoadGrams : 0;
 
-    /// <summary>Detection range for nearby enemy vehicles.</summary>
-    public double RadarMeters { get; init; } = 60;
+    /// <summary>
+    /// This matches by kind, not by Size, so a new lander kind must be added here as well as given
+    /// VehicleSize.Lander.
+    /// </summary>
+    public static bool IsLander(UnitKind k) => k is UnitKind.Lander or UnitKind.HeavyLander;
 
-    /// <summary>Size class for bay fit (workshop=ground, assembly=lander, ship=side yard).</summary>
-    public VehicleSize Size { get; init; } = VehicleSize.Ground;
+    public const int LanderRoundTripSeconds = 600;
 
-    /// <summary>Hull hit points.</summary>
-    public int Hp { get; init; }
+    /// <summary>A hauler's crane bin.</summary>
+    public const long HaulerLoadGrams = 20_000_000;
 
-    /// <summary>Armament; null when the unit is unarmed.</summary>
-    public ManKind.Sim.Combat.WeaponSpec? Weapon { get; init; }
+    /// <summary>Seconds to lift a load onto a hauler or off again.</summary>
+    public const int HaulerHandlingSeconds = 30;
 }
