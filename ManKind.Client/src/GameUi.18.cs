@@ -1,7 +1,0 @@
-using Godot;
-
-namespace ManKind.Client;
-
-public partial class GameUi : CanvasLayer
-{
-}
