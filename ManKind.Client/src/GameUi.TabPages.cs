@@ -141,11 +141,11 @@ public partial class GameUi : CanvasLayer
                     + (need > 5 * T ? $"; carry {need / T} t to set off (the way home too)" : "");
                 // Avoids repeating the destination when the gate's own name already contains it.
                 var where = gate.Name.Contains(to.Name) ? gate.Name : gate.Name + " to " + to.Name;
-                var jordr = ShipOrder.Jump(layout.IndexOf(gate.Id));
+                var jumpOrder = ShipOrder.Jump(layout.IndexOf(gate.Id));
                 // The label lambda is re-evaluated, so the carried fuel and ETA stay current.
                 // Cargo.Grams is indexed by the fuel resource's numeric value.
-                OrderBtn(box, () => $"Jump to {to.Name}{Eta(jordr)} · {where} · {fuel} · you carry {Tons(_client.View.Cargo.Grams[(int)gate.GateFuel])}",
-                    jordr, "jumping to " + to.Name);
+                OrderBtn(box, () => $"Jump to {to.Name}{Eta(jumpOrder)} · {where} · {fuel} · you carry {Tons(_client.View.Cargo.Grams[(int)gate.GateFuel])}",
+                    jumpOrder, "jumping to " + to.Name);
             }
             else if (HavenPresentation.IsGateClosed(_client.View, System, gate))
             {
