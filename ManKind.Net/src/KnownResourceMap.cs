@@ -279,7 +279,7 @@ public sealed class KnownResourceMap
                     / cells.Count);
                 if (incidence <= 0) continue;
                 var resource =
-                    (ManKind.Sim.Terrain.ResourceType)(int)(byte)i;
+                    (ManKind.Sim.Terrain.ResourceType)i;
                 yields.Add(new(resource, incidence,
                     MiningFootprint.Rate(kind, resource, incidence)));
             }

@@ -99,11 +99,10 @@ public sealed partial class PlanetSimulation
     /// </summary>
     private long FoodGap(int coreId, PoolTotals totals)
     {
-        long gap = _structures.TryGetValue(coreId, out var core)
+        return _structures.TryGetValue(coreId, out var core)
             && core.FoodReservePercent > 0 && core.StockGrams is not null && core.BuildRemaining == 0
                 ? FoodGap(totals.Storage.GetValueOrDefault(coreId), core.FoodReservePercent, core.StockGrams[(int)ResourceType.Food])
                 : 0;
-        return gap;
     }
 
     public CommandResult SetFoodReserve(int owner, int coreId, int percent)
@@ -779,10 +778,9 @@ public sealed partial class PlanetSimulation
         foreach (var route in _state.Routes) Bucket(routes, route.Owner, route);
         var landers = new Dictionary<int, List<LanderRouteState>>();
         foreach (var lander in _state.LanderRoutes) Bucket(landers, lander.Owner, lander);
-        var overview = new Overview(
+        return new Overview(
             power, economies, powered, fullCores, foodOnlyCores, criticalByCore, buildersByCore,
             structures, cores, groups, units, routes, landers, totals.Reserved);
-        return overview;
     }
 
     /// <summary>
