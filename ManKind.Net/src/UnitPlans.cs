@@ -80,7 +80,7 @@ public static class UnitPlanCodec
         var m = message[11 + 4 * n];
         // This compares the point count with the rule, so the total length must match exactly. For
         // example, n = 2 and m = 3 need 15 + 8 + 15 = 38 bytes after the opcode.
-        if (m > (byte)LastOp || tail != OrderBytes(n, m)) return false;
+        if (m > UnitPlanner.MaxPoints || tail != OrderBytes(n, m)) return false;
         var r = new NetDataReader(message);
         // These calls skip the opcode, request, operation and subject count that were already
         // checked by index.
