@@ -42,12 +42,12 @@ public partial class GameUi : CanvasLayer
     /// unload, the lesser of hold stock and free station space. Zero when there is no station
     /// account.
     /// </summary>
-    long StationCargoAvailable(bool load) { var account = CurrentStationAccount; return account == null ? 0 : WholeTonnes(load ? Math.Min(StationGrams(_stationCargoResource), _client.View.Cargo.FreeGrams) : Math.Min(_client.View.Cargo.Grams[(int)_stationCargoResource], account.FreeGrams)); }
+    long StationCargoAvailable(bool load) { var account = CurrentStationAccount; return account == null ? 0 : WholeTonnes(load ? Math.Min(StationGrams(_stationCargoResource), _client.View.Cargo.FreeGrams) : Math.Min(_client.View.Cargo.Grams[(int)_stationCargoResource], account.FreeGrams)) / T; }
     /// <summary>
-    /// Both the Transfer and Maximum buttons send the full available amount, computed again at
-    /// click time. The amount is whole tonnes times T, in grams.
+    /// Transfer sends the chosen quantity; Maximum sends the full available amount, computed again
+    /// at click time. The amount is whole tonnes times T, in grams.
     /// </summary>
-    void CargoButton(Control parent, bool load, bool all) => StationButton(parent, "StationCargo" + (load ? "Load" : "Unload") + (all ? "All" : ""), () => (all ? "Maximum " : "Transfer ") + Tons(StationCargoAvailable(load) * T), () => StationCargoAvailable(load) <= 0, () => { var amount = StationCargoAvailable(load) * T; StationTransaction((load ? "loaded " : "unloaded ") + Tons(amount) + " " + _stationCargoResource, load ? StationOp.TakeGoods : StationOp.StoreGoods, (byte)_stationCargoResource, amount); });
+    void CargoButton(Control parent, bool load, bool all) => StationButton(parent, "StationCargo" + (load ? "Load" : "Unload") + (all ? "All" : ""), () => (all ? "Maximum " : "Transfer ") + Tons((all ? StationCargoAvailable(load) : _stationCargoTonnes) * T), () => StationCargoAvailable(load) <= 0, () => { var amount = (all ? StationCargoAvailable(load) : _stationCargoTonnes) * T; StationTransaction((load ? "loaded " : "unloaded ") + Tons(amount) + " " + _stationCargoResource, load ? StationOp.TakeGoods : StationOp.StoreGoods, (byte)_stationCargoResource, amount); });
     SpinBox ColonistQuantity(Control parent, string name, Action<int> changed)
     {
         var row = Row(parent); row.AddChild(new Label { Text = "Colonists", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
